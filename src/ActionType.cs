@@ -1,0 +1,5 @@
+public enum ActionType
+{
+    CashIn = 0,
+    CashOut = 1,
+}

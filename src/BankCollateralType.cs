@@ -1,0 +1,6 @@
+public enum BankCollateralType
+{
+    Investment = 0,
+    Property = 1,
+    TaskFinancing = 2,
+}

@@ -1,0 +1,7 @@
+public enum BlacksmithWeaponFamily
+{
+    Peinilla = 0,
+    Bubble = 1,
+    Drone = 2,
+    Fire = 3,
+}

@@ -1,0 +1,7 @@
+public enum ChestActionType
+{
+    Closed = 0,
+    Open = 1,
+    OpenSave = 2,
+    InventoryFilled = 3,
+}

@@ -1,0 +1,5 @@
+public enum CreatingKindType
+{
+    Random = 0,
+    SinglePoint = 1,
+}

@@ -1,0 +1,5 @@
+public enum CurrencyType
+{
+    Common = 0,
+    Orc = 1,
+}

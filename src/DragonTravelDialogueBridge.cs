@@ -1,0 +1,104 @@
+using PixelCrushers.DialogueSystem;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// Single persistent bridge that exposes a dialogue Lua command for opening the dragon travel
+/// panel; at most one instance survives, and later duplicates destroy themselves in Awake.
+/// </summary>
+public class DragonTravelDialogueBridge : MonoBehaviour
+{
+    private const string RuntimeObjectName = "DragonTravelDialogueBridge";
+    private const string LuaFunctionName = "ShowDragonTravelPanelFromDialogue";
+
+    private static DragonTravelDialogueBridge _instance;
+
+    /// <summary>
+    /// Runs before the first scene loads, so the Lua command exists before any conversation can
+    /// call it.
+    /// </summary>
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+    private static void Bootstrap()
+    {
+        EnsureInstance();
+    }
+
+    private static void EnsureInstance()
+    {
+        if (_instance != null)
+        {
+            return;
+        }
+
+        _instance = FindObjectOfType<DragonTravelDialogueBridge>();
+        if (_instance != null)
+        {
+            return;
+        }
+
+        GameObject go = new GameObject(RuntimeObjectName);
+        _instance = go.AddComponent<DragonTravelDialogueBridge>();
+    }
+
+    private void Awake()
+    {
+        if (_instance != null && _instance != this)
+        {
+            Destroy(gameObject);
+            return;
+        }
+
+        _instance = this;
+        DontDestroyOnLoad(gameObject);
+    }
+
+    private void OnEnable()
+    {
+        SceneManager.sceneLoaded += OnSceneLoaded;
+        RegisterLuaFunctions();
+    }
+
+    private void OnDisable()
+    {
+        SceneManager.sceneLoaded -= OnSceneLoaded;
+        Lua.UnregisterFunction(LuaFunctionName);
+    }
+
+    private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+    {
+        RegisterLuaFunctions();
+    }
+
+    private void RegisterLuaFunctions()
+    {
+        // Unregistering first keeps re-registration after each scene load from failing on a name
+        // that is already taken.
+        Lua.UnregisterFunction(LuaFunctionName);
+        Lua.RegisterFunction(LuaFunctionName, this, SymbolExtensions.GetMethodInfo(() => ShowDragonTravelPanelFromDialogue()));
+    }
+
+    public void ShowDragonTravelPanelFromDialogue()
+    {
+        // Passing true also finds inactive panels, so a hidden panel can still be opened.
+        DragonTravelPanelController panelController = FindObjectOfType<DragonTravelPanelController>(true);
+        if (panelController == null)
+        {
+            Debug.LogWarning("[DragonTravelDialogueBridge] No DragonTravelPanelController was found in the scene.", this);
+            return;
+        }
+
+        panelController.OpenDialogueTravelSelection(ApplyDialogueProgressionBeforeTravel);
+    }
+
+    private void ApplyDialogueProgressionBeforeTravel(string destinationId)
+    {
+        // Only the fire realm triggers progression; other destinations, including null, leave
+        // quest state unchanged.
+        if (!string.Equals(destinationId, "fire_empire", System.StringComparison.OrdinalIgnoreCase))
+        {
+            return;
+        }
+
+        Lua.Run("SetSceneObjectActive(\"FlyingDragonInteractable\", true); SetQuestState(\"TravelFireEmpire\", \"success\")");
+    }
+}

@@ -1,0 +1,5 @@
+public struct ElementActivateStateData
+{
+    public SerializableList<bool> elementsStateList;
+    public SerializableList<string> elementsStateNames;
+}

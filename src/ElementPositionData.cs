@@ -1,0 +1,5 @@
+public struct ElementPositionData
+{
+    public SerializableList<SerializableVector3> elementsStateList;
+    public SerializableList<string> elementsStateNames;
+}

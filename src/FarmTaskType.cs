@@ -1,0 +1,5 @@
+public enum FarmTaskType
+{
+    Cosmetic = 0,
+    Productive = 1,
+}

@@ -1,0 +1,5 @@
+public enum FinancialAlertEntryType
+{
+    NPCInvestment = 0,
+    Property = 1,
+}

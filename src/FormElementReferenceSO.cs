@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[CreateAssetMenu(fileName = "FormElementRerence", menuName = "ScriptableObjects/UI/FormElement")]
+public class FormElementReferenceSO : ScriptableObject
+{
+    public string inputFieldName;
+}

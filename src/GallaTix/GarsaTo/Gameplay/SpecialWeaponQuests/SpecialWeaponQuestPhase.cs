@@ -1,0 +1,13 @@
+namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
+{
+    public enum SpecialWeaponQuestPhase
+    {
+        /// <summary>
+        /// NotStarted is zero, so an unset quest reads as NotStarted.
+        /// </summary>
+        NotStarted,
+        Active,
+        RewardAvailable,
+        Acquired
+    }
+}

@@ -1,0 +1,87 @@
+using GallaTix.GarsaTo.UI;
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace GallaTix.GarsaTo.Handlers
+{
+    /// <summary>
+    /// Completed depends only on StepsCounter reaching the number of quest items. A quest with no
+    /// items counts as already completed.
+    /// </summary>
+    [Serializable]
+    public class QuestData
+    {
+        public string questId;
+        [TextArea]
+        public string description;
+        public QuestType questType;
+        public List<QuestItem> questItems;
+        public bool InProgress { get; set; }
+
+        public bool Completed => StepsCounter >= questItems.Count;
+        public int StepsCounter { get; set; }
+    }
+
+    public class QuestsManager : MonoBehaviour
+    {
+        [SerializeField] private List<QuestData> quests;
+        [SerializeField] private UI_Quests uiQuests;
+
+        private QuestData currentQuest;
+
+        public event Action<QuestData> OnQuestCompleted;
+
+        public void OnDialogeDialogueFinished(string questId)
+        {
+            TryFindQuest(questId);
+        }
+
+        /// <summary>
+        /// A quest is started only once. Unknown, in-progress or completed ids are ignored.
+        /// Starting a new quest replaces currentQuest, so steps from an earlier quest's items are
+        /// counted on the new one.
+        /// </summary>
+        private void TryFindQuest(string questId)
+        {
+            var candidateQuest = quests.Find(q => q.questId == questId);
+            if (candidateQuest == null || candidateQuest.InProgress || candidateQuest.Completed)
+            {
+                return;
+            }
+
+            currentQuest = candidateQuest;
+            ShowMessage(currentQuest.description, 3f);
+            currentQuest.InProgress = true;
+            foreach (var item in currentQuest.questItems)
+            {
+                item.OnCompletedStep += CompleteStepOfCurrentQuest;
+                item.Setup();
+            }
+        }
+
+        /// <summary>
+        /// Each finished item adds one step. The quest is announced as completed when the count
+        /// reaches the item total, otherwise progress is shown, for example "Completado 2/3".
+        /// </summary>
+        private void CompleteStepOfCurrentQuest(QuestItem item)
+        {
+            item.Clear();
+            currentQuest.StepsCounter += 1;
+            if (currentQuest.Completed)
+            {
+                uiQuests.ShowQuestMessage("¡Mision Completada!", 3f);
+                OnQuestCompleted?.Invoke(currentQuest);
+            }
+            else
+            {
+                uiQuests.ShowQuestMessage($"Completado {currentQuest.StepsCounter}/{currentQuest.questItems.Count}", 3);
+            }
+        }
+
+        public void ShowMessage(string message, float duration)
+        {
+            uiQuests.ShowQuestMessage(message, duration);
+        }
+    }
+}

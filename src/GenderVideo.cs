@@ -1,0 +1,5 @@
+public enum GenderVideo
+{
+    Male = 0,
+    Female = 1,
+}

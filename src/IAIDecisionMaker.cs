@@ -1,0 +1,8 @@
+using System;
+
+public interface IAIDecisionMaker
+{
+    Action ActivateDecision { get; set; }
+
+    void ActivateDecisionMethod();
+}

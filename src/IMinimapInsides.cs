@@ -1,0 +1,4 @@
+public interface IMinimapInsides
+{
+    void SetActiveInside(bool isActive);
+}

@@ -1,0 +1,4 @@
+public interface ITimeOfDayEventElement
+{
+    void TimeofDaySwitch(TimeOfDay timeofDay);
+}

@@ -1,0 +1,8 @@
+public interface ITutorialStep
+{
+    void Execute();
+
+    bool IsComplete { get; set; }
+
+    bool IsClosed { get; set; }
+}

@@ -1,0 +1,4 @@
+public struct InvestStorageData
+{
+    public SerializableList<InvestDataSave> investData;
+}

@@ -1,0 +1,7 @@
+public enum KingdomName
+{
+    SunKingdom = 0,
+    WaterKingdom = 1,
+    EarthKingdom = 2,
+    FireKingdom = 3,
+}

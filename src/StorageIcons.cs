@@ -1,0 +1,9 @@
+public enum StorageIcons
+{
+    /// <summary>
+    /// None is zero, so an unset value names neither icon.
+    /// </summary>
+    None,
+    CloudIcon,
+    LocalIcon
+}

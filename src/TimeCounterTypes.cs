@@ -1,0 +1,7 @@
+using GallaTix.GarsaTo.Entities;
+using UnityEngine;
+
+/// <summary>
+/// TimerStarted is zero, so an unset value reads as a start.
+/// </summary>
+public enum TimeCounterTypes { TimerStarted, TimerUpdated, TimerEnded }
