@@ -86,8 +86,8 @@ public class BankLoanManager : MMPersistentBase, MMEventListener<TimeOfDayEvent>
                 Id = "bank-loan:" + loan.loanId,
                 DisplayName = GetDebtDisplayName(loan),
                 SourceType = loan.collateralType == BankCollateralType.TaskFinancing
-                    ? DebtSourceType.LoanPenalty
-                    : DebtSourceType.Loan,
+                    ? DebtSourceType.FarmTaskFinancing
+                    : DebtSourceType.BankLoan,
                 Currency = MoneyType.Common,
                 RemainingBalance = Mathf.Max(0, loan.remainingBalance),
                 NextInstallment = Mathf.Min(Mathf.Max(1, loan.dailyPayment), Mathf.Max(0, loan.remainingBalance)),

@@ -99,7 +99,7 @@ public class CharacterCreateElements : CharacterAbility
             AddToList(elementCreated);
             switch (positionType)
             {
-                case CreatingKindType.RandomPoint:
+                case CreatingKindType.Random:
                     // The sphere offset is flattened, because z is replaced with the parent's z
                     // below.
                     position = areaCreateCollider.transform.position + Random.insideUnitSphere * creationRadius;

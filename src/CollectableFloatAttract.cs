@@ -189,7 +189,7 @@ public class CollectableFloatAttract : MonoBehaviour
         if (!_itemPicker.isActiveAndEnabled || item == null || _itemPicker.RemainingQuantity <= 0) return false;
 
         Inventory destination = ResolveInventory(player, item.TargetInventoryName);
-        Inventory.InventoryContent[] content;
+        InventoryItem[] content;
         if (destination == null || (content = destination.Content) == null) return false;
 
         // A forced slot accepts the item only if that slot is empty, or holds the same ItemID

@@ -163,7 +163,7 @@ public class FarmInvestCanvasController : MonoBehaviour, MMEventListener<UIEvent
         }
 
         TutorialPanelSeenState.MarkSeen(TaskFinancingTutorialId);
-        TutorialPanelEvent.Show(TaskFinancingTutorialId, topBleedPixels: 0, allowClickBackdropToClose: true);
+        TutorialPanelEvent.Show(TaskFinancingTutorialId);
     }
 
     public virtual void CloseFarmCanvas()
@@ -744,7 +744,7 @@ public class FarmInvestCanvasController : MonoBehaviour, MMEventListener<UIEvent
                     RefreshFarmStatus();
                     RefreshTaskList();
                 },
-                useFinancingStyle: true);
+                financed: true);
         }
         else
         {

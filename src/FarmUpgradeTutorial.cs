@@ -92,8 +92,8 @@ public sealed class FarmUpgradeTutorial : MonoBehaviour
         PropertiesStorage propertiesStorage = PropertiesStorage.Instance;
         if (propertiesStorage == null) return false;
 
-        PropertyDataSave[] owned = propertiesStorage.GetOwnedProperties();
-        for (int index = 0; index < owned.Length; index++)
+        var owned = propertiesStorage.GetOwnedProperties();
+        for (int index = 0; index < owned.Count; index++)
         {
             FarmSettingsSO settings = propertiesStorage.GetSettings(owned[index].propertyId);
             if (settings != null && !settings.ownedByDefault)

@@ -1,9 +1,6 @@
 using System;
 using MoreMountains.Tools;
 using UnityEngine;
-using VISTA.Conversation;
-using VISTA.Storage;
-using VISTA.UI;
 using TMPro;
 
 [Serializable]

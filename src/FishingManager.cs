@@ -1,4 +1,3 @@
-using GallaTix.Gameplay.ObjectPooling;
 using MoreMountains.Tools;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using System;
-using GallaTix.Gameplay.ObjectPooling;
 using GallaTix.GarsaTo.Gameplay;
 using MoreMountains.InventoryEngine;
 using MoreMountains.TopDownEngine;

@@ -1,4 +1,3 @@
-using Core.Utilities;
 using MoreMountains.InventoryEngine;
 using MoreMountains.Tools;
 using Proyecto26;

@@ -1275,9 +1275,9 @@ public class InvestController : MMPersistentBase, MMEventListener<BankEvent>, MM
     {
         switch (eventType.EventType)
         {
-            case DropValueType.Recovered:
+            case DropValueTypes.DropEnded:
                 break;
-            case DropValueType.Lost:
+            case DropValueTypes.DroppingUpdated:
                 break;
             default:
                 break;

@@ -63,8 +63,8 @@ public sealed class InvestmentPerformanceSample
                 // Day 0 is the purchase day and has no payout to plot.
                 return day > 0 && hasDailyPayout;
         }
-        // Percent metrics need capital, and the Income metric also needs a recorded resale value.
-        return investedCapital > 0 && (metric != InvestmentGraphMetric.Income || hasResaleValue);
+        // Percent metrics need capital, and the AccumulatedIncome metric also needs a recorded resale value.
+        return investedCapital > 0 && (metric != InvestmentGraphMetric.AccumulatedIncome || hasResaleValue);
     }
 
     public float Value(InvestmentGraphMetric metric)

@@ -5,7 +5,6 @@ using MoreMountains.InventoryEngine;
 using MoreMountains.Tools;
 using MoreMountains.TopDownEngine;
 using PixelCrushers.DialogueSystem;
-using GallaTix.GarsaTo.Gameplay.Inventory;
 using GallaTix.GarsaTo.Gameplay.Level3;
 
 public enum InvestmentStoryTrigger

@@ -107,7 +107,7 @@ public class Level3OrcBankLoanManager : MMPersistentBase, MMEventListener<TimeOf
                 Id = $"orc-bank-loan:{loan.bankId}:{loan.collateralType}:{loan.collateralId}",
                 DisplayName = bankLabel + ": " + loan.collateralId,
                 SourceType = DebtSourceType.OrcBankLoan,
-                Currency = loan.balanceIsCommon ? MoneyType.Coins : MoneyType.Orc,
+                Currency = loan.balanceIsCommon ? MoneyType.Common : MoneyType.Orc,
                 RemainingBalance = Mathf.Max(0, loan.remainingBalance),
                 NextInstallment = Mathf.Min(Mathf.Max(1, loan.installmentAmount), Mathf.Max(0, loan.remainingBalance)),
                 CollectionTime = collectionTime

@@ -143,10 +143,9 @@ public class Level3TutorialCoordinator : MonoBehaviour, MMEventListener<Level3Ex
         if (!IsLevel3Scene()) yield break;
         if (HasShown(tutorialId)) yield break;
 
-        // Marked before showing, so it counts as shown even if the panel cannot display it; the
-        // force flag skips the panel's own seen check because this class keeps its own flag.
+        // Marked before showing, so it counts as shown even if the panel cannot display it.
         MarkShown(tutorialId);
-        TutorialPanelEvent.Show(tutorialId, forceEvenIfSeen: true);
+        TutorialPanelEvent.Show(tutorialId);
     }
 
     private bool IsLevel3Scene()

@@ -212,8 +212,7 @@ public class LoanSharkInteractable : MonoBehaviour
             decisionSuccessAlertDuration,
             OnLoanDecisionComplete,
             BuildTotalOwedText,
-            BuildInterestRateText,
-            closesOnSuccessfulConfirm: true);
+            BuildInterestRateText);
     }
 
     private NPCOfferDecisionPanel ResolveDecisionPanel()

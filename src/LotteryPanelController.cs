@@ -434,7 +434,7 @@ public class LotteryPanelController : MonoBehaviour, ILotteryTicketPicker, MMEve
         _onConfirm = onConfirm;
         _onCancel = onCancel;
         _pickerOpen = true;
-        ModalGameplayUI.Acquire(this, hideJoysticks: true);
+        ModalGameplayUI.Acquire(this);
         _selectedNumbers.Clear();
 
         ApplyCurrencyIcons();
@@ -759,7 +759,7 @@ public class LotteryPanelController : MonoBehaviour, ILotteryTicketPicker, MMEve
 
         _currentResult = _pendingResults.Dequeue();
         _notificationShowing = true;
-        ModalGameplayUI.Acquire(this, hideJoysticks: true);
+        ModalGameplayUI.Acquire(this);
 
         ApplyCurrencyIcons();
 
@@ -1065,7 +1065,7 @@ public class LotteryPanelController : MonoBehaviour, ILotteryTicketPicker, MMEve
         {
             _currentResult = _pendingResults.Dequeue();
             _notificationShowing = true;
-            ModalGameplayUI.Acquire(this, hideJoysticks: true);
+            ModalGameplayUI.Acquire(this);
             SetActive(_notifRoot, true);
             ShowResultStepForCurrent();
             return;

@@ -50,12 +50,12 @@ public static class MarketClimateCalculator
         if (state.randomSeed == 0) state.randomSeed = 1;
 
         // During a wave, pressure does not build; when it ends a cooldown of 0 to 2 nights starts.
-        if (state.Climate != MarketClimate.None)
+        if (state.Climate != MarketClimate.Neutral)
         {
             state.nightsRemaining--;
             if (state.nightsRemaining <= 0)
             {
-                state.climate = (int)MarketClimate.None;
+                state.climate = (int)MarketClimate.Neutral;
                 state.nightsRemaining = 0;
                 state.cooldownNights = NextInclusive(ref state.randomSeed, MinCooldownNights, MaxCooldownNights);
             }
@@ -92,7 +92,7 @@ public static class MarketClimateCalculator
     /// reducido por la resiliencia del mercado. Siempre entre 0 y MaxAssetDriftBonus.</summary>
     public static int GetAssetDriftBonus(int marketRegimeVolatilityPercent, int marketResilience, MarketClimate climate)
     {
-        if (climate == MarketClimate.None) return 0;
+        if (climate == MarketClimate.Neutral) return 0;
         // Volatility is limited to 0..100 and scaled so 50% volatility gives 12; each 10 points of
         // resilience takes away 1. For example 100% volatility with resilience 30 gives 24 - 3 =
         // 21.

@@ -482,8 +482,7 @@ public class MinimapManager : MonoBehaviour, MMEventListener<MMGameEvent>, MMEve
     { 
         switch (eventType.EventType)
         {
-            case UIEventTypes.OpenQuestsPanel:
-            case UIEventTypes.CloseQuestsPanel:
+            case UIEventTypes.ShowQuests:
             case UIEventTypes.OpenMissionsPanel:
                 ResolveDependencies();
                 if (minimapUIcontroller != null && minimapUIcontroller.MinimapInterestHandler != null)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GallaTix.GarsaTo.Controls;
 using GallaTix.GarsaTo.Gameplay;
-using GallaTix.GarsaTo.PointAndClick;
-using GallaTix.GarsaTo.Sales;
 using MoreMountains.InventoryEngine;
 using UnityEngine;
 
@@ -140,7 +138,7 @@ public sealed class PropertyProductionManagerInteractable : MonoBehaviour
                     OpenFirstSupplyContractPanel();
                 }
             },
-            () => "No se pudo cambiar la instrucción.");
+            () => "No se pudo cambiar la instrucción.", null);
     }
 
     public void OpenFirstSupplyContractPanel()
@@ -366,7 +364,7 @@ public sealed class PropertyProductionManagerInteractable : MonoBehaviour
             Settings.farmName,
             0.25f,
             () => after?.Invoke(selected),
-            () => _businessMessage);
+            () => _businessMessage, null);
     }
 
     private static string InputText(List<SupplyChainIngredient> inputs)

@@ -66,7 +66,7 @@ public static class PropertyProductionService
             state.lastProductionDay = marketDay;
             // persist is false here because all properties are saved together once the loop
             // finishes.
-            storage.SetState(settings, state, persist: false);
+            storage.SetState(settings, state, saveImmediately: false);
             PropertyProductionChanged.Notify(PropertyCatalogSO.GetPropertyId(settings));
         }
 
@@ -229,7 +229,7 @@ public static class PropertyProductionService
             // saved.
             PropertyProductionMode requestedMode = unlocked
                 ? state.productionMode
-                : PropertyProductionMode.Stock;
+                : PropertyProductionMode.LocalStock;
 
             switch (requestedMode)
             {

@@ -1,6 +1,5 @@
 using MoreMountains.TopDownEngine;
 using PixelCrushers.DialogueSystem;
-using PixelCrushers.DialogueSystem.Lua;
 using UnityEngine;
 
 

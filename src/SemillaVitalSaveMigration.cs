@@ -54,7 +54,7 @@ public static class SemillaVitalSaveMigration
                     upgradeId,
                     PlayerStatType.MaxHealth,
                     LegacyUpgradeAmounts[i],
-                    playFeedback: true);
+                    persist: true);
 
                 UnityEngine.Debug.Log(
                     $"[SemillaVitalSaveMigration] Restored '{upgradeId}' (+{LegacyUpgradeAmounts[i]} max HP) from a pre-fix save.");
@@ -69,7 +69,7 @@ public static class SemillaVitalSaveMigration
                     manaId,
                     PlayerStatType.MaxMana,
                     LegacyUpgradeAmounts[i],
-                    playFeedback: true);
+                    persist: true);
 
                 UnityEngine.Debug.Log(
                     $"[SemillaVitalSaveMigration] Backfilled '{manaId}' (+{LegacyUpgradeAmounts[i]} max MP) for a save from before the MP pool.");

@@ -172,7 +172,7 @@ public class StoredPropertyPayoutProcessor : MonoBehaviour, MMEventListener<Time
         TickInProgressTasks(settings, state);
         // Recomputed because TickInProgressTasks may have completed productive tasks.
         state.currentDailyYield = CalculateDailyYield(settings, state);
-        _propertiesStorage.SetState(settings, state, persist: true);
+        _propertiesStorage.SetState(settings, state, saveImmediately: true);
     }
 
     private static void CreditSettlement(PropertyCurrencySettlement settlement)

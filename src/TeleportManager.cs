@@ -386,7 +386,7 @@ public class TeleportManager : MMPersistentBase, MMEventListener<MMGameEvent>, M
             teleportSave.teleportName = _teleportData[i].teleportName.teleportName;
             teleportSave.teleportID = _teleportData[i].teleportID;
             teleportSave.isActived = _teleportData[i].isActived;
-            saveData.saveTeleportData.AddSingleDataToList(teleportSave);
+            saveData.saveTeleportData.AddToList(teleportSave);
         }
 
 

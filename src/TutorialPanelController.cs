@@ -1260,8 +1260,8 @@ public class TutorialPanelController :
 
     private bool IsPanelOpeningEvent(MinigameTutorialType eventType)
     {
-        return eventType == MinigameTutorialType.Start ||
-               eventType == MinigameTutorialType.RepeatPanel ||
+        return eventType == MinigameTutorialType.ShowPanel ||
+               eventType == MinigameTutorialType.ShowInstructions ||
                eventType == MinigameTutorialType.ShowPanelPopUp;
     }
 

@@ -1,6 +1,5 @@
 using System.Collections;
 using GallaTix.GarsaTo;
-using GallaTix.GarsaTo.Data;
 using GallaTix.GarsaTo.Handlers;
 using MoreMountains.InventoryEngine;
 using MoreMountains.Tools;

@@ -83,7 +83,7 @@ namespace GallaTix.GarsaTo.Gameplay
 
         void UpdateChestCounter()
         {
-            ChestEvent.Trigger(this, isUsed ? ChestActionType.Opened : ChestActionType.Closed);
+            ChestEvent.Trigger(this, isUsed ? ChestActionType.Open : ChestActionType.Closed);
         }
 
         void NotifyChestOpened()

@@ -305,7 +305,7 @@ namespace GallaTix.GarsaTo.Gameplay
                 return;
             }
 
-            spriteAnimator?.Play(FarmEnemyVisualState.Hurt, loop: true);
+            spriteAnimator?.Play(FarmEnemyVisualState.Hurt);
             _hurtVisualUntil = Time.time + hurtVisualDuration;
             PlaySfx(hurtSfx);
         }
@@ -440,21 +440,21 @@ namespace GallaTix.GarsaTo.Gameplay
             switch (_state)
             {
                 case FurrowBurrowerState.BurrowStart:
-                    spriteAnimator.Play(FarmEnemyVisualState.BurrowStart, loop: true);
+                    spriteAnimator.Play(FarmEnemyVisualState.BurrowStart);
                     break;
                 case FurrowBurrowerState.Buried:
                 case FurrowBurrowerState.EruptionWarning:
                     spriteAnimator.Play(FarmEnemyVisualState.Buried);
                     break;
                 case FurrowBurrowerState.Erupting:
-                    spriteAnimator.Play(FarmEnemyVisualState.Erupt, loop: true);
+                    spriteAnimator.Play(FarmEnemyVisualState.Erupt);
                     break;
                 case FurrowBurrowerState.Exposed:
                     // The burrower uses its wobbling exposed loop while dazed.
-                    spriteAnimator.Play(FarmEnemyVisualState.Stunned, loop: true);
+                    spriteAnimator.Play(FarmEnemyVisualState.Stunned);
                     break;
                 case FurrowBurrowerState.Dead:
-                    spriteAnimator.Play(FarmEnemyVisualState.Dead, loop: true);
+                    spriteAnimator.Play(FarmEnemyVisualState.Dead);
                     break;
                 default:
                     spriteAnimator.Play(FarmEnemyVisualState.Idle);

@@ -116,9 +116,9 @@ namespace GallaTix.GarsaTo.Gameplay
                 ConfirmBooking, OnPanelClosed,
                 "Tu habitación está lista.",
                 $"Reserva por {booking.BookingHours:0} horas",
-                holdDuration: 2f,
-                onManualCancel: OnPanelClosed,
-                resultMessageProvider: () => _failure);
+                2f,
+                OnPanelClosed,
+                () => _failure);
         }
 
         private bool ConfirmBooking()

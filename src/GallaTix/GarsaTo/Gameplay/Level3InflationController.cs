@@ -196,7 +196,7 @@ namespace GallaTix.GarsaTo.Gameplay
         /// </summary>
         public void OnMMEvent(TimeOfDayEvent eventType)
         {
-            if (eventType.EventType == TimeOfDay.Sunrise)
+            if (eventType.EventType == TimeOfDay.Dawn)
             {
                 _currentDay = eventType.CurrentDay;
             }

@@ -262,7 +262,7 @@ namespace GallaTix.GarsaTo.Gameplay
         private IEnumerator PerformSummon(Transform target)
         {
             BeginAttack(target);
-            spriteAnimator?.Play(MutatedGreenDemonSpriteAnimator.AnimationState.Hurl);
+            spriteAnimator?.Play(MutatedGreenDemonSpriteAnimator.AnimationState.Hurl, true);
             audioController?.PlayBerserk();
             yield return new WaitForSeconds(summonWindup);
 
@@ -287,7 +287,7 @@ namespace GallaTix.GarsaTo.Gameplay
             // cause a summon attempt on every idle frame.
             ResetSummonCooldown();
             yield return new WaitForSeconds(summonRecovery);
-            spriteAnimator?.Play(MutatedGreenDemonSpriteAnimator.AnimationState.Idle);
+            spriteAnimator?.Play(MutatedGreenDemonSpriteAnimator.AnimationState.Idle, false);
             EndAttack();
         }
 
@@ -449,7 +449,7 @@ namespace GallaTix.GarsaTo.Gameplay
         private IEnumerator PerformFlameBreath(Transform target)
         {
             BeginAttack(target);
-            spriteAnimator?.Play(MutatedGreenDemonSpriteAnimator.AnimationState.Hurl);
+            spriteAnimator?.Play(MutatedGreenDemonSpriteAnimator.AnimationState.Hurl, true);
             yield return new WaitForSeconds(flameWindup);
 
             if (IsDead())
@@ -488,7 +488,7 @@ namespace GallaTix.GarsaTo.Gameplay
 
             StopFlame();
             yield return new WaitForSeconds(flameRecovery);
-            spriteAnimator?.Play(MutatedGreenDemonSpriteAnimator.AnimationState.Idle);
+            spriteAnimator?.Play(MutatedGreenDemonSpriteAnimator.AnimationState.Idle, false);
             EndAttack(_infernoActive ? infernoCooldownMultiplier : 1f);
         }
 

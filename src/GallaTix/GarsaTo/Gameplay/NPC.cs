@@ -1,8 +1,6 @@
 using GallaTix.GarsaTo.Entities;
-using GallaTix.GarsaTo.Generic;
 using GallaTix.GarsaTo.Handlers;
 using GallaTix.GarsaTo.UI;
-using GallaTix.GarsaTo.UI.Generic;
 using MoreMountains.InventoryEngine;
 using MoreMountains.Tools;
 using MoreMountains.TopDownEngine;
@@ -75,7 +73,7 @@ namespace GallaTix.GarsaTo.Gameplay
         {
             this.npcState = state;
 
-            if(this.npcState != NPCState.None)
+            if(this.npcState != NPCState.FirstDialoge)
             {
                 SetDialogues(npcData?.permanentDialog);
 
@@ -159,7 +157,7 @@ namespace GallaTix.GarsaTo.Gameplay
 
         private void DialogueFinished()
         {
-            if (this.npcState == NPCState.None)
+            if (this.npcState == NPCState.FirstDialoge)
             {
                 // The mission title message is delayed by one second, so it appears after the
                 // dialogue closes.

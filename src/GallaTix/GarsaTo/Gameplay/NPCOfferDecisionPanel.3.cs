@@ -1,21 +1,13 @@
 using System;
-using DuloGames.UI;
-using DM = GallaTix.GarsaTo.Data.DetectiveMode;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
-using Helpers;
 using MoreMountains.Tools;
 using MoreMountains.TopDownEngine;
 using MoreMountains.Feedbacks;
 using MoreMountains.InventoryEngine;
 using System.Collections.Generic;
-using GallaTix.GarsaTo.CutScenes;
-using Data.DetectiveMode;
-using Effects;
-using Language;
-using Language.Utilities;
 
 namespace GallaTix.GarsaTo.Gameplay
 {
@@ -435,6 +427,47 @@ namespace GallaTix.GarsaTo.Gameplay
                 for (var i = restores.Count - 1; i >= 0; i--)
                     restores[i]();
             };
+        }
+
+        private static void RememberRectTransform(RectTransform rect, List<Action> restores)
+        {
+            if (rect == null) return;
+            Vector2 min = rect.anchorMin, max = rect.anchorMax, pivot = rect.pivot, position = rect.anchoredPosition, size = rect.sizeDelta;
+            Vector3 scale = rect.localScale;
+            restores.Add(() =>
+            {
+                if (rect == null) return;
+                rect.anchorMin = min;
+                rect.anchorMax = max;
+                rect.pivot = pivot;
+                rect.anchoredPosition = position;
+                rect.sizeDelta = size;
+                rect.localScale = scale;
+            });
+        }
+
+        /// <summary>
+        /// Records the text's size settings and alignment, then lets it fit between minSize and maxSize.
+        /// </summary>
+        private static void StoreAndScaleText(TMP_Text text, float minSize, float maxSize, List<Action> restores)
+        {
+            if (text == null) return;
+            float fontSize = text.fontSize, fontSizeMin = text.fontSizeMin, fontSizeMax = text.fontSizeMax;
+            bool autoSizing = text.enableAutoSizing;
+            TextAlignmentOptions alignment = text.alignment;
+            restores.Add(() =>
+            {
+                if (text == null) return;
+                text.enableAutoSizing = autoSizing;
+                text.fontSizeMin = fontSizeMin;
+                text.fontSizeMax = fontSizeMax;
+                text.fontSize = fontSize;
+                text.alignment = alignment;
+            });
+            text.enableAutoSizing = true;
+            text.fontSizeMin = minSize;
+            text.fontSizeMax = maxSize;
+            text.fontSize = maxSize;
         }
 
         /// <summary>

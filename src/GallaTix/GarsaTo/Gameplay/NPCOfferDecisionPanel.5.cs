@@ -2,7 +2,6 @@ namespace GallaTix.GarsaTo.Gameplay
 {
     using System.Globalization;
     using GallaTix.GarsaTo.Handlers;
-    using GallaTix.GarsaTo.Systems;
     using PixelCrushers.DialogueSystem;
     using TMPro;
     using UnityEngine;

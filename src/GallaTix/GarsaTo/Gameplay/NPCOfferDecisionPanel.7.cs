@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GallaTix.GarsaTo.Audio;
-using GallaTix.GarsaTo.Common;
-using GallaTix.GarsaTo.Economy;
-using GallaTix.GarsaTo.EventManager;
-using GallaTix.GarsaTo.StateManagement;
 using GallaTix.GarsaTo.UI;
 using MoreMountains.InventoryEngine;
 using MoreMountains.TopDownEngine;
@@ -821,6 +817,80 @@ namespace GallaTix.GarsaTo.Gameplay
                 SetPointOfNoReturnCardVisible(true);
                 _pointOfNoReturnCard = null;
             };
+
+            // Records a rect's parent, place and size so the restore puts it back exactly.
+            void RememberRectState(RectTransform rect)
+            {
+                Transform parent = rect.parent;
+                int sibling = rect.GetSiblingIndex();
+                Vector2 min = rect.anchorMin, max = rect.anchorMax, pivot = rect.pivot, position = rect.anchoredPosition, size = rect.sizeDelta;
+                Vector3 scale = rect.localScale;
+                restores.Add(() =>
+                {
+                    if (rect == null) return;
+                    rect.SetParent(parent, false);
+                    rect.SetSiblingIndex(sibling);
+                    rect.anchorMin = min;
+                    rect.anchorMax = max;
+                    rect.pivot = pivot;
+                    rect.anchoredPosition = position;
+                    rect.sizeDelta = size;
+                    rect.localScale = scale;
+                });
+            }
+
+            void AddWarningText(string name, string text, float x, float y, float width, float height, float size, Color color, TextAlignmentOptions alignment)
+            {
+                TextMeshProUGUI label = new GameObject(name, typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+                label.rectTransform.SetParent(contentRect, false);
+                PlaceWarningRect(label.rectTransform, x, y, width, height);
+                label.font = simpleTitleText.font;
+                label.text = text;
+                label.fontSize = size;
+                label.color = color;
+                label.alignment = alignment;
+                label.raycastTarget = false;
+            }
+
+            Image AddWarningImage(string name, float x, float y, float width, float height, Sprite sprite, Color color)
+            {
+                Image image = new GameObject(name, typeof(RectTransform)).AddComponent<Image>();
+                image.rectTransform.SetParent(contentRect, false);
+                PlaceWarningRect(image.rectTransform, x, y, width, height);
+                image.sprite = sprite;
+                image.color = color;
+                image.raycastTarget = false;
+                return image;
+            }
+
+            // Moves an action button onto the card's bottom row with the given label; its place,
+            // visibility and label text come back with the restore.
+            void ArrangeWarningActionButton(BaseElementInteractable button, string label, float x)
+            {
+                if (button == null) return;
+                RectTransform rect = (RectTransform)button.transform;
+                RememberRectState(rect);
+                bool active = button.gameObject.activeSelf;
+                restores.Add(() => { if (button != null) button.gameObject.SetActive(active); });
+                rect.SetParent(contentRect, false);
+                PlaceWarningRect(rect, x, -262f, 400f, 78f);
+                button.gameObject.SetActive(true);
+                foreach (TMP_Text text in button.GetComponentsInChildren<TMP_Text>(true))
+                {
+                    string oldText = text.text;
+                    restores.Add(() => { if (text != null) text.text = oldText; });
+                    text.text = label;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shows or hides the card's own background, which the presentation draws its frame on.
+        /// </summary>
+        private void SetPointOfNoReturnCardVisible(bool visible)
+        {
+            Image background = simpleContentRoot != null ? simpleContentRoot.GetComponent<Image>() : null;
+            if (background != null) background.enabled = visible;
         }
 
         /// <summary>

@@ -1,6 +1,4 @@
 using System;
-using GallaTix.GarsaTo.Data;
-using GallaTix.GarsaTo.Player;
 using MoreMountains.InventoryEngine;
 using TMPro;
 using UnityEngine;
@@ -115,7 +113,6 @@ public partial class NPCOfferDecisionPanel : MonoBehaviour
     [SerializeField] private GameObject costContainer;
     [SerializeField] private Image costIcon;
     [SerializeField] private TextMeshProUGUI costText;
-    [SerializeField] private bool preserveCostIconAspect;
     [SerializeField] private GameObject itemContainer;
     [SerializeField] private Image itemIcon;
     [SerializeField] private TextMeshProUGUI itemNameText;

@@ -1,5 +1,3 @@
-using GallaTix.Core.Enumerators;
-using GallaTix.GarsaTo.Constants;
 using MoreMountains.Tools;
 using MoreMountains.InventoryEngine;
 using MoreMountains.TopDownEngine;

@@ -676,10 +676,10 @@ namespace GallaTix.GarsaTo.Handlers
                 MoneyType.Common,
                 true,
                 _currentStorageData != null ? _currentStorageData.moneyScalizerMultiplier : 0f,
-                perOneCommon: 1,
-                perOneOrc: 1,
-                commonRoundingMode: InflationRoundingMode.Floor,
-                orcRoundingMode: InflationRoundingMode.Ceil);
+                1,
+                1,
+                InflationRoundingMode.Floor,
+                InflationRoundingMode.Ceil);
 
             if (_currentStorageData == null || _currentStorageData.orcItemPrizeMultiplier == 0)
             {

@@ -1566,7 +1566,7 @@ namespace GallaTix.GarsaTo.Handlers
             if (Level3InflationController.TryGetPrice(
                     normalizedBasePrice,
                     _storeCurrency,
-                    isBuyPrice: true,
+                    true,
                     _currentStorageData != null ? _currentStorageData.inflationProfile : null,
                     _currentDay,
                     out int projectedPrice))
@@ -1605,12 +1605,12 @@ namespace GallaTix.GarsaTo.Handlers
                 basePrice,
                 day,
                 MoneyType.Common,
-                isBuyPrice: true,
+                true,
                 _currentStorageData != null ? _currentStorageData.moneyScalizerMultiplier : 0f,
-                minimumMoneyUnitPrice: 1,
-                fallbackMultiplier: 1,
-                roundingMode: InflationRoundingMode.Floor,
-                moneyUnitRoundingMode: InflationRoundingMode.Ceil);
+                1,
+                1,
+                InflationRoundingMode.Floor,
+                InflationRoundingMode.Ceil);
             // A zero multiplier means the scaled price is used as it is, and it also avoids a
             // division by zero.
             if (_currentStorageData == null || _currentStorageData.orcItemPrizeMultiplier == 0)

@@ -232,7 +232,7 @@ namespace GallaTix.GarsaTo.Gameplay.SideQuests
                     // The second shortcut goes to whichever sorting job is still undone: bit 1 is
                     // job one, bit 2 is job two, and a mask of 3 means both are done.
                     if (s.toolsCompleted) OpenWorkshop();
-                    else if (s.caseSold && (s.sortedScrapMask == 3 || Level1SideQuestService.IsWorkOptionOpen(s))) Show("Recuperar las herramientas", string.Format("Dos pedidos sin entrada para recuperar la caja ({0}/2). También puedes recuperarla por $10.", Level1SideQuestRules.CountBits(s.sortedScrapMask)), Do("Recuperarla · $10", Level1SideQuestAction.BuyBackCase), s.sortedScrapMask == 3 ? Do("Entregar el trabajo", Level1SideQuestAction.WorkForCase) : new Choice("Reparar · Gratis", () => OpenWorkshop((s.sortedScrapMask & 1) == 0 ? RepairWorkshopMode.SortingOne : RepairWorkshopMode.SortingTwo)), Later());
+                    else if (s.caseSold && (s.sortedScrapMask == 3 || Level1SideQuestService.IsWorkOptionOpen(s))) Show("Recuperar las herramientas", string.Format("Dos pedidos sin entrada para recuperar la caja ({0}/2). También puedes recuperarla por $10.", Level1SideQuestRules.CountBits(s.sortedScrapMask)), Do("Recuperarla · $10", Level1SideQuestAction.BuyBackCase), s.sortedScrapMask == 3 ? Do("Entregar el trabajo", Level1SideQuestAction.WorkForCase) : new Choice("Reparar · Gratis", () => OpenWorkshop((s.sortedScrapMask & 1) == 0 ? RepairWorkshopMode.TutorialOne : RepairWorkshopMode.TutorialTwo)), Later());
                     else if (s.caseSold) Show("Recuperar las herramientas", "Roque: Te pagué $10 por esa caja. Devuélvemelos y es tuya otra vez. Los pedidos de reparación son para quien ya no tiene el dinero.", Do("Recuperarla · $10", Level1SideQuestAction.BuyBackCase), Later());
                     else if (s.caseRetrieved && !s.toolsCompleted && !s.caseEverSold) Show("La oferta de Roque", "Roque: Pago $10 por esa caja. Pero si es la de Tomás, venderla lo deja sin herramientas. Puedes llevarla de vuelta. Si cambias de idea después, la recuperación cuesta los mismos $10; solo si ya no los tienes acepto trabajo.", Do("Vender la caja · recibir $10", Level1SideQuestAction.SellCase), Later());
                     else Show("Roque, comprador de chatarra", "Roque: Compro piezas usadas. La caja de Tomás debe volver a su banco de trabajo.", Journal(), Later());
@@ -252,7 +252,7 @@ namespace GallaTix.GarsaTo.Gameplay.SideQuests
                 case Level1SideQuestRole.ScrapSortingOne:
                 case Level1SideQuestRole.ScrapSortingTwo:
                     if (!Level1SideQuestService.IsWorkOptionOpen(s)) Show("Chatarra de Roque", "Roque solo acepta trabajo a cambio de la caja si ya no tienes los $10 que te pagó. Devuélvele el dinero en su taller.", Journal(), Later());
-                    else OpenWorkshop(Role == Level1SideQuestRole.ScrapSortingOne ? RepairWorkshopMode.SortingOne : RepairWorkshopMode.SortingTwo);
+                    else OpenWorkshop(Role == Level1SideQuestRole.ScrapSortingOne ? RepairWorkshopMode.TutorialOne : RepairWorkshopMode.TutorialTwo);
                     break;
                 case Level1SideQuestRole.HerbPatch:
                 case Level1SideQuestRole.TrailClueOne:

@@ -1,4 +1,3 @@
-using GallaTix.GarsaTo.Gameplay.Story;
 using MoreMountains.InventoryEngine;
 using UnityEngine;
 

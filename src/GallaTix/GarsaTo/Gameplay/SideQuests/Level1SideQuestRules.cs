@@ -664,7 +664,7 @@ namespace GallaTix.GarsaTo.Gameplay.SideQuests
             bool claimed, string objective, string reward, int steps, int total)
         {
             return new Level1SideQuestJournalEntry { QuestId = id, Title = title, Objective = objective, RewardText = reward,
-                State = completed ? SideQuestState.Completed : accepted ? SideQuestState.Active : SideQuestState.Available,
+                State = completed ? SideQuestState.Completed : accepted ? SideQuestState.Active : SideQuestState.NotStarted,
                 RewardClaimed = claimed, CompletedSteps = steps, TotalSteps = total };
         }
 

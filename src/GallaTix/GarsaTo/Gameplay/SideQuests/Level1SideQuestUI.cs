@@ -49,14 +49,14 @@ namespace GallaTix.GarsaTo.Gameplay.SideQuests
                 {
                     Label = plan[i].Label,
                     Hint = plan[i].Done ? null : plan[i].Hint,
-                    State = (plan[i].Done || completed) ? Level1SideQuestStepState.Complete
-                        : (i == focus ? Level1SideQuestStepState.Current : Level1SideQuestStepState.Locked)
+                    State = (plan[i].Done || completed) ? Level1SideQuestStepState.Done
+                        : (i == focus ? Level1SideQuestStepState.Current : Level1SideQuestStepState.Pending)
                 });
             }
             int done = 0;
             foreach (Level1SideQuestStep step in entry.Steps)
             {
-                if (step.State == Level1SideQuestStepState.Complete)
+                if (step.State == Level1SideQuestStepState.Done)
                 {
                     done++;
                 }
@@ -242,8 +242,8 @@ namespace GallaTix.GarsaTo.Gameplay.SideQuests
                 case Level1SideQuestRole.MarketBulk:
                     // Both market roles talk about the advance only while the meal errand is open.
                     return new string[] { s.mealAccepted && !s.mealCompleted ? string.Format("Puesto de Roque: compra para Oma con su anticipo (${0}). Conserva $6.", s.mealBudget) : propPrompt };
-                case Level1SideQuestRole.RepairBench:
-                case Level1SideQuestRole.RepairOrders:
+                case Level1SideQuestRole.ScrapSortingOne:
+                case Level1SideQuestRole.ScrapSortingTwo:
                     return new string[] { "Prepara las piezas del pedido con las fichas del taller. Puedes reparar, reciclar o desmontar; cada pieza tiene un solo uso." };
                 case Level1SideQuestRole.HerbPatch:
                 case Level1SideQuestRole.TrailClueOne:
@@ -265,7 +265,7 @@ namespace GallaTix.GarsaTo.Gameplay.SideQuests
                 return null;
             }
             Level1SideQuestJournalEntry entry = Level1SideQuestRules.Journal(state)[index];
-            if (entry.State != Level1SideQuestJournalState.Active)
+            if (entry.State != SideQuestState.Active)
             {
                 return entry;
             }

@@ -173,7 +173,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
                 // A completed quest reports whether its reward has been claimed. A locked quest
                 // points to where it starts. Any other state shows how many steps are done.
                 if (quest.State == SideQuestState.Completed) state = quest.RewardClaimed ? "Completada · recompensa recibida" : "Completada · recoge tu recompensa";
-                else if (quest.State == SideQuestState.Locked) state = "Por descubrir · ver dónde empezar";
+                else if (quest.State == SideQuestState.NotStarted) state = "Por descubrir · ver dónde empezar";
                 else state = $"En curso · {quest.CompletedSteps}/{quest.TotalSteps} pasos";
                 var status = SpecialWeaponQuestVisuals.Text(entry.transform, "Status", _style, state, 45f, -37f, 610f, 45f, 24f, TextAlignmentOptions.Center);
                 status.color = Color.white;
@@ -258,7 +258,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
             Img("StatusChip", skin.BriefTab, BriefExitX, 340f, 250f, 84f, thin: 1.6f);
             var status = quest.State == SideQuestState.Completed
                 ? (quest.RewardClaimed ? "Completada" : "¡Lista!")
-                : quest.State == SideQuestState.Locked ? "Por empezar" : $"En curso · {quest.CompletedSteps}/{quest.TotalSteps}";
+                : quest.State == SideQuestState.NotStarted ? "Por empezar" : $"En curso · {quest.CompletedSteps}/{quest.TotalSteps}";
             // The status sits 14 above the chip's centre, which leaves room under it for the pip
             // strip at 321.
             Label("Status", status, BriefExitX, 354f, 210f, 30f, 22f, Cream, TextAlignmentOptions.Center, 14f, false);
@@ -308,7 +308,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
                 {
                     Img("StepHighlight" + i, skin.BriefHighlight, -345f, y, 664f, stepLineHeight - 4f, thin: 1.9f);
                 }
-                if (step.State == Level1SideQuestStepState.Completed)
+                if (step.State == Level1SideQuestStepState.Done)
                 {
                     Img("StepMark" + i, skin.CheckIcon, -650f, y, 26f, 26f, Good, false);
                 }
@@ -329,7 +329,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
                 // relies on richText being enabled in Label.
                 var stepText = step.Label + (string.IsNullOrEmpty(step.Hint) ? "" : " <size=72%><color=#BFAE8A>· " + step.Hint + "</color></size>");
                 Label("Step" + i, stepText, -320f, y, 600f, stepLineHeight - 6f, 24f,
-                    step.State == Level1SideQuestStepState.Completed ? Dim : step.State == Level1SideQuestStepState.Current ? Cream : Soft,
+                    step.State == Level1SideQuestStepState.Done ? Dim : step.State == Level1SideQuestStepState.Current ? Cream : Soft,
                     TextAlignmentOptions.MidlineLeft, 15f, false);
             }
 

@@ -98,7 +98,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
             var basePrice = Mathf.Max(0, rewardPrice);
             // A Free quest, or a zero or negative base price, costs 0 and never reaches the
             // inflation lookup.
-            if (rewardMode == SpecialWeaponQuestRewardMode.Free || basePrice <= 0)
+            if (rewardMode == SpecialWeaponQuestRewardMode.FreeNpcGrant || basePrice <= 0)
             {
                 return 0;
             }

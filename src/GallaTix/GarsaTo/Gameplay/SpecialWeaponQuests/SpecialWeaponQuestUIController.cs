@@ -1116,7 +1116,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
 
         private void FreezeCharacterAndHideHud()
         {
-            ModalGameplayUI.Acquire(this, blockInventory: true);
+            ModalGameplayUI.Acquire(this);
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using GallaTix.GarsaTo.Combat;
 using MoreMountains.InventoryEngine;
 using MoreMountains.Tools;
 using MoreMountains.TopDownEngine;

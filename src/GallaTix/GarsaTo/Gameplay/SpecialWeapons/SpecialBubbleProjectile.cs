@@ -347,7 +347,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
 
             // A rejected hit spends nothing and starts no cooldown, so the scan can try the next
             // collider.
-            if (!SpecialWeaponDamageRouter.TryDamage(victim, damage, critical, _owner, applyKnockback: true))
+            if (!SpecialWeaponDamageRouter.TryDamage(victim, damage, critical, _owner))
             {
                 return false;
             }

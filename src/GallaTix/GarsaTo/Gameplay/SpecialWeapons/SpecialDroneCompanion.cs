@@ -561,7 +561,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
             // TryDamage runs only when the cast hit a collider, so a shot that reached
             // MaxShotDistance without a hit deals nothing and can't start a crit chain.
             bool dealt = _shotHit.collider != null
-                && SpecialWeaponDamageRouter.TryDamage(_shotHit.collider.gameObject, finalDamage, crit, _owner, requireDamageableFaction: true);
+                && SpecialWeaponDamageRouter.TryDamage(_shotHit.collider.gameObject, finalDamage, crit, _owner);
 
             // A landed crit fires again at once when the cast allows crit chaining, so the drone
             // keeps hammering until it stops landing crits; otherwise the normal cooldown applies.

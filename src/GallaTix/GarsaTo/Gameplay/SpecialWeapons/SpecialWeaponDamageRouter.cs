@@ -31,7 +31,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
                 float previousHealth = GetTrackedHealthValue(iaEnemyHealth);
                 Vector3 popupPosition = GetPopupPosition(iaEnemy.gameObject, candidate);
 
-                iaEnemy.GetDamaged(damage);
+                iaEnemy.GetDamaged(damage, null);
                 ShowPopup(showPopup, popupPosition, isCrit, iaEnemyHealth, previousHealth);
                 return true;
             }

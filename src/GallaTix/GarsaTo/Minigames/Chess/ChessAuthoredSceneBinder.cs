@@ -107,9 +107,9 @@ namespace GallaTix.GarsaTo.Minigames.Chess
             // Uses the classic set when no challenge is running.
             var pieceSet = ChessChallengeRuntime.Current != null
                 ? ChessChallengeRuntime.Current.PieceSet
-                : ChessPieceSetId.Classic;
+                : ChessPieceSet.Classic;
 
-            var selectedSprites = pieceSet == ChessPieceSetId.Orc ? orcPieceSprites : classicPieceSprites;
+            var selectedSprites = pieceSet == ChessPieceSet.Orc ? orcPieceSprites : classicPieceSprites;
             // The selected set is used if even one sprite is assigned. Otherwise the generic
             // pieceSprites set is the fallback, which may also be empty.
             return HasAnySprite(selectedSprites) ? selectedSprites : pieceSprites;

@@ -33,7 +33,7 @@ namespace GallaTix.GarsaTo.Minigames.Roguelike
 
             // Leaving the arena counts as a failure, or as a plain return to the map when
             // failWhenPlayerLeaves is off.
-            arena.EndRun(failWhenPlayerLeaves ? RoguelikeRunEndReason.Failed : RoguelikeRunEndReason.ReturnedToMap);
+            arena.EndRun(failWhenPlayerLeaves ? RoguelikeRunEndReason.Failed : RoguelikeRunEndReason.Cancelled);
         }
 
         private static bool IsPlayerCollider(Collider2D collision)
