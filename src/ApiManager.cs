@@ -872,7 +872,7 @@ NormalizeLegacyActionRequestForBackend(requestData);
             yield break; 
         } 
  
-        string url = "https://securetoken.googleapis.com/v1/token?key=" + enviroment.CurrentFirebaseApiKey; 
+        string url = enviroment.CurrentSecureTokenUrl + "/v1/token?key=" + enviroment.CurrentFirebaseApiKey; 
         WWWForm form = new WWWForm(); 
         form.AddField("grant_type", "refresh_token"); 
         form.AddField("refresh_token", refreshToken); 

@@ -1,12 +1,10 @@
 using System;
 using UnityEngine;
-using DG.Tweening;
 using MoreMountains.Tools;
 using MoreMountains.InventoryEngine;
 using Random = UnityEngine.Random;
 using System.Collections.Generic;
 using MoreMountains.TopDownEngine;
-using MoreMountains.InventoryEngine.Demo;
 
 /// <summary>
 /// Bank screen controller. Listens for inventory events all the time it is enabled, but for UI

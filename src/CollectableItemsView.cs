@@ -1,6 +1,5 @@
 using MoreMountains.InventoryEngine;
 using UnityEngine;
-using UnityEngine.PlayerLoop;
 
 public class CollectableItemsView : MonoBehaviour
 {

@@ -10,6 +10,7 @@ public class DragonTravelDialogueBridge : MonoBehaviour
 {
     private const string RuntimeObjectName = "DragonTravelDialogueBridge";
     private const string LuaFunctionName = "ShowDragonTravelPanelFromDialogue";
+    private const string SetSceneObjectActiveFunctionName = "SetSceneObjectActive";
 
     private static DragonTravelDialogueBridge _instance;
 
@@ -62,6 +63,7 @@ public class DragonTravelDialogueBridge : MonoBehaviour
     {
         SceneManager.sceneLoaded -= OnSceneLoaded;
         Lua.UnregisterFunction(LuaFunctionName);
+        Lua.UnregisterFunction(SetSceneObjectActiveFunctionName);
     }
 
     private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
@@ -75,6 +77,23 @@ public class DragonTravelDialogueBridge : MonoBehaviour
         // that is already taken.
         Lua.UnregisterFunction(LuaFunctionName);
         Lua.RegisterFunction(LuaFunctionName, this, SymbolExtensions.GetMethodInfo(() => ShowDragonTravelPanelFromDialogue()));
+        // The fire-realm progression below calls this before setting its quest state.
+        Lua.UnregisterFunction(SetSceneObjectActiveFunctionName);
+        Lua.RegisterFunction(SetSceneObjectActiveFunctionName, this, SymbolExtensions.GetMethodInfo(() => SetSceneObjectActive(string.Empty, false)));
+    }
+
+    /// <summary>
+    /// Shows or hides every loaded scene object with that name, inactive ones included.
+    /// </summary>
+    public void SetSceneObjectActive(string objectName, bool active)
+    {
+        foreach (Transform candidate in Resources.FindObjectsOfTypeAll<Transform>())
+        {
+            if (candidate.name == objectName && candidate.gameObject.scene.IsValid())
+            {
+                candidate.gameObject.SetActive(active);
+            }
+        }
     }
 
     public void ShowDragonTravelPanelFromDialogue()

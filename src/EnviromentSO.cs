@@ -9,12 +9,16 @@ public class EnviromentSO : ScriptableObject
 
     public string CurrentFirebaseApiKey;
 
+    public string CurrentIdentityUrl, CurrentSecureTokenUrl;
+
     /// <summary>
     /// Copies the selected environment's values into the Current fields; an enum value with no case
-    /// leaves them unchanged.
+    /// leaves them unchanged, except the sign-in hosts, which are Google's unless Local.
     /// </summary>
     public void SetUrls()
     {
+        CurrentIdentityUrl = "https://identitytoolkit.googleapis.com";
+        CurrentSecureTokenUrl = "https://securetoken.googleapis.com";
         switch (CurrentEnviroment)
         {
             case EnvironmentType.Dev:
@@ -33,6 +37,7 @@ public class EnviromentSO : ScriptableObject
                 // Local uses a fixed URL rather than one of the serialized URL fields.
                 CurrentServerUrl = "http://localhost:3000";
                 CurrentFirebaseApiKey = LocalFirebaseApiKey;
+                CurrentIdentityUrl = CurrentSecureTokenUrl = CurrentServerUrl;
                 break;
 
         }

@@ -1389,7 +1389,7 @@ public class InvestController : MMPersistentBase, MMEventListener<BankEvent>, MM
             balance = balance
         });
 
-        ApiManager.Instance.PostRequest("banks", json);
+        ApiManager.Instance.PostRequest("banks", json, null);
     }
 
     /// <summary>
@@ -1426,7 +1426,7 @@ public class InvestController : MMPersistentBase, MMEventListener<BankEvent>, MM
             save_id = GameDataSaveLoaderController.SaveId,
             sourceId = Application.version
         });
-        ApiManager.Instance.PostRequest("actions", json);
+        ApiManager.Instance.PostRequest("actions", json, null);
     }
 
     private void ReportInvestmentDecisionTime(TimeSpan decisionTime)
@@ -1441,7 +1441,7 @@ public class InvestController : MMPersistentBase, MMEventListener<BankEvent>, MM
             save_id = GameDataSaveLoaderController.SaveId,
             sourceId = Application.version
         });
-        ApiManager.Instance.PostRequest("time", json);
+        ApiManager.Instance.PostRequest("time", json, null);
     }
 
     private void TryTriggerStarterInvestmentIntro()

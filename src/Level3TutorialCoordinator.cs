@@ -95,7 +95,7 @@ public class Level3TutorialCoordinator : MonoBehaviour, MMEventListener<Level3Ex
     public void OnMMEvent(TimeOfDayEvent eventType)
     {
         if (!IsLevel3Scene()) return;
-        if (eventType.EventType != TimeOfDayEventType.DayStarted) return;
+        if (eventType.EventType != TimeOfDay.Dawn) return;
 
         // Only fills in the entry day if none was captured; uses the controller's day if present,
         // else the event's.

@@ -422,7 +422,7 @@ public class ManagerLogin : MonoBehaviour
         }
 
         // Firebase endpoint for login and token retrieval
-        string url = $"https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key={environment.CurrentFirebaseApiKey}";
+        string url = $"{environment.CurrentIdentityUrl}/v1/accounts:signInWithPassword?key={environment.CurrentFirebaseApiKey}";
 
         // Asignar URLs
         string deleteAccountURL = "user/delete";
@@ -548,7 +548,7 @@ public class ManagerLogin : MonoBehaviour
     IEnumerator Login(string email, string password)
     {
         // Firebase endpoint for login and token retrieval
-        string url = $"https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key={environment.CurrentFirebaseApiKey}";
+        string url = $"{environment.CurrentIdentityUrl}/v1/accounts:signInWithPassword?key={environment.CurrentFirebaseApiKey}";
         // The email is saved and published before the request is sent, so it is remembered even
         // when the sign-in fails.
         PlayerPrefs.SetString("UserEmail", email);

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UIElements;
 
 /// <summary>
 /// Adds no behaviour of its own beyond BaseElementInteractable.

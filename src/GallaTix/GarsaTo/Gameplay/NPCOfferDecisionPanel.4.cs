@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Video;
 using UnityEngine.UI;
 using MoreMountains.TopDownEngine;
 using MoreMountains.InventoryEngine;

@@ -2151,7 +2151,7 @@ namespace GallaTix.GarsaTo.Gameplay
         /// </summary>
         public void OnMMEvent(TimeOfDayEvent eventType)
         {
-            if (eventType.EventType == TimeOfDayEventTypes.DayStart)
+            if (eventType.EventType == TimeOfDay.Dawn)
             {
                 _currentDay = eventType.CurrentDay;
             }

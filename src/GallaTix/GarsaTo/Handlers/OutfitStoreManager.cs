@@ -341,7 +341,7 @@ namespace GallaTix.GarsaTo.Handlers
 
         public void OnMMEvent(TimeOfDayEvent eventType)
         {
-            if (eventType.EventType == TimeOfDayEvent.TimeOfDayEventType.DayChanged)
+            if (eventType.EventType == TimeOfDay.Dawn)
             {
                 _currentDay = eventType.CurrentDay;
             }

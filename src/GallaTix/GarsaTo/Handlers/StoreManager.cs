@@ -968,7 +968,7 @@ namespace GallaTix.GarsaTo.Handlers
         {
             switch (eventType.EventType)
             {
-                case TimeOfDayEventType.Reset:
+                case TimeOfDay.Dawn:
                     _currentDay = eventType.CurrentDay;
                     break;
             }

@@ -2312,7 +2312,7 @@ namespace GallaTix.GarsaTo.Handlers
         /// </summary>
         public void OnMMEvent(TimeOfDayEvent eventType)
         {
-            if (eventType.EventType == TimeOfDayEventType.DayChanged)
+            if (eventType.EventType == TimeOfDay.Dawn)
             {
                 _currentDay = eventType.CurrentDay;
             }

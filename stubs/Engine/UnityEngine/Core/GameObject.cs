@@ -32,14 +32,12 @@ namespace UnityEngine
             tr = (Transform)Component.Create(transformType, this);
             sceneData = SceneManager.ActiveData;
             All.Add(this);
-            EngineRuntime.Pending(this);
         }
 
         public GameObject gameObject => this;
         public Transform transform => tr;
         public string tag { get => tagField; set => tagField = value; }
         public int layer { get; set; }
-        public bool isStatic { get; set; }
         public bool activeSelf => activeSelfField;
         internal bool IsAsset => Root().asset;
         GameObject Root() { var t = tr; while (t.parentT != null) t = t.parentT; return t.go; }
@@ -72,20 +70,16 @@ namespace UnityEngine
             }
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var r in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (r != null && GetComponent(r) == null) AddComponent(r);
-            var c = Component.Create(type, this);
-            EngineRuntime.Added(c);
-            return c;
+                    if (r != null && !r.IsAbstract && GetComponent(r) == null) AddComponent(r);
+            return Component.Create(type, this);
         }
 
         public T GetComponent<T>() { foreach (var c in components) if (c is T t && !c.destroyed) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c; return null; }
         public Component GetComponent(string type) { foreach (var c in components) if (c.GetType().Name == type && !c.destroyed) return c; return null; }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
 
         IEnumerable<GameObject> Below(bool includeInactive)
         {
@@ -99,17 +93,15 @@ namespace UnityEngine
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Below(includeInactive).SelectMany(g => g.GetComponents<T>()).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Below(includeInactive).SelectMany(g => g.GetComponents(type)).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Below(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Above(includeInactive).SelectMany(g => g.GetComponents<T>()).FirstOrDefault();
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => Above(includeInactive).SelectMany(g => g.GetComponents(type)).FirstOrDefault();
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => Above(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
 
         public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
         public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
@@ -120,10 +112,6 @@ namespace UnityEngine
             foreach (var c in components.ToList()) if (c is MonoBehaviour && !c.destroyed) any |= EngineRuntime.CallMessage(c, methodName, value);
             if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        { foreach (var g in Above(true).ToList()) g.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver); }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        { foreach (var g in Below(false).ToList()) g.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver); }
 
         static IEnumerable<GameObject> Live => All.Where(g => !g.destroyed && !g.IsAsset && g.activeInHierarchy);
         public static GameObject Find(string name)
@@ -134,9 +122,7 @@ namespace UnityEngine
             { var t = g.tr.Find(parts[1]); if (t != null && t.go.activeInHierarchy) return t.go; }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => Live.FirstOrDefault(g => g.tagField == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Live.Where(g => g.tagField == tag).ToArray();
+        public static GameObject FindGameObjectWithTag(string tag) => Live.FirstOrDefault(g => g.tagField == tag);
 
         internal override void DestroyNow()
         {

@@ -47,32 +47,17 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Clone(original, parent, instantiateInWorldSpace, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, position, rotation);
-        public static Object Instantiate(Object original) => Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, false, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, false, position, rotation);
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Find(typeof(T), includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => Find(type, false).FirstOrDefault();
-        public static Object FindObjectOfType(Type type, bool includeInactive) => Find(type, includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => Find(type, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Find(type, includeInactive).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
-        public static Object FindFirstObjectByType(Type type) => FindObjectOfType(type, false);
-        public static Object FindFirstObjectByType(Type type, FindObjectsInactive inactive) => FindObjectOfType(type, inactive == FindObjectsInactive.Include);
-        public static Object FindAnyObjectByType(Type type) => FindObjectOfType(type, false);
-        public static Object FindAnyObjectByType(Type type, FindObjectsInactive inactive) => FindObjectOfType(type, inactive == FindObjectsInactive.Include);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsOfType(type, false);
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode) => FindObjectsOfType(type, inactive == FindObjectsInactive.Include);
 
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
         {
@@ -145,7 +130,7 @@ namespace UnityEngine
         internal static bool Serialized(FieldInfo f)
         {
             if (f.IsStatic || f.IsInitOnly || f.IsLiteral || f.IsNotSerialized) return false;
-            if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true) && !f.IsDefined(typeof(SerializeReference), true)) return false;
+            if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) return false;
             return SerializableType(f.FieldType, 0);
         }
         internal static bool SerializableType(Type t, int depth)
@@ -154,7 +139,7 @@ namespace UnityEngine
             if (depth > 0 && (t.IsArray || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))) return false;
             if (t.IsArray) return t.GetArrayRank() == 1 && SerializableType(t.GetElementType(), depth + 1);
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return SerializableType(t.GetGenericArguments()[0], depth + 1);
-            if (typeof(Delegate).IsAssignableFrom(t) || t.IsInterface || t.IsAbstract || typeof(IDictionary).IsAssignableFrom(t)) return false;
+            if (typeof(Delegate).IsAssignableFrom(t) || t.IsInterface || t.IsAbstract) return false;
             return t.IsSerializable && t.Namespace?.StartsWith("System") != true || t.IsValueType && EngineType(t);
         }
 
@@ -166,6 +151,13 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (EngineType(t) ? !f.IsNotSerialized : Serialized(f)) list.Add(f);
             return fieldCache[type] = list.ToArray();
+        }
+
+        internal static IEnumerable<FieldInfo> UnityFields(Type type)
+        {
+            var chain = new List<Type>();
+            for (var t = type; t != null && !baseTypes.Contains(t) && t != typeof(ValueType); t = t.BaseType) chain.Insert(0, t);
+            return chain.SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(Serialized));
         }
 
         internal static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth = 0)
@@ -192,7 +184,13 @@ namespace UnityEngine
                 foreach (var e in l) nl.Add(CopyValue(e, map, depth + 1));
                 return nl;
             }
-            if (t.IsValueType && EngineType(t) || !t.IsSerializable || v is IDictionary) return v;
+            if (v is IDictionary d && t.GetConstructor(Type.EmptyTypes) != null)
+            {
+                var nd = (IDictionary)Activator.CreateInstance(t);
+                foreach (DictionaryEntry e in d) nd[e.Key] = CopyValue(e.Value, map, depth + 1);
+                return nd;
+            }
+            if (t.IsValueType && EngineType(t) || !t.IsSerializable) return v;
             object n;
             try { n = Activator.CreateInstance(t, true); } catch { n = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t); }
             CopyFields(v, n, map, depth + 1);
@@ -216,38 +214,30 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = owner;
             owner.components.Add(c);
+            if (!(c is Transform)) EngineRuntime.Added(c);
             return c;
         }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public Component GetComponent(string type) => go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => go.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => go.GetComponents(results);
-        public Component[] GetComponents(Type type) => go.GetComponents(type);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => go.GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => go.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(List<T> results) => go.GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => go.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => go.GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive) => go.GetComponentInParent(type, includeInactive);
         public T[] GetComponentsInParent<T>() => go.GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => go.GetComponentsInParent<T>(includeInactive);
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => go.GetComponentsInParent(includeInactive, results);
         public void SendMessage(string methodName) => go.SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
         public void SendMessage(string methodName, object value) => go.SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
         public void SendMessage(string methodName, object value, SendMessageOptions options) => go.SendMessage(methodName, value, options);
         public void SendMessage(string methodName, SendMessageOptions options) => go.SendMessage(methodName, null, options);
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => go.SendMessageUpwards(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => go.BroadcastMessage(methodName, parameter, options);
 
         internal override void DestroyNow()
         {
@@ -286,8 +276,7 @@ namespace UnityEngine
         internal static ScriptableObject Make(Type t) { var s = (ScriptableObject)Activator.CreateInstance(t, true); All.Add(s); return s; }
         internal static void Wake(ScriptableObject s) { s.awoken = true; EngineRuntime.Call(s, "Awake"); EngineRuntime.Call(s, "OnEnable"); }
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) { var s = Make(type); Wake(s); return s; }
-        public static ScriptableObject CreateInstance(string className) => CreateInstance(EngineRuntime.FindType(className));
+        internal static ScriptableObject CreateInstance(Type type) { var s = Make(type); Wake(s); return s; }
         internal override void DestroyNow()
         {
             if (destroyed) return;

@@ -21,15 +21,15 @@ namespace UnityEngine
             foreach (var c in children) c.parentT = this;
         }
 
-        public virtual Vector3 localPosition { get => lpos; set => lpos = value; }
-        public virtual Quaternion localRotation { get => lrot; set => lrot = value; }
-        public virtual Vector3 localScale { get => lscale; set => lscale = value; }
-        public virtual Vector3 position
+        public Vector3 localPosition { get => lpos; set => lpos = value; }
+        public Quaternion localRotation { get => lrot; set => lrot = value; }
+        public Vector3 localScale { get => lscale; set => lscale = value; }
+        public Vector3 position
         {
             get => parentT == null ? lpos : parentT.TransformPoint(lpos);
             set => localPosition = parentT == null ? value : parentT.InverseTransformPoint(value);
         }
-        public virtual Quaternion rotation
+        public Quaternion rotation
         {
             get => parentT == null ? lrot : parentT.rotation * lrot;
             set => localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
@@ -37,23 +37,17 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => lrot.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentT == null ? lscale : Vector3.Scale(parentT.lossyScale, lscale);
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward => rotation * Vector3.forward;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void Rotate(Vector3 eulers) => localRotation = lrot * Quaternion.Euler(eulers);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
         public void Rotate(Vector3 eulers, Space relativeTo) { if (relativeTo == Space.Self) Rotate(eulers); else rotation = Quaternion.Euler(eulers) * rotation; }
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : rotation * translation;
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
 
         public Vector3 TransformPoint(Vector3 p) { var w = lrot * Vector3.Scale(lscale, p) + lpos; return parentT == null ? w : parentT.TransformPoint(w); }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) { var l = parentT == null ? p : parentT.InverseTransformPoint(p); return Div(Quaternion.Inverse(lrot) * (l - lpos), lscale); }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public Vector3 InverseTransformVector(Vector3 v) => Div(Quaternion.Inverse(rotation) * v, lossyScale);
         static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);
@@ -93,7 +87,6 @@ namespace UnityEngine
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in children.ToList()) c.SetParent(null); }
         public Transform Find(string n)
         {
             var t = this;

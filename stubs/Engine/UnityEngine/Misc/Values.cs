@@ -11,18 +11,11 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color red => new Color(1, 0, 0);
         public static Color green => new Color(0, 1, 0);
-        public static Color blue => new Color(0, 0, 1);
         public static Color white => new Color(1, 1, 1);
         public static Color black => new Color(0, 0, 0);
         public static Color yellow => new Color(1, 0.92156863f, 0.015686275f);
         public static Color cyan => new Color(0, 1, 1);
-        public static Color magenta => new Color(1, 0, 1);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-        public static Color grey => gray;
         public static Color clear => new Color(0, 0, 0, 0);
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
-        public float this[int i] { get => i == 0 ? r : i == 1 ? g : i == 2 ? b : a; set { if (i == 0) r = value; else if (i == 1) g = value; else if (i == 2) b = value; else a = value; } }
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         public static Color HSVToRGB(float h, float s, float v) => HSVToRGB(h, s, v, true);
@@ -31,11 +24,6 @@ namespace UnityEngine
             if (s == 0f) return new Color(v, v, v);
             float hh = (h - Mathf.Floor(h)) * 6f; int i = (int)hh; float f = hh - i, p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
             switch (i % 6) { case 0: return new Color(v, t, p); case 1: return new Color(q, v, p); case 2: return new Color(p, v, t); case 3: return new Color(p, q, v); case 4: return new Color(t, p, v); default: return new Color(v, p, q); }
-        }
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            float max = c.maxColorComponent, min = Mathf.Min(Mathf.Min(c.r, c.g), c.b), d = max - min; v = max; s = max > 0 ? d / max : 0; h = 0;
-            if (d > 0) { if (max == c.r) h = (c.g - c.b) / d; else if (max == c.g) h = 2 + (c.b - c.r) / d; else h = 4 + (c.r - c.g) / d; h /= 6f; if (h < 0) h += 1f; }
         }
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
@@ -60,25 +48,12 @@ namespace UnityEngine
         static byte B(float f) => (byte)Mathf.Round(Mathf.Clamp01(f) * 255f);
         public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        public static Color32 Lerp(Color32 x, Color32 y, float t) => Color.Lerp(x, y, t);
         public override string ToString() => "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
     }
 
     public static class ColorUtility
     {
-        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2"); }
-        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return ToHtmlStringRGB(c) + k.a.ToString("X2"); }
-        public static bool TryParseHtmlString(string s, out Color color)
-        {
-            color = Color.white;
-            if (string.IsNullOrEmpty(s) || s[0] != '#') return false;
-            s = s.Substring(1);
-            if (s.Length == 3 || s.Length == 4) { var e = ""; foreach (var ch in s) e += new string(ch, 2); s = e; }
-            if ((s.Length != 6 && s.Length != 8) || !uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
-            if (s.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
+        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2") + k.a.ToString("X2"); }
     }
 
     public struct Rect : IEquatable<Rect>
@@ -99,7 +74,6 @@ namespace UnityEngine
         public float yMax { get => Mathf.Max(y, y + height); set => height = value - y; }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
         public bool Contains(Vector3 p) => Contains((Vector2)p);
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public static bool operator ==(Rect a, Rect b) => a.Equals(b);
         public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
         public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
@@ -108,41 +82,29 @@ namespace UnityEngine
         public override string ToString() => "(x:" + x.ToString("F2") + ", y:" + y.ToString("F2") + ", width:" + width.ToString("F2") + ", height:" + height.ToString("F2") + ")";
     }
 
-    public struct RectInt
-    {
-        public int x, y, width, height;
-        public RectInt(int x, int y, int w, int h) { this.x = x; this.y = y; width = w; height = h; }
-        public int xMin => Math.Min(x, x + width);
-        public int yMin => Math.Min(y, y + height);
-        public int xMax => Math.Max(x, x + width);
-        public int yMax => Math.Max(y, y + height);
-        public bool Contains(Vector2Int p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    }
 
     public struct Bounds : IEquatable<Bounds>
     {
-        Vector3 c, e;
-        public Bounds(Vector3 center, Vector3 size) { c = center; e = size * 0.5f; }
-        public Vector3 center { get => c; set => c = value; }
-        public Vector3 size { get => e * 2f; set => e = value * 0.5f; }
-        public Vector3 extents { get => e; set => e = value; }
-        public Vector3 min { get => c - e; set => SetMinMax(value, max); }
-        public Vector3 max { get => c + e; set => SetMinMax(min, value); }
-        public void SetMinMax(Vector3 mn, Vector3 mx) { e = (mx - mn) * 0.5f; c = mn + e; }
+        [SerializeField] Vector3 m_Center, m_Extent;
+        public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extent = size * 0.5f; }
+        public Vector3 center { get => m_Center; set => m_Center = value; }
+        public Vector3 size { get => m_Extent * 2f; set => m_Extent = value * 0.5f; }
+        public Vector3 min { get => m_Center - m_Extent; set => SetMinMax(value, max); }
+        public Vector3 max { get => m_Center + m_Extent; set => SetMinMax(min, value); }
+        public void SetMinMax(Vector3 mn, Vector3 mx) { m_Extent = (mx - mn) * 0.5f; m_Center = mn + m_Extent; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public void Expand(float a) => e += new Vector3(a, a, a) * 0.5f;
-        public void Expand(Vector3 a) => e += a * 0.5f;
+        public void Expand(float a) => m_Extent += new Vector3(a, a, a) * 0.5f;
+        public void Expand(Vector3 a) => m_Extent += a * 0.5f;
         public bool Contains(Vector3 p) { var a = min; var b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
         public bool Intersects(Bounds o) { var a = min; var b = max; var oa = o.min; var ob = o.max; return a.x <= ob.x && b.x >= oa.x && a.y <= ob.y && b.y >= oa.y && a.z <= ob.z && b.z >= oa.z; }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
-        public static bool operator ==(Bounds a, Bounds b) => a.c == b.c && a.e == b.e;
+        public static bool operator ==(Bounds a, Bounds b) => a.m_Center == b.m_Center && a.m_Extent == b.m_Extent;
         public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-        public bool Equals(Bounds o) => c.Equals(o.c) && e.Equals(o.e);
+        public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extent.Equals(o.m_Extent);
         public override bool Equals(object o) => o is Bounds b && Equals(b);
-        public override int GetHashCode() => c.GetHashCode() ^ (e.GetHashCode() << 2);
-        public override string ToString() => "Center: " + c + ", Extents: " + e;
+        public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extent.GetHashCode() << 2);
+        public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extent;
     }
 
     public struct BoundsInt
@@ -150,23 +112,14 @@ namespace UnityEngine
         public Vector3Int position, size;
         public BoundsInt(Vector3Int position, Vector3Int size) { this.position = position; this.size = size; }
         public BoundsInt(int x, int y, int z, int sx, int sy, int sz) : this(new Vector3Int(x, y, z), new Vector3Int(sx, sy, sz)) { }
-        public int x => position.x;
-        public int y => position.y;
         public int xMin => Math.Min(position.x, position.x + size.x);
         public int yMin => Math.Min(position.y, position.y + size.y);
-        public int zMin => Math.Min(position.z, position.z + size.z);
         public int xMax => Math.Max(position.x, position.x + size.x);
         public int yMax => Math.Max(position.y, position.y + size.y);
-        public int zMax => Math.Max(position.z, position.z + size.z);
-        public Vector3Int min => new Vector3Int(xMin, yMin, zMin);
-        public Vector3Int max => new Vector3Int(xMax, yMax, zMax);
-        public bool Contains(Vector3Int p) => p.x >= xMin && p.y >= yMin && p.z >= zMin && p.x < xMax && p.y < yMax && p.z < zMax;
-        public IEnumerable<Vector3Int> allPositionsWithin { get { for (int z = zMin; z < zMax; z++) for (int y = yMin; y < yMax; y++) for (int x = xMin; x < xMax; x++) yield return new Vector3Int(x, y, z); } }
     }
 
     public static class Random
     {
-        [Serializable] public struct State { public int s0, s1, s2, s3; }
         static uint a, b, c, d;
         static Random() { InitState(Environment.TickCount); }
         static uint Next()
@@ -178,18 +131,13 @@ namespace UnityEngine
         {
             uint s = (uint)seed; a = s; b = s * 1812433253u + 1; c = b * 1812433253u + 1; d = c * 1812433253u + 1;
         }
-        public static State state { get => new State { s0 = (int)a, s1 = (int)b, s2 = (int)c, s3 = (int)d }; set { a = (uint)value.s0; b = (uint)value.s1; c = (uint)value.s2; d = (uint)value.s3; } }
         public static float value => (Next() & 0x7FFFFF) / (float)0x7FFFFF;
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => min >= max ? min : min + (int)(Next() % (uint)(max - min));
         public static Vector2 insideUnitCircle { get { float an = value * Mathf.PI * 2f, r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(an) * r, Mathf.Sin(an) * r); } }
-        public static Vector3 onUnitSphere { get { float zz = Range(-1f, 1f), an = value * Mathf.PI * 2f, r = Mathf.Sqrt(1f - zz * zz); return new Vector3(Mathf.Cos(an) * r, Mathf.Sin(an) * r, zz); } }
-        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
+        public static Vector3 insideUnitSphere { get { float zz = Range(-1f, 1f), an = value * Mathf.PI * 2f, r = Mathf.Sqrt(1f - zz * zz); return new Vector3(Mathf.Cos(an) * r, Mathf.Sin(an) * r, zz) * Mathf.Pow(value, 1f / 3f); } }
     }
 
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
 
     [Serializable]
     public struct Keyframe
@@ -203,15 +151,11 @@ namespace UnityEngine
     public class AnimationCurve
     {
         public Keyframe[] keys;
-        public WrapMode preWrapMode, postWrapMode;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
         public int length => keys.Length;
         public Keyframe this[int i] => keys[i];
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe k) { var l = new List<Keyframe>(keys) { k }; l.Sort((p, q) => p.time.CompareTo(q.time)); keys = l.ToArray(); return l.IndexOf(k); }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1) { float s = t1 == t0 ? 0f : (v1 - v0) / (t1 - t0); return new AnimationCurve(new Keyframe(t0, v0, 0f, s), new Keyframe(t1, v1, s, 0f)); }
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-        public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
         public float Evaluate(float t)
         {
             if (keys.Length == 0) return 0f;

@@ -1,0 +1,9 @@
+using System;
+using MoreMountains.InventoryEngine;
+
+[Serializable]
+public class FarmTaskMaterial
+{
+    public InventoryItem item;
+    public int quantity = 1;
+}
