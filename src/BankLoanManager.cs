@@ -908,7 +908,7 @@ public class BankLoanManager : MMPersistentBase, MMEventListener<TimeOfDayEvent>
 
         if (npc != null)
         {
-            investmentsStorage.SetInvestmentState(npc, InvestStates.Sold);
+            investmentsStorage.SetInvestmentState(npc, InvestStates.Sold, 0);
         }
     }
 

@@ -218,22 +218,22 @@ public sealed class FinancialAlertLayout : MonoBehaviour
         page.Body.lineSpacing = bodyLineSpacing;
         ConfigureText(page.MoneyLabel, moneyLabelFontSize, TextAlignmentOptions.MidlineLeft);
         page.MoneyLabel.transform.SetParent(page.Money, false);
-        foreach (TextMeshProUGUI money in new[] { page.Common, page.Orc })
+        foreach (TextMeshProUGUI moneyValue in new[] { page.Common, page.Orc })
         {
             // The layout group is disabled before reparenting. Otherwise it could keep
             // repositioning the values that Place sets.
-            HorizontalLayoutGroup group = money.GetComponentInParent<HorizontalLayoutGroup>();
+            HorizontalLayoutGroup group = moneyValue.GetComponentInParent<HorizontalLayoutGroup>();
             if (group != null) group.enabled = false;
-            money.transform.SetParent(page.Money, false);
-            ConfigureText(money, moneyFontSize, TextAlignmentOptions.MidlineRight);
-            money.enableAutoSizing = true;
-            money.fontSizeMin = minimumMoneyFontSize;
-            money.fontSizeMax = moneyFontSize;
-            money.overflowMode = TextOverflowModes.Ellipsis;
+            moneyValue.transform.SetParent(page.Money, false);
+            ConfigureText(moneyValue, moneyFontSize, TextAlignmentOptions.MidlineRight);
+            moneyValue.enableAutoSizing = true;
+            moneyValue.fontSizeMin = minimumMoneyFontSize;
+            moneyValue.fontSizeMax = moneyFontSize;
+            moneyValue.overflowMode = TextOverflowModes.Ellipsis;
             // The 52 left margin keeps the text clear of the flag. The flag is 40 wide and centred
             // 24 from the left edge, so it ends at 44.
-            money.margin = new Vector4(52f, 0f, 8f, 0f);
-            foreach (Image flag in money.GetComponentsInChildren<Image>(true))
+            moneyValue.margin = new Vector4(52f, 0f, 8f, 0f);
+            foreach (Image flag in moneyValue.GetComponentsInChildren<Image>(true))
             {
                 Place(flag.rectTransform, Vector2.zero, Vector2.one * 40f);
                 flag.rectTransform.anchorMin = flag.rectTransform.anchorMax = new Vector2(0f, .5f);

@@ -691,7 +691,7 @@ public class InvestController : MMPersistentBase, MMEventListener<BankEvent>, MM
             // Falls back to the inflation controller's day when no economy controller exists.
             int economyDay = Level3EconomyStateController.Instance != null
                 ? Level3EconomyStateController.Instance.CurrentDay
-                : Level3InflationController.GetCurrentDayOrFallback();
+                : Level3InflationController.GetCurrentDayOrFallback(0);
             var settlement = InvestmentCurrencySettlementCalculator.SettleOrcSellValue(
                 invest,
                 investmentSellValue,

@@ -159,3 +159,9 @@ public static class LeanTween
     public static void cancel(GameObject gameObject) { foreach (var t in tweens) if (ReferenceEquals(t.target, gameObject)) t.done = true; }
     public static void cancel(int uniqueId) { foreach (var t in tweens) if (t.id == uniqueId) t.done = true; }
 }
+
+public static class LeanTweenExtensions
+{
+    public static LTDescr LeanScale(this RectTransform rectTrans, Vector3 to, float time) => LeanTween.scale(rectTrans, to, time);
+    public static LTDescr LeanScaleY(this RectTransform rectTrans, float to, float time) => LeanTween.scaleY(rectTrans.gameObject, to, time);
+}

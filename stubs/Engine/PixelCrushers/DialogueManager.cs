@@ -154,6 +154,13 @@ namespace PixelCrushers.DialogueSystem
 
     public class Sequencer : MonoBehaviour { public static void Message(string message) { } }
 
+    // Typing is drawing only: the whole text is shown at once.
+    public abstract class AbstractTypewriterEffect : MonoBehaviour
+    {
+        public virtual void StartTyping(string text, int fromIndex) { var label = GetComponent<TMPro.TMP_Text>(); if (label != null) label.text = text; }
+        public virtual void StopTyping() { }
+    }
+
     public class StandardDialogueUI : MonoBehaviour { public StandardUIDialogueControls conversationUIElements = new StandardUIDialogueControls(); }
 
     [Serializable] public class StandardUIDialogueControls { public void HideImmediate() { } }

@@ -535,7 +535,7 @@ namespace GallaTix.GarsaTo.Gameplay
             transform.position = start;
             if (_marker == null)
             {
-                _marker = BossCombatCueVisuals.CreateLine("Mine landing", transform, material);
+                _marker = BossCombatCueVisuals.CreateLine("Mine landing", transform, material, null);
                 _marker.useWorldSpace = true;
                 _marker.sortingLayerID = SortingLayer.NameToID("Characters");
                 _marker.sortingOrder = 20;

@@ -232,6 +232,37 @@ namespace MoreMountains.InventoryEngine
         protected virtual void SetQuantity(string text) { if (Quantity != null) Quantity.text = text; }
         protected virtual void SetRarity(string text) { if (Rarity != null) Rarity.text = text; }
 
+        // The rarity an item's description names on its "Rareza:" (or "Rarity:") line; None when it names none.
+        public static ItemRarity ResolveRarity(InventoryItem item)
+        {
+            if (item == null || string.IsNullOrEmpty(item.Description)) return ItemRarity.None;
+            foreach (string line in item.Description.Split('\n'))
+            {
+                string trimmed = line.Trim();
+                int colon = trimmed.IndexOf(':');
+                if (colon < 0) continue;
+                string key = Plain(trimmed.Substring(0, colon));
+                if (key != "rareza" && key != "rarity") continue;
+                switch (Plain(trimmed.Substring(colon + 1)))
+                {
+                    case "comun": case "common": return ItemRarity.Common;
+                    case "raro": case "rara": case "rare": return ItemRarity.Rare;
+                    case "epico": case "epica": case "epic": return ItemRarity.Epic;
+                    case "legendario": case "legendaria": case "legendary": return ItemRarity.Legendary;
+                    case "mitico": case "mitica": case "mythical": return ItemRarity.Mythical;
+                }
+            }
+            return ItemRarity.None;
+        }
+
+        static string Plain(string text)
+        {
+            var builder = new System.Text.StringBuilder();
+            foreach (char c in text.Trim().Normalize(System.Text.NormalizationForm.FormD))
+                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark) builder.Append(char.ToLowerInvariant(c));
+            return builder.ToString();
+        }
+
         // Descriptions may carry a "Rareza: …" line that the rarity field shows instead.
         protected virtual string RemoveRarityLine(string description)
         {

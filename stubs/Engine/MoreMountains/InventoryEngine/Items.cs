@@ -150,3 +150,9 @@ namespace MoreMountains.InventoryEngine
         }
     }
 }
+
+namespace MoreMountains.InventoryEngine
+{
+    // Ordered from least to most valuable: the game compares rarities with >.
+    public enum ItemRarity { None, Common, Rare, Epic, Legendary, Mythical }
+}

@@ -77,6 +77,7 @@ namespace UnityEngine
             {
                 Networking.UnityWebRequest.AwaitSome();
                 Time.Advance();
+                Input.Pump();
                 RunStarts();
                 while (Time.fixedTimeD + Time.fixedDeltaTime <= Time.timeD + 1e-7 && Time.fixedDeltaTime > 0)
                 {

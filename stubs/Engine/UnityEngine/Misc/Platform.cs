@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: screen, quality, gizmos, grids and tilemaps, lights, volumes, timelines and video that keep their values.
+// Stand-in for Unity's engine: screen, quality, gizmos, grids and tilemaps, lights, volumes and timelines that keep their values.
 using System;
 using System.Collections.Generic;
 using System.Linq;

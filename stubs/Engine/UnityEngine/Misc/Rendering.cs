@@ -241,7 +241,7 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock b) { block = new MaterialPropertyBlock(); if (b != null) foreach (var kv in b.values) block.values[kv.Key] = kv.Value; }
     }
 
-    static class SortingLayer
+    public static class SortingLayer
     {
         static readonly List<string> names = new List<string> { "Default" };
         public static int NameToID(string n) { if (string.IsNullOrEmpty(n)) return 0; int i = names.IndexOf(n); if (i < 0) { names.Add(n); i = names.Count - 1; } return i; }

@@ -321,7 +321,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
             }
             foreach (Level1SideQuestJournalEntry entry in Level1SideQuestService.GetJournalEntries())
             {
-                if (entry.State != Level1SideQuestState.Hidden)
+                if (entry.State != SideQuestState.NotStarted)
                 {
                     return true;
                 }

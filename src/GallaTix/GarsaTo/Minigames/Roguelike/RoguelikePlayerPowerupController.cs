@@ -172,7 +172,7 @@ namespace GallaTix.GarsaTo.Minigames.Roguelike
             // The source string ties the combat modifier to this powerup id so RevertPowerup can
             // remove exactly that modifier.
             var source = "Roguelike." + definition.PowerupId;
-            _battle.AddCombatModifier(new Gameplay.CombatModifier
+            _battle.AddCombatModifier(new CombatModifier
             {
                 Source = source,
                 DamageMultiplier = Mathf.Max(0.01f, definition.Value),
