@@ -274,11 +274,12 @@ namespace GallaTix.GarsaTo.Gameplay
             }
 
             // The probe circle is centred one unit above the pivot, matching the red gizmo. Any
-            // Health in it is hit, including this enemy's own.
+            // Health in it is hit except this enemy's own.
             var colliders = Physics2D.OverlapCircleAll(transform.position + Vector3.up, attackRadius);
 
             foreach (var collider in colliders)
             {
+                if (collider.transform.IsChildOf(transform)) continue;
                 if (collider.TryGetComponent<Health>(out var health))
                 {
                     _damageOnTouch.Colliding(collider.gameObject);

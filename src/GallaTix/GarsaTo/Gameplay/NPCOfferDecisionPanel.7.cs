@@ -823,20 +823,13 @@ namespace GallaTix.GarsaTo.Gameplay
             {
                 Transform parent = rect.parent;
                 int sibling = rect.GetSiblingIndex();
-                Vector2 min = rect.anchorMin, max = rect.anchorMax, pivot = rect.pivot, position = rect.anchoredPosition, size = rect.sizeDelta;
-                Vector3 scale = rect.localScale;
                 restores.Add(() =>
                 {
                     if (rect == null) return;
                     rect.SetParent(parent, false);
                     rect.SetSiblingIndex(sibling);
-                    rect.anchorMin = min;
-                    rect.anchorMax = max;
-                    rect.pivot = pivot;
-                    rect.anchoredPosition = position;
-                    rect.sizeDelta = size;
-                    rect.localScale = scale;
                 });
+                RememberRectTransform(rect, restores);
             }
 
             void AddWarningText(string name, string text, float x, float y, float width, float height, float size, Color color, TextAlignmentOptions alignment)

@@ -56,6 +56,7 @@ namespace GallaTix.GarsaTo.Handlers
             // Every other source, including unknown ones, is redirected while the Orc context is
             // active.
             return source != ItemSourceType.Shop
+                && source != ItemSourceType.Store
                 && source != ItemSourceType.ShopPostBonus
                 && source != ItemSourceType.ShopPreBonus
                 && source != ItemSourceType.OrcPayment;

@@ -36,9 +36,9 @@ namespace GallaTix.GarsaTo.Handlers
                 return false;
             }
 
-            // Multiplying in double avoids the precision loss of float; 1000 at rate 0.015 gives
-            // 15 when rounding down and 15 when rounding up.
-            double converted = commonAmount * (double)rate;
+            // The rate goes through decimal so a float such as 0.015f counts as 0.015: 1000 at rate
+            // 0.015 gives 15 when rounding down and 15 when rounding up.
+            double converted = commonAmount * (double)(decimal)rate;
             double rounded = roundUp ? Math.Ceiling(converted) : Math.Floor(converted);
             // A result that rounds down to 0 is reported as a failed conversion, not as a zero
             // payment.
@@ -75,7 +75,7 @@ namespace GallaTix.GarsaTo.Handlers
                 // would loop forever when high = low + 1. The long keeps high - low + 1 from
                 // overflowing.
                 int candidate = low + (int)(((long)high - low + 1) / 2);
-                double converted = candidate * (double)rate;
+                double converted = candidate * (double)(decimal)rate;
                 double rounded = roundUp
                     ? Math.Ceiling(converted)
                     : Math.Floor(converted);

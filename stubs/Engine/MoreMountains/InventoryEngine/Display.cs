@@ -239,11 +239,8 @@ namespace MoreMountains.InventoryEngine
             foreach (string line in item.Description.Split('\n'))
             {
                 string trimmed = line.Trim();
-                int colon = trimmed.IndexOf(':');
-                if (colon < 0) continue;
-                string key = Plain(trimmed.Substring(0, colon));
-                if (key != "rareza" && key != "rarity") continue;
-                switch (Plain(trimmed.Substring(colon + 1)))
+                if (!IsRarityLine(trimmed)) continue;
+                switch (Plain(trimmed.Substring(trimmed.IndexOf(':') + 1)))
                 {
                     case "comun": case "common": return ItemRarity.Common;
                     case "raro": case "rara": case "rare": return ItemRarity.Rare;
@@ -263,16 +260,20 @@ namespace MoreMountains.InventoryEngine
             return builder.ToString();
         }
 
-        // Descriptions may carry a "Rareza: …" line that the rarity field shows instead.
+        static bool IsRarityLine(string line)
+        {
+            int colon = line.IndexOf(':');
+            if (colon < 0) return false;
+            string key = Plain(line.Substring(0, colon));
+            return key == "rareza" || key == "rarity";
+        }
+
+        // The description without its rarity line, which the rarity field shows instead.
         protected virtual string RemoveRarityLine(string description)
         {
             if (string.IsNullOrEmpty(description)) return description;
             var kept = new List<string>();
-            foreach (string line in description.Split('\n'))
-            {
-                string trimmed = line.Trim();
-                if (!trimmed.StartsWith("Rareza", System.StringComparison.OrdinalIgnoreCase) && !trimmed.StartsWith("Rarity", System.StringComparison.OrdinalIgnoreCase)) kept.Add(line);
-            }
+            foreach (string line in description.Split('\n')) if (!IsRarityLine(line.Trim())) kept.Add(line);
             return string.Join("\n", kept).Trim();
         }
 

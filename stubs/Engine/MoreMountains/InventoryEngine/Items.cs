@@ -9,6 +9,9 @@ namespace MoreMountains.InventoryEngine
     // Level an item comes from; the game compares it and casts it to int.
     public enum ItemSourceLevel { None, Level1, Level2, Level3, Level4, Level5, NonEvolutionaryPart }
 
+    // Ordered from least to most valuable: the game compares rarities with >.
+    public enum ItemRarity { None, Common, Rare, Epic, Legendary, Mythical }
+
     [Serializable]
     public class InventoryItem : ScriptableObject
     {
@@ -149,10 +152,4 @@ namespace MoreMountains.InventoryEngine
             _targetInventory = Inventory.FindInventory(targetInventoryName, playerID);
         }
     }
-}
-
-namespace MoreMountains.InventoryEngine
-{
-    // Ordered from least to most valuable: the game compares rarities with >.
-    public enum ItemRarity { None, Common, Rare, Epic, Legendary, Mythical }
 }

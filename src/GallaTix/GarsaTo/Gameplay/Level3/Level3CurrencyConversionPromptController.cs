@@ -131,7 +131,7 @@ namespace GallaTix.GarsaTo.Gameplay.Level3
                 return false;
             }
 
-            var converted = moneyHandler.ConvertCommonToOrc(commonAmount, _promptExchangeRate, ItemSourceType.Quest);
+            var converted = moneyHandler.ConvertCommonToOrc(commonAmount, _promptExchangeRate, ItemSourceType.Currency);
             if (converted <= 0)
             {
                 _promptOpen = false;

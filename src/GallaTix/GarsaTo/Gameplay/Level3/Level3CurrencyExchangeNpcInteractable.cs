@@ -160,8 +160,8 @@ namespace GallaTix.GarsaTo.Gameplay.Level3
             }
 
             var converted = direction == CurrencyConversionDirection.CommonToOrc
-                ? moneyHandler.ConvertCommonToOrc(commonAmount, _activeOrcPerCommonRate, ItemSourceType.Quest)
-                : moneyHandler.ConvertOrcToCommon(commonAmount, _activeOrcPerCommonRate, ItemSourceType.Quest);
+                ? moneyHandler.ConvertCommonToOrc(commonAmount, _activeOrcPerCommonRate, ItemSourceType.Currency)
+                : moneyHandler.ConvertOrcToCommon(commonAmount, _activeOrcPerCommonRate, ItemSourceType.Currency);
             if (converted <= 0)
             {
                 return false;
