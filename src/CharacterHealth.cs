@@ -36,6 +36,8 @@ public class CharacterHealth : Health
 
     public override void Damage(float damage, GameObject instigator, float flickerDuration, float invincibilityDuration, Vector3 damageDirection, System.Collections.Generic.List<TypedDamage> typedDamages = null)
     {
+        if (DebugGodModeController.IsPlayerInvulnerabilityActive && IsPlayerCharacter()) return;
+
         // Armor (with temporary boosts) is subtracted flat before the percentage cut, so damage 10
         // with Armor 4 and reduction 0.25 gives (10 - 4) * 0.75 = 4.5. Armor above the hit gives 0.
         damage = Mathf.Max(0f, damage - EffectiveArmor);

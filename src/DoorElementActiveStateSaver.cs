@@ -56,7 +56,8 @@ public class DoorInterfaceElementSaver: IElementSaver{
         compressedData = JsonUtility.FromJson<ElementActivateStateData>(dataString);
         
         // Open/Close gate to respect the gates state
-        if (compressedData.elementsStateList.GetList()[0] == false)
+        var states = compressedData.elementsStateList.GetList();
+        if (states.Count > 0 && states[0] == false)
         {
             // Toggles rather than sets, so it assumes the door starts in the state that a true
             // flag stands for.

@@ -395,6 +395,7 @@ public class InvestController : MMPersistentBase, MMEventListener<BankEvent>, MM
         }
 
         _currentInvestData.investData.AdjustExpectedDailyEarned((int)increase);
+        ResolveCurrentRuntimeInvestmentData()?.AdjustExpectedDailyEarned((int)increase);
     }
 
     public void SetInvestmentMarketState(string npcName, string stateName)
@@ -410,6 +411,7 @@ public class InvestController : MMPersistentBase, MMEventListener<BankEvent>, MM
         if (Enum.TryParse(stateName, true, out InvestmentMarketState parsedState))
         {
             _currentInvestData.investData.SetMarketState(parsedState);
+            ResolveCurrentRuntimeInvestmentData()?.SetMarketState(parsedState);
         }
     }
 
@@ -423,6 +425,7 @@ public class InvestController : MMPersistentBase, MMEventListener<BankEvent>, MM
         }
 
         _currentInvestData.investData.AdjustMarketResilience((int)delta);
+        ResolveCurrentRuntimeInvestmentData()?.AdjustMarketResilience((int)delta);
     }
 
     public void StepInvestmentMarketState(string npcName, double direction)
@@ -437,6 +440,7 @@ public class InvestController : MMPersistentBase, MMEventListener<BankEvent>, MM
         // Only the sign is used: any positive value steps +1, any negative value steps -1, and 0
         // passes 0.
         _currentInvestData.investData.StepMarketState(Math.Sign(direction));
+        ResolveCurrentRuntimeInvestmentData()?.StepMarketState(Math.Sign(direction));
     }
 
     public void GetProgressRate(float variable)

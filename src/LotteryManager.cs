@@ -402,7 +402,7 @@ public class LotteryManager : MMPersistentBase, MMEventListener<TimeOfDayEvent>
 		{
 			ShowAlert(FormatResultMessage(result.IsJackpot ? config.JackpotMessageFormat : config.WinMessageFormat, result));
 		}
-		else if (config.NotifyOnLoss)
+		else if (!result.IsWin && config.NotifyOnLoss)
 		{
 			ShowAlert(FormatResultMessage(config.LoseMessageFormat, result));
 		}
@@ -745,11 +745,12 @@ public class LotteryManager : MMPersistentBase, MMEventListener<TimeOfDayEvent>
 
 	public override void OnLoad(string data)
 	{
-		// Ticket state is reset before parsing, so an empty or unreadable save leaves no tickets
-		// and no resolved cycle.
+		// Ticket state is reset before parsing, so an empty or unreadable save leaves no tickets,
+		// no resolved cycle and no unclaimed prize.
 		_tickets.Clear();
 		_nightsElapsed = 0;
 		_lastResolvedCycle = -1;
+		_unclaimedPrizeTotal = 0;
 
 		if (string.IsNullOrEmpty(data))
 		{

@@ -11,6 +11,7 @@ public partial class EconomyTests : GameTest
     // Player "Koala" with wallets, main inventory and MoneyHandler, as a level scene has them.
     static Character Scene(int coins, int orc = 0)
     {
+        MainMenuController.SetSaveId("slot-1");
         foreach (var n in new[] { "KoalaMoneyInventory", "KoalaOrcMoneyInventory" })
             MakeWith<WalletInventory>(n, ("Content", new InventoryItem[1]));
         MakeWith<InventoryExtended>("KoalaMainInventory", ("Content", new InventoryItem[24]));

@@ -1,8 +1,15 @@
 using System.Collections.Generic;
+using System.Linq;
 using GallaTix.GarsaTo.Gameplay;
+using GallaTix.GarsaTo.Gameplay.SideQuests;
+using GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests;
+using GallaTix.GarsaTo.Handlers;
+using GallaTix.GarsaTo.Minigames.Roguelike;
+using MoreMountains.InventoryEngine;
 using MoreMountains.TopDownEngine;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -94,6 +101,7 @@ public class MinigamesTests : GameTest
     {
         var go = new GameObject("TutorialPanel", typeof(RectTransform));
         go.SetActive(false);
+        go.AddComponent<CanvasGroup>();
         RectTransform Rect(string name, Transform parent) { var g = new GameObject(name, typeof(RectTransform)); g.transform.SetParent(parent, false); return (RectTransform)g.transform; }
         var tutorials = Rect("Tutorials", go.transform);
         Rect("ExplanationContainer", tutorials);
@@ -133,13 +141,305 @@ public class MinigamesTests : GameTest
         var panel = TutorialPanel();
         var yard = Yard(reset, new Vector2Int(1, 2), new Vector2Int(3, 2), new Vector2Int(2, 1), new Vector2Int(2, 3));
         var player = Player(new Vector3(2.5f, 2.5f, 0));
-        Frames(5);
-        System.Console.WriteLine("DBG exit=" + yard.HasWalkableExit(player.transform.position) + " active=" + (ScrapYardPuzzleController.ActiveController == yard) + " cond=" + player.ConditionState.CurrentState + " show=" + panel.IsShowing);
-        foreach (var p in yard.GetComponentsInChildren<PuzzlePushable>()) System.Console.WriteLine("DBG " + p.CurrentCell);
         Assert.True(Until(() => panel.CurrentTutorialId == "SCRAPYARD_RETRY", 300));
 
         System.Array.Find(panel.GetComponentsInChildren<Button>(true), b => b.name == "RetryButton").onClick.Invoke();
         Assert.True(Until(() => player.transform.position == reset.position, 120));
         Assert.False(panel.IsShowing);
+    }
+
+    static MoneyHandler Wallet(int coins)
+    {
+        if (!LevelManager.HasInstance) Player(Vector3.zero);
+        MakeWith<Inventory>("KoalaMoneyInventory", ("Content", new InventoryItem[1]), ("Persistent", false));
+        MakeWith<Inventory>("KoalaOrcMoneyInventory", ("Content", new InventoryItem[1]), ("Persistent", false));
+        var money = MakeWith<MoneyHandler>("Money", ("coinReference", Resources.Load<InventoryItem>("Items/Coin")), ("orcCoinReference", Resources.Load<InventoryItem>("Items/Orc_Coin")));
+        money.AddCommonMoney(coins);
+        return money;
+    }
+
+    static void QuestUI()
+    {
+        var root = new GameObject(SpecialWeaponQuestUIController.ExpectedRootName, typeof(RectTransform));
+        root.AddComponent<Canvas>();
+        root.AddComponent<CanvasGroup>();
+        RectTransform Rect(string name, Transform parent) { var g = new GameObject(name, typeof(RectTransform)); g.transform.SetParent(parent, false); return (RectTransform)g.transform; }
+        var boards = Rect("Boards", root.transform);
+        Rect("QuestMainBoard", boards).gameObject.AddComponent<Image>();
+        Rect("QuestFinish", root.transform);
+        var name = Rect("QuestNameContainer_Button", boards).gameObject;
+        name.AddComponent<Image>();
+        name.AddComponent<Button>();
+        Rect("QuestName_TEXT", name.transform).gameObject.AddComponent<TextMeshProUGUI>();
+    }
+
+    static void Click(string button)
+    {
+        Frames();
+        Object.FindObjectsOfType<Button>().First(b => b.name == button).onClick.Invoke();
+    }
+
+    static void RepairCheapest(int round, System.Func<RepairPart, bool> kind)
+    {
+        var parts = RepairWorkshopRules.Orders[round].Parts;
+        var used = RepairWorkshopService.Attempt(RepairWorkshopService.Load(), RepairWorkshopMode.Paid).usedMask;
+        int i = Enumerable.Range(0, parts.Length).Where(p => kind(parts[p]) && parts[p].Components == 0 && (used & (1 << p)) == 0).OrderBy(p => parts[p].Cost).First();
+        Object.FindObjectsOfType<RepairWorkshopDragPart>().First(p => p.name == "Part_" + i).OnPointerClick(null);
+        Click("Repair");
+    }
+
+    [Fact]
+    public void J58_RepairWorkshop_RoqueOpensWorkshopFreeFirstOrderPaysTwenty()
+    {
+        var money = Wallet(0);
+        QuestUI();
+        SideQuestStateStore.Save(new SideQuestsSaveData { level1 = new Level1SideQuestState { toolsCompleted = true } });
+        var roque = Make<Level1SideQuestInteractable>("Roque");
+        roque.Configure(Level1SideQuestRole.Roque, "Roque");
+        Frames();
+        roque.Interact();
+        Assert.True(SpecialWeaponQuestUIController.IsAnyOpen);
+
+        Click("ConfirmEntry");
+        RepairCheapest(0, p => p.Gears > 0);
+        RepairCheapest(0, p => p.Gears > 0);
+        RepairCheapest(0, p => p.Hinges > 0);
+        Click("Deliver");
+
+        Assert.Equal(20, money.CoinsQuantity);
+        var save = RepairWorkshopService.Load();
+        Assert.Equal(1, save.paidRound);
+        Assert.Equal(20, save.earned);
+        Assert.Equal(5, RepairWorkshopService.Quote(save));
+    }
+
+    [Fact]
+    public void J58_RepairWorkshop_SessionPaysAtMostTwoHundredThenLocksForADay()
+    {
+        var s = new RepairWorkshopSave();
+        long t = 1000;
+        int earned = 0, fees = 0;
+        for (int round = 0; round < 5; round++)
+        {
+            fees += RepairWorkshopRules.EntryFee(s.paidRound);
+            Assert.True(RepairWorkshopRules.BeginPaid(s, t));
+            s.paid.gears = 9; s.paid.hinges = 9; s.paid.springs = 9;
+            Assert.True(RepairWorkshopRules.DeliverPaid(s, s.revision, out int reward));
+            earned += reward;
+        }
+        Assert.Equal(200, earned);
+        Assert.Equal(75, fees);
+        Assert.False(RepairWorkshopRules.BeginPaid(s, t + RepairWorkshopRules.CooldownSeconds - 1));
+        Assert.True(RepairWorkshopRules.BeginPaid(s, t + RepairWorkshopRules.CooldownSeconds));
+        Assert.Equal(0, s.paidRound);
+        Assert.Equal(0, s.earned);
+    }
+
+    [Fact]
+    public void J58_RepairWorkshop_UnaffordableEntryIsRefusedAndAffordableOneIsCharged()
+    {
+        var money = Wallet(4);
+        SideQuestStateStore.Save(new SideQuestsSaveData { level1 = new Level1SideQuestState { toolsCompleted = true },
+            repairWorkshop = new RepairWorkshopSave { sessionStartedUtc = RepairWorkshopService.UtcNow, paidRound = 1 } });
+        Assert.False(RepairWorkshopService.Begin(RepairWorkshopMode.Paid, 0, out string message, 5));
+        Assert.Equal("Necesitas $5 para el siguiente pedido.", message);
+        Assert.Equal(4, money.CoinsQuantity);
+
+        money.AddCommonMoney(6);
+        Assert.True(RepairWorkshopService.Begin(RepairWorkshopMode.Paid, 0, out message, 5));
+        Assert.Equal(5, money.CoinsQuantity);
+        Assert.Equal(5, RepairWorkshopService.Load().feesPaid);
+    }
+
+    [Fact]
+    public void J58_RepairWorkshop_LateOrderFailsAndEndsThePaidRun()
+    {
+        var s = new RepairWorkshopSave();
+        Assert.True(RepairWorkshopRules.BeginPaid(s, 1000));
+        s.paid.deadlineUtc = 1000 + RepairWorkshopRules.Duration(0);
+        Assert.False(RepairWorkshopRules.EndIfFailed(s, s.paid, RepairWorkshopMode.Paid, s.paid.deadlineUtc - 1));
+        Assert.True(RepairWorkshopRules.EndIfFailed(s, s.paid, RepairWorkshopMode.Paid, s.paid.deadlineUtc));
+        Assert.True(s.paid.timedOut && s.runEnded);
+        Assert.False(RepairWorkshopRules.BeginPaid(s, s.paid.deadlineUtc));
+    }
+
+    static InventoryItem Item(string id, string inventory, int stack = 10) =>
+        Asset<InventoryItem>(("ItemID", id), ("ItemName", id), ("TargetInventoryName", inventory), ("MaximumStack", stack));
+
+    static FishingPoint Pond(out Inventory bag, out Character player, bool rod, params float[] waveTimes)
+    {
+        player = Player(Vector3.zero);
+        bag = MakeWith<Inventory>("KoalaMainInventory", ("Content", new InventoryItem[4]), ("Persistent", false));
+        var rodItem = Item("Rod", "KoalaMainInventory", 1);
+        if (rod) bag.AddItem(rodItem, 1);
+        var keys = new[] { KeyCode.A, KeyCode.B, KeyCode.C };
+        var waves = waveTimes.Select((t, w) => new FishingData { sequenceTime = t,
+            sequence = keys.Skip(w).Take(2 - w).Select(k => Asset<ButtonReferenceSO>(("buttonName", k.ToString()), ("buttonKeyCode", k))).ToArray() }).ToArray();
+        var points = new GameObject("FishingPoints");
+        var go = new GameObject("Point");
+        go.transform.SetParent(points.transform, false);
+        go.SetActive(false);
+        go.AddComponent<ButtonActivated>();
+        go.AddComponent<FishingHandler>();
+        go.AddComponent<FishingSequenceController>();
+        var point = go.AddComponent<FishingPoint>();
+        Set(point, "settings", Asset<FishingPointSettingsSO>(("fishingData", waves), ("fishingRod", rodItem), ("givenItem", Item("Fish", "KoalaMainInventory")), ("itemQuantity", 2)));
+        go.SetActive(true);
+        MakeWith<FishingManager>("FishingManager", ("fishingPointParent", points.transform), ("settings", Asset<FishingSettingsSO>()));
+        return point;
+    }
+
+    [Fact]
+    public void J57_Fishing_TwoWavesPressedInTimeGiveTheFishAndFreeThePlayer()
+    {
+        var point = Pond(out var bag, out var player, true, 5f, 5f);
+        point.StartFishing();
+        Assert.Equal(CharacterStates.CharacterConditions.Frozen, player.ConditionState.CurrentState);
+        Assert.False(point.GetComponent<ButtonActivated>().Activable);
+
+        Tap(KeyCode.B);
+        Tap(KeyCode.A);
+        Tap(KeyCode.B);
+        Frames(70);
+        Tap(KeyCode.B);
+        Assert.Equal(2, bag.GetQuantity("Fish"));
+        Assert.True(Until(() => player.ConditionState.CurrentState == CharacterStates.CharacterConditions.Normal, 180));
+        Assert.True(point.GetComponent<ButtonActivated>().Activable);
+    }
+
+    [Fact]
+    public void J57_Fishing_TimeRunsOutWithoutFishAndNoRodNoStart()
+    {
+        var point = Pond(out var bag, out var player, true, 0.5f);
+        point.StartFishing();
+        Tap(KeyCode.A);
+        Frames(40);
+        Tap(KeyCode.B);
+        Assert.Equal(0, bag.GetQuantity("Fish"));
+        Assert.True(Until(() => player.ConditionState.CurrentState == CharacterStates.CharacterConditions.Normal, 180));
+        Assert.True(point.GetComponent<ButtonActivated>().Activable);
+
+        bag.RemoveItemByID("Rod", 1);
+        point.StartFishing();
+        Assert.Equal(CharacterStates.CharacterConditions.Normal, player.ConditionState.CurrentState);
+    }
+
+    static NPCOfferDecisionPanel DecisionPanel() => MakeWith<NPCOfferDecisionPanel>("DecisionPanel-NPC");
+
+    static void Confirm(NPCOfferDecisionPanel panel) => Call(panel, "HandleConfirm", (object)null);
+
+    static T Npc<T>(Vector3 at, params (string, object)[] fields) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        go.transform.position = at;
+        go.AddComponent<BoxCollider2D>().isTrigger = true;
+        var npc = go.AddComponent<T>();
+        foreach (var (f, v) in fields) Set(npc, f, v);
+        go.SetActive(true);
+        return npc;
+    }
+
+    static RoguelikeArenaProfile ArenaProfile(int cost, Health enemy) => Asset<RoguelikeArenaProfile>(("entryCost", cost), ("finalWave", 2),
+        ("baseWaveBudget", 2), ("budgetGrowthPerWave", 0), ("waveIntroDelay", 0.1f), ("spawnInterval", 0f), ("baseDestructiblesPerWave", 0),
+        ("enemies", new List<RoguelikeEnemyEntry> { new RoguelikeEnemyEntry { prefab = enemy.gameObject, healthMultiplier = 2f } }));
+
+    static void ArenaScene(Transform spawn, System.Action<RoguelikeArenaController> built) =>
+        SceneManager.RegisterSceneBuilder("RoguelikeArena", () =>
+        {
+            var root = new GameObject("RoguelikeScene");
+            var arena = MakeWith<RoguelikeArenaController>("Arena", ("playerSpawnPoint", spawn), ("delayBeforeNextWave", 0.1f), ("delayBeforeUnload", 0.1f));
+            arena.transform.SetParent(root.transform, false);
+            root.AddComponent<RoguelikeSceneController>();
+            built(arena);
+        });
+
+    static Health EnemyTemplate() => MakeWith<Health>("Enemy", ("InitialHealth", 10f), ("MaximumHealth", 10f), ("DestroyOnDeath", false));
+
+    [Fact]
+    public void J56_RoguelikeArena_PaidEntryRunsTwoWavesThenCompletesAndReturnsPlayerWithoutReward()
+    {
+        var player = Player(new Vector3(5, 0, 0));
+        var money = Wallet(30);
+        var spawn = new GameObject("Spawn").transform;
+        spawn.position = new Vector3(50, 50, 0);
+        var enemy = EnemyTemplate();
+        RoguelikeArenaController arena = null;
+        ArenaScene(spawn, a => arena = a);
+        var panel = DecisionPanel();
+        Npc<RoguelikeNpcInteractable>(new Vector3(5, 0, 0), ("arenaProfile", ArenaProfile(10, enemy)));
+        Frames(2);
+        Tap(KeyCode.X);
+        Assert.True(panel.IsOpen);
+        Confirm(panel);
+        Assert.Equal(20, money.CoinsQuantity);
+        Assert.True(Until(() => arena != null && arena.State == RoguelikeArenaState.WaveActive, 60));
+        Assert.Equal(spawn.position, player.transform.position);
+
+        var ended = new List<RoguelikeRunEndReason>();
+        arena.RunEnded += ended.Add;
+        for (int kills = 0; kills < 4; kills++)
+        {
+            Assert.True(Until(() => arena.EnemiesRemaining > 0, 120));
+            var foe = Object.FindObjectsOfType<RoguelikeTrackedHealth>().Select(t => t.GetComponent<Health>()).First(h => h.CurrentHealth > 0);
+            Assert.Equal(20f, foe.MaximumHealth);
+            foe.Kill();
+        }
+        Assert.True(Until(() => ended.Count == 1, 120));
+        Assert.Equal(RoguelikeRunEndReason.Completed, ended[0]);
+        Assert.Equal(new Vector3(5, 0, 0), player.transform.position);
+        Assert.Equal(20, money.CoinsQuantity);
+        Assert.True(Until(() => !SceneManager.GetSceneByName("RoguelikeArena").IsValid(), 10));
+    }
+
+    [Fact]
+    public void J56_RoguelikeArena_BrokePlayerIsRefusedAndNoArenaLoads()
+    {
+        Player(Vector3.zero);
+        var money = Wallet(9);
+        bool loaded = false;
+        ArenaScene(null, a => loaded = true);
+        var panel = DecisionPanel();
+        Npc<RoguelikeNpcInteractable>(Vector3.zero, ("arenaProfile", ArenaProfile(10, EnemyTemplate())));
+        Frames(2);
+        Tap(KeyCode.X);
+        Confirm(panel);
+        Frames(30);
+        Assert.False(loaded);
+        Assert.Equal(9, money.CoinsQuantity);
+        Assert.False(RoguelikeChallengeRuntime.IsActive);
+    }
+
+    [Fact]
+    public void J56_RoguelikeArena_PowerupsApplyAndRevertAndPlayerDeathFailsTheRun()
+    {
+        var player = Player(Vector3.zero);
+        var health = MakeWith<Health>("PlayerHealth", ("InitialHealth", 100f), ("MaximumHealth", 100f), ("DestroyOnDeath", false));
+        health.transform.SetParent(player.transform, false);
+        player.CharacterHealth = health;
+        RoguelikeArenaController arena = null;
+        ArenaScene(null, a => arena = a);
+        RoguelikeChallengeRuntime.Begin(new RoguelikeChallengeSession { ArenaProfile = ArenaProfile(0, EnemyTemplate()), ReturnPosition = Vector3.one, HasReturnPosition = true });
+        SceneManager.LoadSceneAsync("RoguelikeArena", LoadSceneMode.Additive);
+        Assert.True(Until(() => arena != null && arena.IsRunning, 30));
+        var powerups = player.GetComponent<RoguelikePlayerPowerupController>();
+        RoguelikePowerupDefinition Power(RoguelikePowerupEffectType type, float value, float duration) =>
+            Asset<RoguelikePowerupDefinition>(("powerupId", type.ToString()), ("effectType", type), ("value", value), ("duration", duration));
+
+        health.SetHealth(40f);
+        Assert.True(powerups.ApplyPowerup(Power(RoguelikePowerupEffectType.Heal, 80f, 0f)));
+        Assert.Equal(100f, health.CurrentHealth);
+        Assert.True(powerups.ApplyPowerup(Power(RoguelikePowerupEffectType.Shield, 1f, 0.5f)));
+        Assert.True(health.Invulnerable);
+        Frames(40);
+        Assert.False(health.Invulnerable);
+
+        var ended = new List<RoguelikeRunEndReason>();
+        arena.RunEnded += ended.Add;
+        health.Kill();
+        Assert.True(Until(() => ended.Count == 1, 60));
+        Assert.Equal(RoguelikeRunEndReason.Failed, ended[0]);
+        Assert.Equal(Vector3.one, player.transform.position);
+        Assert.False(powerups.ApplyPowerup(Power(RoguelikePowerupEffectType.Heal, 1f, 0f)));
     }
 }

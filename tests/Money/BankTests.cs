@@ -78,7 +78,7 @@ public partial class MoneyTests
         Assert.Equal(350, bank.GetLoanTermQuote(BankCollateralType.Property, "farm", 9999, 5).Principal);
         Assert.Equal(1100, bank.AvailableDebtCapacity);
 
-        Assert.True(bank.TryRequestLoan(BankCollateralType.Property, "farm", 9999, 1, out var loan));
+        Assert.True(bank.TryRequestLoan(BankCollateralType.Property, "farm", 9999, 1, 1, out var loan));
         Assert.Equal((350, 3), (loan.principal, loan.installments));
         Assert.False(bank.TryRequestLoan(BankCollateralType.Property, "farm", 10, 1, out _));
         Assert.Equal(750, bank.AvailableDebtCapacity);
@@ -98,7 +98,7 @@ public partial class MoneyTests
         Night(3);
         Night(4);
         Night(5);
-        Assert.Equal((BankLoanStatus.MarginCalled, 2), (loan.status, loan.missedPaymentStrikes));
+        Assert.Equal((BankLoanStatus.Active, 2), (loan.status, loan.missedPaymentStrikes));
         Night(6);
         Assert.Equal(BankLoanStatus.Paid, loan.status);
         Assert.Equal(InvestStates.Sold, Investment("Ana").InvestState);
@@ -129,7 +129,7 @@ public partial class MoneyTests
         bank.TryRequestLoan(BankCollateralType.Investment, "Ana", 400, 4, 1, out var loan);
         Object.DestroyImmediate(bank.gameObject);
         var reloaded = Make<BankLoanManager>("Bank");
-        Assert.Equal(460, reloaded.TotalDebt);
+        Assert.Equal(456, reloaded.TotalDebt);
         Assert.Equal(loan.loanId, reloaded.FindActiveLoan(BankCollateralType.Investment, "Ana").loanId);
     }
 
@@ -143,11 +143,7 @@ public partial class MoneyTests
     Level3OrcBankLoanManager OrcBankWithInvestment(int sellValue)
     {
         Level3();
-        Make<Level3EconomyStateController>("Economy").gameObject.SetActive(false);
-        var economy = Object.FindObjectOfType<Level3EconomyStateController>(true);
-        Set(economy, "inflationProfile", Asset<InflationProfileSO>());
-        Set(economy, "persistent", false);
-        economy.gameObject.SetActive(true);
+        MakeWith<Level3EconomyStateController>("Economy", ("inflationProfile", Asset<InflationProfileSO>()), ("persistent", false));
         BankWithInvestment(0, sellValue);
         return Make<Level3OrcBankLoanManager>("OrcBank");
     }
@@ -156,6 +152,15 @@ public partial class MoneyTests
     public void J15_OrcBank_LendsOrcAndCollectsAtDusk()
     {
         var orcBank = OrcBankWithInvestment(1000);
+        var ui = new GameObject("OrcBankCanvas");
+        ui.AddComponent<Canvas>();
+        ui.AddComponent<CanvasGroup>();
+        var bankUi = ui.AddComponent<Level3OrcBankUIController>();
+        Set(Npc<Level3OrcBankInteractable>("OrcClerk", new Vector3(10, 0, 0)), "bankUI", bankUi);
+        WalkUpAndTapX(new Vector3(10, 0, 0));
+        Assert.True(bankUi.IsOpen);
+
+        // The branch's request screen ends in this call with the chosen collateral and amount.
         Assert.True(orcBank.TryRequestLoan(Level3OrcBankId.AgriCredit, BankCollateralType.Investment, "Ana", 10000, out var loan));
         Assert.Equal((12000, 3000), (loan.remainingBalance, loan.installmentAmount));
         Assert.Equal(10000, MoneyHandler.instance.OrcCoinsQuantity);
@@ -220,8 +225,7 @@ public partial class MoneyTests
         MoneyHandler.LessMoneyToPlayer(720);
         Night(2);
         Night(3);
-        var debt = new DebtOverviewService();
-        Assert.Equal(1127 + 170 + 1 + 140 + 1, debt.GetTotalDebt());
+        Assert.Equal(1560, new DebtOverviewService().GetTotalDebt());
     }
 
     [Fact]

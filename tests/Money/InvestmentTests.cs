@@ -86,4 +86,124 @@ public partial class MoneyTests
         Assert.Equal(80, m.CoinsQuantity);
         Assert.True(Investment("Pier").ScamCollapsed);
     }
+
+    [Fact]
+    public void J21_NightlyReturns_FollowTheLuaStoryAdjustments()
+    {
+        var m = Wallet(1000);
+        Investor(false, Offer("Ana", 1000, 50, 800));
+        Lua.Run("UserInvestMoneyCharacter('Ana')");
+        Lua.Run("UpdateInvestDailyEarnings('Ana', 20)");
+        Night(1);
+        Lua.Run("StepInvestmentMarketState('Ana', 1)");
+        Night(2);
+        Assert.Equal(70 + 88, m.CoinsQuantity);
+        Assert.Equal(InvestmentMarketState.Bull, Investment("Ana").MarketState);
+    }
+
+    (TMP_InputField, Button, Button) InvestmentPanel()
+    {
+        var go = new GameObject("InvestmentPanel");
+        go.SetActive(false);
+        var input = Make<TMP_InputField>("Amount", go.transform);
+        var contribute = Make<Button>("Contribute", go.transform);
+        var sell = Make<Button>("Sell", go.transform);
+        var ui = go.AddComponent<InvestmentUIController>();
+        Set(ui, "contributeInputField", input);
+        Set(ui, "confirmContributeButton", contribute);
+        Set(ui, "confirmSellButton", sell);
+        go.SetActive(true);
+        return (input, contribute, sell);
+    }
+
+    [Fact]
+    public void J22_Contribute_ClampedToWalletAndDailyMaxThenSell()
+    {
+        var m = Wallet(1300);
+        var (input, contribute, sell) = InvestmentPanel();
+        var investor = Investor(false, Offer("Ana", 1000, 50, 800, ("maxDailyContribute", 200)));
+        Lua.Run("UserInvestMoneyCharacter('Ana')");
+        investor.ShowInvestmentOnInventory(true);
+
+        input.text = "500";
+        contribute.onClick.Invoke();
+        input.text = "50";
+        contribute.onClick.Invoke();
+        Assert.Equal((100, 200), (m.CoinsQuantity, Investment("Ana").DailyContribute));
+
+        int value = Investment("Ana").GetSellValue();
+        Assert.True(value > 800);
+        sell.onClick.Invoke();
+        Assert.Equal(InvestStates.Sold, Investment("Ana").InvestState);
+        Assert.Equal(100 + value, m.CoinsQuantity);
+    }
+
+    [Fact]
+    public void J22_Mortgage_BorrowsTheMaximumAndBlocksTheSale()
+    {
+        var m = Wallet(1000);
+        InvestmentPanel();
+        Investor(false, Offer("Ana", 1000, 0, 800));
+        var bank = Make<BankLoanManager>("Bank");
+        Lua.Run("UserInvestMoneyCharacter('Ana')");
+
+        BankEvent.Trigger(BankTransactionsTypes.Mortgage, Investment("Ana"));
+        Assert.Equal(600, m.CoinsQuantity);
+        BankEvent.Trigger(BankTransactionsTypes.SellInvestment, Investment("Ana"));
+        Assert.Equal(InvestStates.Bought, Investment("Ana").InvestState);
+
+        MoneyHandler.AddMoneyToPlayer(90);
+        Assert.True(bank.TryRepayLoansByRisk(690, out var paid));
+        Assert.Equal(690, paid);
+        BankEvent.Trigger(BankTransactionsTypes.SellInvestment, Investment("Ana"));
+        Assert.Equal((InvestStates.Sold, 800), (Investment("Ana").InvestState, m.CoinsQuantity));
+    }
+
+    [Fact]
+    public void J23_Portfolio_SavedPerUserAndRestoredWithStoryProgress()
+    {
+        PlayerPrefs.SetString("UserEmail", "ana@mail");
+        QuestLog.SetQuestState("Generator", QuestState.Success);
+        var phase = new InvestmentStoryPhase { id = "boom", trigger = InvestmentStoryTrigger.Quest, questOrVariable = "Generator", afterNights = 1, incomePercent = 200 };
+        Wallet(1200);
+        InvestmentPanel();
+        Investor(true, Offer("Ana", 1000, 50, 800, ("maxDailyContribute", 200), ("storyPhases", new[] { phase })));
+        Lua.Run("UserInvestMoneyCharacter('Ana')");
+        Investment("Ana").SetSingleDayContribute(150);
+        BankEvent.Trigger(BankTransactionsTypes.Contribute, Investment("Ana"));
+        Night(1);
+        MMGameEvent.Trigger("Save");
+
+        string file = System.IO.Path.Combine(DataPath, "MMData", "InventoryEngine", "ana@mail", "InvestmentsStorage_.inventory");
+        Assert.Contains("\"economySchemaVersion\":4", System.IO.File.ReadAllText(file));
+
+        Object.DestroyImmediate(Storage.gameObject);
+        Investor(true, Offer("Ana", 1000, 50, 800, ("maxDailyContribute", 200), ("storyPhases", new[] { phase })));
+        MMGameEvent.Trigger("Load");
+        var restored = Investment("Ana");
+        Assert.Equal((InvestStates.Bought, 150, 1000), (restored.InvestState, restored.DailyContribute, restored.AcquisitionCost));
+        Assert.Equal("boom", restored.ActiveStoryPhase?.id);
+    }
+
+    [Fact]
+    public void J23_Portfolio_SoldInvestmentReloadsAtItsBuybackPrice()
+    {
+        PlayerPrefs.SetString("UserEmail", "ana@mail");
+        var m = Wallet(1000);
+        InvestmentPanel();
+        Investor(true, Offer("Ana", 1000, 0, 700, ("buybackPremiumPercent", 10)));
+        Lua.Run("UserInvestMoneyCharacter('Ana')");
+        BankEvent.Trigger(BankTransactionsTypes.SellInvestment, Investment("Ana"));
+        Assert.Equal(700, m.CoinsQuantity);
+
+        Object.DestroyImmediate(Storage.gameObject);
+        Investor(true, Offer("Ana", 1000, 0, 700, ("buybackPremiumPercent", 10)));
+        MMGameEvent.Trigger("Load");
+        Assert.Equal((InvestStates.Sold, 770), (Investment("Ana").InvestState, Investment("Ana").GetPurchasePrice()));
+        Lua.Run("UserInvestMoneyCharacter('Ana')");
+        Assert.Equal((InvestStates.Sold, 700), (Investment("Ana").InvestState, m.CoinsQuantity));
+        MoneyHandler.AddMoneyToPlayer(70);
+        Lua.Run("UserInvestMoneyCharacter('Ana')");
+        Assert.Equal((InvestStates.Bought, 0), (Investment("Ana").InvestState, m.CoinsQuantity));
+    }
 }

@@ -21,7 +21,7 @@ public partial class MoneyTests : GameTest
         Player.gameObject.AddComponent<BoxCollider2D>();
         Make<LevelManager>();
         var coin = Asset<InventoryItem>(("ItemID", "Coin"), ("TargetInventoryName", "KoalaMoneyInventory"), ("MaximumStack", max));
-        var orcCoin = Asset<InventoryItem>(("ItemID", "OrcCoin"), ("TargetInventoryName", "KoalaOrcMoneyInventory"), ("MaximumStack", max));
+        var orcCoin = Asset<InventoryItem>(("ItemID", "Orc_Coin"), ("TargetInventoryName", "KoalaOrcMoneyInventory"), ("MaximumStack", max));
         MakeWith<WalletInventory>("KoalaMoneyInventory", ("Content", new InventoryItem[1]));
         MakeWith<WalletInventory>("KoalaOrcMoneyInventory", ("Content", new InventoryItem[1]));
         var money = MakeWith<MoneyHandler>("MoneyHandler", ("coinReference", coin), ("orcCoinReference", orcCoin));
@@ -50,7 +50,7 @@ public partial class MoneyTests : GameTest
         d.dailyEarned = daily;
         d.sellValue = sell;
         d.varianceMinPercent = d.varianceMaxPercent = 100;
-        d.baseToBearChancePercent = d.baseToBullChancePercent = 0;
+        d.baseToBearChancePercent = d.baseToBullChancePercent = d.bearToBaseChancePercent = d.bullToBaseChancePercent = 0;
         d.ignoreMarketClimate = true;
         foreach (var (f, v) in extra) Set(d, f, v);
         return item;
@@ -199,10 +199,12 @@ public partial class MoneyTests : GameTest
     public void J13_Exchange_CommonToOrcAtSpotLessFivePercent()
     {
         var m = Wallet(100);
+        var picks = new Heard<MMInventoryEvent>();
         var panel = ExchangeNpc(CurrencyConversionDirection.CommonToOrc, 4);
         Assert.True(panel.IsOpen);
         Call(panel, "HandleConfirm", new object[] { null });
         Assert.Equal((0, 190), Coins(m));
+        Assert.All(picks.All.FindAll(e => e.InventoryEventType == MMInventoryEventType.Pick), e => Assert.Equal(ItemSourceType.Currency, e.Source));
     }
 
     [Fact]
@@ -212,5 +214,104 @@ public partial class MoneyTests : GameTest
         var panel = ExchangeNpc(CurrencyConversionDirection.OrcToCommon, 100);
         Call(panel, "HandleConfirm", new object[] { null });
         Assert.Equal((19, 1000 - 998), Coins(m));
+    }
+
+    (GameObject, TMPro.TextMeshProUGUI) AlertPanel()
+    {
+        Make<DailyMoneyFlowTracker>();
+        var go = new GameObject("FinancialAlert", typeof(RectTransform));
+        go.SetActive(false);
+        var container = new GameObject("FinanceAlert_Container", typeof(RectTransform));
+        container.transform.SetParent(go.transform, false);
+        var summary = Make<TMPro.TextMeshProUGUI>("FinancialSummary_Text", container.transform);
+        go.AddComponent<FinancialAlertController>();
+        go.SetActive(true);
+        return (container, summary);
+    }
+
+    [Fact]
+    public void J18_DailySummary_ShowsTheDaysInOutAndNet()
+    {
+        Wallet(500);
+        var (popup, summary) = AlertPanel();
+        Night(1, TimeOfDay.Dawn);
+        MoneyHandler.AddMoneyToPlayer(100, ItemSourceType.Enemy);
+        MoneyHandler.LessMoneyToPlayer(30, ItemSourceType.Store);
+        Night(1);
+        Assert.True(Until(() => popup.activeSelf, 120));
+        Assert.Equal("Entradas: +$100\nSalidas: -$30\nResultado neto: +$70", summary.text);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void J18_DailySummary_HeldBackNearEnemiesOrDuringActivities(bool enemy)
+    {
+        Wallet(500);
+        var (popup, _) = AlertPanel();
+        var blocker = new GameObject("Orc") { layer = 13 };
+        if (enemy)
+        {
+            blocker.transform.position = new Vector3(2, 0, 0);
+            blocker.AddComponent<BoxCollider2D>().isTrigger = true;
+            blocker.AddComponent<Health>();
+        }
+        else FinancialPopupSuppressionRegistry.RegisterActivity(blocker);
+        Night(1, TimeOfDay.Dawn);
+        MoneyHandler.AddMoneyToPlayer(100, ItemSourceType.Enemy);
+        Night(1);
+        Assert.False(Until(() => popup.activeSelf, 120));
+
+        FinancialPopupSuppressionRegistry.UnregisterActivity(blocker);
+        Object.Destroy(blocker);
+        Assert.True(Until(() => popup.activeSelf, 400));
+    }
+
+    LotteryManager Lottery(int cash)
+    {
+        Wallet(cash);
+        return MakeWith<LotteryManager>("Lottery", ("config", Asset<LotteryConfigSO>(("maxNumber", 5))), ("minSecondsBetweenNights", 0f));
+    }
+
+    [Fact]
+    public void J19_Lottery_FifthNightDrawPaysTheTaxedJackpotOnce()
+    {
+        var lottery = Lottery(1000);
+        var alerts = new Heard<InvestmentMessageEvent>();
+        var panel = Make<LotteryPanelController>("LotteryPanel");
+        Set(Npc<LotteryClerkInteractable>("Clerk", new Vector3(10, 0, 0)), "pickerSource", panel);
+        WalkUpAndTapX(new Vector3(10, 0, 0));
+        Assert.True(panel.IsOpen);
+        Get<System.Action<int[]>>(panel, "_onConfirm")(new[] { 5, 4, 3, 2, 1 });
+        Assert.False(lottery.TryBuyTicket(new[] { 1, 2, 3, 4, 5 }));
+        Assert.Equal(750, MoneyHandler.instance.CoinsQuantity);
+        for (int night = 1; night <= 4; night++) Night(night);
+        Assert.Null(lottery.LastDrawResult);
+
+        Night(5);
+        var result = lottery.LastDrawResult;
+        Assert.True(result.IsJackpot);
+        Assert.Equal(50000, result.GrossPrizeAmount);
+        Assert.InRange(result.PrizeAmount, 30000, 35000);
+        lottery.ClaimPrize(result);
+        lottery.ClaimPrize(result);
+        Assert.Equal(750 + result.PrizeAmount, MoneyHandler.instance.CoinsQuantity);
+        Assert.DoesNotContain(alerts.All, a => a.Message.Contains("no salieron"));
+        Assert.True(lottery.CanBuyTicket);
+    }
+
+    [Fact]
+    public void J19_Lottery_RefusesBadPicksAndEmptyLoadDropsUnclaimedPrize()
+    {
+        var lottery = Lottery(300);
+        Assert.False(lottery.TryBuyTicket(new[] { 1, 2, 3, 4, 6 }, out var error, out _));
+        Assert.Contains("entre 1 y 5", error);
+        Assert.False(lottery.TryBuyTicket(new[] { 1, 1, 2, 3, 4 }));
+        Assert.True(lottery.TryBuyTicket(new[] { 1, 2, 3, 4, 5 }));
+        for (int night = 1; night <= 5; night++) Night(night);
+
+        lottery.OnLoad("");
+        lottery.ClaimPrize(lottery.LastDrawResult);
+        Assert.Equal(50, MoneyHandler.instance.CoinsQuantity);
     }
 }

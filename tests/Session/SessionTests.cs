@@ -11,10 +11,16 @@ public class SessionTests : GameTest
 {
     const string Email = "ana@test.io", Pass = "secret1";
     readonly Backend.BackendServer server = new Backend.BackendServer();
-    readonly EnviromentSO env = Asset<EnviromentSO>(("CurrentEnviroment", EnvironmentType.Local));
+    readonly EnviromentSO env;
+    readonly CharacterGenderSelectedSO genderSO;
+    readonly GenderNameSO male, female;
 
     public SessionTests()
     {
+        env = Asset<EnviromentSO>(("CurrentEnviroment", EnvironmentType.Local));
+        genderSO = Asset<CharacterGenderSelectedSO>();
+        male = Asset<GenderNameSO>(("genderName", "Masculino"));
+        female = Asset<GenderNameSO>(("genderName", "Femenino"));
         server.AddAccount(Email, Pass);
         server.Start();
         env.SetUrls();
@@ -25,7 +31,47 @@ public class SessionTests : GameTest
         SceneManager.RegisterSceneBuilder("Login", () => { });
     }
 
-    public override void Dispose() { server.Stop(); base.Dispose(); }
+    public override void Dispose()
+    {
+        server.Stop();
+        base.Dispose();
+        ManagerLogin.OnLoginSuccess = null;
+        GameDataSaveLoaderController.OnLoadGame = null;
+    }
+
+    static void SetUser(string email)
+    {
+        typeof(ManagerLogin).GetProperty("UserEmail").SetValue(null, email);
+        PlayerPrefs.SetString("UserEmail", email);
+    }
+
+    static System.Text.Json.Nodes.JsonNode Http(string path, string body, string token = null)
+    {
+        using var http = new System.Net.Http.HttpClient();
+        var msg = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "http://127.0.0.1:3000/" + path) { Content = new System.Net.Http.StringContent(body) };
+        if (token != null) msg.Headers.Add("Authorization", "Bearer " + token);
+        return System.Text.Json.Nodes.JsonNode.Parse(http.Send(msg).Content.ReadAsStringAsync().Result);
+    }
+
+    static (string id, string refresh) Tokens()
+    {
+        var r = Http("v1/accounts:signInWithPassword?key=k", "{\"email\":\"" + Email + "\",\"password\":\"" + Pass + "\"}");
+        return ((string)r["idToken"], (string)r["refreshToken"]);
+    }
+
+    static string SaveJson(string id, string scene, string date, int gender = 3) =>
+        "{\"save_id\":\"" + id + "\",\"scene\":\"" + scene + "\",\"game_save\":{\"keys\":[\"k\"],\"jsonValues\":[\"" + id + "\"],\"dateTime\":\"" + date + "\",\"genderId\":" + gender + "}}";
+
+    GameDataSaveLoaderController Loader()
+    {
+        var l = ApiManager.Instance.gameObject.AddComponent<GameDataSaveLoaderController>();
+        Set(l, "enviroment", env);
+        Set(l, "genderSettings", genderSO);
+        Set(l, "genderUISettings", Asset<SelectGenderUISettingsSO>(("genderData", new[] { new SelectGenderData { genderIndex = 0, genderName = male }, new SelectGenderData { genderIndex = 1, genderName = female } })));
+        Set(l, "maleReference", male);
+        Set(l, "femaleReference", female);
+        return l;
+    }
 
     ApiManager Api(params (string, object)[] extra) => MakeWith<ApiManager>("Api", extra.Prepend(("enviroment", (object)env)).ToArray());
 
@@ -58,7 +104,7 @@ public class SessionTests : GameTest
         Api();
         var form = new GameObject("Form", typeof(RectTransform)).transform;
         var login = Asset<LoginDataSO>();
-        var gender = MakeWith<SelectionGenderUIController>("Gender", ("genderSettings", Asset<CharacterGenderSelectedSO>()), ("loginData", login));
+        var gender = MakeWith<SelectionGenderUIController>("Gender", ("genderSettings", genderSO), ("loginData", login));
         InputFieldActivatorHandler Act(string n) => MakeWith<InputFieldActivatorHandler>(n, ("inputFieldParent", form));
         return MakeWith<ManagerLogin>("ManagerLogin", ("environment", env), ("loginDataSO", login), ("genderController", gender),
             ("inputFieldActivatorHandler", Act("A")), ("inputEmailRecoverActivatorHandler", Act("B")), ("inputDeleteActivatorHandler", Act("C")),
@@ -157,12 +203,10 @@ public class SessionTests : GameTest
     // Signs in at the server stand-in as ManagerLogin does and hands the tokens to ApiManager.
     ApiManager SignedInApi(params (string, object)[] extra)
     {
-        PlayerPrefs.SetString("UserEmail", Email);
+        SetUser(Email);
         var api = Api(extra);
-        using var http = new System.Net.Http.HttpClient();
-        var body = new System.Net.Http.StringContent("{\"email\":\"" + Email + "\",\"password\":\"" + Pass + "\"}");
-        var reply = System.Text.Json.Nodes.JsonNode.Parse(http.PostAsync("http://127.0.0.1:3000/v1/accounts:signInWithPassword?key=k", body).Result.Content.ReadAsStringAsync().Result);
-        api.SaveBearerToken((string)reply["idToken"], (string)reply["refreshToken"]);
+        var (id, refresh) = Tokens();
+        api.SaveBearerToken(id, refresh);
         return api;
     }
 
@@ -231,5 +275,250 @@ public class SessionTests : GameTest
         if (serverDown) server.Start();
         api.PostRequest("time", "{\"type\":\"Breaks\"}", null);
         Assert.True(Until(() => server.Posts("time").Count == 1));
+    }
+
+    [Fact]
+    public void J03_Gender_FemaleChoiceIsStoredForTheUserAndShownAtLevelStart()
+    {
+        PickGender(female);
+
+        Assert.True(genderSO.genderSelected);
+        Assert.Equal(1, PlayerPrefs.GetInt("SaveGenderSelection_" + Email, -1));
+        Assert.Equal(1, PlayerPrefs.GetInt("LastGender_" + Email, -1));
+        Assert.Equal(1, JsonUtility.FromJson<LoadGameData>(PlayerPrefs.GetString("GameData" + Email)).game_save.genderId);
+        Assert.True(SelectionGenderUIController.HasExplicitGenderSelection);
+
+        genderSO.genderSelection = 0;
+        var player = new GameObject("Koala");
+        player.SetActive(false);
+        var models = new[] { new GameObject("Male"), new GameObject("Female") };
+        foreach (var model in models) model.transform.SetParent(player.transform, false);
+        var character = player.AddComponent<MoreMountains.TopDownEngine.Character>();
+        character.CharacterType = MoreMountains.TopDownEngine.Character.CharacterTypes.Player;
+        player.AddComponent<MoreMountains.TopDownEngine.Health>();
+        player.AddComponent<MoreMountains.TopDownEngine.CharacterHandleWeapon>();
+        var swap = player.AddComponent<CharacterGenderSelection>();
+        Set(swap, "settings", genderSO);
+        swap.CharacterModels = models;
+        player.SetActive(true);
+        Frames(2);
+        Assert.False(models[0].activeSelf);
+        Assert.True(models[1].activeSelf);
+        Assert.Same(models[1], character.CharacterModel);
+        Assert.Equal(1, genderSO.genderSelection);
+    }
+
+    [Fact]
+    public void J03_Gender_LocalChoiceSurvivesANewerCloudSaveWithAnotherGender()
+    {
+        PickGender(female);
+        var api = SignedInApi();
+        Http("save", SaveJson("cloud", "GarsaTo_Dev_Level2", "2030-01-01T00:00:00", 0), api.bearerToken);
+        Loader().GetDataFromDataBase();
+        Assert.True(Until(() => GameDataSaveLoaderController.IsGameLoaded));
+        Assert.Equal("cloud", GameDataSaveLoaderController.SaveId);
+        Assert.Equal(1, genderSO.genderSelection);
+        Assert.Equal(1, JsonUtility.FromJson<LoadGameData>(PlayerPrefs.GetString("GameData" + Email)).game_save.genderId);
+    }
+
+    void PickGender(GenderNameSO choice)
+    {
+        SetUser(Email);
+        MakeWith<SelectionGenderUIController>("GenderSelection", ("genderSettings", genderSO), ("loginData", Asset<LoginDataSO>(("userEmail", Email))),
+            ("genderUISettings", Asset<SelectGenderUISettingsSO>(("genderData", new[] { new SelectGenderData { genderIndex = 0, genderName = male }, new SelectGenderData { genderIndex = 1, genderName = female } }))),
+            ("maleReference", male), ("femaleReference", female), ("_audioSource", Make<AudioSource>()));
+        UIEvent.Trigger(choice == female ? UIEventTypes.SelectFemale : UIEventTypes.SelectMale, null);
+    }
+
+    [Fact]
+    public void J04_LoadAfterLogin_TakesTheCloudSaveIntoPrefsAndRaisesOnLoadGame()
+    {
+        var m = LoginScreen();
+        Loader();
+        Http("save", SaveJson("cloud-1", "GarsaTo_Dev_Level2", "2024-05-01T10:00:00", 1), Tokens().id);
+        bool loaded = false;
+        GameDataSaveLoaderController.OnLoadGame += () => loaded = true;
+        Assert.True(SignIn(m, Email, Pass));
+        Assert.True(Until(() => loaded));
+        Assert.Equal("cloud-1", GameDataSaveLoaderController.SaveId);
+        Assert.Equal("cloud-1", PlayerPrefs.GetString("saveId"));
+        Assert.Equal("GarsaTo_Dev_Level2", JsonUtility.FromJson<LoadGameData>(PlayerPrefs.GetString("GameData" + Email)).scene);
+        Assert.Equal("cloud-1", MMSaveLoadManagerMethodJson.GetGameSaveEntry("k"));
+        Assert.Equal(1, genderSO.genderSelection);
+        Assert.Equal(1, PlayerPrefs.GetInt("LastGender_" + Email, -1));
+    }
+
+    [Theory]
+    [InlineData("GarsaTo_Dev_MainMenu", "2024-05-03", "GarsaTo_Dev_Level1", "2024-05-01", "cloud")]
+    [InlineData("GarsaTo_Dev_Level1", "2024-05-01", "Login", "2024-05-03", "local")]
+    [InlineData("GarsaTo_Dev_Level1", "2024-05-03", "GarsaTo_Dev_Level2", "2024-05-01", "local")]
+    [InlineData("GarsaTo_Dev_Level1", "2024-05-02", "GarsaTo_Dev_Level2", "2024-05-02", "cloud")]
+    [InlineData("GarsaTo_Dev_Level1", "2024-05-01", "GarsaTo_Dev_Level2", "", "local")]
+    [InlineData("GarsaTo_Dev_Level1", "", null, null, "local")]
+    public void J04_LoadAfterLogin_ChoosesBetweenLocalAndCloudSave(string localScene, string localDate, string cloudScene, string cloudDate, string winner)
+    {
+        var api = SignedInApi();
+        PlayerPrefs.SetString("GameData" + Email, SaveJson("local", localScene, localDate));
+        if (cloudScene != null) Http("save", SaveJson("cloud", cloudScene, cloudDate), api.bearerToken);
+        Loader().GetDataFromDataBase();
+        Assert.True(Until(() => GameDataSaveLoaderController.IsGameLoaded));
+        Assert.Equal(winner, GameDataSaveLoaderController.SaveId);
+        Assert.Equal(winner, MMSaveLoadManagerMethodJson.GetGameSaveEntry("k"));
+    }
+
+    static void Level(string name, Action build)
+    {
+        SceneManager.RegisterSceneBuilder(name, build);
+        SceneManager.LoadScene(name);
+    }
+
+    // A level with the persistence manager, one saved gate and the bed that owns the save requests.
+    void SavingLevel()
+    {
+        SignedInApi();
+        Loader();
+        MainMenuController.SetSaveId("save-6");
+        Level("GarsaTo_Dev_Level1", () =>
+        {
+            Make<MMPersistanceManagerExtended>("MMPersistenceManager");
+            MakeWith<ElementActiveStateSaver>("Gate", ("elementsToSaveState", new[] { new GameObject("GateLeaf").transform }));
+            Make<BedController>("Bed");
+        });
+    }
+
+    static int CloudPosts(Backend.BackendServer s) => s.Requests.Count(r => r.Method == "POST" && r.Path == "/save");
+
+    [Fact]
+    public void J06_Save_ImmediateSaveWritesTheLocalBlobAndPostsItToTheCloud()
+    {
+        SavingLevel();
+        bool? done = null;
+        Assert.True(BedController.TryRequestImmediateSave(ok => done = ok));
+        Assert.True(Until(() => done != null));
+        Assert.True(done);
+        string local = PlayerPrefs.GetString("GameData" + Email);
+        Assert.Contains("GarsaTo_Dev_Level1-Gate", local);
+        var cloud = System.Text.Json.Nodes.JsonNode.Parse(server.SaveOf(Email));
+        Assert.Equal("save-6", (string)cloud["save_id"]);
+        Assert.Equal("GarsaTo_Dev_Level1", (string)cloud["scene"]);
+        Assert.Contains("GarsaTo_Dev_Level1-Gate", cloud["game_save"].ToJsonString());
+        Assert.False(GameDataSaveLoaderController.IsSaving);
+    }
+
+    [Fact]
+    public void J06_Save_OneSaveInFlightQueuesLaterRequestsIntoOneFollowUp()
+    {
+        SavingLevel();
+        bool? first = null, second = null;
+        int postsAtFirst = -1;
+        BedController.TryRequestImmediateSave(ok => { first = ok; postsAtFirst = CloudPosts(server); });
+        BedController.SetAutoSave();
+        BedController.TryRequestImmediateSave(ok => second = ok);
+        BedController.SetAutoSave();
+        Assert.True(Until(() => second != null));
+        Frames(120);
+        Assert.True(first == true && second == true);
+        Assert.Equal(1, postsAtFirst);
+        Assert.Equal(2, CloudPosts(server));
+    }
+
+    [Fact]
+    public void J06_Save_CloudFailureKeepsTheLocalSaveAndReleasesTheLock()
+    {
+        SavingLevel();
+        server.Stop();
+        bool? done = null;
+        BedController.TryRequestImmediateSave(ok => done = ok);
+        Assert.True(Until(() => done != null));
+        Assert.False(done);
+        Assert.False(GameDataSaveLoaderController.IsSaving);
+        Assert.Contains("GarsaTo_Dev_Level1-Gate", PlayerPrefs.GetString("GameData" + Email));
+
+        server.Start();
+        done = null;
+        BedController.TryRequestImmediateSave(ok => done = ok);
+        Assert.True(Until(() => done != null));
+        Assert.True(done);
+        Assert.Contains("GarsaTo_Dev_Level1-Gate", server.SaveOf(Email));
+    }
+
+    [Fact]
+    public void J07_SceneState_SavedObjectsComeBackInTheNextSession()
+    {
+        SetUser(Email);
+        MainMenuController.SetSaveId("save-7");
+        GameObject gate = null, crate = null, koala = null, coin = null;
+        SaveDataManager saves = null;
+        void Build()
+        {
+            Make<MMPersistanceManagerExtended>("MMPersistenceManager");
+            saves = MakeWith<SaveDataManager>("SaveData", ("saveGameEventReference", Asset<SaveDataEventsSO>(("eventName", "Save"))),
+                ("loadGameEventReference", Asset<SaveDataEventsSO>(("eventName", "Load"))));
+            gate = new GameObject("GateB");
+            MakeWith<ElementActiveStateSaver>("Gates", ("elementsToSaveState", new[] { new GameObject("GateA").transform, gate.transform }));
+            crate = new GameObject("Crate");
+            MakeWith<ElementPositionSaver>("Crates", ("elementsToSaveState", new[] { crate.transform }));
+            koala = Make<PlayerPositionSaver>("Koala").gameObject;
+            var loot = Make<PickableItemsStateSaver>("Loot");
+            coin = Make<MoreMountains.TopDownEngine.PickableItem>("Coin1", loot.transform).gameObject;
+            Make<MoreMountains.TopDownEngine.PickableItem>("Coin2", loot.transform);
+        }
+        Level("GarsaTo_Dev_Level1", Build);
+        gate.SetActive(false);
+        crate.transform.position = new Vector3(3, 4, 0);
+        koala.transform.position = new Vector3(5, 6, 0);
+        coin.GetComponent<MoreMountains.TopDownEngine.PickableItem>().SetPicked();
+        saves.SaveGame();
+
+        UnityEngine.Object.Destroy(MMPersistenceManager.Instance.gameObject);
+        MMSaveLoadManagerMethodJson.InvalidateCache();
+        Frames();
+        Level("GarsaTo_Dev_Level1", Build);
+        Assert.True(gate.activeSelf);
+        saves.LoadGame();
+        Frames(2);
+        Assert.False(gate.activeSelf);
+        Assert.Equal(new Vector3(3, 4, 0), crate.transform.position);
+        Assert.Equal(new Vector3(5, 6, 0), koala.transform.position);
+        Assert.True(coin.GetComponent<MoreMountains.TopDownEngine.PickableItem>().IsPicked);
+        Assert.False(coin.activeSelf);
+        Assert.True(coin.transform.parent.Find("Coin2").gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void J07_SceneState_OpenDoorStaysOpenAndADoorSaverWithoutElementsDoesNotAbortTheLoad()
+    {
+        SetUser(Email);
+        MainMenuController.SetSaveId("save-7");
+        GameObject leaf = null, lamp = null;
+        DungeonDoor door = null, other = null;
+        SaveDataManager saves = null;
+        DungeonDoor Door(string name) { var go = new GameObject(name); go.AddComponent<BoxCollider2D>(); return go.AddComponent<DungeonDoor>(); }
+        void Build()
+        {
+            Make<MMPersistanceManagerExtended>("MMPersistenceManager");
+            saves = MakeWith<SaveDataManager>("SaveData", ("saveGameEventReference", Asset<SaveDataEventsSO>(("eventName", "Save"))),
+                ("loadGameEventReference", Asset<SaveDataEventsSO>(("eventName", "Load"))));
+            door = Door("Door");
+            other = Door("CollapsedDoor");
+            leaf = new GameObject("Leaf");
+            lamp = new GameObject("Lamp");
+            MakeWith<DoorElementActiveStateSaver>("DoorSaver", ("elementsToSaveState", new[] { leaf.transform }), ("dungeonDoor", door));
+            MakeWith<DoorElementActiveStateSaver>("CollapsedDoorSaver", ("elementsToSaveState", new Transform[0]), ("dungeonDoor", other));
+            MakeWith<ElementActiveStateSaver>("Lamps", ("elementsToSaveState", new[] { lamp.transform }));
+        }
+        Level("GarsaTo_Dev_Level1", Build);
+        door.ToggleDoor();
+        leaf.SetActive(false);
+        lamp.SetActive(false);
+        saves.SaveGame();
+
+        Level("GarsaTo_Dev_Level1", Build);
+        Frames();
+        saves.LoadGame();
+        Assert.False(leaf.activeSelf);
+        Assert.False(door.GetComponent<BoxCollider2D>().enabled);
+        Assert.True(other.GetComponent<BoxCollider2D>().enabled);
+        Assert.False(lamp.activeSelf);
     }
 }

@@ -1,16 +1,20 @@
 using System.Collections.Generic;
+using System.Linq;
 using GallaTix.GarsaTo.Gameplay;
+using GallaTix.GarsaTo.Handlers;
 using GallaTix.GarsaTo.Gameplay.SpecialWeapons;
 using MoreMountains.InventoryEngine;
+using MoreMountains.Tools;
 using MoreMountains.TopDownEngine;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 public class CombatTests : GameTest
 {
-    static CharacterBattle Player(out Character character, params (string, object)[] fields) => Player(out character, null, fields);
+    internal static CharacterBattle Player(out Character character, params (string, object)[] fields) => Player(out character, null, fields);
 
-    static CharacterBattle Player(out Character character, System.Action<GameObject> extra, params (string, object)[] fields)
+    internal static CharacterBattle Player(out Character character, System.Action<GameObject> extra, params (string, object)[] fields)
     {
         if (InputManager.Instance == null) Make<InputManager>();
         var go = new GameObject("Player") { tag = "Player" };
@@ -40,7 +44,7 @@ public class CombatTests : GameTest
         return battle;
     }
 
-    static Health Enemy(Vector3 at, float hp = 100f)
+    internal static Health Enemy(Vector3 at, float hp = 100f)
     {
         var go = new GameObject("Slime") { layer = 13, tag = "Enemy" };
         go.transform.position = at;
@@ -103,7 +107,7 @@ public class CombatTests : GameTest
         Assert.Equal(15.5f, health.CurrentHealth, 3);
     }
 
-    static Inventory Bag(string name, params (string id, int qty)[] items)
+    internal static Inventory Bag(string name, params (string id, int qty)[] items)
     {
         var inv = new GameObject(name).AddComponent<Inventory>();
         inv.Content = new InventoryItem[12];
@@ -111,7 +115,7 @@ public class CombatTests : GameTest
         return inv;
     }
 
-    static InventoryItem Item(string id, int stack = 999) => Asset<InventoryItem>(("ItemID", id), ("ItemName", id), ("MaximumStack", stack));
+    internal static InventoryItem Item(string id, int stack = 999) => Asset<InventoryItem>(("ItemID", id), ("ItemName", id), ("MaximumStack", stack));
 
     [Fact]
     public void J62_SpecialWeapons_BubbleCastSpendsMpAndDamagesEnemy()
@@ -190,5 +194,235 @@ public class CombatTests : GameTest
         Assert.Equal(100f, enemy.GetComponent<Health>().CurrentHealth);
         Frames(2);
         Assert.True(player.transform.position.y < 0f);
+    }
+
+    [Fact]
+    public void J63_EnemyAI_GunnerShootsDetectedPlayerAndStopsWhenHeLeaves()
+    {
+        Player(out var player);
+        var bullet = new GameObject("Bullet");
+        bullet.SetActive(false);
+        bullet.AddComponent<CircleCollider2D>().radius = 0.1f;
+        var projectile = bullet.AddComponent<GunnerProjectile2D>();
+        var gunnerGo = new GameObject("Gunner") { layer = 13 };
+        gunnerGo.SetActive(false);
+        gunnerGo.transform.position = new Vector3(4f, 0f);
+        gunnerGo.AddComponent<Health>();
+        var gunner = gunnerGo.AddComponent<GunnerEnemy>();
+        Set(gunner, "projectilePrefab", projectile);
+        var zone = new GameObject("Zone");
+        zone.transform.SetParent(gunnerGo.transform, false);
+        var circle = zone.AddComponent<CircleCollider2D>();
+        circle.radius = 6f; circle.isTrigger = true;
+        zone.AddComponent<GunnerDetectionZone2D>();
+        gunnerGo.SetActive(true);
+        Assert.True(Until(() => player.CharacterHealth.CurrentHealth < 10f, 90));
+        player.transform.position = new Vector3(0f, 20f);
+        Frames(30);
+        float health = player.CharacterHealth.CurrentHealth;
+        player.transform.position = new Vector3(0f, 8f);
+        Frames(120);
+        Assert.Equal(health, player.CharacterHealth.CurrentHealth);
+    }
+
+    static AIState State(string name, MoreMountains.Tools.AIAction action, MoreMountains.Tools.AIDecision decision, string next)
+    {
+        var state = new AIState { StateName = name };
+        state.Actions.Add(action);
+        state.Transitions.Add(new AITransition { Decision = decision, TrueState = next });
+        return state;
+    }
+
+    [Fact]
+    public void J64_Bosses_OrcBossOverloadsBelowHalfHealthAndCountsAsEngagedUntilDead()
+    {
+        Player(out var player);
+        player.gameObject.layer = 9;
+        MakeWith<LevelManager>("LevelManager", ("SceneCharacters", new List<Character> { player }));
+        var boss = new GameObject("OrcBoss");
+        boss.SetActive(false);
+        boss.transform.position = new Vector3(2f, 0f);
+        var health = boss.AddComponent<Health>();
+        health.InitialHealth = health.MaximumHealth = 100f;
+        var brain = boss.AddComponent<AIBrain>();
+        var move = boss.AddComponent<CharacterMovement>();
+        var weapons = boss.AddComponent<CharacterHandleWeapon>();
+        var detect = boss.AddComponent<AIDecisionDetectTargetRadius2D>();
+        detect.Radius = 5f;
+        var prep = boss.AddComponent<AIDecisionTimeInState>();
+        var stun = boss.AddComponent<AIDecisionTimeInState>();
+        prep.AfterTimeMin = prep.AfterTimeMax = stun.AfterTimeMin = stun.AfterTimeMax = 0.2f;
+        var phase = boss.AddComponent<OrcBossCombatPhase>();
+        Set(phase, "movement", move); Set(phase, "weapons", weapons); Set(phase, "visualRoot", boss.transform);
+        Set(phase, "chargePreparation", prep); Set(phase, "stunDuration", stun);
+        brain.States = new List<AIState> { State("WaitingPlayer", phase, detect, "Restored"), State("Restored", phase, stun, "Stun"), State("Stun", phase, prep, "Restored") };
+        Assert.False(BossBattleActivity.IsAnyBossEngaged());
+        boss.SetActive(true);
+        Frames(3);
+        Assert.True(BossBattleActivity.IsAnyBossEngaged());
+        health.Damage(40f, null, 0f, 0f, Vector3.zero);
+        Frames(40);
+        Assert.False(phase.IsOverloaded);
+        health.Damage(20f, null, 0f, 0f, Vector3.zero);
+        Assert.True(Until(() => phase.IsOverloaded, 60));
+        Assert.Equal(4f, stun.AfterTimeMin);
+        Assert.Equal(1.1f, prep.AfterTimeMax);
+        health.Kill();
+        Assert.False(BossBattleActivity.IsAnyBossEngaged());
+    }
+
+    internal static GameObject Pickup(string name)
+    {
+        var go = new GameObject(name);
+        go.AddComponent<ItemPicker>().Item = Item(name);
+        return go;
+    }
+
+    static List<ItemPicker> Dropped(string name) => new List<ItemPicker>(Object.FindObjectsOfType<ItemPicker>()).FindAll(p => p.name.StartsWith(name + "(Clone)"));
+
+    static Health LootEnemy(EnemyLootProfileSO profile, GoldenEnemyRewardProfileSO golden = null)
+    {
+        var go = new GameObject("Enemy");
+        go.SetActive(false);
+        var h = go.AddComponent<Health>();
+        h.InitialHealth = h.MaximumHealth = 100f;
+        h.DestroyOnDeath = false;
+        Set(go.AddComponent<EnemyDeathLoot>(), "lootProfile", profile);
+        if (golden != null) Set(go.AddComponent<GoldenEnemyModifier>(), "rewardProfile", golden);
+        go.SetActive(true);
+        Frames();
+        return h;
+    }
+
+    [Fact]
+    public void J65_Loot_BossProfileDropsRewardAndCoinBundleOnceOnDeath()
+    {
+        var profile = Asset<EnemyLootProfileSO>(("dropMode", EnemyLootProfileMode.GuaranteedItemAndCoinBundle),
+            ("bossRewardItems", new[] { new EnemyLootItemEntry { prefab = Pickup("Trophy"), weight = 1 } }),
+            ("coinPickupPrefab", Pickup("Coin")), ("coinBundleMin", 3), ("coinBundleMax", 3), ("coinBundleCoinValue", 2));
+        var enemy = LootEnemy(profile);
+        enemy.Damage(150f, null, 0f, 0f, Vector3.zero);
+        enemy.OnDead.Invoke();
+        Frames();
+        Assert.Single(Dropped("Trophy"));
+        var coins = Dropped("Coin");
+        Assert.Equal(3, coins.Count);
+        Assert.All(coins, c => Assert.Equal(2, c.Quantity));
+    }
+
+    [Fact]
+    public void J65_Loot_GoldenEnemyHasDoubleHealthAndDropsCoinRingInsteadOfProfile()
+    {
+        var band = new GoldenEnemyRewardBand();
+        Set(band, "minimumCoins", 10); Set(band, "maximumCoins", 10); Set(band, "weight", 1);
+        Set(band, "minimumPickups", 4); Set(band, "maximumPickups", 4);
+        var golden = Asset<GoldenEnemyRewardProfileSO>(("goldenChance", 1f), ("coinPickupPrefab", Pickup("GoldCoin")), ("rewardBands", new[] { band }));
+        var profile = Asset<EnemyLootProfileSO>(("dropMode", EnemyLootProfileMode.GuaranteedItemAndCoinBundle), ("coinPickupPrefab", Pickup("Coin")));
+        var enemy = LootEnemy(profile, golden);
+        Assert.Equal(200f, enemy.CurrentHealth);
+        enemy.Kill();
+        Frames();
+        Assert.Empty(Dropped("Coin"));
+        var ring = Dropped("GoldCoin");
+        Assert.Equal(4, ring.Count);
+        Assert.Equal(10, ring.ConvertAll(c => c.Quantity).Sum());
+    }
+
+    static GameObject Hazard<T>(Vector3 at) where T : Component
+    {
+        var go = new GameObject("Hazard");
+        go.transform.position = at;
+        var box = go.AddComponent<BoxCollider2D>();
+        box.isTrigger = true;
+        box.size = new Vector2(20f, 20f);
+        go.AddComponent<T>();
+        return go;
+    }
+
+    [Fact]
+    public void J66_Hazards_ContactDamageTwoPerSecondPushesPlayerAway()
+    {
+        Player(out var player, go => go.AddComponent<TopDownController>());
+        Hazard<ContactDamage>(new Vector3(1f, 0f));
+        Frames(75);
+        Assert.Equal(6f, player.CharacterHealth.CurrentHealth);
+        Assert.True(player.transform.position.x < -1f);
+        Assert.Equal(0f, player.transform.position.y, 3);
+    }
+
+    internal static MoneyHandler Wallet(Character player, int coins = 0, int orc = 0)
+    {
+        if (!LevelManager.HasInstance) MakeWith<LevelManager>("LevelManager", ("SceneCharacters", new List<Character> { player }));
+        InventoryItem Coin(string id, string bag, int qty)
+        {
+            var item = Asset<InventoryItem>(("ItemID", id), ("TargetInventoryName", bag), ("MaximumStack", 99999999));
+            var inv = new GameObject(bag).AddComponent<WalletInventory>();
+            inv.Content = new InventoryItem[1];
+            if (qty > 0) inv.AddItem(item, qty);
+            return item;
+        }
+        return MakeWith<MoneyHandler>("MoneyHandler", ("coinReference", Coin("Coin", "KoalaMoneyInventory", coins)), ("orcCoinReference", Coin("OrcCoin", "KoalaOrcMoneyInventory", orc)));
+    }
+
+    static AIBrain Grunt(string name, params string[] states)
+    {
+        var go = new GameObject(name) { tag = "Enemy" };
+        go.SetActive(false);
+        go.AddComponent<Character>();
+        go.AddComponent<Health>();
+        var brain = go.AddComponent<AIBrain>();
+        foreach (var state in states) brain.States.Add(new AIState { StateName = state });
+        go.SetActive(true);
+        return brain;
+    }
+
+    [Fact]
+    public void J67_CalmEnemies_PanelsPauseNonBossEnemiesUntilLastPanelCloses()
+    {
+        Make<EnemiesManager>();
+        var grunt = Grunt("Slime");
+        var boss = Grunt("OrcBoss");
+        MMGameEvent.Trigger("MinimapOpened");
+        MMGameEvent.Trigger("NPCDecisionPanelOpened");
+        Frames();
+        Assert.False(grunt.gameObject.activeSelf);
+        Assert.True(boss.gameObject.activeSelf);
+        MMGameEvent.Trigger("MinimapClosed");
+        Assert.False(grunt.gameObject.activeSelf);
+        MMGameEvent.Trigger("NPCDecisionPanelClosed");
+        Assert.True(grunt.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void J67_CalmEnemies_EnemyInCombatStateHoldsFinancialPopupsUntilItDies()
+    {
+        AIBrain brain = null;
+        SceneManager.RegisterSceneBuilder("GarsaTo_Dev_Level2", () => brain = Grunt("Wolf", "Idle", "Moving"));
+        SceneManager.LoadScene("GarsaTo_Dev_Level2");
+        Frames(2);
+        Assert.Equal(0, FinancialPopupSuppressionRegistry.EngagedEnemyCount);
+        brain.TransitionToState("Moving");
+        Assert.True(FinancialPopupSuppressionRegistry.ShouldSuppressPopup);
+        brain.GetComponent<Health>().Kill();
+        Assert.Equal(0, FinancialPopupSuppressionRegistry.EngagedEnemyCount);
+    }
+
+    [Fact]
+    public void J68_DebugGodMode_F10GrantsCoinsItemsHealthAndInvulnerability()
+    {
+        Player(out var player);
+        var money = Wallet(player, 50, 3);
+        var keys = Bag("KoalaKeyInventory");
+        var god = MakeWith<DebugGodModeController>("God", ("keyItems", new[] { Asset<InventoryItem>(("ItemID", "Permit"), ("TargetInventoryName", "KoalaKeyInventory")) }));
+        player.CharacterHealth.SetHealth(3f);
+        Tap(KeyCode.F10);
+        Assert.Equal(999999, money.CoinsQuantity);
+        Assert.Equal(999999, money.OrcCoinsQuantity);
+        Assert.Equal(1, keys.GetQuantity("Permit"));
+        Assert.Equal(10f, player.CharacterHealth.CurrentHealth);
+        player.CharacterHealth.Damage(4f, null, 0f, 0f, Vector3.zero);
+        Assert.Equal(10f, player.CharacterHealth.CurrentHealth);
+        Tap(KeyCode.F10);
+        Assert.False(DebugGodModeController.IsGodModeActive);
     }
 }

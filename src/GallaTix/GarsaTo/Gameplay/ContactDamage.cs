@@ -92,9 +92,9 @@ namespace GallaTix.GarsaTo.Gameplay
                 }
                 else
                 {
-                    // The force vector gives both direction and strength: (10,10,0) pushes
-                    // diagonally with strength of about 14.1, whatever side the enemy is on.
-                    topDownController.Impact(knockbackForce.normalized, knockbackForce.magnitude);
+                    // Pushes away from this hazard; the force vector's length gives the strength
+                    // ((10,10,0) is about 14.1).
+                    topDownController.Impact(knockbackDirection, knockbackForce.magnitude);
                 }
             }
 

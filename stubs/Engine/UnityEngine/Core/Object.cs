@@ -153,6 +153,25 @@ namespace UnityEngine
             return fieldCache[type] = list.ToArray();
         }
 
+        // As Unity's serializer does, a serialized list, array or [Serializable] class field is never null.
+        internal static void FillSerializedDefaults(object target, int depth)
+        {
+            if (depth > 7 || EngineType(target.GetType())) return;
+            foreach (var f in UnityFields(target.GetType()))
+            {
+                if (f.GetValue(target) != null) continue;
+                var t = f.FieldType;
+                if (t.IsArray) f.SetValue(target, Array.CreateInstance(t.GetElementType(), 0));
+                else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(target, Activator.CreateInstance(t));
+                else if (t.IsClass && t != typeof(string) && !typeof(Object).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null)
+                {
+                    var value = Activator.CreateInstance(t);
+                    FillSerializedDefaults(value, depth + 1);
+                    f.SetValue(target, value);
+                }
+            }
+        }
+
         internal static IEnumerable<FieldInfo> UnityFields(Type type)
         {
             var chain = new List<Type>();
@@ -212,6 +231,7 @@ namespace UnityEngine
         internal static Component Create(Type type, GameObject owner)
         {
             var c = (Component)Activator.CreateInstance(type, true);
+            Copier.FillSerializedDefaults(c, 0);
             c.go = owner;
             owner.components.Add(c);
             if (!(c is Transform)) EngineRuntime.Added(c);
@@ -273,7 +293,7 @@ namespace UnityEngine
     {
         internal static readonly List<ScriptableObject> All = new List<ScriptableObject>();
         internal bool awoken;
-        internal static ScriptableObject Make(Type t) { var s = (ScriptableObject)Activator.CreateInstance(t, true); All.Add(s); return s; }
+        internal static ScriptableObject Make(Type t) { var s = (ScriptableObject)Activator.CreateInstance(t, true); Copier.FillSerializedDefaults(s, 0); All.Add(s); return s; }
         internal static void Wake(ScriptableObject s) { s.awoken = true; EngineRuntime.Call(s, "Awake"); EngineRuntime.Call(s, "OnEnable"); }
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         internal static ScriptableObject CreateInstance(Type type) { var s = Make(type); Wake(s); return s; }
