@@ -174,11 +174,11 @@ public class ApiManager : MonoBehaviour
     {
         if(isTesting) return;
 
-        SwitchQueueToCurrentUser();
-        
         this.bearerToken = token;
         this.refreshToken = refreshToken;
         _sessionExpiredNotified = false;
+        // Switched after the new tokens are set: the switch starts sending the user's queue at once.
+        SwitchQueueToCurrentUser();
         PlayerPrefs.SetString(TokenKey, token);
 #if !UNITY_IOS
         PlayerPrefs.SetString(RefreshTokenKey, refreshToken);

@@ -772,9 +772,8 @@ public class BlacksmithUpgradeStoreManager : MonoBehaviour, MMEventListener<UIEv
             return;
         }
 
-        // Coins are deducted through a CoinChange event with a negative amount rather than removed
-        // directly.
-        MMInventoryEvent.Trigger(MMInventoryEventType.CoinChange, null, _coinInventory.name, settings.coins, -amount, 0,
+        // Coins are deducted through a Pick event with a negative amount, as the wallet expects.
+        MMInventoryEvent.Trigger(MMInventoryEventType.Pick, null, _coinInventory.name, settings.coins, -amount, 0,
             _character.PlayerID, ItemSourceType.Shop);
     }
 

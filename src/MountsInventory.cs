@@ -18,7 +18,7 @@ public class MountsInventory : InventoryItem
     /// Negative means the rider's own walk speed has not been captured yet; it is read once on the
     /// first equip.
     /// </summary>
-    private float _initialSpeed = -1;
+    [SerializeField, HideInInspector] private float _initialSpeed = -1;
     
     #endregion
     

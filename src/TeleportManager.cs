@@ -531,9 +531,9 @@ public class TeleportManager : MMPersistentBase, MMEventListener<MMGameEvent>, M
         List<TeleportDataSave> saveList = saveData.saveTeleportData.GetList();
         foreach (var item in saveList)
         {
-            // A name missing from the settings returns the first entry, so its values are
-            // overwritten by the saved data.
+            // A name missing from the settings returns the first entry, so it is skipped.
             TeleportData teleportdata = settings.GetTeleportData(item.teleportName);
+            if (teleportdata.teleportName == null || teleportdata.teleportName.teleportName != item.teleportName) continue;
             teleportdata.teleportID = item.teleportID;
             teleportdata.isActived = item.isActived;
         }

@@ -78,6 +78,8 @@ public partial class MoneyTests : GameTest
         Set(controller, "settings", settings);
         go.SetActive(true);
         Frames(1);
+        // The default seed is the name's string hash (random per .NET process); 8159 keeps every market at its state for 12 nights.
+        foreach (var d in Storage.InvestDataMap.Values) d.SetRandomSeed(8159);
         return controller;
     }
 

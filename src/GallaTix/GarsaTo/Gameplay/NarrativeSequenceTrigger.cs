@@ -205,7 +205,7 @@ namespace GallaTix.GarsaTo.Gameplay
             // the popup registry is unregistered and the player is unfrozen with input restored.
             try
             {
-                player = LevelManager.Instance.Players[0];
+                player = LevelManager.Instance.Players.Count > 0 ? LevelManager.Instance.Players[0] : null;
                 if (player == null)
                 {
                     // Clearing _triggered lets the next collider entry try again when no player is

@@ -7,7 +7,7 @@ namespace MoreMountains.InventoryEngine
     {
         Pick, Select, Click, Move, UseRequest, ItemUsed, EquipRequest, ItemEquipped, UnEquipRequest, ItemUnEquipped,
         Drop, Destroy, Error, Redraw, ContentChanged, InventoryOpens, InventoryCloseRequest, InventoryCloses, InventoryLoaded,
-        CoinChange, ContentLoaded
+        ContentLoaded
     }
 
     public enum ItemSourceType

@@ -207,6 +207,8 @@ namespace MoreMountains.TopDownEngine
             if (_character != null && !string.IsNullOrEmpty(_character.PlayerID)) PlayerID = _character.PlayerID;
             if (!string.IsNullOrEmpty(MainInventoryName)) MainInventory = Inventory.FindInventory(MainInventoryName, PlayerID);
             if (!string.IsNullOrEmpty(WeaponInventoryName)) WeaponInventory = Inventory.FindInventory(WeaponInventoryName, PlayerID);
+            MainInventory?.SetOwner(gameObject);
+            WeaponInventory?.SetOwner(gameObject);
         }
     }
 

@@ -75,6 +75,7 @@ namespace MoreMountains.TopDownEngine
                 TopDownEngineEvent.Trigger(TopDownEngineEventTypes.SpawnComplete, player);
             }
             TopDownEngineEvent.Trigger(TopDownEngineEventTypes.LevelStart, null);
+            MMGameEvent.Trigger("Load");
         }
 
         public virtual void FreezeCharacters() { foreach (Character player in Players) if (player != null) player.Freeze(); }

@@ -29,9 +29,17 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static bool isMobilePlatform => false;
-        public static bool isFocused => true;
+        public static bool isFocused { get; internal set; } = true;
         public static int targetFrameRate { get; set; } = -1;
         public static string version { get; set; } = "1.0";
+        // The host or a test plays the player switching away from the game and back.
+        public static void SetFocus(bool focused)
+        {
+            isFocused = focused;
+            EngineRuntime.Broadcast("OnApplicationFocus", focused);
+            EngineRuntime.Broadcast("OnApplicationPause", !focused);
+        }
+
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
         {

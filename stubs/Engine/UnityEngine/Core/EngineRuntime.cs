@@ -36,6 +36,7 @@ namespace UnityEngine
             SceneManager.ResetScenes();
             Resources.Clear();
             Application.persistentDataPath = persistentDataPath;
+            Application.isFocused = true;
             Directory.CreateDirectory(persistentDataPath);
             PlayerPrefs.Load(Path.Combine(persistentDataPath, "PlayerPrefs.json"));
             OnReset?.Invoke();

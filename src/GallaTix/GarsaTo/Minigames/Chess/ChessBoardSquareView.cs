@@ -144,10 +144,10 @@ namespace GallaTix.GarsaTo.Minigames.Chess
             if (backgroundImage == null) return;
 
             // Index 0..63 reads as file = low three bits and rank = the rest; e.g. index 10 gives
-            // file 2, rank 1, an odd sum, so the square is dark.
+            // file 2, rank 1, an odd sum, so the square (c2) is light, and a1 (index 0) is dark.
             var file = squareIndex & 7;
             var rank = squareIndex >> 3;
-            backgroundImage.color = (file + rank) % 2 == 0 ? lightColor : darkColor;
+            backgroundImage.color = (file + rank) % 2 == 0 ? darkColor : lightColor;
         }
 
         private Image GetPieceImage(PieceType type)

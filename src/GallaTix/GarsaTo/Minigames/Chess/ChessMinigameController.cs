@@ -140,6 +140,7 @@ namespace GallaTix.GarsaTo.Minigames.Chess
         private IEnumerator AiMoveRoutine()
         {
             float startTime = Time.unscaledTime;
+            ChessMatch match = _match;
             // The AI searches a cloned board so the worker thread never reads the live board while
             // the match changes it.
             Board snapshot = _match.Board.Clone();
@@ -175,6 +176,11 @@ namespace GallaTix.GarsaTo.Minigames.Chess
             // 0.8 seconds; a search over 1.1 seconds adds no wait.
             if (elapsed < minThinkSeconds)
                 yield return new WaitForSecondsRealtime(minThinkSeconds - elapsed);
+
+            // A routine left from a match that was restarted meanwhile stops here, so it neither
+            // clears the new match's thinking flag nor plays its move in it.
+            if (_match != match)
+                yield break;
 
             // Cleared before applying the move, so listeners of MoveMade and GameEnded see the AI
             // as no longer thinking.

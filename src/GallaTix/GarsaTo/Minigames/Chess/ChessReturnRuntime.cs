@@ -198,6 +198,9 @@ namespace GallaTix.GarsaTo.Minigames.Chess
             }
             IEnumerator ApplyMoneyChangesWhenReady(ChessReturnContext context)
             {
+                // One frame first, so the level's Start has reloaded its saved inventories; a change
+                // applied before that reload would be overwritten by it.
+                yield return null;
                 float deadline = Time.realtimeSinceStartup + 5f;
                 while (Time.realtimeSinceStartup < deadline && MoneyHandler.instance == null)
                 {

@@ -1,0 +1,200 @@
+using System.Collections.Generic;
+using GallaTix.GarsaTo.Gameplay;
+using GallaTix.GarsaTo.Handlers;
+using GallaTix.GarsaTo.Performance;
+using MoreMountains.Tools;
+using MoreMountains.TopDownEngine;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class UITests : GameTest
+{
+    static Sprite Icon(string name) { var s = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero); s.name = name; return s; }
+
+    [Fact]
+    public void J78_HUD_ShowsClockDayIconAndFormattedCoins()
+    {
+        CombatTests.Player(out var player);
+        var hud = new GameObject("HUD");
+        hud.SetActive(false);
+        var controller = hud.AddComponent<HUDController>();
+        var view = TravelTests.Child(hud.transform, "View").AddComponent<HUDView>();
+        var time = TravelTests.Child(view.transform, "Time").AddComponent<TextMeshProUGUI>();
+        var coins = TravelTests.Child(view.transform, "Coins").AddComponent<TextMeshProUGUI>();
+        var orc = TravelTests.Child(view.transform, "Orc").AddComponent<TextMeshProUGUI>();
+        var icon = TravelTests.Child(view.transform, "Icon").AddComponent<Image>();
+        Sprite day = Icon("Sun"), night = Icon("Moon");
+        Set(view, "timeOfDayText", time); Set(view, "coinText", coins); Set(view, "orcCoinText", orc);
+        Set(view, "iconDayAndNight", icon); Set(view, "iconDay", day); Set(view, "iconNight", night);
+        hud.SetActive(true);
+        var money = CombatTests.Wallet(player, 5, 7);
+        MakeWith<TimeOfDayHandler>("Clock", ("startHour", 6.5f), ("gameMinutesPerSecond", 60f));
+        Frames();
+        Assert.Equal("06:31", time.text);
+        Assert.Same(night, icon.sprite);
+        Frames(30);
+        Assert.Same(day, icon.sprite);
+        MoneyHandler.AddMoneyToPlayer(12340);
+        money.AddOrcMoney(1000);
+        Assert.Equal("12,345", coins.text);
+        Assert.Equal("1,007", orc.text);
+    }
+
+    sealed class GameEvents : MMEventListener<MMGameEvent>
+    {
+        public readonly List<string> Names = new List<string>();
+        public GameEvents() => this.MMEventStartListening<MMGameEvent>();
+        public void OnMMEvent(MMGameEvent e) => Names.Add(e.EventName);
+    }
+
+    static NPCOfferDecisionPanel DecisionPanel(out TextMeshProUGUI alert)
+    {
+        var go = new GameObject("DecisionPanel");
+        go.SetActive(false);
+        var root = TravelTests.Child(go.transform, "PanelRoot");
+        root.AddComponent<CanvasGroup>();
+        var content = TravelTests.Child(root.transform, "Content");
+        var success = TravelTests.Child(root.transform, "SuccessAlert");
+        alert = TravelTests.Child(success.transform, "Message").AddComponent<TextMeshProUGUI>();
+        var panel = go.AddComponent<NPCOfferDecisionPanel>();
+        Set(panel, "panelRoot", root); Set(panel, "decisionContentRoot", content);
+        Set(panel, "confirmButton", TravelTests.Child(content.transform, "Confirm").AddComponent<BaseElementInteractable>());
+        Set(panel, "cancelButton", TravelTests.Child(content.transform, "Cancel").AddComponent<BaseElementInteractable>());
+        Set(panel, "successAlertPanel", success); Set(panel, "successAlertMessageText", alert);
+        go.SetActive(true);
+        return panel;
+    }
+
+    [Fact]
+    public void J79_DecisionDialog_KeyboardConfirmRunsCallbackShowsSuccessAndReleasesGameplay()
+    {
+        var panel = DecisionPanel(out var alert);
+        var events = new GameEvents();
+        int confirmed = 0, completed = 0, declined = 0;
+        NPCOfferDecisionPanel.Instance.Show("Comprar", "30", null, "Pala", () => { confirmed++; return true; }, () => declined++, "¡Comprado!", "Pala", 5f, () => completed++);
+        Assert.True(ModalGameplayUI.IsActive);
+        Assert.Contains("NPCDecisionPanelOpened", events.Names);
+        Frames(2);
+        Tap(KeyCode.X);
+        Assert.Equal(1, confirmed);
+        Assert.Equal("¡Comprado!", alert.text);
+        Assert.Equal(0, completed);
+        Frames(2);
+        Tap(KeyCode.X);
+        Assert.Equal(1, completed);
+        Assert.False(panel.IsOpen);
+        Assert.False(ModalGameplayUI.IsActive);
+        Assert.Equal("NPCDecisionPanelClosed", events.Names[events.Names.Count - 1]);
+        Assert.Equal(0, declined);
+    }
+
+    [Fact]
+    public void J79_DecisionDialog_ArrowToCancelDeclinesAndRefusedConfirmShowsFailure()
+    {
+        var panel = DecisionPanel(out var alert);
+        int confirmed = 0, declined = 0;
+        panel.Show("Comprar", "30", null, "Pala", () => { confirmed++; return false; }, () => declined++, "ok", "Pala", 5f, null, () => "No tienes monedas");
+        Frames(2);
+        Tap(KeyCode.X);
+        Assert.Equal("No tienes monedas", alert.text);
+        Assert.True(panel.IsOpen);
+        Frames(2);
+        Tap(KeyCode.X);
+        panel.Show("Comprar", "30", null, "Pala", () => { confirmed++; return true; }, () => declined++, "ok", "Pala", 5f, null);
+        Frames(2);
+        Tap(KeyCode.RightArrow);
+        Tap(KeyCode.X);
+        Assert.Equal(1, confirmed);
+        Assert.Equal(1, declined);
+        Assert.False(panel.IsOpen);
+    }
+
+    [Fact]
+    public void J80_Minimap_TabOpensMapAfterCooldownTabClosesIt()
+    {
+        Make<InputManager>();
+        var events = new GameEvents();
+        var go = new GameObject("Minimap");
+        go.SetActive(false);
+        var ui = TravelTests.Child(go.transform, "UI");
+        var view = ui.AddComponent<MinimapView>();
+        var mapPanel = TravelTests.Child(ui.transform, "Panel");
+        var kingdom = TravelTests.Child(ui.transform, "Kingdom").AddComponent<TextMeshProUGUI>();
+        Set(view, "minimapPanel", mapPanel); Set(view, "kingdomNameText", kingdom);
+        ui.AddComponent<MinimapInterestHandler>();
+        ui.AddComponent<MinimapUIController>();
+        TravelTests.Child(go.transform, "Missions").AddComponent<MinimapMissionUIView>();
+        var manager = go.AddComponent<MinimapManager>();
+        Set(manager, "settings", Asset<MinimapSettingsSO>());
+        Set(manager, "characterGenderSelected", Asset<CharacterGenderSelectedSO>());
+        Set(manager, "currentKingdom", KingdomName.WaterKingdom);
+        go.SetActive(true);
+        Frames();
+        Tap(KeyCode.Tab);
+        Assert.Equal(new[] { "MinimapOpened" }, events.Names.ToArray());
+        Assert.True(mapPanel.activeSelf);
+        Assert.False(string.IsNullOrEmpty(kingdom.text));
+        Tap(KeyCode.Tab);
+        Assert.Single(events.Names);
+        Frames(30);
+        Tap(KeyCode.Tab);
+        Assert.Equal("MinimapClosed", events.Names[1]);
+        Assert.False(mapPanel.activeSelf);
+    }
+
+    [Fact]
+    public void J81_Settings_AudioSliderSetsTrackVolumeAndVibrationToggleIsSaved()
+    {
+        var sound = Make<MMSoundManager>();
+        var menu = new GameObject("AudioMenu");
+        menu.SetActive(false);
+        var frame = TravelTests.Child(menu.transform, "SoundFrame").transform;
+        var sliderGo = TravelTests.Child(frame, "MusicSlider");
+        var slider = sliderGo.AddComponent<Slider>();
+        var percent = TravelTests.Child(sliderGo.transform, "Percent").AddComponent<TextMeshProUGUI>();
+        sliderGo.SetActive(false);
+        var handler = sliderGo.AddComponent<AudioSliderHandlerInteractable>();
+        Set(handler, "slider", slider); Set(handler, "audioPercentageText", percent);
+        Set(handler, "audioSliderTagText", TravelTests.Child(sliderGo.transform, "Tag").AddComponent<TextMeshProUGUI>());
+        Set(handler, "settings", Asset<AudioSliderSettingsSO>(("minValue", 0f), ("maxValue", 1f), ("track", new SoundTracksToString { trackName = "Música", track = MMSoundManager.MMSoundManagerTracks.Music })));
+        sliderGo.SetActive(true);
+        var toggle = TravelTests.Child(frame, "VibrationToggle").AddComponent<Toggle>();
+        var audio = menu.AddComponent<UIAudioController>();
+        Set(audio, "soundFrame", frame); Set(audio, "audioButtons", new[] { handler }); Set(audio, "soundButtons", new BaseElementInteractable[0]);
+        menu.SetActive(true);
+        UIEvent.Trigger(UIEventTypes.OpenAudio, null);
+        Assert.True(frame.gameObject.activeSelf);
+        slider.value = 0.4f;
+        Assert.Equal(0.4f, sound.GetTrackVolume(MMSoundManager.MMSoundManagerTracks.Music, false), 3);
+        Assert.Equal("40 %", percent.text);
+        toggle.isOn = !toggle.isOn;
+        Assert.Equal(toggle.isOn ? 1 : 0, PlayerPrefs.GetInt(MobileHaptics.PlayerPrefsKey, -1));
+        Assert.Equal(toggle.isOn, MobileHaptics.IsEnabled);
+        UIEvent.Trigger(UIEventTypes.CloseAudio, null);
+        slider.value = 0.9f;
+        Assert.Equal(0.4f, sound.GetTrackVolume(MMSoundManager.MMSoundManagerTracks.Music, false), 3);
+    }
+
+    [Fact]
+    public void J81_Settings_QualityDropdownAppliesPresetAndNextStartRestoresIt()
+    {
+        var set = Resources.Load<FuryQualityPresetSet>("Quality/FuryQualityPresetSet");
+        var manager = MakeWith<FuryQualitySettingsManager>("Quality", ("presetSet", set));
+        Assert.Equal("high", FuryQualitySettingsManager.CurrentPreset.PresetKey);
+        Assert.Equal(60, Application.targetFrameRate);
+        var dropdownGo = new GameObject("Dropdown");
+        dropdownGo.SetActive(false);
+        var dropdown = dropdownGo.AddComponent<TMP_Dropdown>();
+        Set(dropdownGo.AddComponent<FuryQualityDropdownBinder>(), "qualitySettingsManager", manager);
+        dropdownGo.SetActive(true);
+        Assert.Equal(3, dropdown.options.Count);
+        Assert.Equal(2, dropdown.value);
+        dropdown.value = 0;
+        Assert.Equal(30, Application.targetFrameRate);
+        Object.DestroyImmediate(manager.gameObject);
+        MakeWith<FuryQualitySettingsManager>("Quality", ("presetSet", Resources.Load<FuryQualityPresetSet>("Quality/FuryQualityPresetSet")));
+        Assert.Equal("low", FuryQualitySettingsManager.CurrentPreset.PresetKey);
+    }
+}
