@@ -95,6 +95,7 @@ public class CharacterLighting :
         _countingTime = false;
         _isEquiped = false;
         UpdateLightState(OilLightStates.None);
+        GetInventories();
     }
 
     public override void ProcessAbility()
@@ -315,6 +316,8 @@ public class CharacterLighting :
         _isEquiped = false;
         _lightEquiped = false;
         _countingTime = false;
+        // The running drop is stopped so the next equip's StartDropValue fills the lamp again.
+        _dropVariableHandler?.StopDropValue();
 
         if (lampLight != null)
         {
@@ -338,8 +341,9 @@ public class CharacterLighting :
     /// </summary>
     public void OnMMEvent(TimeCounterEvent eventType)
     {
-        // The state check keeps timers started by other systems from filling this lamp.
-        if(eventType.EventType == TimeCounterTypes.TimerEnded
+        // Only the lamp's own timer refills it, and only while it is equipped and waiting.
+        if(eventType.EventSender == _timerCounter
+           && eventType.EventType == TimeCounterTypes.TimerEnded
            && _isEquiped
            && lightStates == OilLightStates.Equiped)
         {

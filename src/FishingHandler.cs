@@ -170,11 +170,12 @@ public class FishingHandler : MonoBehaviour, MMEventListener<TimeCounterEvent>
     }
 
     /// <summary>
-    /// Any listener on TimeCounterEvent receives these, including FishingManager's two-second end
-    /// delay, which also raises TimerEnded.
+    /// Only this handler's own timer counts; other timers, such as FishingManager's two-second end
+    /// delay, are ignored.
     /// </summary>
     public void OnMMEvent(TimeCounterEvent eventType)
     {
+        if (eventType.EventSender != _timerCounter) return;
         if(eventType.EventType == TimeCounterTypes.TimerUpdated)
         {
             OnCurrentTimeUpdated(eventType.CurrentTime);

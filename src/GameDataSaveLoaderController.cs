@@ -40,7 +40,8 @@ public class GameDataSaveLoaderController : MonoBehaviour
         "GarsaTo_Dev_MainMenu",
         "LoadingScreen",
         "MMAdditiveLoadingScreen",
-        "GarsaTo_Dev_Chess"
+        "GarsaTo_Dev_Chess",
+        "ChessMinigame"
     };
 
     private static string saveId;

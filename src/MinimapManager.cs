@@ -467,6 +467,7 @@ public class MinimapManager : MonoBehaviour, MMEventListener<MMGameEvent>, MMEve
 
     public void OnMMEvent(TimeCounterEvent eventType)
     {
+        if (eventType.EventSender != _timerCounter) return;
         switch (eventType.EventType)
         {
             case TimeCounterTypes.TimerEnded:

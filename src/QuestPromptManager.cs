@@ -34,7 +34,7 @@ public class QuestPromptManager : MonoBehaviour
 
     private void OnQuestStateChange(LuaWatchItem luaWatchItem, Result newValue)
     {
-        string value = newValue.AsString.ToLower();
+        string value = newValue.AsString;
         string questStateActiveToLower = FirstLetterToLower(questStateToActive.ToString());
         string questStateDeactivateToLower = FirstLetterToLower(questStateToDeactivate.ToString());
         // When the trigger state is Active, an unassigned quest also shows the prompt.

@@ -355,6 +355,7 @@ public class TeleportManager : MMPersistentBase, MMEventListener<MMGameEvent>, M
     // This method is called when the timer is completed to start the teleport to the target
     public void OnMMEvent(TimeCounterEvent eventType)
     {
+        if (eventType.EventSender != _timerCounter) return;
         if (eventType.EventType == TimeCounterTypes.TimerEnded)
         {
             OnTimerEnded();

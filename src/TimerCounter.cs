@@ -62,8 +62,8 @@ public class TimerCounter
         }
     }
 
-    private void TimerStartedMethod() => TimeCounterEvent.Trigger(TimeCounterTypes.TimerStarted, _mmCooldown.CurrentDurationLeft);
-    private void CurrentTimeMethod() => TimeCounterEvent.Trigger(TimeCounterTypes.TimerUpdated, _mmCooldown.CurrentDurationLeft);
-    private void TimerEndedMethod() => TimeCounterEvent.Trigger(TimeCounterTypes.TimerEnded, _mmCooldown.CurrentDurationLeft);
+    private void TimerStartedMethod() => TimeCounterEvent.Trigger(TimeCounterTypes.TimerStarted, _mmCooldown.CurrentDurationLeft, this);
+    private void CurrentTimeMethod() => TimeCounterEvent.Trigger(TimeCounterTypes.TimerUpdated, _mmCooldown.CurrentDurationLeft, this);
+    private void TimerEndedMethod() => TimeCounterEvent.Trigger(TimeCounterTypes.TimerEnded, _mmCooldown.CurrentDurationLeft, this);
 
 }

@@ -9,8 +9,9 @@ using Xunit;
 public partial class EconomyTests : GameTest
 {
     // Player "Koala" with wallets, main inventory and MoneyHandler, as a level scene has them.
-    static Character Scene(int coins, int orc = 0)
+    static Character Scene(int coins)
     {
+        GameDataSaveLoaderController.ResetRuntimeLoadState();
         MainMenuController.SetSaveId("slot-1");
         foreach (var n in new[] { "KoalaMoneyInventory", "KoalaOrcMoneyInventory" })
             MakeWith<WalletInventory>(n, ("Content", new InventoryItem[1]));
@@ -23,7 +24,6 @@ public partial class EconomyTests : GameTest
         MakeWith<LevelManager>("LevelManager", ("SceneCharacters", new List<Character> { c }));
         MakeWith<MoneyHandler>("MoneyHandler", ("coinReference", Resources.Load<InventoryItem>("Items/Coin")), ("orcCoinReference", Resources.Load<InventoryItem>("Items/Orc_Coin")));
         MoneyHandler.AddCommonMoneyToPlayer(coins);
-        MoneyHandler.instance.AddOrcMoney(orc);
         return c;
     }
 
@@ -56,30 +56,39 @@ public partial class EconomyTests : GameTest
 
     static void Night(int day) => TimeOfDayEvent.Trigger(TimeOfDay.Night, day);
 
-    static BaseElementInteractable Button(string name, Transform parent) => Make<BaseElementInteractable>(name, parent);
+    // The property seller: an offer NPC over the player and the property decision panel; returns the panel's YES button.
+    static BaseElementInteractable PropertyOffer(FarmUpgradeManager farm)
+    {
+        var yes = Make<BaseElementInteractable>("YESButton");
+        MakeWith<PropertyPurchaseDecisionPanel>("Panel", ("confirmButton", yes), ("panelRoot", new GameObject("DecisionPanelUI")));
+        Npc<NPCOfferInteractable>("Seller", ("offerType", NPCOfferType.BuyProperty), ("propertyManager", farm));
+        Frames(2);
+        Tap(KeyCode.X);
+        Assert.True(PropertyPurchaseDecisionPanel.Instance.IsOpen);
+        return yes;
+    }
 
     [Fact]
     public void J24_BuyProperty_OfferConfirmDebitsAndOwns()
     {
-        var player = Scene(1500);
+        Scene(1500);
         var farm = Farm(1000, 40);
-        var panelGo = new GameObject("PropertyDecisionPanel");
-        var yes = Button("YESButton", panelGo.transform);
-        MakeWith<PropertyPurchaseDecisionPanel>("Panel", ("confirmButton", yes), ("panelRoot", new GameObject("DecisionPanelUI")));
-        var npc = new GameObject("Seller");
-        npc.SetActive(false);
-        npc.AddComponent<BoxCollider2D>().isTrigger = true;
-        var offer = npc.AddComponent<NPCOfferInteractable>();
-        Set(offer, "offerType", NPCOfferType.BuyProperty);
-        Set(offer, "propertyManager", farm);
-        npc.SetActive(true);
-        Frames(2);
-        Tap(KeyCode.X);
-        Assert.True(PropertyPurchaseDecisionPanel.Instance.IsOpen);
-        yes.OnPointerClick(null);
+        PropertyOffer(farm).OnPointerClick(null);
         Assert.True(farm.IsOwned);
         Assert.Equal(500, Coins);
         Assert.True(PropertiesStorage.GetOrCreate().HasOwnedProperty());
+    }
+
+    [Fact]
+    public void J24_BuyProperty_RefusedWhenBroke()
+    {
+        Scene(999);
+        var farm = Farm(1000, 40);
+        PropertyOffer(farm).OnPointerClick(null);
+        Assert.False(farm.IsOwned);
+        Assert.Equal(999, Coins);
+        Assert.False(PropertyPurchaseDecisionPanel.Instance.IsOpen);
+        Assert.False(PropertiesStorage.GetOrCreate().HasOwnedProperty());
     }
 
     // Entered at StartTask: FarmInvestCanvasController.ExecuteActivateTask calls it on confirm (the canvas view is a 2.7k-line UI).

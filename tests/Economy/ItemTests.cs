@@ -95,6 +95,7 @@ public partial class EconomyTests
     static Character Fighter(int coins = 0)
     {
         var player = Scene(coins);
+        PermanentStatUpgradeState.Reload();
         var health = player.gameObject.AddComponent<CharacterHealth>();
         health.MaximumHealth = 100;
         player.CharacterHealth = health;
@@ -308,7 +309,7 @@ public partial class EconomyTests
     [Fact]
     public void J41_Pickups_FullBackpackStopsMagnetAndWarnsOnce()
     {
-        var player = Scene(0);
+        Scene(0);
         var alerts = Alerts();
         for (int i = 0; i < 24; i++) Main.AddItem(Item("Piedra" + i, 1), 1);
         var pickup = Pickup(Item("Pluma", 1), new Vector3(1.2f, 0f, 0f));
@@ -341,8 +342,7 @@ public partial class EconomyTests
     [Fact]
     public void J42_OilLamp_EquipBurnsOilFuelDrainsRadiusFollowsAndRefills()
     {
-        var player = Scene(0);
-        var lamp = Lamp(player, 2);
+        var lamp = Lamp(Scene(0), 2);
         var light = Get<UnityEngine.Rendering.Universal.Light2D>(lamp, "lampLight");
         lamp.EquipLight();
         Frames(2);
@@ -356,5 +356,75 @@ public partial class EconomyTests
         Assert.True(Until(() => lamp.LightState == OilLightStates.Using && lamp.CurrentFuel >= 1f, 60));
         Assert.True(Until(() => lamp.LightState == OilLightStates.NoOil, 200));
         Assert.Equal(0f, light.intensity);
+    }
+
+    [Fact]
+    public void J42_OilLamp_ReequipWithNewOilStartsFull()
+    {
+        var lamp = Lamp(Scene(0), 2);
+        lamp.EquipLight();
+        Assert.True(Until(() => lamp.LightState == OilLightStates.Using, 60));
+        Frames(60);
+        lamp.UnequipLight();
+        lamp.EquipLight();
+        Assert.True(Until(() => lamp.LightState == OilLightStates.Using, 60));
+        Frames(2);
+        Assert.Equal(0, Main.GetQuantity("Aceite"));
+        Assert.True(lamp.CurrentFuel > 0.9f);
+    }
+
+    [Fact]
+    public void J43_MarketPrices_NightMovesIndexTowardOneWithinBounds()
+    {
+        Scene(0);
+        MoreMountains.Tools.MMSaveLoadManagerMethodJson.SetGameSaveEntry("CommodityMarketStateV1", JsonUtility.ToJson(new CommodityMarketState { playthroughSeed = 7,
+            categories = new List<CommodityCategoryPriceState> { new CommodityCategoryPriceState { category = RegionalTradeCategory.FreshFoodAndSeeds, index = 1.3f } } }));
+        var corn = Item("Maiz");
+        corn.PrizeInStore = 100;
+        var goods = Asset<TradeGoodsCatalogSO>(("goods", new List<TradeGoodDefinition> { new TradeGoodDefinition { item = corn, category = RegionalTradeCategory.FreshFoodAndSeeds } }));
+        MakeWith<RegionalMarketDayClock>("RegionalMarketDayClock");
+
+        Night(1);
+        Assert.Equal(1, CommodityMarketStateStore.CurrentDay);
+        Assert.Equal(1, RegionalMarketDemandStateStore.CurrentDay);
+        Assert.Equal(1.3f, CommodityMarketStateStore.GetPreviousIndex(RegionalTradeCategory.FreshFoodAndSeeds), 3);
+        float index = CommodityMarketStateStore.GetIndex(RegionalTradeCategory.FreshFoodAndSeeds);
+        Assert.InRange(index, 1.3f - 0.048f - 0.08f, 1.3f - 0.048f + 0.08f);
+        Assert.Equal(Mathf.RoundToInt(100 * index), CommodityMarketStateStore.GetSpotUnitPrice(corn, goods));
+        for (int day = 2; day < 60; day++) Night(day);
+        Assert.InRange(CommodityMarketStateStore.GetIndex(RegionalTradeCategory.FreshFoodAndSeeds), 0.70f, 1.45f);
+    }
+
+    [Fact]
+    public void J43_MarketPrices_ImportPremiumPaysUrgentThenRemainingAndRecovers()
+    {
+        Scene(0);
+        var fish = Item("Pescado");
+        fish.PrizeInStore = 10;
+        var goods = Asset<TradeGoodsCatalogSO>(("goods", new List<TradeGoodDefinition> { new TradeGoodDefinition { item = fish, originMarketId = "costa", category = RegionalTradeCategory.MarineResources } }));
+        var sierra = Asset<RegionalMarketProfileSO>(("marketId", "sierra"), ("tradeGoodsCatalog", goods), ("demandRules", new List<RegionalDemandRule> { new RegionalDemandRule { category = RegionalTradeCategory.MarineResources } }));
+        var coast = Asset<RegionalMarketProfileSO>(("marketId", "costa"), ("tradeGoodsCatalog", goods), ("demandRules", new List<RegionalDemandRule> { new RegionalDemandRule { category = RegionalTradeCategory.MarineResources } }));
+        Assert.False(RegionalMarketPriceService.TryGetPremiumOffer(coast, fish, out _));
+        Main.AddItem(fish, 9);
+        var store = Store(out _, out var sell, out var confirm, out var plus);
+        store.ShowWithStorageData(Asset<StorageSettingsSO>(("storeId", "sierra"), ("items", new List<StoreItemData>()), ("regionalMarketProfile", sierra)));
+        sell.onClick.Invoke();
+        ClickCard("Pescado");
+        for (int i = 0; i < 5; i++) plus.onClick.Invoke();
+        confirm.onClick.Invoke();
+        Assert.Equal(4 * 20, Coins);
+        ClickCard("Pescado");
+        confirm.onClick.Invoke();
+        Assert.Equal(4 * 20 + 15, Coins);
+
+        Assert.True(RegionalMarketPriceService.TryGetPremiumOffer(sierra, fish, out var left));
+        Assert.Equal(RegionalDemandBand.Remaining, left.Band);
+        Assert.Equal(5, left.AvailableQuantity);
+        MakeWith<RegionalMarketDayClock>("RegionalMarketDayClock");
+        Night(1);
+        Night(2);
+        Assert.True(RegionalMarketPriceService.TryGetPremiumOffer(sierra, fish, out var offer));
+        Assert.Equal(RegionalDemandBand.Urgent, offer.Band);
+        Assert.Equal(4, offer.AvailableQuantity);
     }
 }

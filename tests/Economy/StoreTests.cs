@@ -55,7 +55,7 @@ public partial class EconomyTests
     [Fact]
     public void J31_Store_BuysLimitedStockAtShopNpcAndSellsBack()
     {
-        var player = Scene(500);
+        Scene(500);
         var potion = Item("Pocion", 10);
         potion.PrizeInStore = 40;
         var catalog = Asset<StorageSettingsSO>(("storeId", "tienda"), ("items", new List<StoreItemData> { new StoreItemData { item = potion, stockMode = StoreStockMode.LimitedStock, totalStock = 3 } }));
@@ -116,7 +116,7 @@ public partial class EconomyTests
     [Fact]
     public void J32_OutfitStore_TriggerOpensAndPurchaseUnlocksOutfit()
     {
-        var player = Scene(300);
+        Scene(300);
         var suit = Asset<OutfitInventoryItem>(("ItemID", "TrajeAzul"), ("ItemName", "Traje azul"), ("TargetInventoryName", "KoalaMainInventory"), ("PrizeInStore", 120), ("OutfitId", "azul"));
         var dear = Asset<OutfitInventoryItem>(("ItemID", "TrajeOro"), ("ItemName", "Traje oro"), ("TargetInventoryName", "KoalaMainInventory"), ("PrizeInStore", 900), ("OutfitId", "oro"));
         var outfits = Asset<CharacterOutfitStateSO>();

@@ -296,6 +296,9 @@ public class MinigamesTests : GameTest
         point.StartFishing();
         Assert.Equal(CharacterStates.CharacterConditions.Frozen, player.ConditionState.CurrentState);
         Assert.False(point.GetComponent<ButtonActivated>().Activable);
+        var otherTimer = new TimerCounter();
+        otherTimer.StartCounting(0.05f);
+        Until(() => { otherTimer.UpdateTimer(); return false; }, 10);
 
         Tap(KeyCode.B);
         Tap(KeyCode.A);

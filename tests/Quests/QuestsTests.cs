@@ -21,6 +21,36 @@ using Xunit;
 
 public class QuestsTests : GameTest
 {
+    Backend.BackendServer server;
+
+    public override void Dispose()
+    {
+        server?.Stop();
+        base.Dispose();
+    }
+
+    string SignedInApi()
+    {
+        server = new Backend.BackendServer();
+        server.AddAccount("t4@test.io", "secret1");
+        server.Start();
+        var env = Asset<EnviromentSO>(("CurrentEnviroment", EnvironmentType.Local));
+        env.SetUrls();
+        var api = MakeWith<ApiManager>("ApiManager", ("enviroment", env));
+        using var http = new System.Net.Http.HttpClient();
+        var answer = http.PostAsync("http://127.0.0.1:3000/v1/accounts:signInWithPassword", new System.Net.Http.StringContent("{\"email\":\"t4@test.io\",\"password\":\"secret1\"}")).Result;
+        var tokens = System.Text.Json.Nodes.JsonNode.Parse(answer.Content.ReadAsStringAsync().Result);
+        api.SaveBearerToken((string)tokens["idToken"], (string)tokens["refreshToken"]);
+        return (string)tokens["localId"];
+    }
+
+    static DialogueDatabase QuestDatabase(params string[] quests)
+    {
+        var db = Asset<DialogueDatabase>();
+        foreach (var q in quests) db.items.Add(new Item { fields = new List<Field> { new Field { title = "Name", value = q }, new Field { title = "State", value = "unassigned" } } });
+        return db;
+    }
+
     static Character Player(Vector3 at)
     {
         var c = MakeWith<Character>("Player", ("CharacterType", Character.CharacterTypes.Player));
@@ -388,7 +418,7 @@ public class QuestsTests : GameTest
     public void J53_Captions_PermitGateHintTellsWhetherThePermitIsHeld()
     {
         var player = Player(new Vector3(0, 50, 0));
-        var guard = Make<ConversationRuntimeGuard>();
+        var guard = ConversationRuntimeGuard.Instance;
         var keys = Bag("KoalaKeyInventory", 2);
         var permit = Item("PermisoAgua", "KoalaKeyInventory", 1);
         Zone<PermitGateHintInteractable>(Vector3.zero, ("fallbackPermitItem", permit), ("closedMessage", "Cerrado"), ("openMessage", "Abierto"));
@@ -771,6 +801,7 @@ public class QuestsTests : GameTest
         Assert.Equal(18, Level1State().mealBudget);
         Assert.Equal(5, money.CoinsQuantity);
 
+        Assert.True(Until(() => ConversationRuntimeGuard.Instance.CurrentText == null, 600));
         Approach(player, Vector3.zero);
         PressQuestButton("QuestAction");
         Assert.True(Level1State().mealCompleted);
@@ -782,4 +813,165 @@ public class QuestsTests : GameTest
         Assert.Equal(3, bag.GetQuantity("Cash_Bakery_LV1_CheeseBun"));
     }
 
+
+    static void SaveLevel1(Level1SideQuestState state) => SideQuestStateStore.Save(new SideQuestsSaveData { level1 = state });
+
+    [Fact]
+    public void J45_Level1SideQuests_MealIsLockedThenReserveBlocksDeliveryAndRefundRestoresAdvance()
+    {
+        MakeWith<DialogueSystemController>("DialogueManager", ("initialDatabase", Asset<DialogueDatabase>()));
+        Assert.False(Level1SideQuestService.TryAct(Level1SideQuestAction.AcceptMeal, out _));
+        QuestLog.SetQuestState(Level1SideQuestService.MealPrerequisiteQuest, QuestState.Failure);
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.AcceptMeal, out _));
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.GatherHerbs, out _));
+        foreach (var buy in new[] { Level1SideQuestAction.BuyBulkFlour, Level1SideQuestAction.BuyBeans, Level1SideQuestAction.BuyWater })
+            Assert.True(Level1SideQuestService.TryAct(buy, out _));
+        Assert.False(Level1SideQuestService.TryAct(Level1SideQuestAction.BuySmallFlour, out _));
+        Assert.Equal(1, Level1State().mealBudget);
+        Assert.False(Level1SideQuestService.TryAct(Level1SideQuestAction.DeliverMeal, out var message));
+        Assert.Contains("reserva", message);
+
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.RefundMealPurchases, out _));
+        var s = Level1State();
+        Assert.Equal(30, s.mealBudget);
+        Assert.False(s.bulkFlour || s.beans || s.water);
+        Assert.True(s.herbs);
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.BuySmallFlour, out _));
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.BuyWater, out _));
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.DeliverMeal, out _));
+    }
+
+    [Fact]
+    public void J45_Level1SideQuests_ToolCaseSaleAndBuyBackMoveTenAndRewardWaitsForSpace()
+    {
+        Player(Vector3.zero);
+        var money = Wallet(0);
+        var bag = Bag("KoalaMainInventory", 1);
+        bag.AddItem(Item("Rock"), 1);
+        SaveLevel1(new Level1SideQuestState { toolsAccepted = true, cluesMask = 7, caseRetrieved = true });
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.SellCase, out _));
+        Assert.Equal(10, money.CoinsQuantity);
+        Assert.False(Level1SideQuestService.TryAct(Level1SideQuestAction.SellCase, out _));
+        Assert.False(Level1SideQuestService.IsWorkOptionOpen(Level1State()));
+
+        money.LessMoney(5);
+        Assert.False(Level1SideQuestService.TryAct(Level1SideQuestAction.BuyBackCase, out var message));
+        Assert.StartsWith("No tienes $10", message);
+        Assert.Equal(5, money.CoinsQuantity);
+        Assert.True(Level1SideQuestService.IsWorkOptionOpen(Level1State()));
+        money.AddCommonMoney(5);
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.BuyBackCase, out _));
+        Assert.Equal(0, money.CoinsQuantity);
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.ReturnCase, out _));
+
+        Assert.False(Level1SideQuestService.TryAct(Level1SideQuestAction.ClaimToolsReward, out message));
+        Assert.False(Level1State().toolsRewardClaimed);
+        Assert.Equal(0, money.CoinsQuantity);
+        bag.RemoveItemByID("Rock", 1);
+        Assert.True(Level1SideQuestService.TryAct(Level1SideQuestAction.ClaimToolsReward, out _));
+        Assert.Equal(120, money.CoinsQuantity);
+        Assert.Equal(3, bag.GetQuantity("Cash_Metal"));
+    }
+
+    [Fact]
+    public void J44_StoryQuests_QuestStateChangesAreTimedSentAsTelemetryRaiseStoryProgressAndAutosave()
+    {
+        SignedInApi();
+        GameDataSaveLoaderController.SaveId = "save-j44";
+        MakeWith<DialogueSystemController>("DialogueManager", ("initialDatabase", QuestDatabase("TimeIsGold", "SlimCows")));
+        int autosaves = 0;
+        System.Action count = () => autosaves++;
+        BedController.SetAutoSave += count;
+        try
+        {
+            Make<QuestManagerWithDialogueSystem>("QuestManager");
+            Frames(5);
+            Lua.Run("SetQuestState('TimeIsGold', 'active')");
+            Frames(2);
+            Assert.True(PlayerPrefs.HasKey("TimeIsGold_startTime"));
+            Assert.Equal(1, autosaves);
+            Frames(60);
+            QuestLog.SetQuestState("TimeIsGold", QuestState.Success);
+            Frames(2);
+            Assert.Equal(2, autosaves);
+            Assert.False(PlayerPrefs.HasKey("TimeIsGold_startTime"));
+            Assert.Equal(0.04f, StoryProgressService.CurrentFraction, 4);
+            Assert.Contains("\"highestMilestone\":1", MMSaveLoadManagerMethodJson.GetGameSaveEntry(StoryProgressService.SaveKey));
+
+            Assert.True(Until(() => server.Posts("time").Count == 1, 600));
+            var sent = JsonUtility.FromJson<TimeData>(server.Posts("time")[0]);
+            Assert.Equal("Mission", sent.type);
+            Assert.EndsWith("_TimeIsGold", sent.scene);
+            Assert.Equal("save-j44", sent.save_id);
+            Assert.Equal(1f / 60f, sent.minutes, 2);
+        }
+        finally { BedController.SetAutoSave -= count; }
+    }
+
+    [Fact]
+    public void J44_StoryQuests_LuaMovesNpcOnTheFadeAndThenThePlayerThroughItsStoryPoint()
+    {
+        MakeWith<DialogueSystemController>("DialogueManager", ("initialDatabase", QuestDatabase()));
+        var player = Player(Vector3.zero);
+        var opa = new GameObject("Opa");
+        opa.AddComponent<DialogueActor>().actor = "Opa";
+        TeleporterExtended Point(string name, float x) { var t = Make<TeleporterExtended>(name); t.transform.position = new Vector3(x, 0, 0); return t; }
+        var data = new QuestSequenceData { npcTransform = opa.transform, npcStoryPoints = new[] { Point("OpaField", 5) }, playerStoryPoints = new[] { Point("CashField", 8) } };
+        MakeWith<QuestSequenceCharacterMovement>("QuestSequence", ("npcStoryPoints", new List<QuestSequenceData> { data }), ("fadeFeedbacks", Make<MoreMountains.Feedbacks.MMF_Player>()), ("settings", Asset<QuestSequenceSettingsSO>(("fadeID", 3))));
+        Frames();
+
+        Lua.Run("MoveNPCCharacter('Opa', 0)");
+        Assert.Equal(Vector3.zero, opa.transform.position);
+        MMFadeOutEvent.Trigger(0.2f, null, 1);
+        Assert.Equal(Vector3.zero, opa.transform.position);
+        MMFadeOutEvent.Trigger(0.2f, null, 3);
+        Assert.Equal(new Vector3(5, 0, 0), opa.transform.position);
+
+        Lua.Run("MovePlayer('Opa', 0)");
+        Assert.True(Until(() => player.transform.position == new Vector3(8, 0, 0), 120));
+        Assert.True(Until(() => player.ConditionState.CurrentState == CharacterStates.CharacterConditions.Normal, 120));
+    }
+
+    [Fact]
+    public void J44_StoryQuests_QuestPromptShowsWhenTheQuestReturnsToNpcAndHidesOnFailure()
+    {
+        MakeWith<DialogueSystemController>("DialogueManager", ("initialDatabase", QuestDatabase("SailingMangrove")));
+        var prompt = Make<ButtonPrompt>("Prompt");
+        MakeWith<QuestPromptManager>("PromptManager", ("questName", "SailingMangrove"), ("questStateToActive", QuestState.ReturnToNPC), ("promptObject", prompt));
+        Assert.False(prompt.gameObject.activeSelf);
+        DialogueManager.instance.StartConversation("Captain", null, null, -1);
+        Lua.Run("SetQuestState('SailingMangrove', 'returnToNPC')");
+        Frames();
+        Assert.True(prompt.gameObject.activeSelf);
+        Lua.Run("SetQuestState('SailingMangrove', 'failure')");
+        Frames();
+        Assert.False(prompt.gameObject.activeSelf);
+    }
+
+    sealed class Evidence : StoryProgressService.IEvidence
+    {
+        public Dictionary<string, QuestState> States = new Dictionary<string, QuestState>();
+        public QuestState State(string quest) => States.TryGetValue(quest, out var s) ? s : QuestState.Unassigned;
+        public bool EntryDone(string quest, int entry) => false;
+        public bool Variable(string variable) => false;
+        public bool GeneratorCleared { get; set; }
+    }
+
+    [Fact]
+    public void J44_StoryQuests_ProgressCountsTheLatestMilestoneAndNeverGoesBack()
+    {
+        var e = new Evidence();
+        Assert.Equal(0, StoryProgressService.EvaluateMilestones(e));
+        e.States["RestoreWater"] = QuestState.Active;
+        Assert.Equal(4, StoryProgressService.EvaluateMilestones(e));
+        e.GeneratorCleared = true;
+        Assert.Equal(14, StoryProgressService.EvaluateMilestones(e));
+        Assert.Equal(14, StoryProgressService.MergeMilestones(14, 4));
+        Assert.Equal(25, StoryProgressService.MergeMilestones(40, 0));
+        Assert.Equal(0.56f, StoryProgressService.FractionFor(14), 4);
+        Assert.Equal(1f, StoryProgressService.FractionFor(99));
+
+        MMSaveLoadManagerMethodJson.SetGameSaveEntry(StoryProgressService.SaveKey, "{\"highestMilestone\":3,\"version\":2}");
+        Assert.Throws<System.InvalidOperationException>(() => StoryProgressService.CurrentFraction);
+    }
 }

@@ -325,6 +325,7 @@ public class SessionTests : GameTest
     [Theory]
     [InlineData("GarsaTo_Dev_MainMenu", "2024-05-03", "GarsaTo_Dev_Level1", "2024-05-01", "cloud")]
     [InlineData("GarsaTo_Dev_Level1", "2024-05-01", "Login", "2024-05-03", "local")]
+    [InlineData("GarsaTo_Dev_Level1", "2024-05-01", "ChessMinigame", "2024-05-03", "local")]
     [InlineData("GarsaTo_Dev_Level1", "2024-05-03", "GarsaTo_Dev_Level2", "2024-05-01", "local")]
     [InlineData("GarsaTo_Dev_Level1", "2024-05-02", "GarsaTo_Dev_Level2", "2024-05-02", "cloud")]
     [InlineData("GarsaTo_Dev_Level1", "2024-05-01", "GarsaTo_Dev_Level2", "", "local")]

@@ -92,7 +92,7 @@ public class CombatTests : GameTest
     }
 
     [Fact]
-    public void J61_CharacterHealth_ArmorThenReductionAndNoHealingFromStrongArmor()
+    public void J61_PlayerMelee_ArmorThenReductionAndStrongArmorNeverHeals()
     {
         Player(out var character);
         var health = (CharacterHealth)character.CharacterHealth;
@@ -225,7 +225,7 @@ public class CombatTests : GameTest
         Assert.Equal(health, player.CharacterHealth.CurrentHealth);
     }
 
-    static AIState State(string name, MoreMountains.Tools.AIAction action, MoreMountains.Tools.AIDecision decision, string next)
+    static AIState State(string name, AIAction action, AIDecision decision, string next)
     {
         var state = new AIState { StateName = name };
         state.Actions.Add(action);
@@ -424,5 +424,59 @@ public class CombatTests : GameTest
         Assert.Equal(10f, player.CharacterHealth.CurrentHealth);
         Tap(KeyCode.F10);
         Assert.False(DebugGodModeController.IsGodModeActive);
+    }
+
+    [Fact]
+    public void J66_Hazards_ContactMoneyLossTakesOneCoinPerSecond()
+    {
+        Player(out var player);
+        var money = Wallet(player, 5);
+        Hazard<ContactMoneyLoss>(Vector3.zero);
+        Frames(130);
+        Assert.Equal(2, money.CoinsQuantity);
+    }
+
+    static BlacksmithReceipts Recipe(string weapon, int level) => Asset<BlacksmithReceipts>(("itemCrafted", new ReceiptItem { inventoryItem = Item(weapon, 1), weaponLevel = level }));
+
+    static DestructibleObject Crate(BlacksmithSettingsSO smith, GameObject loot)
+    {
+        var go = new GameObject("Crate");
+        go.SetActive(false);
+        go.transform.position = new Vector3(3f, 0f);
+        go.AddComponent<BoxCollider2D>();
+        var crate = go.AddComponent<DestructibleObject>();
+        Set(crate, "requiredWeaponLevel", 2); Set(crate, "blacksmithSettings", smith);
+        Set(crate, "lootTable", Asset<LootTableSO>(("entries", new[] { new LootEntry { itemPrefab = loot } })));
+        go.SetActive(true);
+        return crate;
+    }
+
+    [Fact]
+    public void J66_Hazards_CrateBreaksOnlyForStrongEnoughWeaponDropsLootAndStaysBroken()
+    {
+        Player(out var player);
+        MakeWith<LevelManager>("LevelManager", ("SceneCharacters", new List<Character> { player }));
+        var weapons = Bag("KoalaWeaponInventory");
+        weapons.Content[0] = Item("Machete", 1);
+        Make<MMPersistenceManager>();
+        var smith = Asset<BlacksmithSettingsSO>(("receipts", new List<BlacksmithReceipts> { Recipe("Machete", 1), Recipe("Axe", 2) }));
+        var loot = Pickup("Plank");
+        var crate = Crate(smith, loot);
+        var hit = new GameObject("Hitbox");
+        hit.AddComponent<BoxCollider2D>().isTrigger = true;
+        hit.AddComponent<DamageOnTouch>().Owner = player.gameObject;
+        void Swing() { hit.transform.position = new Vector3(3f, 0f); Frames(); hit.transform.position = new Vector3(-9f, 0f); Frames(); }
+        Swing();
+        Assert.True(crate.GetComponent<BoxCollider2D>().enabled);
+        Assert.Empty(Dropped("Plank"));
+        weapons.Content[0] = Item("Axe", 1);
+        Swing();
+        Assert.False(crate.GetComponent<BoxCollider2D>().enabled);
+        Assert.Single(Dropped("Plank"));
+        MMGameEvent.Trigger("Save");
+        Object.DestroyImmediate(crate.gameObject);
+        var again = Crate(smith, loot);
+        MMGameEvent.Trigger("Load");
+        Assert.False(again.GetComponent<BoxCollider2D>().enabled);
     }
 }

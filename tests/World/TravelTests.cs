@@ -393,4 +393,55 @@ public class TravelTests : GameTest
         Assert.Equal(0f, cave.volume, 2);
         Assert.Equal(1f, music.CurrentAudioSource.volume, 2);
     }
+
+    [Fact]
+    public void J69_Sleep_HotelBookingChargesOnceOpensRoomAndExpiresAfterADay()
+    {
+        CombatTests.Player(out var player);
+        var money = CombatTests.Wallet(player, 150);
+        Make<MMPersistanceManagerExtended>();
+        var clock = Time(20f);
+        var door = new GameObject("RoomDoor").AddComponent<HotelBookingTeleporter>();
+        var booking = MakeWith<HotelBookingController>("Hotel", ("entrance", door));
+        Set(door, "booking", booking);
+        var desk = new GameObject("Reception");
+        desk.SetActive(false);
+        desk.AddComponent<BoxCollider2D>().isTrigger = true;
+        var receptionist = desk.AddComponent<HotelReceptionistInteractable>();
+        Set(receptionist, "booking", booking);
+        Set(receptionist, "decisionPanel", UITests.DecisionPanel(out _));
+        desk.SetActive(true);
+        Frames(2);
+        Assert.False(door.Activable);
+        Tap(KeyCode.X);
+        Frames(2);
+        Tap(KeyCode.X);
+        Assert.Equal(50, money.CoinsQuantity);
+        Assert.True(booking.HasActiveBooking);
+        Assert.True(door.Activable);
+        Assert.False(booking.TryBook(out _));
+        clock.AdvanceGameMinutes(25 * 60f);
+        Frames();
+        Assert.False(door.Activable);
+        Assert.False(booking.TryBook(out string refusal));
+        Assert.Contains("100", refusal);
+        Assert.Equal(50, money.CoinsQuantity);
+    }
+
+    [Fact]
+    public void J71_Train_TicketRefusedWhenBrokeChargesNothingAndStays()
+    {
+        CombatTests.Player(out var player);
+        var money = CombatTests.Wallet(player, 30);
+        var travel = Make<WorldTravelController>();
+        travel.SetTemporaryDebugProgressionBypass(true);
+        Assert.False(travel.CanTravel("water_empire", out string reason));
+        Assert.Contains("monedas", reason);
+        bool? started = null;
+        travel.StartCoroutine(travel.PurchaseTicketAndTravelRoutine("water_empire", null, ok => started = ok));
+        Frames(5);
+        Assert.False(started);
+        Assert.Equal(30, money.CoinsQuantity);
+        Assert.False(travel.CanTravel("fire_empire", out _, new List<WorldTravelRouteOverride> { new WorldTravelRouteOverride { destinationId = "water_empire" } }));
+    }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using GallaTix.GarsaTo.Controls;
 using GallaTix.GarsaTo.Gameplay;
 using GallaTix.GarsaTo.Handlers;
 using GallaTix.GarsaTo.Performance;
@@ -49,7 +50,7 @@ public class UITests : GameTest
         public void OnMMEvent(MMGameEvent e) => Names.Add(e.EventName);
     }
 
-    static NPCOfferDecisionPanel DecisionPanel(out TextMeshProUGUI alert)
+    internal static NPCOfferDecisionPanel DecisionPanel(out TextMeshProUGUI alert)
     {
         var go = new GameObject("DecisionPanel");
         go.SetActive(false);
@@ -196,5 +197,68 @@ public class UITests : GameTest
         Object.DestroyImmediate(manager.gameObject);
         MakeWith<FuryQualitySettingsManager>("Quality", ("presetSet", Resources.Load<FuryQualityPresetSet>("Quality/FuryQualityPresetSet")));
         Assert.Equal("low", FuryQualitySettingsManager.CurrentPreset.PresetKey);
+    }
+
+    class Probe : MonoBehaviour
+    {
+        public KeyCode Key = KeyCode.X;
+        public int Pressed, Held, Released;
+        void Update()
+        {
+            if (FuryInput.WasPressed(FuryInputAction.Interact, Key)) Pressed++;
+            if (FuryInput.IsHeld(FuryInputAction.Interact, Key)) Held++;
+            if (FuryInput.WasReleased(FuryInputAction.Interact, Key)) Released++;
+        }
+    }
+
+    static Character Walker()
+    {
+        var go = new GameObject("Player");
+        go.SetActive(false);
+        var player = go.AddComponent<Character>();
+        player.CharacterType = Character.CharacterTypes.Player;
+        go.AddComponent<TopDownController>();
+        go.AddComponent<CharacterMovement>();
+        go.SetActive(true);
+        return player;
+    }
+
+    [Fact]
+    public void J82_Input_InputSystemManagerDrivesMovementAndInteractEdgesUnlessModalBlocks()
+    {
+        var input = Make<FuryInputSystemManagerExtended>();
+        var player = Walker();
+        var probe = Make<Probe>();
+        Frames();
+        Input.SetKey(KeyCode.D, true);
+        Frames(30);
+        Input.SetKey(KeyCode.D, false);
+        Assert.True(player.transform.position.x > 1f);
+        Input.SetKey(KeyCode.X, true);
+        Frames(5);
+        Input.SetKey(KeyCode.X, false);
+        Frames(3);
+        Assert.Equal((1, 5, 1), (probe.Pressed, probe.Held, probe.Released));
+        Frames(30);
+        float x = player.transform.position.x;
+        ModalGameplayUI.Acquire(probe, true);
+        Input.SetKey(KeyCode.D, true);
+        Input.SetKey(KeyCode.X, true);
+        Frames(30);
+        Assert.Equal(x, player.transform.position.x);
+        Assert.NotEqual(MMInput.ButtonStates.ButtonPressed, input.InteractButton.State.CurrentState);
+    }
+
+    [Fact]
+    public void J82_Input_FallbackKeyCountsAsPressedAndHeldBesideManagerButton()
+    {
+        Make<FuryInputSystemManagerExtended>();
+        var probe = MakeWith<Probe>("Probe", ("Key", KeyCode.Return));
+        Frames();
+        Input.SetKey(KeyCode.Return, true);
+        Frames(4);
+        Input.SetKey(KeyCode.Return, false);
+        Frames(2);
+        Assert.Equal((1, 4, 1), (probe.Pressed, probe.Held, probe.Released));
     }
 }

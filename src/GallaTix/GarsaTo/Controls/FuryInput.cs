@@ -164,7 +164,7 @@ namespace GallaTix.GarsaTo.Controls
         {
             MoreMountains.Tools.MMInput.IMButton managerButton = GetManagerButton(action);
             if (managerButton != null)
-                return managerButton.IsDown || managerButton.IsPressed;
+                return managerButton.IsDown || managerButton.IsPressed || ReadFallbackButton(legacyFallback, ButtonRead.Held);
 
             if (legacyFallback != KeyCode.None)
                 return ReadFallbackButton(legacyFallback, ButtonRead.Held);

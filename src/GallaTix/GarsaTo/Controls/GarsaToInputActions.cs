@@ -104,7 +104,8 @@ namespace GallaTix.GarsaTo.Controls
 
         private static InputAction Add(InputActionMap map, string name, InputActionType type, params string[] bindings)
         {
-            InputAction action = map.AddAction(name, type);
+            // Buttons report press and release, so the input manager sees both edges.
+            InputAction action = map.AddAction(name, type, interactions: type == InputActionType.Button ? "Press(behavior=2)" : null);
             foreach (string binding in bindings)
             {
                 action.AddBinding(binding);

@@ -247,7 +247,7 @@ namespace GallaTix.GarsaTo.Gameplay
 
         public virtual void OnMMEvent(TimeCounterEvent eventType)
         {
-            if (eventType.EventType == TimeCounterTypes.TimerEnded)
+            if (eventType.EventSender == _timerCounter && eventType.EventType == TimeCounterTypes.TimerEnded)
                 HideItemPicked();
         }
         #endregion

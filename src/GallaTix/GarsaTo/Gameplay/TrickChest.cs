@@ -651,7 +651,7 @@ namespace GallaTix.GarsaTo.Gameplay
 
         public override void OnMMEvent(TimeCounterEvent eventType)
         {
-            if (eventType.EventType == TimeCounterTypes.TimerEnded)
+            if (eventType.EventSender == _rewardTimerCounter && eventType.EventType == TimeCounterTypes.TimerEnded)
             {
                 HideReward();
             }

@@ -16,6 +16,7 @@ namespace MoreMountains.Tools
     public class MMAdditiveSceneLoadingManager : MonoBehaviour
     {
         public static bool LoadingInProgress { get; protected set; }
+        static MMAdditiveSceneLoadingManager() { EngineRuntime.OnReset += () => LoadingInProgress = false; }
 
         public static void LoadScene(string sceneToLoad, string loadingScreenSceneName = "MMAdditiveLoadingScreen",
             ThreadPriority threadPriority = ThreadPriority.High, bool secureLoad = true, bool interpolateProgress = true)

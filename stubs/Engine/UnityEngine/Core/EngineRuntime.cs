@@ -26,7 +26,8 @@ namespace UnityEngine
 
         public static void Reset(string persistentDataPath)
         {
-            foreach (var g in GameObject.All.Where(g => g.tr.parentT == null).ToList()) g.DestroyNow();
+            for (int pass = 0; pass < 8 && GameObject.All.Count > 0; pass++)
+                foreach (var g in GameObject.All.Where(g => g.tr.parentT == null).ToList()) g.DestroyNow();
             foreach (var s in ScriptableObject.All.ToList()) s.DestroyNow();
             GameObject.All.Clear(); ScriptableObject.All.Clear();
             pending.Clear(); behaviours.Clear(); startQueue.Clear(); destroyQueue.Clear(); EndOfFrameActions.Clear();

@@ -219,6 +219,7 @@ namespace UnityEngine.InputSystem
         }
 
         internal readonly List<Binding> list = new List<Binding>();
+        internal bool pressAndRelease;
         bool on, pressed; float mag; Vector2 vec; object val; InputControl active;
         int pressFrame = int.MinValue, releaseFrame = int.MinValue;
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
@@ -256,11 +257,11 @@ namespace UnityEngine.InputSystem
 
         internal void Update()
         {
-            int f = Time.frameCount; object ov = val; bool op = pressed;
+            int f = Time.frameCount; object ov = val; bool op = pressed; InputControl oc = active;
             Read(out mag, out vec, out val, out active); pressed = mag >= 0.5f;
             if (pressed && !op) pressFrame = f;
-            if (!pressed && op) releaseFrame = f;
-            if (type == InputActionType.Button ? pressed && !op : !Equals(ov, val) && (mag > 0f || type == InputActionType.PassThrough)) Fire(performed);
+            if (!pressed && op) { releaseFrame = f; active = oc ?? active; }
+            if (type == InputActionType.Button ? pressed != op && (pressed || pressAndRelease) : !Equals(ov, val) && (mag > 0f || type == InputActionType.PassThrough)) Fire(performed);
         }
 
         static float Part(InputControl c) => c is ButtonControl b ? (b.isPressed ? 1f : 0f) : c is AxisControl a ? a.ReadValue() : 0f;
@@ -319,9 +320,9 @@ namespace UnityEngine.InputSystem
             if (a == null && throwIfNotFound) throw new ArgumentException("Cannot find action '" + name + "' in '" + this.name + "'");
             return a;
         }
-        public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)
+        public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null, string interactions = null)
         {
-            var a = new InputAction(name, type, binding); list.Add(a); return a;
+            var a = new InputAction(name, type, binding) { pressAndRelease = interactions != null && interactions.Contains("behavior=2") }; list.Add(a); return a;
         }
         public void Enable() { foreach (var a in list) a.Enable(); }
         public void Disable() { foreach (var a in list) a.Disable(); }
