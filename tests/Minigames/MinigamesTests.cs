@@ -331,18 +331,6 @@ public class MinigamesTests : GameTest
 
     static void Confirm(NPCOfferDecisionPanel panel) => Call(panel, "HandleConfirm", (object)null);
 
-    static T Npc<T>(Vector3 at, params (string, object)[] fields) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.SetActive(false);
-        go.transform.position = at;
-        go.AddComponent<BoxCollider2D>().isTrigger = true;
-        var npc = go.AddComponent<T>();
-        foreach (var (f, v) in fields) Set(npc, f, v);
-        go.SetActive(true);
-        return npc;
-    }
-
     static RoguelikeArenaProfile ArenaProfile(int cost, Health enemy) => Asset<RoguelikeArenaProfile>(("entryCost", cost), ("finalWave", 2),
         ("baseWaveBudget", 2), ("budgetGrowthPerWave", 0), ("waveIntroDelay", 0.1f), ("spawnInterval", 0f), ("baseDestructiblesPerWave", 0),
         ("enemies", new List<RoguelikeEnemyEntry> { new RoguelikeEnemyEntry { prefab = enemy.gameObject, healthMultiplier = 2f } }));
@@ -370,7 +358,7 @@ public class MinigamesTests : GameTest
         RoguelikeArenaController arena = null;
         ArenaScene(spawn, a => arena = a);
         var panel = DecisionPanel();
-        Npc<RoguelikeNpcInteractable>(new Vector3(5, 0, 0), ("arenaProfile", ArenaProfile(10, enemy)));
+        AtTrigger<RoguelikeNpcInteractable>(new Vector3(5, 0, 0), ("arenaProfile", ArenaProfile(10, enemy)));
         Frames(2);
         Tap(KeyCode.X);
         Assert.True(panel.IsOpen);
@@ -403,7 +391,7 @@ public class MinigamesTests : GameTest
         bool loaded = false;
         ArenaScene(null, a => loaded = true);
         var panel = DecisionPanel();
-        Npc<RoguelikeNpcInteractable>(Vector3.zero, ("arenaProfile", ArenaProfile(10, EnemyTemplate())));
+        AtTrigger<RoguelikeNpcInteractable>(Vector3.zero, ("arenaProfile", ArenaProfile(10, EnemyTemplate())));
         Frames(2);
         Tap(KeyCode.X);
         Confirm(panel);

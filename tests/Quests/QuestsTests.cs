@@ -378,25 +378,13 @@ public class QuestsTests : GameTest
         Assert.Equal((int)MissionStatus.Completed, missions.GetMissionsData().missions.Single().missionStatus);
     }
 
-    static T Zone<T>(Vector3 at, params (string, object)[] fields) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.SetActive(false);
-        go.transform.position = at;
-        go.AddComponent<BoxCollider2D>().isTrigger = true;
-        var c = go.AddComponent<T>();
-        foreach (var (f, v) in fields) Set(c, f, v);
-        go.SetActive(true);
-        return c;
-    }
-
     [Fact]
     public void J53_Captions_DetailLinesAdvanceWithXUpToFourAndSubtitleIsNotStolen()
     {
         var player = Player(new Vector3(0, 50, 0));
         var guard = ConversationRuntimeGuard.Instance;
-        var detail = Zone<EnvironmentDetail>(Vector3.zero, ("speakerName", "Cartel"), ("message", "Uno"), ("additionalMessages", new[] { "Dos", "Tres", "Cuatro", "Cinco" }));
-        Zone<EnvironmentDetail>(new Vector3(0.6f, 0, 0), ("message", "Otro"));
+        var detail = AtTrigger<EnvironmentDetail>(Vector3.zero, ("speakerName", "Cartel"), ("message", "Uno"), ("additionalMessages", new[] { "Dos", "Tres", "Cuatro", "Cinco" }));
+        AtTrigger<EnvironmentDetail>(new Vector3(0.6f, 0, 0), ("message", "Otro"));
         int shown = 0;
         detail.Shown += () => shown++;
         player.transform.position = new Vector3(0.3f, 0, 0);
@@ -421,7 +409,7 @@ public class QuestsTests : GameTest
         var guard = ConversationRuntimeGuard.Instance;
         var keys = Bag("KoalaKeyInventory", 2);
         var permit = Item("PermisoAgua", "KoalaKeyInventory", 1);
-        Zone<PermitGateHintInteractable>(Vector3.zero, ("fallbackPermitItem", permit), ("closedMessage", "Cerrado"), ("openMessage", "Abierto"));
+        AtTrigger<PermitGateHintInteractable>(Vector3.zero, ("fallbackPermitItem", permit), ("closedMessage", "Cerrado"), ("openMessage", "Abierto"));
         player.transform.position = Vector3.zero;
         Frames(2);
         Assert.Equal("Cerrado", guard.CurrentText);
@@ -443,7 +431,7 @@ public class QuestsTests : GameTest
         prefab.AddComponent<BoxCollider2D>().isTrigger = true;
         prefab.AddComponent<EnvironmentDetail>();
         prefab.AddComponent<PomiFollow>();
-        Zone<PomiZone>(Vector3.zero, ("_birdCompanionPrefab", prefab), ("_message", "¡Pío!"));
+        AtTrigger<PomiZone>(Vector3.zero, ("_birdCompanionPrefab", prefab), ("_message", "¡Pío!"));
         player.transform.position = Vector3.zero;
         Frames(2);
         player.transform.position = new Vector3(0.2f, 0, 0);
@@ -484,7 +472,7 @@ public class QuestsTests : GameTest
         Assert.NotEqual(PlayState.Playing, femaleDirector.state);
     }
 
-    static NarrativeSequenceTrigger Narrative(GameObject after) => Zone<NarrativeSequenceTrigger>(Vector3.zero, ("objectToActivateAfter", after), ("fadeBlackHoldTime", 0.2f));
+    static NarrativeSequenceTrigger Narrative(GameObject after) => AtTrigger<NarrativeSequenceTrigger>(Vector3.zero, ("objectToActivateAfter", after), ("fadeBlackHoldTime", 0.2f));
 
     [Fact]
     public void J51_Cutscenes_NarrativeTriggerWoundsPlayerToTenPercentOnceAndSavesCompletion()
@@ -618,7 +606,7 @@ public class QuestsTests : GameTest
         var player = Player(new Vector3(0, 50, 0));
         var money = Wallet(0);
         var panel = BuenOjoPanel();
-        var npc = Zone<FinancialLessonInteractable>(Vector3.zero, ("lesson", Lesson()), ("randomizeAnswerOrder", false), ("resultAlertDuration", 0.1f));
+        var npc = AtTrigger<FinancialLessonInteractable>(Vector3.zero, ("lesson", Lesson()), ("randomizeAnswerOrder", false), ("resultAlertDuration", 0.1f));
         Approach(player, Vector3.zero);
         Assert.True(panel.IsOpen);
         Answer(panel, "20");
@@ -644,7 +632,7 @@ public class QuestsTests : GameTest
         var player = Player(new Vector3(0, 50, 0));
         var money = Wallet(0);
         var panel = BuenOjoPanel();
-        var npc = Zone<FinancialLessonInteractable>(Vector3.zero, ("lesson", Lesson()), ("randomizeAnswerOrder", false), ("resultAlertDuration", 0.1f));
+        var npc = AtTrigger<FinancialLessonInteractable>(Vector3.zero, ("lesson", Lesson()), ("randomizeAnswerOrder", false), ("resultAlertDuration", 0.1f));
         foreach (var wrong in new[] { "10", "20", "10" })
         {
             Approach(player, Vector3.zero);
@@ -655,7 +643,7 @@ public class QuestsTests : GameTest
         Assert.False(npc.IsRewardGranted);
         Assert.Equal(0, money.CoinsQuantity);
 
-        var fresh = Zone<FinancialLessonInteractable>(new Vector3(20, 0, 0), ("lesson", Lesson()));
+        var fresh = AtTrigger<FinancialLessonInteractable>(new Vector3(20, 0, 0), ("lesson", Lesson()));
         fresh.OnLoad(npc.OnSave());
         Assert.Equal(3, fresh.AttemptsUsed);
         Assert.True(fresh.IsCompleted);
@@ -695,7 +683,7 @@ public class QuestsTests : GameTest
         QuestUI();
         var panel = MakeWith<NPCOfferDecisionPanel>("DecisionPanel-NPC");
         var quest = HammerQuest(out var signal);
-        Zone<SpecialWeaponQuestNpcInteractable>(Vector3.zero, ("quest", quest), ("promptMessage", "Busco ayuda"));
+        AtTrigger<SpecialWeaponQuestNpcInteractable>(Vector3.zero, ("quest", quest), ("promptMessage", "Busco ayuda"));
 
         Approach(player, Vector3.zero);
         Assert.True(panel.IsOpen);
@@ -812,7 +800,6 @@ public class QuestsTests : GameTest
         Assert.Equal(105, money.CoinsQuantity);
         Assert.Equal(3, bag.GetQuantity("Cash_Bakery_LV1_CheeseBun"));
     }
-
 
     static void SaveLevel1(Level1SideQuestState state) => SideQuestStateStore.Save(new SideQuestsSaveData { level1 = state });
 
