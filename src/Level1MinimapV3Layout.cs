@@ -72,6 +72,8 @@ public class Level1MinimapV3Layout : MonoBehaviour, MMEventListener<MMGameEvent>
     /// </summary>
     private void Awake()
     {
+        // Awake runs even on a disabled component; the Level 5 layout disables this one first.
+        if (!enabled) return;
         ApplyWorldLayout();
     }
 

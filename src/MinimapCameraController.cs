@@ -88,6 +88,7 @@ public class MinimapCameraController : MonoBehaviour
         _characterMovement.SetMovement(Vector2.zero);
         _characterMovement.SetPauseAbility(true);
         SetRenderingActive(true);
+        MovingCamera();
     }
 
 

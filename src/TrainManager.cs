@@ -56,8 +56,7 @@ public class TrainManager : MonoBehaviour, MMEventListener<MMGameEvent>
             TeleportTrainData dataToSave = new TeleportTrainData();
             dataToSave.teleportID = teleportsData.teleportID;
             
-            // The teleport name reference is stored as a JSON string and restored with FromJson on
-            // load.
+            // The teleport name is stored as a JSON string; on load the asset is matched by ID.
             dataToSave.teleportName = JsonUtility.ToJson(teleportsData.teleportName);
             dataToSave.isActived = teleportsData.isActived;
 
@@ -107,7 +106,8 @@ public class TrainManager : MonoBehaviour, MMEventListener<MMGameEvent>
         //If loaded data has any teleports
         if (extractedItems.Count > 0)
         {
-            //The current teleports are cleared
+            //The current teleports are cleared; their name assets are kept to be matched by ID
+            var previous = new List<TeleportData>(settings.teleportData);
             settings.teleportData.Clear();
             //For each teleport in the loaded data
             foreach (TeleportTrainData teleprotData in extractedItems)
@@ -115,8 +115,8 @@ public class TrainManager : MonoBehaviour, MMEventListener<MMGameEvent>
                 //we create a new teleport
                 TeleportData teleport = new TeleportData();
                 teleport.isActived = teleprotData.isActived;
-                //We get the json saved data from the data that was loaded and we convert it back to type TeleportNameSO
-                teleport.teleportName= JsonUtility.FromJson<TeleportNameSO>(teleprotData.teleportName);
+                //A ScriptableObject can't be rebuilt with FromJson, so the name asset of the teleport with the same ID is reused
+                teleport.teleportName = previous.Find(td => td.teleportID == teleprotData.teleportID)?.teleportName;
                 teleport.teleportID = teleprotData.teleportID;
 
                 settings.teleportData.Add(teleport);

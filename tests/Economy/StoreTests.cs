@@ -278,4 +278,34 @@ public partial class EconomyTests
         Assert.False(panel.IsOpen);
         Assert.Equal(70, Coins);
     }
+
+    [Fact]
+    public void J31_Store_LegacySellPaysThePriceTheRowShows()
+    {
+        Scene(0);
+        var gem = Item("Gema");
+        gem.PrizeInStore = 40;
+        Main.AddItem(gem, 1);
+        var row = new GameObject("Row");
+        row.SetActive(false);
+        var tpl = row.AddComponent<StoreItemTemplate>();
+        var price = Child("Price", row).AddComponent<Text>();
+        Set(tpl, "itemButton", row.AddComponent<Button>()); Set(tpl, "itemImage", row.AddComponent<Image>());
+        Set(tpl, "itemName", Child("Name", row).AddComponent<Text>()); Set(tpl, "itemPrice", price); Set(tpl, "actionBtn", Child("Action", row).AddComponent<Text>());
+        var list = Child("List", null);
+        var sell = Btn("Sell Button", null);
+        var store = MakeWith<StoreManager>("Legacy", ("storageSettings", Asset<StorageSettingsSO>(("items", new List<StoreItemData>()), ("moneyScalizerMultiplier", 0.5f))),
+            ("itemsContainer", list.transform), ("storeGameObject", Child("Store", null)), ("selectionPanel", Child("Choose", null)), ("buyItemsPanel", Child("Items", null)),
+            ("itemPrototype", tpl), ("moneyHandler", MoneyHandler.instance), ("playerInventory", Main), ("sellButton", sell));
+        TimeOfDayEvent.Trigger(TimeOfDay.Dawn, 2);
+        Frames(1);
+        store.Show();
+        sell.onClick.Invoke();
+        Frames(1);
+        var shown = list.GetComponentInChildren<StoreItemTemplate>();
+        Assert.Equal("80", shown.GetComponentInChildren<Text>().text);
+        shown.GetComponent<Button>().onClick.Invoke();
+        Assert.Equal(80, Coins);
+        Assert.Equal(0, Main.GetQuantity("Gema"));
+    }
 }

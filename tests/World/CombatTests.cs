@@ -328,6 +328,22 @@ public class CombatTests : GameTest
         Assert.Equal(10, ring.ConvertAll(c => c.Quantity).Sum());
     }
 
+    [Fact]
+    public void J65_Loot_BouncingDropIsStoppedByLowWallOnItsGroundPath()
+    {
+        var wall = new GameObject("Wall") { layer = 8 };
+        wall.transform.position = new Vector3(0.4f, 0f, 0f);
+        wall.AddComponent<BoxCollider2D>().size = new Vector2(0.05f, 0.1f);
+        var loot = new GameObject("Loot");
+        loot.AddComponent<BoxCollider2D>().size = new Vector2(0.1f, 0.1f);
+        var bounce = loot.AddComponent<LootDropBounce>();
+        Set(bounce, "collisionMask", (LayerMask)(1 << 8)); Set(bounce, "bounceHeight", 2f); Set(bounce, "bounceCount", 1);
+        bounce.PlayDrop(Vector2.right, 0.75f);
+        Frames(90);
+        Assert.InRange(loot.transform.position.x, 0.2f, 0.33f);
+        Assert.Equal(0f, loot.transform.position.y, 3);
+    }
+
     static GameObject Hazard<T>(Vector3 at) where T : Component
     {
         var go = new GameObject("Hazard");

@@ -123,6 +123,21 @@ public class TravelTests : GameTest
         Assert.True(manager.IsTeleportActive(b));
     }
 
+    [Fact]
+    public void J71_Train_TrainManagerSaveAndLoadKeepsStationNameAssets()
+    {
+        TeleportNameSO a = Point("Plaza"), b = Point("Mine");
+        var settings = Points((a, false), (b, false));
+        settings.teleportData[1].teleportID = 1;
+        var train = MakeWith<TrainManager>("Trains", ("settings", settings), ("persistent", true));
+        train.SetCurrentTeleport(1);
+        MMGameEvent.Trigger("Save");
+        settings.teleportData[1].isActived = false;
+        MMGameEvent.Trigger("Load");
+        Assert.Same(b, settings.teleportData[1].teleportName);
+        Assert.True(settings.teleportData[1].isActived);
+    }
+
     internal static GameObject Child(Transform parent, string name)
     {
         var go = new GameObject(name);

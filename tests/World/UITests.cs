@@ -115,7 +115,9 @@ public class UITests : GameTest
     [Fact]
     public void J80_Minimap_TabOpensMapAfterCooldownTabClosesIt()
     {
-        Make<InputManager>();
+        CombatTests.Player(out var player, p => p.AddComponent<CharacterMovement>());
+        CombatTests.Wallet(player);
+        Frames();
         var events = new GameEvents();
         var go = new GameObject("Minimap");
         go.SetActive(false);
@@ -131,10 +133,16 @@ public class UITests : GameTest
         Set(manager, "settings", Asset<MinimapSettingsSO>());
         Set(manager, "characterGenderSelected", Asset<CharacterGenderSelectedSO>());
         Set(manager, "currentKingdom", KingdomName.WaterKingdom);
+        var camGo = TravelTests.Child(go.transform, "MinimapCamera");
+        camGo.AddComponent<Camera>();
+        var ppu = camGo.AddComponent<UnityEngine.Rendering.Universal.PixelPerfectCamera>();
+        Set(manager, "cameraController", camGo.AddComponent<MinimapCameraController>()); Set(manager, "minimapLevelIcon", player.transform);
         go.SetActive(true);
         Frames();
         Tap(KeyCode.Tab);
         Assert.Equal(new[] { "MinimapOpened" }, events.Names.ToArray());
+        Tap(KeyCode.Q);
+        Assert.Equal(12, ppu.assetsPPU);
         Assert.True(mapPanel.activeSelf);
         Assert.False(string.IsNullOrEmpty(kingdom.text));
         Tap(KeyCode.Tab);
@@ -143,6 +151,20 @@ public class UITests : GameTest
         Tap(KeyCode.Tab);
         Assert.Equal("MinimapClosed", events.Names[1]);
         Assert.False(mapPanel.activeSelf);
+    }
+
+    [Fact]
+    public void J80_Minimap_Level5LayoutKeepsLevel1LayoutOffItsMarkers()
+    {
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        var map = TravelTests.Child(prefabs.transform, "Level5Minimap");
+        TravelTests.Child(map.transform, "LevelMap").AddComponent<SpriteRenderer>();
+        TravelTests.Child(TravelTests.Child(map.transform, "MinimapLocations").transform, "Room1");
+        Set(map.AddComponent<Level1MinimapV3Layout>(), "mapSprite", Icon("Level1"));
+        map.AddComponent<Level5MinimapV3Layout>();
+        var placed = Object.Instantiate(map);
+        Assert.Equal(Vector3.zero, TravelTests.Deep(placed.transform, "Room1").transform.localPosition);
     }
 
     [Fact]

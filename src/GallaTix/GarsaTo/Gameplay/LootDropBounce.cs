@@ -326,7 +326,9 @@ namespace GallaTix.GarsaTo.Gameplay
             }
 
             // The cast reaches one skin width beyond the target, so a surface just past it is
-            // still found and the move stops short of it.
+            // still found and the move stops short of it. It starts from the ground path, not the
+            // displayed bounce height.
+            this.transform.position = currentPosition;
             int hitCount = this._movementCollider.Cast(
                 delta / distance,
                 this._collisionFilter,

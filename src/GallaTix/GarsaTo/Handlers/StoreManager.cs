@@ -308,19 +308,19 @@ namespace GallaTix.GarsaTo.Handlers
         }
 
         /// <summary>
-        /// Pays the item's PrizeInStore in the store's currency. A currency with no case here adds
-        /// nothing.
+        /// Pays the store price shown on the sell row in the store's currency. A currency with no
+        /// case here adds nothing.
         /// </summary>
         private void AddMoneyToWallet(StoreItemData itemData)
         {
             switch (_storeCurrency)
             {
                 case MoneyType.Common:
-                    moneyHandler.AddMoney(itemData.item.PrizeInStore,
+                    moneyHandler.AddMoney(GetStorePrice(itemData),
                         ItemSourceType.Store);
                     break;
                 case MoneyType.Orc:
-                    moneyHandler.AddOrcMoney(itemData.item.PrizeInStore,
+                    moneyHandler.AddOrcMoney(GetStorePrice(itemData),
                         ItemSourceType.Store);
                     break;
             }
