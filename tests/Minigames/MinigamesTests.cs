@@ -15,15 +15,6 @@ using Xunit;
 
 public class MinigamesTests : GameTest
 {
-    static Character Player(Vector3 at)
-    {
-        var c = MakeWith<Character>("Player", ("CharacterType", Character.CharacterTypes.Player));
-        c.gameObject.tag = "Player";
-        c.transform.position = at;
-        c.gameObject.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 0.5f);
-        MakeWith<LevelManager>("LevelManager", ("SceneCharacters", new List<Character> { c }));
-        return c;
-    }
 
     static BoardPieceHandler Cell(bool[] connectors, float initialSteps = 0)
     {
@@ -118,7 +109,7 @@ public class MinigamesTests : GameTest
         reset.position = new Vector3(0.5f, 0.5f, 0);
         var yard = Yard(reset, new Vector2Int(2, 2));
         var crate = yard.GetComponentInChildren<PuzzlePushable>();
-        var player = Player(new Vector3(1.5f, 2.5f, 0));
+        var player = QuestsTests.Player(new Vector3(1.5f, 2.5f, 0));
         Frames(2);
         Assert.Equal(new Vector2Int(2, 2), crate.CurrentCell);
 
@@ -140,7 +131,7 @@ public class MinigamesTests : GameTest
         var reset = new GameObject("Reset").transform;
         var panel = TutorialPanel();
         var yard = Yard(reset, new Vector2Int(1, 2), new Vector2Int(3, 2), new Vector2Int(2, 1), new Vector2Int(2, 3));
-        var player = Player(new Vector3(2.5f, 2.5f, 0));
+        var player = QuestsTests.Player(new Vector3(2.5f, 2.5f, 0));
         Assert.True(Until(() => panel.CurrentTutorialId == "SCRAPYARD_RETRY", 300));
 
         System.Array.Find(panel.GetComponentsInChildren<Button>(true), b => b.name == "RetryButton").onClick.Invoke();
@@ -150,27 +141,12 @@ public class MinigamesTests : GameTest
 
     static MoneyHandler Wallet(int coins)
     {
-        if (!LevelManager.HasInstance) Player(Vector3.zero);
+        if (!LevelManager.HasInstance) QuestsTests.Player(Vector3.zero);
         MakeWith<Inventory>("KoalaMoneyInventory", ("Content", new InventoryItem[1]), ("Persistent", false));
         MakeWith<Inventory>("KoalaOrcMoneyInventory", ("Content", new InventoryItem[1]), ("Persistent", false));
         var money = MakeWith<MoneyHandler>("Money", ("coinReference", Resources.Load<InventoryItem>("Items/Coin")), ("orcCoinReference", Resources.Load<InventoryItem>("Items/Orc_Coin")));
         money.AddCommonMoney(coins);
         return money;
-    }
-
-    static void QuestUI()
-    {
-        var root = new GameObject(SpecialWeaponQuestUIController.ExpectedRootName, typeof(RectTransform));
-        root.AddComponent<Canvas>();
-        root.AddComponent<CanvasGroup>();
-        RectTransform Rect(string name, Transform parent) { var g = new GameObject(name, typeof(RectTransform)); g.transform.SetParent(parent, false); return (RectTransform)g.transform; }
-        var boards = Rect("Boards", root.transform);
-        Rect("QuestMainBoard", boards).gameObject.AddComponent<Image>();
-        Rect("QuestFinish", root.transform);
-        var name = Rect("QuestNameContainer_Button", boards).gameObject;
-        name.AddComponent<Image>();
-        name.AddComponent<Button>();
-        Rect("QuestName_TEXT", name.transform).gameObject.AddComponent<TextMeshProUGUI>();
     }
 
     static void Click(string button)
@@ -192,7 +168,7 @@ public class MinigamesTests : GameTest
     public void J58_RepairWorkshop_RoqueOpensWorkshopFreeFirstOrderPaysTwenty()
     {
         var money = Wallet(0);
-        QuestUI();
+        QuestsTests.QuestUI();
         SideQuestStateStore.Save(new SideQuestsSaveData { level1 = new Level1SideQuestState { toolsCompleted = true } });
         var roque = Make<Level1SideQuestInteractable>("Roque");
         roque.Configure(Level1SideQuestRole.Roque, "Roque");
@@ -263,14 +239,11 @@ public class MinigamesTests : GameTest
         Assert.False(RepairWorkshopRules.BeginPaid(s, s.paid.deadlineUtc));
     }
 
-    static InventoryItem Item(string id, string inventory, int stack = 10) =>
-        Asset<InventoryItem>(("ItemID", id), ("ItemName", id), ("TargetInventoryName", inventory), ("MaximumStack", stack));
-
     static FishingPoint Pond(out Inventory bag, out Character player, bool rod, params float[] waveTimes)
     {
-        player = Player(Vector3.zero);
+        player = QuestsTests.Player(Vector3.zero);
         bag = MakeWith<Inventory>("KoalaMainInventory", ("Content", new InventoryItem[4]), ("Persistent", false));
-        var rodItem = Item("Rod", "KoalaMainInventory", 1);
+        var rodItem = QuestsTests.Item("Rod", "KoalaMainInventory", 1);
         if (rod) bag.AddItem(rodItem, 1);
         var keys = new[] { KeyCode.A, KeyCode.B, KeyCode.C };
         var waves = waveTimes.Select((t, w) => new FishingData { sequenceTime = t,
@@ -283,7 +256,7 @@ public class MinigamesTests : GameTest
         go.AddComponent<FishingHandler>();
         go.AddComponent<FishingSequenceController>();
         var point = go.AddComponent<FishingPoint>();
-        Set(point, "settings", Asset<FishingPointSettingsSO>(("fishingData", waves), ("fishingRod", rodItem), ("givenItem", Item("Fish", "KoalaMainInventory")), ("itemQuantity", 2)));
+        Set(point, "settings", Asset<FishingPointSettingsSO>(("fishingData", waves), ("fishingRod", rodItem), ("givenItem", QuestsTests.Item("Fish", "KoalaMainInventory")), ("itemQuantity", 2)));
         go.SetActive(true);
         MakeWith<FishingManager>("FishingManager", ("fishingPointParent", points.transform), ("settings", Asset<FishingSettingsSO>()));
         return point;
@@ -350,7 +323,7 @@ public class MinigamesTests : GameTest
     [Fact]
     public void J56_RoguelikeArena_PaidEntryRunsTwoWavesThenCompletesAndReturnsPlayerWithoutReward()
     {
-        var player = Player(new Vector3(5, 0, 0));
+        var player = QuestsTests.Player(new Vector3(5, 0, 0));
         var money = Wallet(30);
         var spawn = new GameObject("Spawn").transform;
         spawn.position = new Vector3(50, 50, 0);
@@ -386,7 +359,7 @@ public class MinigamesTests : GameTest
     [Fact]
     public void J56_RoguelikeArena_BrokePlayerIsRefusedAndNoArenaLoads()
     {
-        Player(Vector3.zero);
+        QuestsTests.Player(Vector3.zero);
         var money = Wallet(9);
         bool loaded = false;
         ArenaScene(null, a => loaded = true);
@@ -404,7 +377,7 @@ public class MinigamesTests : GameTest
     [Fact]
     public void J56_RoguelikeArena_PowerupsApplyAndRevertAndPlayerDeathFailsTheRun()
     {
-        var player = Player(Vector3.zero);
+        var player = QuestsTests.Player(Vector3.zero);
         var health = MakeWith<Health>("PlayerHealth", ("InitialHealth", 100f), ("MaximumHealth", 100f), ("DestroyOnDeath", false));
         health.transform.SetParent(player.transform, false);
         player.CharacterHealth = health;

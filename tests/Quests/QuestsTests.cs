@@ -51,7 +51,7 @@ public class QuestsTests : GameTest
         return db;
     }
 
-    static Character Player(Vector3 at)
+    internal static Character Player(Vector3 at)
     {
         var c = MakeWith<Character>("Player", ("CharacterType", Character.CharacterTypes.Player));
         c.gameObject.tag = "Player";
@@ -327,7 +327,7 @@ public class QuestsTests : GameTest
         Assert.False(group.blocksRaycasts);
     }
 
-    static InventoryItem Item(string id, string inventory = "KoalaMainInventory", int stack = 10) =>
+    internal static InventoryItem Item(string id, string inventory = "KoalaMainInventory", int stack = 10) =>
         Asset<InventoryItem>(("ItemID", id), ("ItemName", id), ("TargetInventoryName", inventory), ("MaximumStack", stack));
 
     [Fact]
@@ -650,7 +650,7 @@ public class QuestsTests : GameTest
         Assert.False(fresh.IsRewardGranted);
     }
 
-    static void QuestUI()
+    internal static void QuestUI()
     {
         var root = new GameObject(SpecialWeaponQuestUIController.ExpectedRootName, typeof(RectTransform));
         root.AddComponent<Canvas>();
