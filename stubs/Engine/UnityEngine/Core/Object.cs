@@ -172,11 +172,15 @@ namespace UnityEngine
             }
         }
 
+        static readonly Dictionary<Type, FieldInfo[]> unityFieldCache = new Dictionary<Type, FieldInfo[]>();
+
+        // Base class fields first; cached, as every AddComponent and CreateInstance reads them.
         internal static IEnumerable<FieldInfo> UnityFields(Type type)
         {
+            if (unityFieldCache.TryGetValue(type, out var cached)) return cached;
             var chain = new List<Type>();
             for (var t = type; t != null && !baseTypes.Contains(t) && t != typeof(ValueType); t = t.BaseType) chain.Insert(0, t);
-            return chain.SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(Serialized));
+            return unityFieldCache[type] = chain.SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(Serialized)).ToArray();
         }
 
         internal static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth = 0)
