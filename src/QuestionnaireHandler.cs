@@ -174,6 +174,8 @@ public class QuestionnaireHandler : MonoBehaviour
                     enemiesManager.OnConversationEnded(null);
                     component.UnPauseCharacter();
                 }
+                // Unpausing restores the Frozen state set on open, so the player is released here.
+                character.ConditionState.ChangeState(CharacterStates.CharacterConditions.Normal);
             }
         }
         else

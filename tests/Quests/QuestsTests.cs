@@ -218,7 +218,11 @@ public class QuestsTests : GameTest
     [Fact]
     public void J50_Questionnaire_PlayerAtPointAnswersPopupsQuestionnaireMarkedAndConversationStarts()
     {
+        Make<InputManager>();
         var player = Player(new Vector3(0, 50, 0));
+        player.gameObject.AddComponent<TopDownController>();
+        player.gameObject.AddComponent<CharacterMovement>();
+        player.gameObject.AddComponent<CharacterPause>();
         MakeWith<DialogueSystemController>("DialogueManager", ("initialDatabase", Asset<DialogueDatabase>()));
         var canvas = new GameObject("Popups");
         var popups = new[] { Popup(PopupType.Instructional, canvas.transform), Popup(PopupType.Question, canvas.transform), Popup(PopupType.MultipleChoiceQuestion, canvas.transform, 4) };
@@ -232,14 +236,14 @@ public class QuestsTests : GameTest
         dialogue.conversation = "AfterQuiz";
         var point = pointGo.AddComponent<ActiveCuestionnaireComponent>();
         point.trigger = dialogue;
-        MakeWith<QuestionnaireHandler>("Questionnaire", ("popupFactory", factory), ("points", new List<QuestionnairePoints> { new QuestionnairePoints { questionnarie = quiz, point = point } }));
+        MakeWith<QuestionnaireHandler>("Questionnaire", ("popupFactory", factory), ("enemiesManager", Make<EnemiesManager>()), ("points", new List<QuestionnairePoints> { new QuestionnairePoints { questionnarie = quiz, point = point } }));
 
         player.transform.position = Vector3.zero;
         Frames(2);
         Assert.True(popups[0].root.activeSelf);
         Assert.Equal("Encuesta", popups[0].title.text);
         Frames(40);
-        Assert.Equal(CharacterStates.CharacterConditions.Frozen, player.ConditionState.CurrentState);
+        Assert.Equal(CharacterStates.CharacterConditions.Paused, player.ConditionState.CurrentState);
         Tap(KeyCode.X);
         Assert.True(popups[1].root.activeSelf);
         factory.AnswerYes();
@@ -251,6 +255,11 @@ public class QuestsTests : GameTest
         Assert.Equal(MultipleChoiceAnswerType.D, quiz.MultipleChoiceQuestions[0].CurrentChosenAnswer);
         Assert.All(popups, p => Assert.False(p.root.activeSelf));
         Assert.Equal("AfterQuiz", DialogueManager.instance.lastConversationStarted);
+        Assert.Equal(CharacterStates.CharacterConditions.Normal, player.ConditionState.CurrentState);
+        Input.SetKey(KeyCode.D, true);
+        Frames(10);
+        Input.SetKey(KeyCode.D, false);
+        Assert.True(player.transform.position.x > 0.5f);
 
         player.transform.position = new Vector3(0, 50, 0);
         Frames(2);
