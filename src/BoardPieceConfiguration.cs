@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Board layout slot of BoardPieceSettingsSO; nothing in the game reads it yet.
+/// Board layout slot of BoardPieceSettingsSO.
 /// </summary>
 [Serializable]
 public class BoardPieceConfiguration

@@ -212,7 +212,8 @@ public class LoanSharkInteractable : MonoBehaviour
             decisionSuccessAlertDuration,
             OnLoanDecisionComplete,
             BuildTotalOwedText,
-            BuildInterestRateText);
+            BuildInterestRateText,
+            closesOnSuccessfulConfirm: true);
     }
 
     private NPCOfferDecisionPanel ResolveDecisionPanel()

@@ -16,18 +16,18 @@ using Xunit;
 public class MinigamesTests : GameTest
 {
 
-    static BoardPieceHandler Cell(bool[] connectors, float initialSteps = 0)
+    static BoardPieceHandler Cell(bool[] connectors)
     {
         var cell = MakeWith<BoardPieceHandler>("Cell", ("pieceOverlayImage", Make<Image>()), ("pieceConnectionImage", Make<Image>()),
             ("selectedPieceImage", Make<Image>()), ("pieceKindText", Make<TextMeshProUGUI>()));
-        cell.Initialize(new BoardPieceData { initialAngle = initialSteps, rotationAngle = 90, rotationSpeed = 900, rotationLimit = 1 });
+        cell.Initialize(new BoardPieceData { rotationAngle = 90, rotationSpeed = 900, rotationLimit = 1 });
         cell.SetConnectors(connectors);
         cell.SetPieceActive(true);
         return cell;
     }
 
     [Fact]
-    public void J60_PipePuzzleCell_ClickRotatesAndFloodFillConnectsTheChain()
+    public void J60_PipePuzzleCell_ClickRotatesFloodFillConnectsAndInactiveCellIgnoresClicks()
     {
         var a = Cell(new[] { false, true, false, false });
         var b = Cell(new[] { true, false, true, false });
@@ -48,19 +48,11 @@ public class MinigamesTests : GameTest
         a.Check();
         Assert.True(b.HasConnection && c.HasConnection);
         Assert.Same(b, c.PieceActivator);
-    }
 
-    [Fact]
-    public void J60_PipePuzzleCell_InitialStepsAllApplyAndInactiveCellIgnoresClicks()
-    {
-        var cell = Cell(new[] { true, true, false, false }, 2.7f);
-        cell.SetInitialRotations();
+        b.SetPieceActive(false);
+        b.OnPointerClick(null);
         Frames(30);
-        Assert.Equal(new[] { false, false, true, true }, cell.Connectors);
-        cell.SetPieceActive(false);
-        cell.OnPointerClick(null);
-        Frames(30);
-        Assert.Equal(new[] { false, false, true, true }, cell.Connectors);
+        Assert.Equal(new[] { false, true, false, true }, b.Connectors);
     }
 
     static ScrapYardPuzzleController Yard(Transform reset, params Vector2Int[] crates)

@@ -208,6 +208,7 @@ public partial class MoneyTests
         WalkUpAndTapX(new Vector3(10, 0, 0));
         Assert.True(panel.IsOpen);
         Call(panel, "HandleConfirm", new object[] { null });
+        Assert.False(panel.IsOpen);
         Assert.Equal(100, m.CoinsQuantity);
         Assert.Equal(140, new DebtOverviewService().GetTotalDebt());
     }

@@ -203,7 +203,8 @@ public class UITests : GameTest
     [Fact]
     public void J81_Settings_QualityDropdownAppliesPresetAndNextStartRestoresIt()
     {
-        var set = Resources.Load<FuryQualityPresetSet>("Quality/FuryQualityPresetSet");
+        var presets = new List<FuryQualityPreset> { Preset("low", 30), Preset("medium", 60), Preset("high", 60) };
+        var set = Asset<FuryQualityPresetSet>(("presets", presets), ("defaultDesktopPresetKey", "high"));
         var manager = MakeWith<FuryQualitySettingsManager>("Quality", ("presetSet", set));
         Assert.Equal("high", FuryQualitySettingsManager.CurrentPreset.PresetKey);
         Assert.Equal(60, Application.targetFrameRate);
@@ -217,9 +218,12 @@ public class UITests : GameTest
         dropdown.value = 0;
         Assert.Equal(30, Application.targetFrameRate);
         Object.DestroyImmediate(manager.gameObject);
-        MakeWith<FuryQualitySettingsManager>("Quality", ("presetSet", Resources.Load<FuryQualityPresetSet>("Quality/FuryQualityPresetSet")));
+        MakeWith<FuryQualitySettingsManager>("Quality", ("presetSet", set));
         Assert.Equal("low", FuryQualitySettingsManager.CurrentPreset.PresetKey);
     }
+
+    static FuryQualityPreset Preset(string key, int frameRate) =>
+        Asset<FuryQualityPreset>(("presetKey", key), ("overrideFrameRate", true), ("targetFrameRate", frameRate));
 
     class Probe : MonoBehaviour
     {

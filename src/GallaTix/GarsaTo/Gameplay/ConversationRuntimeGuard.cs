@@ -158,7 +158,7 @@ public class ConversationRuntimeGuard : MonoBehaviour
     }
 
     /// <summary>
-    /// Called by the panel's button (or a test) when the subtitle is tapped.
+    /// Called by the panel's button when the subtitle is tapped.
     /// </summary>
     public void TapSubtitle()
     {

@@ -431,12 +431,20 @@ namespace GallaTix.GarsaTo.Gameplay
 
         private static void RememberRectTransform(RectTransform rect, List<Action> restores)
         {
-            if (rect == null) return;
+            if (rect == null)
+            {
+                return;
+            }
+
             Vector2 min = rect.anchorMin, max = rect.anchorMax, pivot = rect.pivot, position = rect.anchoredPosition, size = rect.sizeDelta;
             Vector3 scale = rect.localScale;
             restores.Add(() =>
             {
-                if (rect == null) return;
+                if (rect == null)
+                {
+                    return;
+                }
+
                 rect.anchorMin = min;
                 rect.anchorMax = max;
                 rect.pivot = pivot;
@@ -451,13 +459,21 @@ namespace GallaTix.GarsaTo.Gameplay
         /// </summary>
         private static void StoreAndScaleText(TMP_Text text, float minSize, float maxSize, List<Action> restores)
         {
-            if (text == null) return;
+            if (text == null)
+            {
+                return;
+            }
+
             float fontSize = text.fontSize, fontSizeMin = text.fontSizeMin, fontSizeMax = text.fontSizeMax;
             bool autoSizing = text.enableAutoSizing;
             TextAlignmentOptions alignment = text.alignment;
             restores.Add(() =>
             {
-                if (text == null) return;
+                if (text == null)
+                {
+                    return;
+                }
+
                 text.enableAutoSizing = autoSizing;
                 text.fontSizeMin = fontSizeMin;
                 text.fontSizeMax = fontSizeMax;
@@ -648,7 +664,8 @@ namespace GallaTix.GarsaTo.Gameplay
             float successCompleteDelay, Action onSuccessComplete,
             Func<int, string> costTextProvider = null,
             Func<int, string> itemNameTextProvider = null,
-            bool showElFixerPortrait = false)
+            bool showElFixerPortrait = false,
+            bool closesOnSuccessfulConfirm = false)
         {
             RestoreExpandedItemLayout();
             _onConfirm = null;
@@ -671,7 +688,7 @@ namespace GallaTix.GarsaTo.Gameplay
             _simpleMode = false;
             _investmentMode = false;
             _orcMoneyConversionMode = false;
-            _completeImmediatelyOnSuccess = false;
+            _completeImmediatelyOnSuccess = closesOnSuccessfulConfirm;
             _binarySelectedOptionIndex = 0;
             RestoreDefaultButtonText();
             SetBinaryContentVisible(false);

@@ -825,7 +825,11 @@ namespace GallaTix.GarsaTo.Gameplay
                 int sibling = rect.GetSiblingIndex();
                 restores.Add(() =>
                 {
-                    if (rect == null) return;
+                    if (rect == null)
+                    {
+                        return;
+                    }
+
                     rect.SetParent(parent, false);
                     rect.SetSiblingIndex(sibling);
                 });
@@ -860,7 +864,11 @@ namespace GallaTix.GarsaTo.Gameplay
             // visibility and label text come back with the restore.
             void ArrangeWarningActionButton(BaseElementInteractable button, string label, float x)
             {
-                if (button == null) return;
+                if (button == null)
+                {
+                    return;
+                }
+
                 RectTransform rect = (RectTransform)button.transform;
                 RememberRectState(rect);
                 bool active = button.gameObject.activeSelf;
@@ -883,7 +891,10 @@ namespace GallaTix.GarsaTo.Gameplay
         private void SetPointOfNoReturnCardVisible(bool visible)
         {
             Image background = simpleContentRoot != null ? simpleContentRoot.GetComponent<Image>() : null;
-            if (background != null) background.enabled = visible;
+            if (background != null)
+            {
+                background.enabled = visible;
+            }
         }
 
         /// <summary>

@@ -1,60 +1,38 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace GallaTix.GarsaTo.Performance
 {
     /// <summary>
-    /// The ordered list of quality presets offered to the player. Presets can be referenced directly
-    /// or by Resources path; "available" indexes count only presets for the current platform.
+    /// The ordered list of quality presets offered to the player; "available" indexes count only
+    /// presets for the current platform.
     /// </summary>
     [CreateAssetMenu(fileName = "Fury Quality Preset Set", menuName = "GarsaTo/Performance/Quality Preset Set")]
     public sealed class FuryQualityPresetSet : ScriptableObject
     {
         [SerializeField] private List<FuryQualityPreset> presets = new List<FuryQualityPreset>();
-        [SerializeField] private string[] presetResourcePaths = Array.Empty<string>();
         [SerializeField] private string defaultMobilePresetKey;
         [SerializeField] private string defaultDesktopPresetKey;
 
-        private bool _resourcesLoaded;
-
-        private List<FuryQualityPreset> Presets
-        {
-            get
-            {
-                if (!_resourcesLoaded)
-                {
-                    _resourcesLoaded = true;
-                    foreach (string path in presetResourcePaths ?? Array.Empty<string>())
-                    {
-                        FuryQualityPreset preset = Resources.Load<FuryQualityPreset>(path);
-                        if (preset != null && !presets.Contains(preset)) presets.Add(preset);
-                    }
-                }
-
-                return presets;
-            }
-        }
-
         public FuryQualityPreset GetPreset(int index)
         {
-            return index >= 0 && index < Presets.Count ? Presets[index] : null;
+            return index >= 0 && index < presets.Count ? presets[index] : null;
         }
 
         public int GetAvailablePresetCount()
         {
-            return Presets.FindAll(IsAvailable).Count;
+            return presets.FindAll(IsAvailable).Count;
         }
 
         public FuryQualityPreset GetAvailablePreset(int index)
         {
-            List<FuryQualityPreset> available = Presets.FindAll(IsAvailable);
+            List<FuryQualityPreset> available = presets.FindAll(IsAvailable);
             return index >= 0 && index < available.Count ? available[index] : null;
         }
 
         public FuryQualityPreset FindByKey(string presetKey)
         {
-            return string.IsNullOrEmpty(presetKey) ? null : Presets.Find(p => p != null && p.PresetKey == presetKey);
+            return string.IsNullOrEmpty(presetKey) ? null : presets.Find(p => p != null && p.PresetKey == presetKey);
         }
 
         /// <summary>
@@ -68,12 +46,12 @@ namespace GallaTix.GarsaTo.Performance
 
         public int IndexOf(FuryQualityPreset preset)
         {
-            return preset == null ? -1 : Presets.IndexOf(preset);
+            return preset == null ? -1 : presets.IndexOf(preset);
         }
 
         public int AvailableIndexOf(FuryQualityPreset preset)
         {
-            return preset == null ? -1 : Presets.FindAll(IsAvailable).IndexOf(preset);
+            return preset == null ? -1 : presets.FindAll(IsAvailable).IndexOf(preset);
         }
 
         private static bool IsAvailable(FuryQualityPreset preset)
