@@ -163,6 +163,41 @@ public class CombatTests : GameTest
         Assert.Equal(1, main.GetQuantity("Ore"));
     }
 
+    [Fact]
+    public void J62_SpecialWeapons_BrumaHidesPlayerFromTaidaWithoutResettingPhaseTwo()
+    {
+        Bag("KoalaMainInventory");
+        Bag("KoalaKeyInventory", ("Bruma_T1", 1));
+        var profile = new SpecialWeaponProfile { DisplayName = "Bruma", UnlockItemID = "Bruma_T1", Family = SpecialWeaponFamily.Bruma, Tier = 1 };
+        var loadout = Asset<SpecialWeaponLoadoutSO>(("profiles", new List<SpecialWeaponProfile> { profile }));
+        Player(out var player, go => Set(go.AddComponent<CharacterSpecialWeaponAbility>(), "loadout", loadout));
+        MakeWith<LevelManager>("LevelManager", ("SceneCharacters", new List<Character> { player }));
+        var boss = new GameObject("Taida");
+        boss.SetActive(false);
+        boss.transform.position = new Vector3(2f, 2f);
+        var health = boss.AddComponent<Health>();
+        health.InitialHealth = health.MaximumHealth = 400f;
+        var brain = boss.AddComponent<AIBrain>();
+        var taida = boss.AddComponent<TaidaBossCombat>();
+        Set(taida, "health", health); Set(taida, "weapons", boss.AddComponent<CharacterHandleWeapon>()); Set(taida, "arenaCenter", boss.transform);
+        Set(taida, "eyePrefab", new GameObject("Eye").AddComponent<Health>()); Set(taida, "tentaclePrefab", new GameObject("Tentacle"));
+        var presentation = boss.AddComponent<TaidaPhasePresentation>();
+        Set(presentation, "visualRoot", boss.transform); Set(taida, "presentation", presentation);
+        var states = new[] { "WaitPlayer_F1", "Idle_F1", "SpawnEyes_F1", "Laser_HandRises_F1", "Stun_F1", "WaitPlayer_F2", "Spawn_Eyes_F2", "Tentacles_HandRises_F2_2", "Tentacles_Shoot_F2_2", "Laser_HandRises_F2" };
+        brain.States = states.Select(name => new AIState { StateName = name, Actions = new AIActionsList { taida } }).ToList();
+        boss.SetActive(true);
+        Assert.True(Until(() => taida.LivingEyes == 3));
+        foreach (var eye in GameObject.Find("Taida encounter summons").GetComponentsInChildren<Health>()) eye.Kill();
+        Assert.True(Until(() => brain.CurrentState.StateName == "Stun_F1"));
+        health.Damage(120f, null, 0f, 0f, Vector3.zero);
+        Assert.True(Until(() => brain.CurrentState.StateName == "Spawn_Eyes_F2"));
+        Tap(KeyCode.C);
+        player.transform.position = new Vector3(4f, 0f);
+        Until(() => brain.CurrentState.StateName == "Laser_HandRises_F2");
+        Assert.Equal((280f, 2, "Laser_HandRises_F2"), (health.CurrentHealth, taida.Phase, brain.CurrentState.StateName));
+        Assert.True(Vector2.Distance(new Vector2(-.707f, -.707f), Get<Vector2>(taida, "_lockedDirection")) < .01f);
+    }
+
     static IA_BasicEnemy Brawler(Vector3 at)
     {
         var go = new GameObject("Brawler") { layer = 13, tag = "Enemy" };

@@ -6,10 +6,13 @@ namespace GallaTix.GarsaTo.Gameplay
     /// <summary>
     /// Targets hidden from enemy AI, such as the player inside Bruma's mist. Revision changes
     /// whenever the hidden set changes, so AI that caches its target checks again at once.
+    /// Hiding a root leaves a stand-in where it stood, which AI pursues instead of it.
     /// </summary>
     public static class AITargetConcealment
     {
         private static readonly HashSet<Transform> HiddenRoots = new HashSet<Transform>();
+        // Kept after the root shows again, so AI still holding a stand-in resolves it back to the root.
+        private static readonly Dictionary<Transform, Transform> StandIns = new Dictionary<Transform, Transform>();
 
         public static int Revision { get; private set; }
 
@@ -20,6 +23,7 @@ namespace GallaTix.GarsaTo.Gameplay
         private static void ResetStatics()
         {
             HiddenRoots.Clear();
+            StandIns.Clear();
             Revision++;
         }
 
@@ -31,6 +35,12 @@ namespace GallaTix.GarsaTo.Gameplay
             bool changed = hidden ? HiddenRoots.Add(root) : HiddenRoots.Remove(root);
             if (changed)
                 Revision++;
+            if (changed && hidden)
+            {
+                if (!StandIns.TryGetValue(root, out Transform standIn) || standIn == null)
+                    StandIns[root] = standIn = new GameObject("Concealment point").transform;
+                standIn.position = root.position;
+            }
         }
 
         /// <summary>
@@ -51,11 +61,21 @@ namespace GallaTix.GarsaTo.Gameplay
         }
 
         /// <summary>
-        /// The target enemies may pursue: null while it is hidden.
+        /// The target enemies may pursue: while it is hidden, the stand-in where its root was
+        /// hidden; given a stand-in, its root again once that root shows.
         /// </summary>
         public static Transform Resolve(Transform target)
         {
-            return IsHidden(target) ? null : target;
+            foreach (KeyValuePair<Transform, Transform> pair in StandIns)
+            {
+                bool hidden = HiddenRoots.Contains(pair.Key);
+                if (target != null && target == pair.Value)
+                    return hidden ? target : pair.Key;
+                if (hidden && target != null && target.IsChildOf(pair.Key))
+                    return pair.Value;
+            }
+
+            return target;
         }
     }
 }
