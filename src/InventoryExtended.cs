@@ -22,20 +22,19 @@ public class InventoryExtended : Inventory
 	{
 		// Save and load must resolve the same name and folder, or a load will not find what was
 		// saved.
+		// _saveFolderName already ends in the user's folder: the getter set it when built in Awake.
 		string saveName = _saveFileAndFolderGetter.DetermineSaveName(_saveFileExtension);
-		string text = _saveFileAndFolderGetter.DetermineUserNameFolder(_saveFolderName);
 		SerializedInventory serializedInventory = new SerializedInventory();
 		FillSerializedInventory(serializedInventory);
-		MMSaveLoadManager.Save(serializedInventory, saveName, text);
+		MMSaveLoadManager.Save(serializedInventory, saveName, _saveFolderName);
 	}
 
 	public override void LoadSavedInventory()
 	{
 		string loadSaveName = _saveFileAndFolderGetter.DetermineSaveName(_saveFileExtension);
-		string text = _saveFileAndFolderGetter.DetermineUserNameFolder(_saveFolderName);
 		// A missing or unreadable save arrives here as null, which ExtractSerializedInventory
 		// ignores, so Content keeps its current items.
-		ExtractSerializedInventory(MMSaveLoadManager.Load(typeof(SerializedInventory), loadSaveName, text) as SerializedInventory);
+		ExtractSerializedInventory(MMSaveLoadManager.Load(typeof(SerializedInventory), loadSaveName, _saveFolderName) as SerializedInventory);
 		// Listeners are notified even when nothing was loaded.
 		MMInventoryEvent.Trigger(MMInventoryEventType.InventoryLoaded, null, name, null, 0, 0, PlayerID);
 	}

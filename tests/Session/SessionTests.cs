@@ -396,9 +396,11 @@ public class SessionTests : GameTest
     [Fact]
     public void J05_MainMenu_NewGameAfterConfirmingStartsAFreshSave()
     {
-        var inventories = System.IO.Path.Combine(DataPath, "MMData", "InventoryEngine", Email);
-        System.IO.Directory.CreateDirectory(inventories);
-        System.IO.File.WriteAllText(System.IO.Path.Combine(inventories, "KoalaMainInventory.inventory"), "{}");
+        SetUser(Email);
+        SaveDataManager saves = null;
+        Level("GarsaTo_Dev_Level1", () => { WalletLevel()(); saves = Saves(); });
+        Inventory.FindInventory("KoalaMainInventory", "Player1").AddItem(Resources.Load<InventoryItem>("Items/Cash_Metal"), 3);
+        saves.SaveGame();
         SceneManager.RegisterSceneBuilder("GarsaTo_Dev_Video1", () => { });
         MainMenuAfterLogin("GarsaTo_Dev_Level2");
         Assert.Equal("old", GameDataSaveLoaderController.SaveId);
@@ -412,9 +414,11 @@ public class SessionTests : GameTest
         Assert.True(Guid.TryParse(GameDataSaveLoaderController.SaveId, out _));
         Assert.Equal(GameDataSaveLoaderController.SaveId, PlayerPrefs.GetString("saveId"));
         Assert.False(PlayerPrefs.HasKey("GameData" + Email));
-        Assert.False(System.IO.Directory.Exists(inventories));
         Assert.False(teleports.teleportData[0].isActived);
         Assert.False(slot.gameSaved);
+        Level("GarsaTo_Dev_Level1", WalletLevel());
+        Frames(2);
+        Assert.Equal(0, Inventory.FindInventory("KoalaMainInventory", "Player1").GetQuantity("Cash_Metal"));
     }
 
     [Theory]
