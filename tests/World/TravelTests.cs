@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using GallaTix.GarsaTo.Gameplay;
 using GallaTix.GarsaTo.Handlers;
+using MoreMountains.Feedbacks;
 using MoreMountains.InventoryEngine;
 using MoreMountains.Tools;
 using PixelCrushers.DialogueSystem;
@@ -388,13 +389,25 @@ public class TravelTests : GameTest
         return room;
     }
 
-    [Fact]
-    public void J77_Music_EnteringRoomsSwitchesSongWithCrossfadeAfterLoadsSettle()
+    static MMSMPlaylistManagerExtended Music(params string[] songs)
     {
         Make<MMSoundManager>();
         var playlist = Asset<MMSMPlaylist>();
-        foreach (var name in new[] { "Forest", "Cave" }) playlist.Songs.Add(new MMSMPlaylistSong { Name = name, Clip = new AudioClip { length = 60f } });
-        var music = MakeWith<MMSMPlaylistManagerExtended>("Music", ("Playlist", playlist));
+        foreach (var name in songs) playlist.Songs.Add(new MMSMPlaylistSong { Name = name, Clip = new AudioClip { length = 60f } });
+        return MakeWith<MMSMPlaylistManagerExtended>("Music", ("Playlist", playlist));
+    }
+
+    static MMF_Player PlaylistFeedback(string name, int song)
+    {
+        var feedback = Make<MMF_Player>(name);
+        feedback.FeedbacksList.Add(new MMF_Playlist { SongIndex = song });
+        return feedback;
+    }
+
+    [Fact]
+    public void J77_Music_EnteringRoomsSwitchesSongWithCrossfadeAfterLoadsSettle()
+    {
+        var music = Music("Forest", "Cave");
         MusicRoom("ForestRoom", Vector3.zero, 0);
         MusicRoom("CaveRoom", new Vector3(20f, 0f), 1);
         Room.RefreshActiveRoom(new Vector3(20f, 0f));
@@ -407,6 +420,20 @@ public class TravelTests : GameTest
         Frames(120);
         Assert.Equal(0f, cave.volume, 2);
         Assert.Equal(1f, music.CurrentAudioSource.volume, 2);
+    }
+
+    [Fact]
+    public void J77_Music_WalkingIntoAZoneAndTheIntroFallbackPlayTheirPlaylistSongs()
+    {
+        var music = Music("Forest", "Cave", "Hall", "Intro");
+        CombatTests.Player(out var player);
+        AtTrigger<MusicZoneTrigger>(new Vector3(20f, 0f), ("MusicFeedback", PlaylistFeedback("HallMusic", 2)));
+        Frames();
+        player.transform.position = new Vector3(20f, 0f);
+        Assert.True(Until(() => music.CurrentSongName == "Hall" && music.CurrentAudioSource.isPlaying, 20));
+        MakeWith<IntroSongFallback>("IntroFallback", ("introMusicFeedback", PlaylistFeedback("IntroMusic", 3)), ("playlistManager", music));
+        TopDownEngineEvent.Trigger(TopDownEngineEventTypes.LevelStart, null);
+        Assert.True(Until(() => music.CurrentSongName == "Intro", 200));
     }
 
     [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for MoreMountains Feedbacks: players that keep their feedback settings and raise their play/complete events (nothing rendered).
+// Stand-in for MoreMountains Feedbacks: players that keep their feedback settings and raise their play/complete events, and the playlist feedback's playlist events (nothing rendered).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -32,6 +32,23 @@ namespace MoreMountains.Feedbacks
         public Renderer BoundRenderer;
         public float FlickerDuration = 0.2f;
         public override float FeedbackDuration { get => FlickerDuration; set => FlickerDuration = value; }
+    }
+
+    [Serializable]
+    public class MMF_Playlist : MMF_Feedback
+    {
+        public enum Modes { PlaySongAt, ChangePlaylist }
+        public Modes Mode = Modes.PlaySongAt;
+        public int Channel = 0;
+        public int SongIndex = 0;
+        public MMSMPlaylist NewPlaylist;
+        public bool ChangePlaylistAndPlay = true;
+
+        public override void PlayFeedback(Vector3 position, float feedbacksIntensity = 1f)
+        {
+            if (Mode == Modes.PlaySongAt) MMPlaylistPlayIndexEvent.Trigger(Channel, SongIndex);
+            else MMPlaylistChangeEvent.Trigger(Channel, NewPlaylist, ChangePlaylistAndPlay);
+        }
     }
 
     public class MMFeedbacks : MonoBehaviour

@@ -1,4 +1,4 @@
-// Stand-in for MoreMountains Tools: the sound manager and playlists, keeping what plays on which track (no audio output).
+// Stand-in for MoreMountains Tools: the sound manager and playlists, keeping what plays on which track and playing the songs playlist events ask for on their channel (no audio output).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,6 +52,20 @@ namespace MoreMountains.Tools
     {
         public int Channel;
         public static void Trigger(int channel) { MMEventManager.TriggerEvent(new MMPlaylistNewSongStartedEvent { Channel = channel }); }
+    }
+
+    public struct MMPlaylistPlayIndexEvent
+    {
+        public int Channel, Index;
+        public static void Trigger(int channel, int index) { MMEventManager.TriggerEvent(new MMPlaylistPlayIndexEvent { Channel = channel, Index = index }); }
+    }
+
+    public struct MMPlaylistChangeEvent
+    {
+        public int Channel;
+        public MMSMPlaylist Playlist;
+        public bool AndPlay;
+        public static void Trigger(int channel, MMSMPlaylist playlist, bool andPlay) { MMEventManager.TriggerEvent(new MMPlaylistChangeEvent { Channel = channel, Playlist = playlist, AndPlay = andPlay }); }
     }
 
     [Serializable]
@@ -213,7 +227,7 @@ namespace MoreMountains.Tools
         }
     }
 
-    public class MMSMPlaylistManager : MMPersistentSingleton<MMSMPlaylistManager>
+    public class MMSMPlaylistManager : MMPersistentSingleton<MMSMPlaylistManager>, MMEventListener<MMPlaylistPlayIndexEvent>, MMEventListener<MMPlaylistChangeEvent>
     {
         public enum PlaylistManagerStates { Idle, Playing, Paused }
         public int Channel = 0;
@@ -251,7 +265,20 @@ namespace MoreMountains.Tools
             if (Playlist != null) Playlist.Initialization();
         }
 
-        protected virtual void StartListening() { }
+        protected virtual void StartListening()
+        {
+            this.MMEventStartListening<MMPlaylistPlayIndexEvent>();
+            this.MMEventStartListening<MMPlaylistChangeEvent>();
+        }
+
+        protected virtual void OnDestroy()
+        {
+            this.MMEventStopListening<MMPlaylistPlayIndexEvent>();
+            this.MMEventStopListening<MMPlaylistChangeEvent>();
+        }
+
+        public virtual void OnMMEvent(MMPlaylistPlayIndexEvent playEvent) { if (playEvent.Channel == Channel) PlaySongAt(playEvent.Index); }
+        public virtual void OnMMEvent(MMPlaylistChangeEvent changeEvent) { OnMMPlaylistChangeEvent(changeEvent.Channel, changeEvent.Playlist, changeEvent.AndPlay); }
 
         protected virtual void Update()
         {
