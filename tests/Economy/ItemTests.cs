@@ -9,22 +9,13 @@ using Xunit;
 
 public partial class EconomyTests
 {
-    static InventoryItem Goods(string id, int price, InventoryItem.CategoryItem category)
-    {
-        var item = Item(id);
-        item.PrizeInStore = price;
-        item.categoryName = category;
-        Provide("Items/" + id, item);
-        return item;
-    }
-
     [Fact]
     public void J35_Backpack_SortsAndSavesFiltersTabsAndGrowsByExpansion()
     {
         Scene(500);
-        Main.AddItem(Goods("Pan", 5, InventoryItem.CategoryItem.ConsumableItem), 1);
-        Main.AddItem(Goods("Anillo", 50, InventoryItem.CategoryItem.Valuable), 1);
-        Main.AddItem(Goods("Te", 20, InventoryItem.CategoryItem.ConsumableItem), 1);
+        Main.AddItem(Resources.Load<InventoryItem>("Items/Cash_Metal"), 1);
+        Main.AddItem(Resources.Load<InventoryItem>("Items/Cash_Potion 1"), 3);
+        Main.AddItem(Resources.Load<InventoryItem>("Items/Cash_Bakery_LV1_CheeseBun"), 2);
         var section = Child("InventorySection", Child("InventoryCanvas", null));
         var display = Child("InventoryDisplay", section).AddComponent<ExpandableInventoryDisplay>();
         display.TargetInventoryName = "KoalaMainInventory";
@@ -32,15 +23,16 @@ public partial class EconomyTests
         Frames(2);
         Assert.Equal(24, display.SlotContainer.Count);
 
-        display.SortItems(2);
-        Assert.Equal(new[] { "Anillo", "Te", "Pan" }, new[] { Main.Content[0].ItemID, Main.Content[1].ItemID, Main.Content[2].ItemID });
+        display.SortItems(5);
+        Assert.Equal(new[] { "Cash_Potion 1", "Cash_Bakery_LV1_CheeseBun", "Cash_Metal" }, new[] { Main.Content[0].ItemID, Main.Content[1].ItemID, Main.Content[2].ItemID });
         Main.EmptyInventory();
         Main.LoadSavedInventory();
-        Assert.Equal("Anillo", Main.Content[0]?.ItemID);
+        Assert.Equal("Cash_Potion 1", Main.Content[0]?.ItemID);
 
+        Main.AddItem(Food("Manzana"), 1);
         display.SetCategoryFilter(1);
         Frames(1);
-        Assert.Equal(2, display.SlotContainer.FindAll(slot => slot.gameObject.activeSelf).Count);
+        Assert.Equal(3, display.SlotContainer.FindAll(slot => slot.gameObject.activeSelf).Count);
 
         var bag = Asset<InventoryExpansionItem>(("ItemID", "Mochila"), ("ItemName", "Mochila"), ("TargetInventoryName", "KoalaMainInventory"), ("PrizeInStore", 100));
         var store = Store(out var buy, out _, out var confirm, out _);

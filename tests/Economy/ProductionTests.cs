@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using GallaTix.GarsaTo.Gameplay;
 using MoreMountains.InventoryEngine;
 using UnityEngine;
@@ -7,13 +6,6 @@ using Xunit;
 
 public partial class EconomyTests
 {
-    // Puts an asset where Resources.Load finds it, as a Resources/<path> asset of the build.
-    static void Provide<T>(string path, T asset) where T : Object
-    {
-        var cache = (Dictionary<string, Object>)typeof(Resources).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        cache[path + "|" + typeof(T).FullName] = asset;
-    }
-
     static PropertiesStorage Storage(params FarmSettingsSO[] properties)
     {
         var entries = new List<PropertyCatalogEntry>();
@@ -73,35 +65,39 @@ public partial class EconomyTests
         Assert.Equal(2, PropertyProductionService.GetLocalStock(settings, "maiz"));
     }
 
-    // Entered at BakeryPilotService.Deliver/Buy, which the Buen Ojo choices of BakeryPilotInteractable call.
+    // Entered at the baker's X (BakeryPilotInteractable), on the shipped Production/BakeryPilotSettings.
     [Fact]
     public void J29_Bakery_OpensAfterFirstFlourThenBuysAtEightyPercentAndSellsBread()
     {
-        Scene(20);
-        var flour = Item("Harina");
-        flour.PrizeInStore = 13;
-        var bread = Item("Pan");
-        var opening = Task("molienda", 0, 0);
-        var mill = Asset<FarmSettingsSO>(("propertyId", "molino"), ("farmName", "Molino"), ("allTasks", new List<FarmTaskSO> { opening }));
-        Provide("Production/BakeryPilotSettings", Asset<BakeryPilotSettingsSO>(("mill", mill), ("milestone", opening), ("flour", flour), ("cheese", Item("Queso")),
-            ("bread", new SupplyChainRecipe { recipeId = "pan", output = bread, outputQuantity = 2, retailPrice = 7, inputs = new List<SupplyChainIngredient> { new SupplyChainIngredient { item = flour, quantity = 1 } } }),
-            ("specialty", new SupplyChainRecipe { recipeId = "bollo", output = Item("Bollo") })));
-        var storage = Storage(mill);
-        Main.AddItem(flour, 4);
-        Assert.False(BakeryPilotService.Deliver(false, false, true, out _));
-        storage.SetState(mill, new FarmDataSave { isOwned = true, completedTaskIds = new List<string> { "molienda" } });
+        var player = Scene(20);
+        var panel = QuestsTests.BuenOjoPanel();
+        AtTrigger<BakeryPilotInteractable>(Vector3.zero);
+        var settings = BakeryPilotService.Settings;
+        var storage = Storage(settings.mill);
+        Main.AddItem(settings.flour, 3);
+        QuestsTests.Approach(player, Vector3.zero);
+        Assert.False(panel.IsOpen);
+        storage.SetState(settings.mill, new FarmDataSave { isOwned = true, completedTaskIds = new List<string> { settings.milestone.taskId } });
 
-        Assert.True(BakeryPilotService.Deliver(false, false, true, out _));
-        Assert.Equal(2, Main.GetQuantity("Harina"));
+        QuestsTests.Approach(player, Vector3.zero);
+        QuestsTests.Answer(panel, "Aportar 2 harinas del inventario");
+        Assert.True(Until(() => !panel.IsOpen, 60));
+        Assert.Equal(1, Main.GetQuantity(settings.flour.ItemID));
         Assert.Equal(20, Coins);
-        Assert.False(BakeryPilotService.Buy(false, out _));
         MakeWith<RegionalMarketDayClock>("RegionalMarketDayClock");
         Night(1);
-        Assert.True(BakeryPilotService.Deliver(false, false, false, out _));
-        Assert.Equal(30, Coins);
-        Assert.True(BakeryPilotService.Buy(false, out _));
-        Assert.Equal(23, Coins);
-        Assert.Equal(1, Main.GetQuantity("Pan"));
-        Assert.Equal(1, SupplyChainProductionCalculator.Quantity(BakeryPilotService.Load().products, "Pan"));
+
+        QuestsTests.Approach(player, Vector3.zero);
+        QuestsTests.Answer(panel, "Hablar de suministros");
+        Frames(60);
+        QuestsTests.Answer(panel, "Vender 1 harina del inventario");
+        Assert.True(Until(() => !panel.IsOpen, 60));
+        var spot = Mathf.RoundToInt(settings.flour.PrizeInStore * CommodityMarketStateStore.GetIndex(RegionalTradeCategory.DryMaterials));
+        Assert.Equal(20 + spot * 80 / 100, Coins);
+        QuestsTests.Approach(player, Vector3.zero);
+        QuestsTests.Answer(panel, "Comprar pan · $7");
+        Assert.True(Until(() => !panel.IsOpen, 60));
+        Assert.Equal(20 + spot * 80 / 100 - 7, Coins);
+        Assert.Equal(1, Main.GetQuantity(settings.bread.output.ItemID));
     }
 }

@@ -4,6 +4,7 @@ using GallaTix.GarsaTo.Entities;
 using GallaTix.GarsaTo.Gameplay;
 using GallaTix.GarsaTo.Gameplay.FinancialLessons;
 using GallaTix.GarsaTo.Gameplay.Level3;
+using GallaTix.GarsaTo.Gameplay.Level4;
 using GallaTix.GarsaTo.UI;
 using GallaTix.GarsaTo.Gameplay.SideQuests;
 using GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests;
@@ -563,7 +564,7 @@ public class QuestsTests : GameTest
         return money;
     }
 
-    static NPCOfferDecisionPanel BuenOjoPanel()
+    internal static NPCOfferDecisionPanel BuenOjoPanel()
     {
         var go = new GameObject("DecisionPanel-NPC", typeof(RectTransform));
         go.SetActive(false);
@@ -581,17 +582,29 @@ public class QuestsTests : GameTest
         return panel;
     }
 
-    static void Answer(NPCOfferDecisionPanel panel, string text)
+    internal static void Answer(NPCOfferDecisionPanel panel, string text)
     {
         panel.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TextMeshProUGUI>()?.text == text).onClick.Invoke();
         Frames();
         Get<Button>(panel, "buenOjoConfirmButton").onClick.Invoke();
     }
 
-    static FinancialLessonDefinition Lesson() => Asset<FinancialLessonDefinition>(("lessonId", "LVL1_Interest"), ("question", "¿Cuánto pagas?"),
-        ("answers", new[] { new FinancialLessonAnswer { text = "10" }, new FinancialLessonAnswer { text = "12", isCorrect = true }, new FinancialLessonAnswer { text = "20" } }));
+    // The lesson shipped in Resources/FinancialLessons, which the scene's NPC refers to.
+    static FinancialLessonDefinition Lesson() => Resources.Load<FinancialLessonDefinition>("FinancialLessons/FinancialLesson_LVL1_InterestRates");
 
-    static void Approach(Character player, Vector3 at)
+    // The Buen Ojo section of the tutorial panel: the explanation with its index button, and the index with its row template.
+    static BuenOjoSectionController BuenOjoSection()
+    {
+        var go = new GameObject("BuenOjoSection", typeof(RectTransform));
+        go.transform.SetParent(TutorialPanel().transform, false);
+        var row = Rect("LessonIndex_LessonNameContainer", Rect("LessonIndex_VerticalLayoutGroup", Rect("BuenOjo_Index", go.transform))).gameObject;
+        row.AddComponent<Image>();
+        Rect("Label", row.transform).gameObject.AddComponent<TextMeshProUGUI>();
+        Rect("BackToIndex_Button", Rect("BuenOjo_Explanations", go.transform)).gameObject.AddComponent<Button>();
+        return go.AddComponent<BuenOjoSectionController>();
+    }
+
+    internal static void Approach(Character player, Vector3 at)
     {
         player.transform.position = new Vector3(0, 50, 0);
         Frames(2);
@@ -601,7 +614,7 @@ public class QuestsTests : GameTest
     }
 
     [Fact]
-    public void J48_FinancialQuiz_SecondAttemptRightAnswerPaysFortyOnce()
+    public void J48_FinancialQuiz_SecondAttemptRightAnswerPaysFortyOnceAndTheIndexListsItMastered()
     {
         var player = Player(new Vector3(0, 50, 0));
         var money = Wallet(0);
@@ -609,21 +622,26 @@ public class QuestsTests : GameTest
         var npc = AtTrigger<FinancialLessonInteractable>(Vector3.zero, ("lesson", Lesson()), ("randomizeAnswerOrder", false), ("resultAlertDuration", 0.1f));
         Approach(player, Vector3.zero);
         Assert.True(panel.IsOpen);
-        Answer(panel, "20");
+        Answer(panel, "$120");
         Assert.True(Until(() => !panel.IsOpen, 60));
         Assert.Equal(1, npc.AttemptsUsed);
         Assert.Equal(0, money.CoinsQuantity);
 
         Approach(player, Vector3.zero);
-        Answer(panel, "12");
+        Answer(panel, "$110");
         Assert.True(Until(() => !panel.IsOpen, 60));
         Assert.Equal(40, money.CoinsQuantity);
         Assert.True(npc.IsCompleted && npc.IsRewardGranted);
 
+        var section = BuenOjoSection();
         Approach(player, Vector3.zero);
         Assert.False(panel.IsOpen);
         Assert.Equal(40, money.CoinsQuantity);
         Assert.Contains("\"attemptsUsed\":2", npc.OnSave());
+        Press(section, "BackToIndex_Button");
+        Assert.Contains(section.GetComponentsInChildren<Button>(), b => b.name.EndsWith("_Level_3"));
+        Press(section, "LessonIndex_LessonNameContainer_Level_1");
+        Assert.Contains("DOMINADA", section.GetComponentsInChildren<Button>().First(b => b.name.EndsWith("_" + npc.Lesson.LessonId)).GetComponentInChildren<TextMeshProUGUI>().text);
     }
 
     [Fact]
@@ -633,7 +651,7 @@ public class QuestsTests : GameTest
         var money = Wallet(0);
         var panel = BuenOjoPanel();
         var npc = AtTrigger<FinancialLessonInteractable>(Vector3.zero, ("lesson", Lesson()), ("randomizeAnswerOrder", false), ("resultAlertDuration", 0.1f));
-        foreach (var wrong in new[] { "10", "20", "10" })
+        foreach (var wrong in new[] { "$100", "$120", "$100" })
         {
             Approach(player, Vector3.zero);
             Answer(panel, wrong);
@@ -707,6 +725,43 @@ public class QuestsTests : GameTest
         Assert.Equal(1, keys.GetQuantity("Hammer_Tier0"));
         Assert.Equal(1, bag.GetQuantity("Ore"));
         Assert.Equal(70, money.CoinsQuantity);
+    }
+
+    // The Level 4 fire quest shipped in Resources/SpecialWeaponQuests, which the scene's NPC refers to.
+    [Fact]
+    public void J47_SpecialWeaponQuest_FireQuestInTheJournalShrinesAndMetalWatchedGiveTheFlamethrowerAndEndTheHeat()
+    {
+        var player = Player(new Vector3(0, 50, 0));
+        var bag = Bag("KoalaMainInventory", 4);
+        var keys = Bag("KoalaKeyInventory", 2);
+        QuestUI();
+        var panel = MakeWith<NPCOfferDecisionPanel>("DecisionPanel-NPC");
+        var fire = Resources.Load<SpecialWeaponQuestSettingsSO>("SpecialWeaponQuests/Level4Fire");
+        AtTrigger<SpecialWeaponQuestNpcInteractable>(Vector3.zero, ("quest", fire));
+        var shrines = Enumerable.Range(0, 8).Select(i => MakeWith<AshRouteShrineTarget>("Shrine" + i, ("shrineId", "shrine" + i))).ToArray();
+        Make<SpecialWeaponAshRouteBridge>();
+        Make<SpecialWeaponQuestProgressMonitor>();
+
+        Approach(player, Vector3.zero);
+        Call(panel, "HandleConfirm", (object)null);
+        Tap(KeyCode.Escape);
+        Assert.True(SpecialWeaponQuestUIController.TryOpenJournalMenu(null));
+        Press(Object.FindObjectOfType<SpecialWeaponQuestUIController>(), "Weapons");
+        Assert.Contains(Object.FindObjectsOfType<Button>(), b => b.name == "Quest_" + fire.questId);
+        Tap(KeyCode.Escape);
+
+        foreach (var shrine in shrines) shrine.ActivateShrine();
+        bag.AddItem(Resources.Load<InventoryItem>("Items/Cash_Metal"), 3);
+        Frames(20);
+        Assert.Equal(SpecialWeaponQuestPhase.RewardAvailable, SpecialWeaponQuestRuntime.GetProgress(fire).phase);
+        Approach(player, Vector3.zero);
+        Frames();
+        Tap(KeyCode.X);
+        Call(panel, "HandleConfirm", (object)null);
+
+        Assert.Equal(1, keys.GetQuantity(fire.tier0RewardItem.ItemID));
+        Assert.Equal(0, bag.GetQuantity("Cash_Metal"));
+        Assert.True(Object.FindObjectOfType<AshRouteShrineCompletionGate>().HeatDisabledForever);
     }
 
     [Fact]
