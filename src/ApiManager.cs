@@ -901,7 +901,9 @@ NormalizeLegacyActionRequestForBackend(requestData);
                 refreshToken = response.refresh_token;
 
                 PlayerPrefs.SetString(TokenKey, bearerToken);
+#if !UNITY_IOS
                 PlayerPrefs.SetString(RefreshTokenKey, refreshToken);
+#endif
 
                 PlayerPrefs.Save();
                 onSuccess?.Invoke();
