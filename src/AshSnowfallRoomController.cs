@@ -341,11 +341,16 @@ public sealed class AshSnowfallRoomController : MonoBehaviour
             return null;
         }
 
-        // Only the explicit override is used; with no override this returns null, so the player
-        // fallback decides.
+        // The explicit override wins; otherwise the room virtual camera is used, and with neither
+        // this returns null, so the player fallback decides.
         if (cameraAnchorOverride != null)
         {
             return cameraAnchorOverride;
+        }
+
+        if (_room != null && _room.VirtualCamera != null)
+        {
+            return _room.VirtualCamera.transform;
         }
 
         return null;
@@ -486,9 +491,9 @@ public sealed class AshSnowfallRoomController : MonoBehaviour
         if (particleRoot != null)
         {
             ParticleSystem[] children = particleRoot.GetComponentsInChildren<ParticleSystem>(true);
-            // A change in child count swaps in the new list and drops the cached bases so they are
+            // An empty list is filled from the root's children and drops the cached bases so they are
             // captured again.
-            if (particleSystems == null || particleSystems.Length != children.Length)
+            if (particleSystems == null || particleSystems.Length == 0)
             {
                 particleSystems = children;
                 _baseRateOverTime = null;

@@ -156,6 +156,7 @@ namespace MoreMountains.TopDownEngine
     public class Room : MonoBehaviour
     {
         public Collider2D RoomCollider;
+        public Cinemachine.CinemachineVirtualCamera VirtualCamera;
         public bool CurrentRoom { get; protected set; }
         public bool RoomVisited { get; protected set; }
         public UnityEvent OnPlayerEntersRoomForTheFirstTime = new UnityEvent();
