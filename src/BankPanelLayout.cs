@@ -351,12 +351,12 @@ public sealed class BankPanelLayout : MonoBehaviour
         // The content is stretched across the viewport width and pinned at the top. The vertical
         // ContentSizeFitter then grows it downward as cards are added.
         contentRect.sizeDelta = new Vector2(0, 790);
-        // Unity objects override ==, but ?? does not use that override. A component that was
-        // destroyed but not yet cleared would therefore not be replaced here.
-        ContentSizeFitter fitter = content.GetComponent<ContentSizeFitter>() ?? content.gameObject.AddComponent<ContentSizeFitter>();
+        // Unity objects override ==, so these checks use == null rather than ??. A component that is
+        // missing or was destroyed but not yet cleared is therefore replaced here.
+        ContentSizeFitter fitter = content.GetComponent<ContentSizeFitter>(); if (fitter == null) fitter = content.gameObject.AddComponent<ContentSizeFitter>();
         fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
         fitter.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
-        ScrollRect scroll = backgroundTransform.GetComponent<ScrollRect>() ?? backgroundTransform.gameObject.AddComponent<ScrollRect>();
+        ScrollRect scroll = backgroundTransform.GetComponent<ScrollRect>(); if (scroll == null) scroll = backgroundTransform.gameObject.AddComponent<ScrollRect>();
         scroll.viewport = viewport; scroll.content = contentRect;
         scroll.horizontal = false; scroll.vertical = true;
         scroll.movementType = ScrollRect.MovementType.Clamped;
