@@ -5,7 +5,7 @@ using MoreMountains.InventoryEngine;
 public class BlacksmithReceiptHandler
 {
     /// <summary>
-    /// Returns true once a single receipt material has enough quantity, and only while the player
+    /// Returns true when every receipt material has enough quantity, and only while the player
     /// does not yet own the crafted item; owning it stops the check.
     /// </summary>
     public bool ItemToCraft(Inventory inventory, BlacksmithReceipts receipt)
@@ -25,8 +25,17 @@ public class BlacksmithReceiptHandler
                 if (inventory.GetQuantity(itemReceipt.inventoryItem.ItemID) >= itemReceipt.itemQuantity)
                 {
                     isEnoughMaterials = true;
+                }
+                else
+                {
+                    isEnoughMaterials = false;
                     break;
                 }
+            }
+            else
+            {
+                isEnoughMaterials = false;
+                break;
             }
         }
         
