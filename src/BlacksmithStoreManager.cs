@@ -190,6 +190,8 @@ public class BlacksmithStoreManager : MonoBehaviour, MMEventListener<MMInventory
             return;
         }
 
+        GetInventories();
+
         // The coin and key inventories are not required here. VerifyReceipts returns early when
         // coins are missing.
         if (_mainInventory == null || _weaponInventory == null || _armorInventory == null)
@@ -433,6 +435,11 @@ public class BlacksmithStoreManager : MonoBehaviour, MMEventListener<MMInventory
                 
                 if (targetInventory == null)
                 {
+                    targetInventory = _mainInventory;
+                }
+
+                if (targetInventory == null)
+                {
                     break;
                 }
                 
@@ -549,9 +556,9 @@ public class BlacksmithStoreManager : MonoBehaviour, MMEventListener<MMInventory
 
     public void OnMMEvent(UIEvent eventType)
     {
-        // OpenForge is ignored until initialisation succeeds. Only the inventory path, on
-        // InventoryLoaded, retries it.
-        if (!_hasInitialized)
+        // Other events are ignored until initialisation succeeds. OpenForge retries it, as does
+        // the inventory path on InventoryLoaded.
+        if (!_hasInitialized && eventType.EventType != UIEventTypes.OpenForge)
         {
             return;
         }
