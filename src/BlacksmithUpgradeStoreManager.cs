@@ -70,6 +70,7 @@ public class BlacksmithUpgradeStoreManager : MonoBehaviour, MMEventListener<UIEv
     private void OnDisable()
     {
         ModalGameplayUI.Release(this);
+        RestoreStorePanelAfterForging();
         ClearQuote();
         this.MMEventStopListening<UIEvent>();
         this.MMEventStopListening<MMInventoryEvent>();
