@@ -93,10 +93,19 @@ public class BoardPieceHandler : MonoBehaviour, IPointerEnterHandler, IPointerEx
 
     public void SetInitialRotations()
     {
-        // Rotate ignores calls while a turn is in progress, so calling this in one frame performs
-        // at most one step.
+        // Rotate ignores calls while a turn is in progress, so each step waits for the previous
+        // one to finish.
+        StartCoroutine(InitialRotating());
+    }
+
+    IEnumerator InitialRotating()
+    {
         for (int i = 0; i < _initialRotationCounts; i++)
         {
+            while (_isRotating)
+            {
+                yield return null;
+            }
             Rotate();
         }
     }
@@ -294,12 +303,12 @@ public class BoardPieceHandler : MonoBehaviour, IPointerEnterHandler, IPointerEx
 
         while (_isRotating)
         {
-            float angle = Mathf.MoveTowardsAngle(pieceOverlayImage.transform.eulerAngles.z, pieceOverlayImage.transform.eulerAngles.z - _rotationAngle, _rotationSpeed * Time.deltaTime);
+            float angle = Mathf.MoveTowardsAngle(pieceOverlayImage.transform.eulerAngles.z, initialAngle - _rotationAngle, _rotationSpeed * Time.deltaTime);
             SetRotation(angle);
 
             // Once within the limit, it snaps to exactly one step from the start, so small float
             // errors do not build up over many turns.
-            if (Mathf.Abs(angle - pieceOverlayImage.transform.eulerAngles.z) < _rotationLimit)
+            if (Mathf.Abs(Mathf.DeltaAngle(angle, initialAngle - _rotationAngle)) < _rotationLimit)
             {
                 _isRotating = false;
                 SetRotation(initialAngle - _rotationAngle);
