@@ -71,6 +71,7 @@ public class BoatContourRippleField : MonoBehaviour
     private float _lastAppliedPadding;
     private bool _hasCachedBounds;
     private bool _wasVisible;
+    private float _appliedZOffset;
 
     private void OnEnable()
     {
@@ -92,14 +93,26 @@ public class BoatContourRippleField : MonoBehaviour
     {
         if (_runtimeMaterial != null)
         {
-            Destroy(_runtimeMaterial);
+            DestroyGenerated(_runtimeMaterial);
             _runtimeMaterial = null;
         }
 
         if (_fallbackSprite != null)
         {
-            Destroy(_fallbackSprite);
+            DestroyGenerated(_fallbackSprite);
             _fallbackSprite = null;
+        }
+    }
+
+    private static void DestroyGenerated(Object obj)
+    {
+        if (Application.isPlaying)
+        {
+            Destroy(obj);
+        }
+        else
+        {
+            DestroyImmediate(obj);
         }
     }
 
@@ -178,7 +191,7 @@ public class BoatContourRippleField : MonoBehaviour
         // dropped before choosing a material.
         if (_runtimeMaterial != null && _lastMaterialTemplate != rippleMaterialTemplate)
         {
-            Destroy(_runtimeMaterial);
+            DestroyGenerated(_runtimeMaterial);
             _runtimeMaterial = null;
         }
 
@@ -246,7 +259,8 @@ public class BoatContourRippleField : MonoBehaviour
         Vector3 center = hullBounds.center;
         // Only z is kept from the renderer itself, shifted by zOffset, so the ripple sorts
         // relative to its own depth.
-        center.z = rippleRenderer.transform.position.z + zOffset;
+        center.z = rippleRenderer.transform.position.z - _appliedZOffset + zOffset;
+        _appliedZOffset = zOffset;
         rippleRenderer.transform.position = center;
         rippleRenderer.transform.localRotation = Quaternion.identity;
         // Scale equals hull size plus padding on both sides, e.g. a 2 x 1 hull with 0.8 padding
