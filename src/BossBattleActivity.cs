@@ -26,6 +26,7 @@ public static class BossBattleActivity
     private static readonly List<RegisteredBoss> RegisteredBosses = new List<RegisteredBoss>();
     private static bool _sceneHooksRegistered;
     private static bool _cacheDirty = true;
+    private static int _lastRefreshFrame = -1;
 
     /// <summary>
     /// Cached boss pair; either reference can become destroyed and is pruned on read.
@@ -45,6 +46,7 @@ public static class BossBattleActivity
     {
         RegisteredBosses.Clear();
         _cacheDirty = true;
+        _lastRefreshFrame = -1;
         SceneManager.sceneLoaded -= OnSceneLoaded;
         SceneManager.sceneUnloaded -= OnSceneUnloaded;
         SceneManager.sceneLoaded += OnSceneLoaded;
@@ -83,6 +85,12 @@ public static class BossBattleActivity
             {
                 return true;
             }
+        }
+        // Bosses spawned after the last scan are picked up by rescanning, at most once per frame.
+        if (_lastRefreshFrame != Time.frameCount)
+        {
+            RefreshBossCache();
+            return IsAnyBossEngaged();
         }
         return false;
     }
@@ -166,12 +174,13 @@ public static class BossBattleActivity
     private static void OnSceneUnloaded(Scene scene) => _cacheDirty = true;
 
     /// <summary>
-    /// Full scene scan; runs only when the cache is dirty, after a scene load or unload.
+    /// Full scene scan; runs when the cache is dirty, or at most once per frame when no cached boss is engaged.
     /// </summary>
     private static void RefreshBossCache()
     {
         RegisteredBosses.Clear();
         _cacheDirty = false;
+        _lastRefreshFrame = Time.frameCount;
 
         // Inactive objects are included so bosses disabled at scan time still get cached and can
         // become engaged later.
