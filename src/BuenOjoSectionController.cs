@@ -486,7 +486,9 @@ public sealed class BuenOjoSectionController : MonoBehaviour
             ConfigureRow(row, false);
         }
 
-        Button button = row.GetComponent<Button>() ?? row.AddComponent<Button>();
+        Button button = row.GetComponent<Button>();
+        if (button == null)
+            button = row.AddComponent<Button>();
         ConfigureRowButton(button, hasAttempted);
         // Untried lessons stay non-interactable, with no click handler.
         if (hasAttempted)
@@ -662,7 +664,9 @@ public sealed class BuenOjoSectionController : MonoBehaviour
             StretchRowText(levelsLabel.rectTransform, 8f * _indexUnit);
         }
         // _levelsButton exists only after this runs, so WireButtons must follow ResolveReferences.
-        _levelsButton = levelsButton.GetComponent<Button>() ?? levelsButton.AddComponent<Button>();
+        _levelsButton = levelsButton.GetComponent<Button>();
+        if (_levelsButton == null)
+            _levelsButton = levelsButton.AddComponent<Button>();
         ConfigureRowButton(_levelsButton, true);
         // The page arrows are re-parented onto the board so they sit beside the page number text,
         // whatever their original place in the hierarchy.
@@ -761,7 +765,9 @@ public sealed class BuenOjoSectionController : MonoBehaviour
         label.fontStyle = concept ? FontStyles.Bold : FontStyles.Normal;
         StretchRowText(label.rectTransform, 20f * _indexUnit);
 
-        LayoutElement element = row.GetComponent<LayoutElement>() ?? row.AddComponent<LayoutElement>();
+        LayoutElement element = row.GetComponent<LayoutElement>();
+        if (element == null)
+            element = row.AddComponent<LayoutElement>();
         element.minHeight = preferredHeight;
         element.preferredHeight = preferredHeight;
         // Fixed minimum, preferred and zero flexible height keep rows at the measured size
