@@ -61,6 +61,12 @@ public class CharacterCreateElements : CharacterAbility
           ClearElementParent();
       }
 
+      protected override void OnDisable()
+      {
+          base.OnDisable();
+          _isCreating = false;
+      }
+
       protected virtual void ClearElementParent()
       {
           // Destroy is deferred to the end of the frame, so the destroyed children still exist
