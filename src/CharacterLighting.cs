@@ -102,6 +102,11 @@ public class CharacterLighting :
     {
         if (_lightInventory == null)
         {
+            GetInventories();
+        }
+
+        if (_lightInventory == null)
+        {
             return;
         }
 
@@ -221,9 +226,10 @@ public class CharacterLighting :
     /// </summary>
     protected virtual void Recharging()
     {
-        // Runs every frame while recharging, so the handler's value is set to max each frame
-        // before the negative step, and the fuel level comes only from the events it raises.
-        _dropVariableHandler.StartDropValue(_maxFuelValue);
+        // Runs every frame while recharging. The start takes effect only when no drop is running,
+        // and then refills from the current fuel; the negative step raises the handler's value,
+        // and the fuel level comes only from the events it raises.
+        _dropVariableHandler.StartDropValue(_currentFuel);
         _dropVariableHandler.DroppingValue(-_addValueMultiplier * Time.deltaTime);
         
         if (_currentFuel >= _maxFuelValue)
