@@ -102,13 +102,14 @@ public class CharacterOrientation2DWeaponHandler : CharacterOrientation2D
         {
             // _weaponUsed makes the particles aim once per use, so the facing at the start of a
             // shot holds until the weapon goes back to Idle.
-            if (_weaponEquiped.WeaponState.CurrentState == Weapon.WeaponStates.WeaponUse && !_weaponUsed)
+            if (_weaponEquiped.WeaponState.CurrentState == Weapon.WeaponStates.WeaponUse && !_weaponUsed
+                && _positionData.ContainsKey(CurrentFacingDirection))
             {
                 _weaponUsed = true;
                 ParticleSystem.MainModule targetParticleModuleFeedback = _particleSystem.main;
                 
-                // Unlike SetWeaponPosition, these lookups do not check the key, so facing a
-                // direction with no entry throws while the weapon is in use.
+                // As in SetWeaponPosition, the key is checked above, so facing a direction with
+                // no entry leaves the particles as they were.
                 float particleTargetRotation = _positionData[CurrentFacingDirection].particleAngle;
                 Vector3 particleTargetPosition = _positionData[ CurrentFacingDirection].particlePosition;
                 
