@@ -77,8 +77,9 @@ public class CollectableItemsManager : MonoBehaviour, MMEventListener<MMInventor
 
     public void OnMMEvent(MMInventoryEvent eventType)
     {
-        // Only the first InventoryLoaded initializes. Later loads are ignored.
-        if (eventType.InventoryEventType == MMInventoryEventType.InventoryLoaded && !_hasInitialized)
+        // Only the first InventoryLoaded of the collectable inventory initializes. Later loads are ignored.
+        if (eventType.InventoryEventType == MMInventoryEventType.InventoryLoaded && !_hasInitialized
+            && string.Equals(eventType.TargetInventoryName, settings.collectableItemReference))
         {
             _hasInitialized = true;
             InitializeInventory();
