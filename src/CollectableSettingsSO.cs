@@ -8,13 +8,14 @@ public class CollectableSettingsSO : ScriptableObject
     public string collectableItemReference;
 
     /// <summary>
-    /// Built once per asset instance. Later Initialize calls keep the first mapping, even if given
-    /// another list.
+    /// Rebuilt on every Initialize call from the given list, so a reloaded scene maps its own
+    /// statues.
     /// </summary>
     private Dictionary<InventoryItem, Transform> _collectableMaps;
 
     public void Initialize(List<CollectableItemData> itemData)
     {
+        _collectableMaps = null;
         if(_collectableMaps == null)
         {
             _collectableMaps = new Dictionary<InventoryItem, Transform>();
