@@ -175,6 +175,12 @@ public class DamagePopupSpawner : MonoBehaviour, MMEventListener<MMDamageTakenEv
 		if (_instance == this)
 		{
 			_instance = null;
+			// A scene spawner that goes away hands listening back to a runtime fallback, so
+			// later scenes without their own spawner still show damage numbers.
+			if (!_runtimeFallback && !_applicationQuitting)
+			{
+				_ = Instance;
+			}
 		}
 	}
 
