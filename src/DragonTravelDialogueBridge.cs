@@ -55,12 +55,22 @@ public class DragonTravelDialogueBridge : MonoBehaviour
 
     private void OnEnable()
     {
+        if (_instance != this)
+        {
+            return;
+        }
+
         SceneManager.sceneLoaded += OnSceneLoaded;
         RegisterLuaFunctions();
     }
 
     private void OnDisable()
     {
+        if (_instance != this)
+        {
+            return;
+        }
+
         SceneManager.sceneLoaded -= OnSceneLoaded;
         Lua.UnregisterFunction(LuaFunctionName);
         Lua.UnregisterFunction(SetSceneObjectActiveFunctionName);
