@@ -85,7 +85,7 @@ public class ElementActiveStateSaver : MMPersistentBase
         // Elements absent from the save keep their current state.
         foreach (Transform element in elementsToSaveState)
         {
-            if (states.TryGetValue(element.name, out var state))
+            if (element != null && states.TryGetValue(element.name, out var state))
             {
                 element.gameObject.SetActive(state);
             }
