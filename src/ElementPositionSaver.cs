@@ -77,6 +77,8 @@ public class ElementPositionSaver : MMPersistentBase
     {
         foreach (Transform element in elementsToSaveState)
         {
+            if (element == null)
+                continue;
             if (states.TryGetValue(element.name, out var state))
             {
                 // Sets world position, not local position.
