@@ -352,7 +352,11 @@ public sealed class ExpandableInventoryDisplay : InventoryDisplay
             cardColors.pressedColor = new Color(.8f, .7f, .4f);
             slot.colors = cardColors;
         }
-        var selected = slot.GetComponent<Outline>() ?? slot.gameObject.AddComponent<Outline>();
+        var selected = slot.GetComponent<Outline>();
+        if (selected == null)
+        {
+            selected = slot.gameObject.AddComponent<Outline>();
+        }
         selected.effectColor = new Color(1f, .96f, .73f);
         selected.effectDistance = new Vector2(2f, -2f);
         // The outline marks the selected slot. OnMMEvent repaints both the old and the new
@@ -371,7 +375,11 @@ public sealed class ExpandableInventoryDisplay : InventoryDisplay
         slot.QuantityText.raycastTarget = false;
         slot.QuantityText.gameObject.SetActive(!empty);
         slot.QuantityText.text = empty ? "" : item.Quantity.ToString();
-        var textShadow = slot.QuantityText.GetComponent<Shadow>() ?? slot.QuantityText.gameObject.AddComponent<Shadow>();
+        var textShadow = slot.QuantityText.GetComponent<Shadow>();
+        if (textShadow == null)
+        {
+            textShadow = slot.QuantityText.gameObject.AddComponent<Shadow>();
+        }
         textShadow.effectColor = Color.black;
         textShadow.effectDistance = new Vector2(2f, -2f);
 
@@ -581,7 +589,7 @@ public sealed class ExpandableInventoryDisplay : InventoryDisplay
     }
 
     /// <summary>
-    /// The groups are: 0 consumable, key and quest items; 1 QuestLogOnly; 2 equippable; 3 valuable;
+    /// The groups are: 0 consumable and quest items; 1 valuable; 2 equippable; 3 key and QuestLogOnly;
     /// 4 anything else. Filters, badges and the category sort all rely on these numbers.
     /// </summary>
     public static int Category(InventoryItem item)
@@ -589,12 +597,12 @@ public sealed class ExpandableInventoryDisplay : InventoryDisplay
         switch (item.categoryName)
         {
             case BaseItem.CategoryItem.ConsumableItem:
-            case BaseItem.CategoryItem.KeyItem:
             case BaseItem.CategoryItem.QuestItem:
                 return 0;
-            case BaseItem.CategoryItem.QuestLogOnly:
-                return 1;
             case BaseItem.CategoryItem.Valuable:
+                return 1;
+            case BaseItem.CategoryItem.KeyItem:
+            case BaseItem.CategoryItem.QuestLogOnly:
                 return 3;
             default:
                 return item.Equippable ? 2 : 4;
