@@ -452,7 +452,7 @@ public class FarmInvestCanvasController : MonoBehaviour, MMEventListener<UIEvent
         _selectedTemplate = template;
         _selectedTask = template.Task;
         PlaySfx(sfxCancel);
-        DeselectTask();
+        RequestCancelTask();
     }
 
     private void HandleTemplateCloseButtonsRequested(FarmTaskDisplayTemplate template)
@@ -496,7 +496,7 @@ public class FarmInvestCanvasController : MonoBehaviour, MMEventListener<UIEvent
     private void HandleTaskCancelRequested()
     {
         PlaySfx(sfxCancel);
-        DeselectTask();
+        RequestCancelTask();
     }
 
     private void HandleTaskCloseButtonsRequested()
