@@ -375,7 +375,11 @@ public class FarmInvestCanvasView : MonoBehaviour
         RegisterDecisionHoverCallbacks();
         // A dashboard that is not ready after setup is removed, so every _dashboard?. call below
         // skips it and the fallback layout in this class is used instead.
-        _dashboard = GetComponent<FarmDashboardLayout>() ?? gameObject.AddComponent<FarmDashboardLayout>();
+        _dashboard = GetComponent<FarmDashboardLayout>();
+        if (_dashboard == null)
+        {
+            _dashboard = gameObject.AddComponent<FarmDashboardLayout>();
+        }
         _dashboard.Initialize();
         _dashboard.SetCurrencyIcons(commonCurrencyIcon, orcCurrencyIcon);
         _dashboard.SetFinancingButtonLogo(compactBankLogo);
@@ -2084,7 +2088,10 @@ public class FarmInvestCanvasView : MonoBehaviour
             taskDecisionButtons.transform.SetParent(_taskListContent, false);
         }
 
-        var desiredSiblingIndex = selectedTemplate.transform.GetSiblingIndex() + 1;
+        var selectedSiblingIndex = selectedTemplate.transform.GetSiblingIndex();
+        var desiredSiblingIndex = taskDecisionButtons.transform.GetSiblingIndex() < selectedSiblingIndex
+            ? selectedSiblingIndex
+            : selectedSiblingIndex + 1;
         // The action row is itself a child of the content, so the last valid index is childCount -
         // 1. Clamping keeps the row placed when the selected tile is last.
         taskDecisionButtons.transform.SetSiblingIndex(
