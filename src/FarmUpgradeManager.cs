@@ -1242,7 +1242,7 @@ public class FarmUpgradeManager : MMPersistentBase, MMEventListener<TimeOfDayEve
     private bool ArePrerequisitesMet(FarmTaskSO task)
     {
         if (!string.IsNullOrEmpty(task.prerequisiteQuestName) &&
-            QuestLog.GetQuestState(task.prerequisiteQuestName) != QuestState.Failure)
+            QuestLog.GetQuestState(task.prerequisiteQuestName) != QuestState.Success)
         {
             return false;
         }
