@@ -317,7 +317,25 @@ namespace GallaTix.GarsaTo.Controls
 
         private void OnSecondaryShoot(InputAction.CallbackContext context) => BindButton(context, SecondaryShootButton);
 
-        private void OnInteract(InputAction.CallbackContext context) => BindButton(context, InteractButton);
+        private void OnInteract(InputAction.CallbackContext context)
+        {
+            // Goes through InteractButtonDown rather than BindButton so the pending press frame is
+            // recorded.
+            if (!ShouldReadInputActions() || !(context.control is ButtonControl button))
+            {
+                return;
+            }
+
+            if (button.wasPressedThisFrame)
+            {
+                InteractButtonDown();
+            }
+
+            if (button.wasReleasedThisFrame)
+            {
+                InteractButton.State.ChangeState(MMInput.ButtonStates.ButtonUp);
+            }
+        }
 
         private void OnReload(InputAction.CallbackContext context) => BindButton(context, ReloadButton);
 
