@@ -21,11 +21,11 @@ namespace GallaTix.GarsaTo.Controls
 
         public bool IsHeld(FuryInputAction action, KeyCode legacyFallback = KeyCode.None)
         {
-            // When an engine button exists, its state wins and the legacy key is not read.
+            // When an engine button exists, its state is combined with the legacy key.
             var button = GetTopDownButton(action);
             if (button != null)
             {
-                return button.IsDown || button.IsPressed;
+                return button.IsDown || button.IsPressed || ReadLegacyKey(action, legacyFallback);
             }
 
             return ReadLegacyKey(action, legacyFallback);
