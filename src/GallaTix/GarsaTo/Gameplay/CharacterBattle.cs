@@ -1221,11 +1221,19 @@ namespace GallaTix.GarsaTo.Gameplay
                     : null;
             }
 
-            // After the gunner check, any collider tagged Enemy is its own target, even without a
-            // Health component.
+            // After the gunner check, any collider tagged Enemy is a target, even without a
+            // Health component. It resolves to its owning enemy when one exists.
             if (candidate.CompareTag("Enemy"))
             {
-                return candidate.transform;
+                IA_BasicEnemy taggedBasicEnemy = candidate.GetComponentInParent<IA_BasicEnemy>();
+                if (taggedBasicEnemy != null)
+                {
+                    return taggedBasicEnemy.transform;
+                }
+
+                return TryGetDamageableHealthEnemy(candidate, out _, out GameObject taggedOwner)
+                    ? taggedOwner.transform
+                    : candidate.transform;
             }
 
             IA_BasicEnemy basicEnemy = candidate.GetComponentInParent<IA_BasicEnemy>();
