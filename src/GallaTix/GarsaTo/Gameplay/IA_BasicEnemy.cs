@@ -240,9 +240,9 @@ namespace GallaTix.GarsaTo.Gameplay
 
             float dist = Vector3.Distance(transform.position, Target.position);
 
-            // The switch to attacking checks only horizontal closeness, so a target directly above
-            // or below at any distance within range still triggers an attack.
-            if (Mathf.Abs(transform.position.x - Target.position.x) < minimumDistance)
+            // The switch to attacking requires closeness on both axes, so a target directly above
+            // or below is chased until the vertical gap is closed too.
+            if (Mathf.Abs(transform.position.x - Target.position.x) < minimumDistance && Mathf.Abs(transform.position.y - Target.position.y) < minimumDistance)
             {
                 Still();
                 state = Gameplay.EnemyState.Attacking;
