@@ -14,8 +14,8 @@ namespace GallaTix.GarsaTo.Gameplay
         public static int GetLegacyPrice(int basePrice, int currentDay, MoneyType currency, bool applyInflation, float dailyMultiplier, int orcItemPrizeMultiplier, int itemScalizationMultiplier, InflationRoundingMode priceRoundingMode = InflationRoundingMode.Floor, InflationRoundingMode orcConversionRoundingMode = InflationRoundingMode.Ceil)
         {
             int safeBasePrice = Mathf.Max(0, basePrice);
-            float dayMultiplier = applyInflation ? 1f + (Mathf.Max(0, currentDay) * Mathf.Max(0f, dailyMultiplier)) : 1f;
-            int inflatedPrice = ApplyRounding((double)safeBasePrice * dayMultiplier, priceRoundingMode);
+            decimal dayMultiplier = applyInflation ? 1m + (Mathf.Max(0, currentDay) * (decimal)Mathf.Max(0f, dailyMultiplier)) : 1m;
+            int inflatedPrice = ApplyRounding((double)(safeBasePrice * dayMultiplier), priceRoundingMode);
 
             if (currency != MoneyType.Orc)
             {
