@@ -101,22 +101,22 @@ namespace GallaTix.GarsaTo.Gameplay
 
         private void Awake()
         {
-            if (brain is null)
+            if (brain == null)
             {
                 brain = GetComponent<AIBrain>();
             }
 
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health>();
             }
 
-            if (spriteAnimator is null)
+            if (spriteAnimator == null)
             {
                 spriteAnimator = GetComponent<MutatedGreenDemonSpriteAnimator>();
             }
 
-            if (audioController is null)
+            if (audioController == null)
             {
                 audioController = GetComponent<MutatedGreenDemonAudioController>();
             }
@@ -124,12 +124,12 @@ namespace GallaTix.GarsaTo.Gameplay
             Character owner = GetComponent<Character>();
             if (owner != null)
             {
-                if (movement is null)
+                if (movement == null)
                 {
                     movement = owner.FindAbility<CharacterMovement>();
                 }
 
-                if (orientation is null)
+                if (orientation == null)
                 {
                     orientation = owner.FindAbility<CharacterOrientation2D>();
                 }
