@@ -65,16 +65,16 @@ namespace GallaTix.GarsaTo.Gameplay
 
         private void Awake()
         {
-            if (brain is null) brain = GetComponent<AIBrain>();
-            if (health is null) health = GetComponent<Health>();
-            if (spriteAnimator is null) spriteAnimator = GetComponent<MutatedGreenDemonSpriteAnimator>();
-            if (audioController is null) audioController = GetComponent<MutatedGreenDemonAudioController>();
+            if (brain == null) brain = GetComponent<AIBrain>();
+            if (health == null) health = GetComponent<Health>();
+            if (spriteAnimator == null) spriteAnimator = GetComponent<MutatedGreenDemonSpriteAnimator>();
+            if (audioController == null) audioController = GetComponent<MutatedGreenDemonAudioController>();
 
             Character character = GetComponent<Character>();
             if (character != null)
             {
-                if (movement is null) movement = character.FindAbility<CharacterMovement>();
-                if (orientation is null) orientation = character.FindAbility<CharacterOrientation2D>();
+                if (movement == null) movement = character.FindAbility<CharacterMovement>();
+                if (orientation == null) orientation = character.FindAbility<CharacterOrientation2D>();
             }
         }
 
