@@ -37,6 +37,7 @@ namespace GallaTix.GarsaTo.Gameplay
             _successCompleteDelay = Mathf.Max(0f, successCompleteDelay);
             _onSuccessComplete = onSuccessComplete;
             _failureMessageProvider = failureMessageProvider;
+            _onFailureComplete = null;
             _quantityMode = false;
             _binaryMode = false;
             _chessMode = true;
@@ -682,6 +683,7 @@ namespace GallaTix.GarsaTo.Gameplay
             _successCompleteDelay = Mathf.Max(0f, successCompleteDelay);
             _onSuccessComplete = onSuccessComplete;
             _failureMessageProvider = null;
+            _onFailureComplete = null;
             _quantityMode = true;
             _binaryMode = false;
             _chessMode = false;
@@ -794,6 +796,7 @@ namespace GallaTix.GarsaTo.Gameplay
             _successCompleteDelay = Mathf.Max(0f, successCompleteDelay);
             _onSuccessComplete = onSuccessComplete;
             _failureMessageProvider = failureMessageProvider;
+            _onFailureComplete = null;
             _quantityMode = false;
             _binaryMode = false;
             _chessMode = false;
