@@ -312,7 +312,10 @@ namespace GallaTix.GarsaTo.Gameplay
             // Any earlier timer is stopped before a new one starts, so only one completion can
             // fire per alert.
             StopSuccessCoroutine();
-            _successCoroutine = StartCoroutine(CompleteSuccessAfterDelay(delay, onSuccessComplete));
+            if (delay > 0f)
+                _successCoroutine = StartCoroutine(CompleteSuccessAfterDelay(delay, onSuccessComplete));
+            else
+                FinishSuccessAlert(onSuccessComplete);
         }
 
         /// <summary>
