@@ -220,6 +220,11 @@ namespace GallaTix.GarsaTo.Gameplay
                 // act during the camera lerp that follows.
                 player.Freeze();
                 CaptureAndDisablePlayerInput(player);
+                if (globalLight != null)
+                {
+                    _originalLightColor = globalLight.color;
+                    _originalLightIntensity = globalLight.intensity;
+                }
 
             Health playerHealth = player.GetComponentInChildren<Health>();
 
