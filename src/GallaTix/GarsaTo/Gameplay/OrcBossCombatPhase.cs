@@ -395,7 +395,7 @@ namespace GallaTix.GarsaTo.Gameplay
     public sealed class OrcBossProjectileWeapon : ProjectileWeapon
     {
         /// <summary>
-        /// Keyed by pooled projectile so the first direction seen is kept; reused projectiles are
+        /// Keyed by pooled projectile so its latest unrotated direction is kept; reused projectiles are
         /// rotated from that base, not from a previously rotated direction, so the angle never
         /// accumulates across volleys.
         /// </summary>
@@ -432,10 +432,11 @@ namespace GallaTix.GarsaTo.Gameplay
             Projectile component = projectile.GetComponent<Projectile>();
             if (component != null)
             {
-                if (!_originalDirections.TryGetValue(component, out Vector3 direction))
+                if (!_originalDirections.TryGetValue(component, out Vector3 direction) ||
+                    component.DirectionCanBeChangedBySpawner)
                 {
                     direction = component.Direction;
-                    _originalDirections.Add(component, direction);
+                    _originalDirections[component] = direction;
                 }
                 // Example: a projectile spawned heading right with a 22.5 degree volley angle
                 // leaves at 22.5 degrees; the next volley in the cycle uses 0 and fires straight
