@@ -9,8 +9,8 @@ namespace GallaTix.GarsaTo.Gameplay
     public sealed class OrcBossRevengeProjectileWeapon : ProjectileWeapon
     {
         /// <summary>
-        /// Keyed by pooled instance, so a reused projectile is always rotated from its first
-        /// recorded direction, never from an already rotated one.
+        /// Keyed by pooled instance, so a reused projectile that the spawner cannot re-aim is
+        /// rotated from its first recorded direction, never from an already rotated one.
         /// </summary>
         readonly Dictionary<Projectile, Vector3> _originalDirections = new Dictionary<Projectile, Vector3>();
         OrcBossRevengeCombat _combat;
@@ -36,11 +36,12 @@ namespace GallaTix.GarsaTo.Gameplay
             var spawned = projectile.GetComponent<Projectile>();
             if (spawned != null)
             {
-                if (!_originalDirections.TryGetValue(spawned, out var baseDirection))
+                var baseDirection = spawned.Direction;
+                if (!_originalDirections.TryGetValue(spawned, out var firstDirection))
                 {
-                    baseDirection = spawned.Direction;
                     _originalDirections.Add(spawned, baseDirection);
                 }
+                else if (!spawned.DirectionCanBeChangedBySpawner) baseDirection = firstDirection;
                 // Rotates about Z by the volley angle; for example a base of (1,0,0) and 90
                 // degrees gives (0,1,0).
                 var direction = Quaternion.Euler(0, 0, _volleyAngle) * baseDirection;
