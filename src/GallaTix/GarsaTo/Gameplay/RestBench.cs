@@ -76,6 +76,11 @@ namespace GallaTix.GarsaTo.Gameplay
 
         private void OnDisable()
         {
+            // A rest already paid for is finished here so the player is not left frozen.
+            if (_isResting)
+            {
+                ExecuteRestActions();
+            }
             GameDataSaveLoaderController.OnGameSavedInCloud -= OnGameSavedInCloud;
             // Releases the shared IsSaving flag this bench set, otherwise a disable mid-save would
             // leave every later save blocked.
