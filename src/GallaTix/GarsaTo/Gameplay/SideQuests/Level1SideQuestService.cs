@@ -18,11 +18,11 @@ namespace GallaTix.GarsaTo.Gameplay.SideQuests
         public static event Action Changed;
 
         /// <summary>
-        /// Both errands open only when the prerequisite quest is in the Failure state, so they
-        /// follow its outcome rather than its success.
+        /// Both errands open once the prerequisite quest has ended, in the Success or the Failure
+        /// state.
         /// </summary>
-        public static bool IsMealUnlocked => QuestLog.GetQuestState(MealPrerequisiteQuest) == QuestState.Failure;
-        public static bool IsToolsUnlocked => QuestLog.GetQuestState(ToolsPrerequisiteQuest) == QuestState.Failure;
+        public static bool IsMealUnlocked => QuestLog.GetQuestState(MealPrerequisiteQuest) is QuestState.Success or QuestState.Failure;
+        public static bool IsToolsUnlocked => QuestLog.GetQuestState(ToolsPrerequisiteQuest) is QuestState.Success or QuestState.Failure;
         /// <summary>
         /// An errand already accepted stays available even if the prerequisite state changes later.
         /// </summary>
