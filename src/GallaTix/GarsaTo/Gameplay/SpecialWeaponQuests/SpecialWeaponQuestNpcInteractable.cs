@@ -139,7 +139,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
 
         private void OnTriggerEnter2D(Collider2D collision)
         {
-            if (!IsPlayerCollider(collision))
+            if (!enabled || !IsPlayerCollider(collision))
                 return;
 
             // The player can own several colliders. Only the first one entering restarts the
