@@ -31,7 +31,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
 
             // The row backdrop becomes the button's target graphic and takes raycasts, so the
             // whole row is clickable.
-            var rowBackdrop = GetComponent<Image>() ?? gameObject.AddComponent<Image>();
+            var rowBackdrop = TryGetComponent<Image>(out Image existingBackdrop) ? existingBackdrop : gameObject.AddComponent<Image>();
             rowBackdrop.color = new Color(0.32f, 0.2f, 0.08f, 0.04f);
             rowBackdrop.raycastTarget = true;
             if (selectButton != null)
@@ -101,7 +101,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
             float textHeight = Mathf.Ceil(objectiveNameText.GetPreferredValues(objectiveNameText.text, textRect.rect.width, float.PositiveInfinity).y) + 8f;
             textRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, textHeight);
             float rowHeight = Mathf.Ceil(Mathf.Max(82f, textHeight) + 24f);
-            LayoutElement layout = GetComponent<LayoutElement>() ?? gameObject.AddComponent<LayoutElement>();
+            LayoutElement layout = TryGetComponent<LayoutElement>(out LayoutElement existingLayout) ? existingLayout : gameObject.AddComponent<LayoutElement>();
             layout.minHeight = rowHeight;
             layout.preferredHeight = rowHeight;
             layout.flexibleHeight = 0f;
