@@ -105,9 +105,10 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
                 questFinishRoot.SetActive(false);
             }
 
-            // The root is switched off once wiring is done and is only switched on again by an
-            // open call, so event subscriptions exist only while the overlay is shown.
-            if (gameObject.activeSelf)
+            // The root is switched off once wiring is done, unless an open call is what activated
+            // it, and is only switched on again by an open call, so event subscriptions exist only
+            // while the overlay is shown.
+            if (gameObject.activeSelf && _settings == null && !_showingJournalMenu)
             {
                 gameObject.SetActive(false);
             }
@@ -576,8 +577,8 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
 
                 // Adding the component runs its Awake, which registers it as Instance and then
                 // deactivates the root.
-                return candidate.GetComponent<SpecialWeaponQuestUIController>()
-                    ?? candidate.gameObject.AddComponent<SpecialWeaponQuestUIController>();
+                return candidate.TryGetComponent(out SpecialWeaponQuestUIController existing) ? existing
+                    : candidate.gameObject.AddComponent<SpecialWeaponQuestUIController>();
             }
 
             return null;
@@ -674,8 +675,8 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
                 row.SetActive(true);
 
                 SpecialWeaponQuestObjectiveRowView view =
-                    row.GetComponent<SpecialWeaponQuestObjectiveRowView>()
-                    ?? row.AddComponent<SpecialWeaponQuestObjectiveRowView>();
+                    row.TryGetComponent(out SpecialWeaponQuestObjectiveRowView existingView) ? existingView
+                    : row.AddComponent<SpecialWeaponQuestObjectiveRowView>();
                 view.Bind(
                     objective,
                     SpecialWeaponQuestRuntime.IsObjectiveSatisfied(progress, objective),
@@ -1020,8 +1021,8 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
             {
                 // The finish board becomes clickable even if the artwork has no Button, using its
                 // own graphic as target.
-                _finishButton = questFinishBoard.GetComponent<Button>()
-                    ?? questFinishBoard.AddComponent<Button>();
+                _finishButton = questFinishBoard.TryGetComponent(out Button existingButton) ? existingButton
+                    : questFinishBoard.AddComponent<Button>();
                 _finishButton.targetGraphic = questFinishBoard.GetComponent<Graphic>();
                 _finishButton.onClick.RemoveListener(TryOpenReward);
                 _finishButton.onClick.AddListener(TryOpenReward);
