@@ -305,7 +305,11 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
             GameObject bruma = _character != null ? _character.gameObject : gameObject;
             // Reuses an existing BrumaSeedEffect if one is present. The unsubscribe before
             // subscribing keeps a repeated Initialization from doubling the handler.
-            _bruma = bruma.GetComponent<BrumaSeedEffect>() ?? bruma.AddComponent<BrumaSeedEffect>();
+            _bruma = bruma.GetComponent<BrumaSeedEffect>();
+            if (_bruma == null)
+            {
+                _bruma = bruma.AddComponent<BrumaSeedEffect>();
+            }
             _bruma.StateChanged -= NotifyBrumaChanged;
             _bruma.StateChanged += NotifyBrumaChanged;
             _orientation2D = _character != null ? _character.FindAbility<CharacterOrientation2D>() : null;
