@@ -83,6 +83,8 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
         private int _hitsRemaining;
         private bool _initialized;
         private Vector2 _heading = Vector2.right;
+        private Vector3 _pendingPosition;
+        private float _pendingFixedTime = -1f;
         /// <summary>
         /// Bubbles start out Drifting until Initialize looks for a target.
         /// </summary>
@@ -273,7 +275,11 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
             Vector2 side = new Vector2(-_velocity.y, _velocity.x).normalized;
             float wobble = Mathf.Sin((Time.time + _wobblePhase) * wobbleFrequency) * wobbleAmplitude;
             Vector2 offset = _velocity + side * wobble + Vector2.up * buoyancy;
-            Vector3 next = transform.position + (Vector3)(offset * Time.deltaTime);
+            // A MovePosition issued since the last physics step has not reached the transform yet.
+            Vector3 start = body != null && _pendingFixedTime == Time.fixedTime
+                ? _pendingPosition
+                : transform.position;
+            Vector3 next = start + (Vector3)(offset * Time.deltaTime);
 
             // Heading is kept while nearly stopped, so drift and recoil always have a direction.
             if (_velocity.sqrMagnitude > 0.0001f)
@@ -283,6 +289,8 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
 
             if (body != null)
             {
+                _pendingPosition = next;
+                _pendingFixedTime = Time.fixedTime;
                 body.MovePosition(next);
             }
             else
