@@ -831,10 +831,10 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
                 return;
             }
 
-            if (audioSource != null)
+            if (audioSource != null && audioSource != buzzAudioSource)
             {
-                // PlayOneShot lets sounds overlap on the shared source. GameplaySfx is used only
-                // when no AudioSource exists.
+                // PlayOneShot lets sounds overlap on the shared source. GameplaySfx is used when
+                // no AudioSource exists or it is also the buzz loop source.
                 audioSource.PlayOneShot(clip, sfxVolume);
                 return;
             }
