@@ -226,7 +226,7 @@ namespace GallaTix.GarsaTo.Gameplay
             if (laserLine == null) laserLine = GetComponentInChildren<LineRenderer>(true);
             if (laserOrigin == null) laserOrigin = transform;
             if (audioSource == null) audioSource = GetComponent<AudioSource>();
-            if (buzzAudioSource == null) buzzAudioSource = audioSource != null ? audioSource : GetComponent<AudioSource>();
+            if (audioSource != null && (buzzAudioSource == null || buzzAudioSource == audioSource)) buzzAudioSource = CreateBuzzAudioSource();
             if (spriteRenderers == null || spriteRenderers.Length == 0) spriteRenderers = GetComponentsInChildren<SpriteRenderer>(true);
             if (collidersToDisableOnDeath == null || collidersToDisableOnDeath.Length == 0) collidersToDisableOnDeath = GetComponentsInChildren<Collider2D>(true);
 
@@ -1492,6 +1492,24 @@ namespace GallaTix.GarsaTo.Gameplay
             SetSpriteRenderersEnabled(true);
             SetCollidersEnabled(true);
             SetPropellerVisualState(showActivePropellersOnEnable, false, false);
+        }
+
+        private AudioSource CreateBuzzAudioSource()
+        {
+            // The buzz gets its own source, so fading and stopping it leaves one-shot sounds alone.
+            AudioSource source = gameObject.AddComponent<AudioSource>();
+            if (audioSource != null)
+            {
+                source.clip = audioSource.clip;
+                source.outputAudioMixerGroup = audioSource.outputAudioMixerGroup;
+                source.spatialBlend = audioSource.spatialBlend;
+                source.minDistance = audioSource.minDistance;
+                source.maxDistance = audioSource.maxDistance;
+                source.rolloffMode = audioSource.rolloffMode;
+                source.dopplerLevel = audioSource.dopplerLevel;
+            }
+
+            return source;
         }
 
         private void StopBuzzLoop()
