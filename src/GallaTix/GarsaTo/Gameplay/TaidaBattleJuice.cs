@@ -277,7 +277,7 @@ namespace GallaTix.GarsaTo.Gameplay
             StopAmbience();
             RestoreMusic();
             foreach (var audio in _audio) StopSound(audio);
-            _phase = 0; _elapsed = 0; _deathTime = -1; _labelTime = 0; _label.gameObject.SetActive(false);
+            _phase = 0; _elapsed = 0; _deathTime = -1; _labelTime = 0; _lastImpact = -10f; _label.gameObject.SetActive(false);
             for (var i = 0; i < 4; i++) { _eyes[i] = null; _alive[i] = false; _eyePositions[i] = Vector3.zero; _tethers[i].enabled = _shieldArcs[i].enabled = false; }
             foreach (var effect in _effects) effect.Line.enabled = false;
         }
