@@ -208,9 +208,18 @@ namespace GallaTix.GarsaTo.Handlers
             gameData.money = moneyHandler.CoinsQuantity;
             gameData.timeElapsed = timeOfDayHandler.ElapsedTime;
             // playerHealth and characterBattle are only set by LoadPlayerFeatures; if it returned
-            // early, these references stay unset.
-            gameData.health = playerHealth.CurrentHealth;
-            gameData.attackLevel = characterBattle.DamageLevel;
+            // early, they are resolved here from the inventory owner when possible.
+            if ((playerHealth == null || characterBattle == null) && inventory != null)
+            {
+                var inventoryOwner = ResolveInventoryOwner();
+                if (inventoryOwner != null)
+                {
+                    playerHealth = inventoryOwner.GetComponent<Health>();
+                    characterBattle = inventoryOwner.GetComponent<CharacterBattle>();
+                }
+            }
+            if (playerHealth != null) gameData.health = playerHealth.CurrentHealth;
+            if (characterBattle != null) gameData.attackLevel = characterBattle.DamageLevel;
         }
 
         /// <summary>
