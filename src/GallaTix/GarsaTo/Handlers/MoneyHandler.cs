@@ -106,11 +106,19 @@ namespace GallaTix.GarsaTo.Handlers
 
         public void SetOrcMoney(int orcMoney, ItemSourceType source = ItemSourceType.Item)
         {
-            _orcCoinsQuantity = orcMoney;
             GetOrcMoneyInventory();
-            // The given amount is added on top of the current orc balance and capped by free stack
-            // space, so the balance does not simply become orcMoney.
-            AddOrcMoney(orcMoney, source);
+            // Only the difference from the current orc balance is added or removed; additions are
+            // capped by free stack space.
+            int orcDelta = orcMoney - OrcCoinsQuantity;
+            if (orcDelta > 0)
+            {
+                AddOrcMoney(orcDelta, source);
+            }
+            else if (orcDelta < 0)
+            {
+                LessOrcMoney(-orcDelta, source);
+            }
+            _orcCoinsQuantity = orcMoney;
         }
 
         /// <summary>
