@@ -39,8 +39,8 @@ namespace GallaTix.GarsaTo.Handlers
 
         /// <summary>
         /// A quest is started only once. Unknown, in-progress or completed ids are ignored.
-        /// Starting a new quest replaces currentQuest, so steps from an earlier quest's items are
-        /// counted on the new one.
+        /// Starting a new quest replaces currentQuest; steps from an earlier quest's items are
+        /// still counted on the quest that owns them.
         /// </summary>
         private void TryFindQuest(string questId)
         {
@@ -67,15 +67,16 @@ namespace GallaTix.GarsaTo.Handlers
         private void CompleteStepOfCurrentQuest(QuestItem item)
         {
             item.Clear();
-            currentQuest.StepsCounter += 1;
-            if (currentQuest.Completed)
+            var quest = quests.Find(q => q.InProgress && q.questItems.Contains(item)) ?? currentQuest;
+            quest.StepsCounter += 1;
+            if (quest.Completed)
             {
                 uiQuests.ShowQuestMessage("¡Mision Completada!", 3f);
-                OnQuestCompleted?.Invoke(currentQuest);
+                OnQuestCompleted?.Invoke(quest);
             }
             else
             {
-                uiQuests.ShowQuestMessage($"Completado {currentQuest.StepsCounter}/{currentQuest.questItems.Count}", 3);
+                uiQuests.ShowQuestMessage($"Completado {quest.StepsCounter}/{quest.questItems.Count}", 3);
             }
         }
 
