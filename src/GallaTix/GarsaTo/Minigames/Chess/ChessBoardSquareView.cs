@@ -86,7 +86,7 @@ namespace GallaTix.GarsaTo.Minigames.Chess
             // When a pawn, normal or major image is assigned, the single image stays hidden so
             // only one piece image shows; with only the single image set, GetPieceImage falls back
             // to it and it carries every piece type.
-            SetPieceImage(pieceImage, pieceImage != null && selectedImage == null, sprite);
+            SetPieceImage(pieceImage, pieceImage != null && selectedImage == pieceImage, sprite);
             SetPieceImage(piecePawnImage, selectedImage == piecePawnImage, sprite);
             SetPieceImage(pieceNormalImage, selectedImage == pieceNormalImage, sprite);
             SetPieceImage(pieceMajorImage, selectedImage == pieceMajorImage, sprite);
