@@ -38,6 +38,8 @@ namespace GallaTix.GarsaTo.Minigames.Chess
         private int _pendingPromotionTo = -1;
 
         private Coroutine _moveAnimation;
+        private Image _moveAnimationImage;
+        private int _moveAnimationCaptureSquare = -1;
         private Board _previousBoard;
 
         public bool ShowAvailableMoves
@@ -144,6 +146,7 @@ namespace GallaTix.GarsaTo.Minigames.Chess
             AutoResolveSquares();
             AssignSquareIndexes();
             SubscribeSquares();
+            EnsurePromotionButtons();
             if (minigameController != null)
             {
                 Bind(minigameController);
@@ -562,10 +565,16 @@ namespace GallaTix.GarsaTo.Minigames.Chess
             {
                 if (_moveAnimation != null)
                 {
-                    // A new move stops the running animation without its cleanup. Its floating
-                    // image stays in the layer and its capture effect does not play, while the new
-                    // routine redraws from the current board.
+                    // A new move stops the running animation. Its floating image is removed and
+                    // its capture effect plays, while the new routine redraws from the current
+                    // board.
                     StopCoroutine(_moveAnimation);
+                    if (_moveAnimationImage != null)
+                    {
+                        Destroy(_moveAnimationImage.gameObject);
+                        _moveAnimationImage = null;
+                        PlayCaptureParticles(_moveAnimationCaptureSquare);
+                    }
                 }
 
                 _moveAnimation = StartCoroutine(AnimateMoveRoutine(move, captureSquare));
@@ -614,6 +623,8 @@ namespace GallaTix.GarsaTo.Minigames.Chess
             RefreshBoardWithoutSquares(move.From, move.To);
 
             Image moverImage = CreateAnimationImage(movedSprite, from.GetPieceRect(movedType));
+            _moveAnimationImage = moverImage;
+            _moveAnimationCaptureSquare = captureSquare;
             RectTransform moverRect = moverImage.rectTransform;
             Vector2 start = ToAnimationLayerPosition(from.RectTransform);
             Vector2 end = ToAnimationLayerPosition(to.RectTransform);
@@ -633,6 +644,7 @@ namespace GallaTix.GarsaTo.Minigames.Chess
             }
 
             Destroy(moverImage.gameObject);
+            _moveAnimationImage = null;
             _moveAnimation = null;
             // Particles, redraw and snapshot happen only after the piece lands. Redrawing earlier
             // would show the piece at its destination while it is still in flight.
