@@ -34,6 +34,7 @@ namespace GallaTix.GarsaTo.Minigames.Roguelike
         private Character _player;
         private Health _playerHealth;
         private Coroutine _runRoutine;
+        private Coroutine _spawnRoutine;
         private bool _ending;
 
         public event Action<RoguelikeArenaState> StateChanged;
@@ -63,6 +64,11 @@ namespace GallaTix.GarsaTo.Minigames.Roguelike
             // Restarting stops a previous wave loop so two loops never spawn into the same arena.
             if (_runRoutine != null)
                 StopCoroutine(_runRoutine);
+            if (_spawnRoutine != null)
+            {
+                StopCoroutine(_spawnRoutine);
+                _spawnRoutine = null;
+            }
 
             if (_profile == null)
             {
@@ -120,7 +126,9 @@ namespace GallaTix.GarsaTo.Minigames.Roguelike
                 yield return new WaitForSeconds(_profile.WaveIntroDelay);
 
                 SetState(RoguelikeArenaState.WaveActive);
-                yield return StartCoroutine(SpawnEnemiesForWave(CurrentWave));
+                _spawnRoutine = StartCoroutine(SpawnEnemiesForWave(CurrentWave));
+                yield return _spawnRoutine;
+                _spawnRoutine = null;
 
                 // A wave is cleared only when every tracked enemy has died, including ones that
                 // spawned after the budget ran out.
