@@ -264,7 +264,7 @@ namespace GallaTix.GarsaTo.UI
             // When width lives on a separate object, the pulse target restarts from its initial
             // scale so repeated pulses don't accumulate.
             target.localScale=widthTarget==target ? fromScale : _initialScale;
-            if (widthTarget!=target)
+            if (widthTarget!=target || (growRectTransformWidth && widthTarget is RectTransform))
             {
                 PlayWidthGrowth(previousMaximumHealth,newMaximumHealth);
             }
@@ -303,6 +303,8 @@ namespace GallaTix.GarsaTo.UI
         {
             // Outside growth on the pulse target itself, the pulse returns to the initial scale.
             if (!growWidthOnUpgrade || widthTarget!=target || previousMaximumHealth<=0f || newMaximumHealth<=previousMaximumHealth) { return _initialScale; }
+            // A rect target grows through its rect width instead, so the pulse keeps its initial scale.
+            if (growRectTransformWidth && target is RectTransform) { return _initialScale; }
 
             float scaleRatio=Mathf.Clamp(newMaximumHealth/previousMaximumHealth,1f,maxWidthScale);
             // Unlike the persistent path, this multiplies the current scale by the ratio of new to
@@ -443,7 +445,9 @@ namespace GallaTix.GarsaTo.UI
             if (referenceRect==null || rectTransform.parent==null) { return fallbackPosition; }
 
             float referenceLeftEdgeInParentSpace=GetReferenceLeftEdgeInParentSpace(referenceRect,rectTransform.parent);
-            return new Vector2(referenceLeftEdgeInParentSpace+targetWidth*rectTransform.pivot.x,fallbackPosition.y);
+            // Converts the parent-space position into anchored space for any anchor setup.
+            float anchorOffsetX=rectTransform.localPosition.x-rectTransform.anchoredPosition.x;
+            return new Vector2(referenceLeftEdgeInParentSpace+targetWidth*rectTransform.pivot.x-anchorOffsetX,fallbackPosition.y);
         }
 
         private static float GetReferenceLeftEdgeInParentSpace(RectTransform reference,Transform parent)
