@@ -42,11 +42,14 @@ namespace GallaTix.GarsaTo.UI
 		{
 			this.itemData = itemData;
 
-			// A price of zero or less disables the button, but nothing here re-enables it, so a
-			// reused card stays disabled after showing a priced item.
+			// A price of zero or less disables the button; a positive price enables it again.
 			if(itemData.item.PrizeInStore <= 0)
 			{
 				itemButton.interactable = false;
+			}
+			else
+			{
+				itemButton.interactable = true;
 			}
 
 			this.itemName.text = itemData.item.ItemName;
