@@ -30,7 +30,8 @@ namespace GallaTix.GarsaTo.UI
         public static void Ensure(GameObject panel)
         {
             if (panel == null) return;
-            StorePanelLayout layout = panel.GetComponent<StorePanelLayout>() ?? panel.AddComponent<StorePanelLayout>();
+            StorePanelLayout layout = panel.GetComponent<StorePanelLayout>();
+            if (layout == null) layout = panel.AddComponent<StorePanelLayout>();
             layout.Build();
         }
 
@@ -340,9 +341,18 @@ namespace GallaTix.GarsaTo.UI
             // hidden objects.
             foreach (Transform candidate in GetComponentsInChildren<Transform>(true))
             {
+                if (IsOverview(candidate)) continue;
                 if (candidate.name == "CommonMoneyIcon") candidate.gameObject.SetActive(!orc);
                 else if (candidate.name == "OrcMoneyIcon") candidate.gameObject.SetActive(orc);
             }
+        }
+
+        private bool IsOverview(Transform candidate)
+        {
+            if (_counters == null) return false;
+            foreach (CounterPresentation counter in _counters)
+                if (counter != null && counter.display != null && candidate.IsChildOf(counter.display.transform)) return true;
+            return false;
         }
 
         public static Transform Find(Transform root, string name)
