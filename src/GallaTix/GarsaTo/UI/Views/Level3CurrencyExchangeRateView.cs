@@ -241,7 +241,11 @@ namespace GallaTix.GarsaTo.UI.Views
                 {
                     // The text may sit on the named object or on any child of it, including
                     // inactive ones.
-                    orcRateText = valueTransform.GetComponent<TMP_Text>() ?? valueTransform.GetComponentInChildren<TMP_Text>(true);
+                    orcRateText = valueTransform.GetComponent<TMP_Text>();
+                    if (orcRateText == null)
+                    {
+                        orcRateText = valueTransform.GetComponentInChildren<TMP_Text>(true);
+                    }
                 }
             }
 
