@@ -77,6 +77,31 @@ public class HangingBridgeSway : MonoBehaviour
         RefreshRestState();
     }
 
+    private void OnDisable()
+    {
+        if (segments != null && _restPositions != null)
+        {
+            int count = Mathf.Min(segments.Length, _restPositions.Length);
+            for (int i = 0; i < count; i++)
+            {
+                if (segments[i] == null) continue;
+                segments[i].localPosition = _restPositions[i];
+                segments[i].localRotation = _restRotations[i];
+            }
+        }
+
+        if (visualSegments != null && _visualRestPositions != null)
+        {
+            int count = Mathf.Min(visualSegments.Length, _visualRestPositions.Length);
+            for (int i = 0; i < count; i++)
+            {
+                if (visualSegments[i].transform == null) continue;
+                visualSegments[i].transform.localPosition = _visualRestPositions[i];
+                visualSegments[i].transform.localRotation = _visualRestRotations[i];
+            }
+        }
+    }
+
     /// <summary>
     /// Recapture rest positions and rotations from plank transforms.
     /// Call this after procedural rebuilds or after moving planks in the editor.
