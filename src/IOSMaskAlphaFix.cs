@@ -51,7 +51,7 @@ public class IOSMaskAlphaFix : MonoBehaviour
 
     private void ApplyIfNeeded()
     {
-        if (simulateInEditor)
+        if (simulateInEditor || Application.platform == RuntimePlatform.IPhonePlayer)
         {
             ApplyIOSAlpha();
         }
