@@ -59,6 +59,7 @@ public class InventoryInvestmentUIController : MonoBehaviour,  MMEventListener<U
 
         if(_currentSelection == null)
         {
+            _inventoryItem = null;
             return;
         }
 
