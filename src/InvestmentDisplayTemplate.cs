@@ -76,7 +76,7 @@ public class InvestmentDisplayTemplate : MonoBehaviour {
 
     public virtual void DesactivateMortgage() {
         bool isBought = _item.InvestState == InvestStates.Bought;
-        bool canShowMortgage = isBought && !_item.disableMortgage;
+        bool canShowMortgage = isBought && !_item.disableMortgage && !_item.starterInvestment;
         SetActiveSelectButton(true);
         SetActiveMortgageButton(canShowMortgage);
     }
@@ -159,7 +159,7 @@ public class InvestmentDisplayTemplate : MonoBehaviour {
     /// Refreshes only the mortgage button after a state change, leaving the select button as it is.
     /// </summary>
     public virtual void SetActiveButton() {
-        bool showMortgage = _item.InvestState == InvestStates.Bought && !_item.disableMortgage;
+        bool showMortgage = _item.InvestState == InvestStates.Bought && !_item.disableMortgage && !_item.starterInvestment;
         SetActiveMortgageButton(showMortgage);
     }
 

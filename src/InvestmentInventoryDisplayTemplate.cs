@@ -51,7 +51,7 @@ public class InvestmentInventoryDisplayTemplate : InvestmentDisplayTemplate {
         bool isInvestmentBought = _item.InvestState == InvestStates.Bought;
         bool isStarter = _item != null && _item.starterInvestment;
         bool isLockedForInvestmentStage = _item != null && _item.disableMortgage;
-        // Unlike the base version, starter assets are excluded here as well.
+        // As in the base version, starter and mortgage-locked assets get no mortgage button.
         bool activeMortgageButton = isInvestmentBought && !isStarter && !isLockedForInvestmentStage;
         SetActiveMortgageButton(activeMortgageButton);
         SetActiveContributeButton(isInvestmentBought);
