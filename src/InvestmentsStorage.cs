@@ -522,6 +522,7 @@ public class InvestmentsStorage : MonoBehaviour, MoreMountains.Tools.MMEventList
                     // An investment saved as Sold is reset on load, and only its history fields
                     // are kept.
                     if (itemInvest.InvestState == InvestStates.Sold) itemInvest.RestartInvestment();
+                    if (InvestmentMade(itemInvest)) _currentOrder = Mathf.Max(_currentOrder, itemInvest.InvestmentOrder);
                 }
             }
         }
