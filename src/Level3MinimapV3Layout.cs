@@ -338,7 +338,7 @@ public class Level3MinimapV3Layout : MMPersistentBase, MMEventListener<MMGameEve
                 FindObjectsByType<MinimapInterestLocation>(FindObjectsInactive.Include, FindObjectsSortMode.None),
                 location => location.transform.parent != null ? location.transform.parent.GetSiblingIndex() : location.transform.GetSiblingIndex()));
 
-        // Buttons already linked to a known waypoint keep their link; only empty or foreign
+        // The first button linked to a known waypoint keeps its link; empty, foreign or repeated
         // buttons are reassigned, in sibling order, from the waypoints not yet linked.
         HashSet<TeleportNameSO> wiredButtonReferences = new HashSet<TeleportNameSO>(
             System.Linq.Enumerable.Select(
@@ -351,6 +351,7 @@ public class Level3MinimapV3Layout : MMPersistentBase, MMEventListener<MMGameEve
                 _orderedWaypoints,
                 reference => !wiredButtonReferences.Contains(reference)));
 
+        HashSet<TeleportNameSO> keptReferences = new HashSet<TeleportNameSO>();
         foreach (TeleportButton button in buttons)
         {
             if (unusedReferences.Count == 0)
@@ -358,7 +359,8 @@ public class Level3MinimapV3Layout : MMPersistentBase, MMEventListener<MMGameEve
                 break;
             }
 
-            if (button.TeleportReference == null || !_waypointLayouts.ContainsKey(button.TeleportReference))
+            if (button.TeleportReference == null || !_waypointLayouts.ContainsKey(button.TeleportReference)
+                || !keptReferences.Add(button.TeleportReference))
             {
                 button.SetTeleportReference(unusedReferences.Dequeue());
             }
