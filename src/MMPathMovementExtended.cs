@@ -92,8 +92,8 @@ public class MMPathMovementExtended : MMPath, IAIDecisionMaker
                 if (CycleOption == CycleOptions.Loop)
                 {
                     index += _direction;
-                    // Loop raises the lap signal only when wrapping past the last element, so
-                    // descending loops never raise it.
+                    // Loop raises the lap signal when it heads back to the first element, in
+                    // either direction.
                     if (index < 0)
                         index = PathElements.Count - 1;
                     else if (index > PathElements.Count - 1)
@@ -101,6 +101,8 @@ public class MMPathMovementExtended : MMPath, IAIDecisionMaker
                         index = 0;
                         ActivateDecisionMethod();
                     }
+                    else if (index == 0)
+                        ActivateDecisionMethod();
 
                 }
                 if (CycleOption == CycleOptions.BackAndForth)
