@@ -158,12 +158,25 @@ public class MobileKeyboardAvoidance : MonoBehaviour
     }
 
     /// <summary>
-    /// Every root eases back toward its original position each frame. A moving step sets the new
-    /// position first, then this eases the active root back toward its original position in the
-    /// same frame.
+    /// Each frame the active root moves for the settled keyboard while every other root eases back
+    /// toward its original position.
     /// </summary>
     void LateUpdate()
     {
+        Entry activeEntry = GetActiveEntry();
+        Rect sample = Rect.zero;
+        bool keyboardVisible = activeEntry != null && TouchScreenKeyboard.visible &&
+                               TryGetKeyboardRect(out sample);
+        bool hasKeyboard = keyboardRectFilter.Update(keyboardVisible, sample,
+            new Vector2(Screen.width, Screen.height), Time.unscaledTime, out Rect keyboardRect);
+        if (activeEntry != null && hasKeyboard)
+        {
+            lastActiveEntryTime = Time.unscaledTime;
+            RestoreExcept(activeEntry.Root);
+            MoveRootForKeyboard(activeEntry, keyboardRect);
+            return;
+        }
+        if (activeEntry == null && CanHoldFormDuringFocusChange()) return;
         RestoreAll();
     }
 
