@@ -393,9 +393,9 @@ public class MoneyCounterFeedbackView : MonoBehaviour
 
         Vector3 worldPosition = player.position + Vector3.up * playerOriginYOffset;
         Vector2 screenPoint = _worldCamera.WorldToScreenPoint(worldPosition);
-        // The flyout canvas is always ScreenSpaceOverlay, so the camera argument must be null
-        // here.
-        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_flyoutCanvasRect, screenPoint, null, out Vector2 local))
+        // The flyout canvas follows the render mode of its root canvas, so that root's camera is
+        // used here.
+        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_flyoutCanvasRect, screenPoint, GetFlyoutCamera(), out Vector2 local))
         {
             return local;
         }
@@ -417,14 +417,20 @@ public class MoneyCounterFeedbackView : MonoBehaviour
     {
         Vector3 worldPosition = target.TransformPoint(target.rect.center);
         // The counter lives on the parent canvas, whose camera (_uiCamera) is used to reach screen
-        // space. The point is then mapped into the overlay flyout canvas.
+        // space. The point is then mapped into the flyout canvas.
         Vector2 screenPoint = RectTransformUtility.WorldToScreenPoint(_uiCamera, worldPosition);
-        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_flyoutCanvasRect, screenPoint, null, out Vector2 local))
+        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_flyoutCanvasRect, screenPoint, GetFlyoutCamera(), out Vector2 local))
         {
             return local;
         }
 
         return target.anchoredPosition;
+    }
+
+    private Camera GetFlyoutCamera()
+    {
+        Canvas root = _flyoutCanvas != null ? _flyoutCanvas.rootCanvas : null;
+        return root == null || root.renderMode == RenderMode.ScreenSpaceOverlay ? null : root.worldCamera;
     }
 
     private void PulseCounter(RectTransform targetRoot, float scaleMultiplier)
