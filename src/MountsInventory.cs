@@ -78,7 +78,7 @@ public class MountsInventory : InventoryItem
 
     private void HandlingAbilities(bool isActive) {
         // Requires _character to be set by an earlier EquipMount; with no owner it stays null.
-        if (!desactivateAbilities) return;
+        if (!desactivateAbilities || _character == null) return;
         foreach (var ability in characterAbilities.abilitiesData) {
             var characterAbility = _character.FindAbilityByString(ability.ability);
             
