@@ -184,6 +184,8 @@ public class OnBoardingView : ViewBase
                 // The callback runs while the panel is hidden, before the fade-in starts.
                 onTransitionComplete?.Invoke();
 
+                indicationBg.gameObject.SetActive(true);
+
                 // Reset to the start values because the hide tween may have been cut short by a
                 // cancel.
                 canvasGroup.alpha = 0f;
