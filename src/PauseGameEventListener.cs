@@ -66,6 +66,7 @@ public class PauseGameEventListener : MonoBehaviour, MMEventListener<MMGameEvent
         _decisionLast = _decisionEndTime - _decisionStartTime;
 
         ReportPauseGameTime(_decisionLast);
+        _decisionStartTime = default(DateTime);
 
         UpdateEndTime();
         UpdateLastTime();
