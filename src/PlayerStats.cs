@@ -67,6 +67,7 @@ public class PlayerStats : MonoBehaviour, MMEventListener<PermanentStatUpgradeEv
     private void Awake()
     {
         ResolveComponents();
+        Reset();
         // Permanent bonuses are read in Awake so they are already in place when Start applies
         // everything.
         RefreshPermanentBonuses();
