@@ -302,7 +302,13 @@ public class PropScatterTool : MonoBehaviour
             // Unchecked lets the multiply-xor mixing wrap on overflow instead of throwing.
             int h = a * 397 ^ b;
             h = h * 397 ^ c;
-            return h * 397 ^ d;
+            h = h * 397 ^ d;
+            h ^= (int)((uint)h >> 16);
+            h *= unchecked((int)0x85EBCA6B);
+            h ^= (int)((uint)h >> 13);
+            h *= unchecked((int)0xC2B2AE35);
+            h ^= (int)((uint)h >> 16);
+            return h;
         }
     }
 
