@@ -134,8 +134,8 @@ public sealed class PropertyProductionPanel : MonoBehaviour
         _frame = Find("FarmInvestPanel")?.GetComponent<Image>()?.sprite;
         _titleSkin = Find("FarmTitleContainer")?.GetComponent<Image>()?.sprite ?? _frame;
         _buttonSkin = source.GetComponentsInChildren<Button>(true).Select(b => b.GetComponent<Image>()?.sprite).FirstOrDefault(s => s != null) ?? _frame;
-        TMP_Text headingText = Find("FarmNameText")?.GetComponent<TMP_Text>() ?? source.GetComponentInChildren<TMP_Text>(true);
-        TMP_Text bodyText = Find("FarmDescription_Text")?.GetComponent<TMP_Text>() ?? headingText;
+        TMP_Text headingText = Find("FarmNameText")?.GetComponent<TMP_Text>(); if (headingText == null) headingText = source.GetComponentInChildren<TMP_Text>(true);
+        TMP_Text bodyText = Find("FarmDescription_Text")?.GetComponent<TMP_Text>(); if (bodyText == null) bodyText = headingText;
         _headingFont = headingText.font;
         _headingMaterial = headingText.fontSharedMaterial;
         _font = bodyText.font; _fontMaterial = bodyText.fontSharedMaterial;
@@ -210,10 +210,11 @@ public sealed class PropertyProductionPanel : MonoBehaviour
         // normalized scroll positions would apply to stale sizes.
         Canvas.ForceUpdateCanvases();
         _leftScroll.verticalNormalizedPosition = left; _rightScroll.verticalNormalizedPosition = right;
-        // If the previous focus is gone, the first usable button in the left list is focused
-        // instead. Tabs and the close button are never chosen by this fallback.
+        // If the previous focus is gone, the first usable button in the left list, or else in the
+        // right list, is focused instead. Tabs and the close button are never chosen by this fallback.
         Button restore = _buttons.FirstOrDefault(b => b != null && b.isActiveAndEnabled && b.interactable && b.name == focused)
-            ?? _buttons.FirstOrDefault(b => b != null && b.isActiveAndEnabled && b.interactable && b.transform.IsChildOf(_left));
+            ?? _buttons.FirstOrDefault(b => b != null && b.isActiveAndEnabled && b.interactable && b.transform.IsChildOf(_left))
+            ?? _buttons.FirstOrDefault(b => b != null && b.isActiveAndEnabled && b.interactable && b.transform.IsChildOf(_right));
         if (restore != null && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(restore.gameObject);
     }
     private void Production()
