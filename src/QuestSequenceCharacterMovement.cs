@@ -205,6 +205,10 @@ public class QuestSequenceCharacterMovement : MonoBehaviour, MMEventListener<MMF
             // Realtime wait, so a paused or slowed timescale does not stretch the timeout.
             yield return new WaitForSecondsRealtime(timeout);
         }
+        else
+        {
+            yield return null;
+        }
 
         if (!_movementOperationActive || operationToken != _movementOperationToken)
         {
