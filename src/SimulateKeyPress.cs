@@ -38,8 +38,12 @@ public class SimulateKeyPress : MonoBehaviour, IPointerClickHandler
         yield return new WaitForSeconds(0.1f);
         FishingButtonPressedMethod();
         yield return new WaitForSeconds(0.1f);
-        // If the object is disabled mid-press the coroutine stops and this flag stays set,
-        // blocking later clicks.
+        // If the object is disabled mid-press the coroutine stops and OnDisable clears this flag.
+        _buttonPressed = false;
+    }
+
+    private void OnDisable()
+    {
         _buttonPressed = false;
     }
 
