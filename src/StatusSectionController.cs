@@ -233,7 +233,7 @@ public class StatusSectionController : MonoBehaviour, MMEventListener<MMInventor
         SetText(WeaponTitle, weapon.ItemName);
         SetText(WeaponShortDescription, weapon.ShortDescription);
         SetText(WeaponDescription, weapon.Description);
-        SetText(WeaponQuantityText, damage);
+        SetText(WeaponQuantityText, weapon.Quantity.ToString());
         SetText(WeaponStrengthText, damage);
         SetText(WeaponAttackSpeedText, FormatStat(weapon.attackSpeedMultiplier));
         SetIcon(WeaponIcon, weapon.Icon);
