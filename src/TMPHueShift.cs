@@ -120,11 +120,12 @@ public class TMPHueShift : MonoBehaviour
 
     private IEnumerator Lerp(float from, float to, float animDuration)
     {
-        // A zero duration makes every leg apply at once; with loop on, this loops forever inside a
-        // single frame.
+        // A zero duration makes every leg apply at once, then wait one frame so a loop advances
+        // once per frame.
         if (animDuration <= 0f)
         {
             ApplyHue(to);
+            yield return null;
             yield break;
         }
 
