@@ -206,10 +206,12 @@ public class TeleportManager : MMPersistentBase, MMEventListener<MMGameEvent>, M
 
     void OnTimerEnded()
     {
-        // Without a resolved target, the player stays frozen until the frame is closed or the
-        // point is exited.
+        // Without a resolved target, the teleporter is reset and control is given back to the
+        // player.
         if (_teleportHandler == null || _targetTeleport == null)
         {
+            _isTeleporting = false;
+            RestartTeleporter();
             return;
         }
 
