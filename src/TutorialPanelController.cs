@@ -526,7 +526,7 @@ public class TutorialPanelController :
                 new Vector2(0.10f, 0.12f), new Vector2(0.90f, 0.88f), containerHeight * 0.10f);
             // The hint color is applied after CreateActionText, so it replaces the color copied
             // from the template.
-            badgeRect.GetComponentInChildren<TextMeshProUGUI>().color = new Color32(255, 244, 211, 255);
+            badgeRect.GetComponentInChildren<TextMeshProUGUI>(true).color = new Color32(255, 244, 211, 255);
         }
         else
         {
