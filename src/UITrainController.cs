@@ -55,7 +55,7 @@ public class UITrainController : ControllerBase, MMEventListener<UIEvent>
     {
         // Relies on SetDestinationData having run first, because it is what fills in
         // _coinInventory.
-        if (_coinInventory.GetQuantity(settings.coins.ItemID) < 0)
+        if (_coinInventory.GetQuantity(settings.coins.ItemID) <= 0)
         {
             UITrainView.ShowWarningMessage();
         }
