@@ -33,6 +33,11 @@ public class UITrainView : ViewBase, MMEventListener<MMGameEvent>
         }
     }
 
+    private void OnDestroy()
+    {
+        EventRegister.MMEventStopListening<MMGameEvent>(this);
+    }
+
     public void OnMMEvent(MMGameEvent gameEvent)
     {
         switch (gameEvent.EventName)
