@@ -916,7 +916,7 @@ public class BankLoanUIController : MonoBehaviour, MMEventListener<TimeOfDayEven
 
         // Cards without a Button get one added, so every card stays clickable. Old listeners are
         // cleared because the same card is never rebound, but the template may carry some.
-        Button button = card.GetComponent<Button>() ?? card.GetComponentInChildren<Button>(true);
+        Button button = card.GetComponentInChildren<Button>(true);
         if (button == null) {
             button = card.AddComponent<Button>();
         }
