@@ -107,7 +107,7 @@ public sealed class FarmDashboardLayout : MonoBehaviour
         ConfigureScrollbar(scroll);
         // A clear but raycast-enabled Image is needed so the empty areas of the list still catch
         // drag and scroll input.
-        var taskViewport=scroll.GetComponent<Image>()??scroll.gameObject.AddComponent<Image>();taskViewport.enabled=true;taskViewport.color=Color.clear;taskViewport.raycastTarget=true;
+        var taskViewport=scroll.GetComponent<Image>();if(!taskViewport)taskViewport=scroll.gameObject.AddComponent<Image>();taskViewport.enabled=true;taskViewport.color=Color.clear;taskViewport.raycastTarget=true;
         var template = Find(scroll.content,"TaskTemplate"); if (template) template.gameObject.SetActive(false);
 
         _detail = Panel(_panel, "TaskDetailPanel", 540, -70, 660, 670);
@@ -305,8 +305,8 @@ public sealed class FarmDashboardLayout : MonoBehaviour
         foreach(Transform old in rt)old.gameObject.SetActive(false);
         // _rows maps each row to its frame so Highlight can recolour it. Calling this again for
         // the same row replaces the entry.
-        var frame=rt.GetComponent<Image>()??rt.gameObject.AddComponent<Image>();frame.sprite=_frame.sprite;frame.type=Image.Type.Sliced;frame.pixelsPerUnitMultiplier=100f/_frame.sprite.pixelsPerUnit;frame.raycastTarget=true;frame.enabled=true;_rows[row]=frame;
-        var rowLayout=rt.GetComponent<LayoutElement>()??rt.gameObject.AddComponent<LayoutElement>();rowLayout.minHeight=rowLayout.preferredHeight=164;
+        var frame=rt.GetComponent<Image>();if(!frame)frame=rt.gameObject.AddComponent<Image>();frame.sprite=_frame.sprite;frame.type=Image.Type.Sliced;frame.pixelsPerUnitMultiplier=100f/_frame.sprite.pixelsPerUnit;frame.raycastTarget=true;frame.enabled=true;_rows[row]=frame;
+        var rowLayout=rt.GetComponent<LayoutElement>();if(!rowLayout)rowLayout=rt.gameObject.AddComponent<LayoutElement>();rowLayout.minHeight=rowLayout.preferredHeight=164;
         var icon=Node(rt,"DashboardTaskIcon",-200,12,80,80).gameObject.AddComponent<Image>();icon.sprite=row.Task.taskIcon;icon.preserveAspect=true;icon.raycastTarget=false;
         var name=Label(rt,"DashboardTaskName",row.Task.taskName,45,37,365,85,28,1);
         var nameHeight=Mathf.Max(80,name.GetPreferredValues(row.Task.taskName,365,0).y+8);
@@ -351,7 +351,7 @@ public sealed class FarmDashboardLayout : MonoBehaviour
         Interior(rt,488,yy-20);
         // AddListener runs on every layout, so laying out the same row twice adds a second
         // listener.
-        var button=row.GetComponent<Button>()??row.gameObject.AddComponent<Button>();button.targetGraphic=frame;button.transition=Selectable.Transition.None;button.onClick.AddListener(row.SelectFromDashboard);
+        var button=row.GetComponent<Button>();if(!button)button=row.gameObject.AddComponent<Button>();button.targetGraphic=frame;button.transition=Selectable.Transition.None;button.onClick.AddListener(row.SelectFromDashboard);
         // Highlight is reapplied so a newly laid-out row picks up the current selection colour.
         Highlight(_selectedRow);
     }
