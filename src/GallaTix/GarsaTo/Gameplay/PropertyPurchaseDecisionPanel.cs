@@ -636,7 +636,8 @@ namespace GallaTix.GarsaTo.Gameplay
             _panelRect = panelRoot != null ? panelRoot.GetComponent<RectTransform>() : GetComponent<RectTransform>();
             if (panelCanvasGroup == null)
             {
-                panelCanvasGroup = GetComponent<CanvasGroup>() ?? searchRoot.GetComponentInParent<CanvasGroup>(true);
+                panelCanvasGroup = GetComponent<CanvasGroup>();
+                if (panelCanvasGroup == null) panelCanvasGroup = searchRoot.GetComponentInParent<CanvasGroup>(true);
             }
             if (titleText == null)
             {
