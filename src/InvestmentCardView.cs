@@ -193,7 +193,7 @@ public class InvestmentCardView : MonoBehaviour,
             _mortgageText = FindText("MortgageText", "MortgageText (TMP)");
 
         if (_button == null)
-            _button = GetComponent<Button>() ?? GetComponentInChildren<Button>(true);
+            _button = GetComponentInChildren<Button>(true);
 
         if (_bankLoanManager == null)
             _bankLoanManager = FindFirstObjectByType<BankLoanManager>(FindObjectsInactive.Include);
