@@ -156,9 +156,10 @@ public sealed class InvestmentDashboardLayout : MonoBehaviour
         layout.spacing = new Vector2(12, 16);
         layout.padding = new RectOffset(6, 6, 10, 10);
         layout.childAlignment = TextAnchor.UpperLeft;
-        // An existing fitter is reused. The Unity null overload is not used by ??, so a destroyed
-        // component could slip through.
-        var fitter = content.GetComponent<ContentSizeFitter>() ?? content.gameObject.AddComponent<ContentSizeFitter>();
+        // An existing fitter is reused. == null uses Unity's null overload, which ?? would not, so a
+        // missing or destroyed component is replaced.
+        var fitter = content.GetComponent<ContentSizeFitter>();
+        if (fitter == null) fitter = content.gameObject.AddComponent<ContentSizeFitter>();
         fitter.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
         fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
         var empty = Find(background, "InvestmentGridEmptyText");
@@ -555,7 +556,8 @@ public sealed class InvestmentDashboardLayout : MonoBehaviour
     public static void StyleCard(GameObject card)
     {
         foreach (var image in card.GetComponentsInChildren<Image>(true)) image.material = null;
-        var border = card.GetComponent<Outline>() ?? card.AddComponent<Outline>();
+        var border = card.GetComponent<Outline>();
+        if (border == null) border = card.AddComponent<Outline>();
         border.effectColor = new Color(1, 0.84f, 0.2f);
         border.effectDistance = new Vector2(5, -5);
         // The outline is created disabled, leaving it to be switched on elsewhere.
