@@ -515,7 +515,7 @@ public class Level3OrcBankUIController : MonoBehaviour
         foreach (Image image in mortgaged != null ? mortgaged.GetComponentsInChildren<Image>(true) : Array.Empty<Image>())
             image.color = normalMortgageTint;
 
-        Button button = card.GetComponent<Button>() ?? card.GetComponentInChildren<Button>(true);
+        Button button = card.GetComponentInChildren<Button>(true);
         if (button == null)
             button = card.AddComponent<Button>();
 
