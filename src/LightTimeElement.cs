@@ -149,9 +149,9 @@ public class LightTimeElement : MonoBehaviour {
             maxIntensities[i] = lights[i].intensity > 0f ? lights[i].intensity : 1f;
             // A BrokenLight2D on the light, a parent or a child owns the intensity; this element
             // then passes only a multiplier.
-            brokenLights[i] = lights[i].GetComponent<BrokenLight2D>()
-                ?? lights[i].GetComponentInParent<BrokenLight2D>()
-                ?? lights[i].GetComponentInChildren<BrokenLight2D>();
+            brokenLights[i] = lights[i].GetComponent<BrokenLight2D>();
+            if (brokenLights[i] == null) brokenLights[i] = lights[i].GetComponentInParent<BrokenLight2D>();
+            if (brokenLights[i] == null) brokenLights[i] = lights[i].GetComponentInChildren<BrokenLight2D>();
         }
 
         baseEmissionOverTime = new float[particleSystems.Length];
