@@ -24,7 +24,7 @@ public class PlayerHitHapticFeedback : MonoBehaviour
         {
             // Looks on this object first, then up the hierarchy, so the component can sit on a
             // child of the player.
-            health = GetComponent<Health>() ?? GetComponentInParent<Health>();
+            health = GetComponentInParent<Health>();
         }
     }
 
