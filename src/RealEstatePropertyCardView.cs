@@ -287,14 +287,13 @@ public class RealEstatePropertyCardView : MonoBehaviour, IPointerEnterHandler, I
 
         if (button == null)
         {
-            // The ?? operator skips Unity's overloaded null check; it works here because
-            // GetComponent returns true null when nothing is found.
-            button = GetComponent<Button>() ?? GetComponentInChildren<Button>(true);
+            // GetComponentInChildren looks on this object first, then its children.
+            button = GetComponentInChildren<Button>(true);
         }
 
         if (interactableButton == null)
         {
-            interactableButton = GetComponent<BaseElementInteractable>() ?? GetComponentInChildren<BaseElementInteractable>(true);
+            interactableButton = GetComponentInChildren<BaseElementInteractable>(true);
         }
 
         if (_bankLoanManager == null)
