@@ -3,6 +3,7 @@ using GallaTix.GarsaTo.Gameplay;
 using GallaTix.GarsaTo.Handlers;
 using MoreMountains.InventoryEngine;
 using MoreMountains.TopDownEngine;
+using PixelCrushers.DialogueSystem;
 using UnityEngine;
 using Xunit;
 
@@ -140,6 +141,23 @@ public partial class EconomyTests : GameTest
         Assert.Equal(200, Coins);
         Assert.Equal(3, Main.GetQuantity("Madera"));
         Assert.Equal(FarmTaskState.Available, farm.GetTaskState(task));
+    }
+
+    [Fact]
+    public void J25_UpgradeProperty_TaskOpensOnceItsQuestSucceeds()
+    {
+        Scene(300);
+        var task = Task("riego", 200, 2);
+        task.prerequisiteQuestName = "Riego";
+        var farm = OwnedFarm(0, task);
+        farm.StartTask(task);
+        Assert.Equal(FarmTaskState.Locked, farm.GetTaskState(task));
+        Assert.Equal(300, Coins);
+
+        QuestLog.SetQuestState("Riego", QuestState.Success);
+        farm.StartTask(task);
+        Assert.Equal(FarmTaskState.InProgress, farm.GetTaskState(task));
+        Assert.Equal(100, Coins);
     }
 
     // Entered at StartFinancedTask: FarmInvestCanvasController.ExecuteFinanceTask calls it after RequestFinanceTask is confirmed.
