@@ -244,6 +244,26 @@ public class TravelTests : GameTest
     }
 
     [Fact]
+    public void J72_DragonTravel_SceneHoldingASecondBridgeStillOpensPanelFromDialogue()
+    {
+        DragonTravelPanelController panel = null;
+        Make<DragonTravelDialogueBridge>();
+        SceneManager.RegisterSceneBuilder("GarsaTo_Dev_Level3", () =>
+        {
+            var root = new GameObject("DragonTravelPanel");
+            root.SetActive(false);
+            Button(Child(root.transform, "DestinationList").transform, "DestinationButton_FireEmpire");
+            Button(Child(root.transform, "DecisionConfirmation").transform, "Confirm_Button");
+            panel = root.AddComponent<DragonTravelPanelController>();
+            Make<DragonTravelDialogueBridge>();
+        });
+        SceneManager.LoadScene("GarsaTo_Dev_Level3");
+        Frames(2);
+        Lua.Run("ShowDragonTravelPanelFromDialogue()");
+        Assert.True(panel.gameObject.activeSelf);
+    }
+
+    [Fact]
     public void J73_Gates_PermitTeleporterTurnsBackPlayerWithoutPermit()
     {
         CombatTests.Player(out var player, go => go.AddComponent<CharacterButtonActivation>());
