@@ -229,6 +229,7 @@ namespace GallaTix.GarsaTo.Gameplay
             _successCompleteDelay = Mathf.Max(0f, successCompleteDelay);
             _onSuccessComplete = onSuccessComplete;
             _failureMessageProvider = failureMessageProvider;
+            _onFailureComplete = null;
             _quantityMode = false;
             _binaryMode = false;
             _chessMode = false;
@@ -654,6 +655,7 @@ namespace GallaTix.GarsaTo.Gameplay
             _successCompleteDelay = Mathf.Max(0f, successCompleteDelay);
             _onSuccessComplete = onSuccessComplete;
             _failureMessageProvider = failureMessageProvider;
+            _onFailureComplete = null;
             _quantityMode = false;
             _binaryMode = false;
             _chessMode = false;
@@ -732,6 +734,7 @@ namespace GallaTix.GarsaTo.Gameplay
             _successCompleteDelay = Mathf.Max(0f, successCompleteDelay);
             _onSuccessComplete = onSuccessComplete;
             _failureMessageProvider = failureMessageProvider;
+            _onFailureComplete = null;
             _quantityMode = false;
             _binaryMode = false;
             _chessMode = false;
