@@ -50,14 +50,12 @@ namespace GallaTix.GarsaTo.Gameplay
         private void Awake()
         {
             ResolveSpriteRenderer();
-            // The pattern-matching null check skips Unity's overloaded equality, so only a truly
-            // unassigned field is filled here.
-            if (controller is null)
+            if (controller == null)
             {
                 controller = GetComponent<TopDownController>();
             }
 
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health>();
             }
