@@ -865,6 +865,24 @@ public class QuestsTests : GameTest
         Assert.Equal(3, bag.GetQuantity("Cash_Bakery_LV1_CheeseBun"));
     }
 
+    [Fact]
+    public void J45_Level1SideQuests_OmaMealOpensOnceTheHoeErrandSucceeded()
+    {
+        MakeWith<DialogueSystemController>("DialogueManager", ("initialDatabase", Asset<DialogueDatabase>()));
+        QuestLog.SetQuestState(Level1SideQuestService.MealPrerequisiteQuest, QuestState.Success);
+        var player = Player(new Vector3(0, 50, 0));
+        Wallet(5);
+        QuestUI();
+        Level1(Level1SideQuestRole.OmaBasket, Vector3.zero);
+        Frames();
+
+        Approach(player, Vector3.zero);
+        Frames();
+        Tap(KeyCode.X);
+        PressQuestButton("QuestAction");
+        Assert.True(Level1State().mealAccepted);
+    }
+
     static void SaveLevel1(Level1SideQuestState state) => SideQuestStateStore.Save(new SideQuestsSaveData { level1 = state });
 
     [Fact]
