@@ -279,12 +279,14 @@ public partial class EconomyTests
         Assert.Equal(70, Coins);
     }
 
-    [Fact]
-    public void J31_Store_LegacySellPaysThePriceTheRowShows()
+    [Theory]
+    [InlineData(40, 0.5f, 2, 80)]
+    [InlineData(100, 0.1f, 3, 130)]
+    public void J31_Store_LegacySellPaysThePriceTheRowShows(int basePrice, float dailyMultiplier, int day, int expected)
     {
         Scene(0);
         var gem = Item("Gema");
-        gem.PrizeInStore = 40;
+        gem.PrizeInStore = basePrice;
         Main.AddItem(gem, 1);
         var row = new GameObject("Row");
         row.SetActive(false);
@@ -294,18 +296,18 @@ public partial class EconomyTests
         Set(tpl, "itemName", Child("Name", row).AddComponent<Text>()); Set(tpl, "itemPrice", price); Set(tpl, "actionBtn", Child("Action", row).AddComponent<Text>());
         var list = Child("List", null);
         var sell = Btn("Sell Button", null);
-        var store = MakeWith<StoreManager>("Legacy", ("storageSettings", Asset<StorageSettingsSO>(("items", new List<StoreItemData>()), ("moneyScalizerMultiplier", 0.5f))),
+        var store = MakeWith<StoreManager>("Legacy", ("storageSettings", Asset<StorageSettingsSO>(("items", new List<StoreItemData>()), ("moneyScalizerMultiplier", dailyMultiplier))),
             ("itemsContainer", list.transform), ("storeGameObject", Child("Store", null)), ("selectionPanel", Child("Choose", null)), ("buyItemsPanel", Child("Items", null)),
             ("itemPrototype", tpl), ("moneyHandler", MoneyHandler.instance), ("playerInventory", Main), ("sellButton", sell));
-        TimeOfDayEvent.Trigger(TimeOfDay.Dawn, 2);
+        TimeOfDayEvent.Trigger(TimeOfDay.Dawn, day);
         Frames(1);
         store.Show();
         sell.onClick.Invoke();
         Frames(1);
         var shown = list.GetComponentInChildren<StoreItemTemplate>();
-        Assert.Equal("80", shown.GetComponentInChildren<Text>().text);
+        Assert.Equal(expected.ToString(), shown.GetComponentInChildren<Text>().text);
         shown.GetComponent<Button>().onClick.Invoke();
-        Assert.Equal(80, Coins);
+        Assert.Equal(expected, Coins);
         Assert.Equal(0, Main.GetQuantity("Gema"));
     }
 }
