@@ -91,6 +91,8 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
         Action<SpecialDroneCompanion> _finished;
         Transform _target;
         Vector2 _velocity;
+        Vector2 _pendingPosition;
+        float _pendingFixedTime = -1f;
         float _orbitPhase;
         float _expireTime;
         float _nextRetargetTime;
@@ -284,7 +286,8 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
         {
             if (_ownerTransform == null) return;
 
-            Vector2 selfPosition = transform.position;
+            // A MovePosition issued since the last physics step has not reached the transform yet.
+            Vector2 selfPosition = body != null && _pendingFixedTime == Time.fixedTime ? _pendingPosition : (Vector2)transform.position;
             Vector2 ownerPosition = _ownerTransform.position;
 
             Vector2 desired;
@@ -332,7 +335,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeapons
 
             Vector2 next = selfPosition + _velocity * Time.deltaTime;
 
-            if (body != null) body.MovePosition(next);
+            if (body != null) { _pendingPosition = next; _pendingFixedTime = Time.fixedTime; body.MovePosition(next); }
             else transform.position = next;
         }
 
