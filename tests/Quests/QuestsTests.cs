@@ -736,6 +736,24 @@ public class QuestsTests : GameTest
         Assert.Equal(70, money.CoinsQuantity);
     }
 
+    [Fact]
+    public void J47_SpecialWeaponQuest_OverlayWhoseRootStartsInactiveShowsOnAcceptAndEscapeClosesIt()
+    {
+        var player = Player(new Vector3(0, 50, 0));
+        Bag("KoalaMainInventory", 4);
+        QuestUI();
+        var root = GameObject.Find(SpecialWeaponQuestUIController.ExpectedRootName);
+        root.SetActive(false);
+        var panel = MakeWith<NPCOfferDecisionPanel>("DecisionPanel-NPC");
+        AtTrigger<SpecialWeaponQuestNpcInteractable>(Vector3.zero, ("quest", HammerQuest(out _)));
+
+        Approach(player, Vector3.zero);
+        Call(panel, "HandleConfirm", (object)null);
+        Assert.True(root.activeSelf);
+        Tap(KeyCode.Escape);
+        Assert.False(SpecialWeaponQuestUIController.IsAnyOpen);
+    }
+
     // The Level 4 fire quest shipped in Resources/SpecialWeaponQuests, which the scene's NPC refers to.
     [Fact]
     public void J47_SpecialWeaponQuest_FireQuestInTheJournalShrinesAndMetalWatchedGiveTheFlamethrowerAndEndTheHeat()
