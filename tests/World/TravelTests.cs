@@ -115,6 +115,22 @@ public class TravelTests : GameTest
     }
 
     [Fact]
+    public void J70_FastTravel_DestinationMissingFromSceneGivesControlBack()
+    {
+        CombatTests.Player(out var player);
+        MakeWith<LevelManager>("LevelManager", ("SceneCharacters", new List<Character> { player }));
+        TeleportNameSO a = Point("Plaza"), b = Point("Mine");
+        var ui = Make<TeleporterUIController>();
+        MakeWith<TeleportManager>("TeleportManager", ("settings", Points((a, true), (b, true))));
+        Waypoint(a, Vector3.zero, new GameObject("TeleportPoints").transform);
+        Frames(2);
+        MMGameEvent.Trigger("TeleportEntered");
+        ui.ButtonPressed(b);
+        Frames(90);
+        Assert.Equal(CharacterStates.CharacterConditions.Normal, player.ConditionState.CurrentState);
+    }
+
+    [Fact]
     public void J70_FastTravel_LoadIgnoresUnknownSavedPoint()
     {
         TeleportNameSO a = Point("Plaza"), b = Point("Mine");
