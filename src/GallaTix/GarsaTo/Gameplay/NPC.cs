@@ -14,7 +14,7 @@ using UnityEngine.SceneManagement;
 namespace GallaTix.GarsaTo.Gameplay
 {  
     /// <summary>
-    /// Runs one quest giver through the states None, then WaitingForItemsToComplete, then StandBy,
+    /// Runs one quest giver through the states FirstDialoge, then WaitingForItemsToComplete, then StandBy,
     /// driven by its dialogue zone events.
     /// </summary>
     public class NPC : MonoBehaviour
@@ -55,8 +55,8 @@ namespace GallaTix.GarsaTo.Gameplay
             this.inventory = inventory;
             this.missionId = missionId;
 
-            // The state is set to the first-dialogue value, while DialogueFinished only advances
-            // from None.
+            // The state is set to the first-dialogue value, from which DialogueFinished advances
+            // when this dialogue ends.
             npcState = NPCState.FirstDialoge;
             hasItemsToComplete = npcData.itemsToComplete.Count > 0;
             this.recquiredItemsObtained= false;
@@ -66,8 +66,8 @@ namespace GallaTix.GarsaTo.Gameplay
         }
 
         /// <summary>
-        /// This restores a saved state. Any state other than None shows the permanent dialogue and
-        /// enabled objects again, without giving the items again.
+        /// This restores a saved state. Any state other than FirstDialoge shows the permanent
+        /// dialogue and enabled objects again, without giving the items again.
         /// </summary>
         public void SetInitialState(NPCState state)
         {
@@ -175,7 +175,7 @@ namespace GallaTix.GarsaTo.Gameplay
                     g.SetActive(true);
                 }
 
-                // The starting items are given only on the first pass from None, so replaying a
+                // The starting items are given only on the first pass from FirstDialoge, so replaying a
                 // dialogue gives nothing again.
                 GiveItemsToPlayer(npcData.givenItems);
 
