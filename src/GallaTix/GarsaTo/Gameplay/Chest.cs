@@ -229,8 +229,7 @@ namespace GallaTix.GarsaTo.Gameplay
 
         public override string OnSave()
         {
-            string save = JsonUtility.ToJson(new ChestData { isUsedSaved = isUsed });
-            return save;
+            return JsonUtility.ToJson(new ChestData { isUsedSaved = isUsed });
         }
 
         public override void OnLoad(string data)

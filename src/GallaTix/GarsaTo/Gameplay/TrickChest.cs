@@ -452,8 +452,7 @@ namespace GallaTix.GarsaTo.Gameplay
 
         private Vector3 GetEnemySpawnPosition()
         {
-            Vector3 spawnPosition = transform.position;
-            return spawnPosition;
+            return transform.position;
         }
 
         // Enemy prefabs carry their own patrol paths (MMPath elements). We

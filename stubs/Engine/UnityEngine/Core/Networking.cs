@@ -64,8 +64,7 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, "DELETE");
         public static UnityWebRequest Post(string uri, WWWForm formData)
         {
-            var r = new UnityWebRequest(uri, "POST", new DownloadHandlerBuffer(), new UploadHandlerRaw(formData.data) { contentType = "application/x-www-form-urlencoded" });
-            return r;
+            return new UnityWebRequest(uri, "POST", new DownloadHandlerBuffer(), new UploadHandlerRaw(formData.data) { contentType = "application/x-www-form-urlencoded" });
         }
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
