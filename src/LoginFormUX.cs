@@ -161,13 +161,13 @@ public sealed class LoginFormUX : MonoBehaviour
     {
         // Null is treated as empty, and surrounding whitespace is trimmed before checking, so
         // inner spaces are still rejected below.
-        string value2 = (value ?? string.Empty).Trim();
-        if (value2.Length == 0) return "Introduce tu correo electrónico.";
-        int at = value2.IndexOf('@');
+        string email = (value ?? string.Empty).Trim();
+        if (email.Length == 0) return "Introduce tu correo electrónico.";
+        int at = email.IndexOf('@');
         // Requires exactly one '@' that is neither first nor last; "a@b" passes, "@b", "a@" and
         // "a@@b" fail.
-        if (at <= 0 || at != value2.LastIndexOf('@') || at >= value2.Length - 1) return "Revisa el formato del correo.";
-        foreach (char item in value2) if (char.IsWhiteSpace(item) || char.IsControl(item)) return "Revisa el formato del correo.";
+        if (at <= 0 || at != email.LastIndexOf('@') || at >= email.Length - 1) return "Revisa el formato del correo.";
+        foreach (char item in email) if (char.IsWhiteSpace(item) || char.IsControl(item)) return "Revisa el formato del correo.";
         return string.Empty;
     }
 
