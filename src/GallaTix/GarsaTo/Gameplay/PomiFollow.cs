@@ -179,19 +179,19 @@ namespace GallaTix.GarsaTo.Gameplay
             Vector3 followPos = _player.position + new Vector3(_followOffset.x * _offsetDirection, _followOffset.y, 0f);
             float distance = Vector2.Distance(transform.position, followPos);
 
-            // Despite its name, this is true when the bird should chase: it is beyond the stop
+            // This is true when the bird should chase: it is beyond the stop
             // distance and the player moved within the reaction delay.
-            bool playerIsStopped = distance > _stopDistance && _timeSincePlayerMoved < _reactionDelay;
+            bool shouldChase = distance > _stopDistance && _timeSincePlayerMoved < _reactionDelay;
 
             // Too far behind always forces a chase, even after the player has stopped.
             if (distance > _catchUpDistance)
             {
-                playerIsStopped = true;
+                shouldChase = true;
             }
 
-            _animator.SetBool(IsFlying, playerIsStopped);
+            _animator.SetBool(IsFlying, shouldChase);
 
-            if (playerIsStopped)
+            if (shouldChase)
             {
                 // whimsical movement when behind
                 float pursuitWeight = Mathf.InverseLerp(_stopDistance, _catchUpDistance, distance);
