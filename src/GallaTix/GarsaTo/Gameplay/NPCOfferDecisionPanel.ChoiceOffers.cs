@@ -316,10 +316,10 @@ namespace GallaTix.GarsaTo.Gameplay
             var restores = new List<Action>();
             var rootTransform = binaryContentRoot.transform as RectTransform;
             RememberRectTransform(rootTransform, restores);
-            // Despite its name, this holds how much wider the root becomes, not its original
+            // This holds how much the root grows to reach its expanded 900
             // width. For example, a 700-wide root gives 200. Descendants grow by this amount, and
             // the action buttons shift right by half of it so they stay at the widened edge.
-            var originalRootWidth = rootTransform != null ? 900f - rootTransform.rect.width : 0f;
+            var rootWidthIncrease = rootTransform != null ? 900f - rootTransform.rect.width : 0f;
             if (rootTransform != null)
                 rootTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 900f);
 
@@ -336,7 +336,7 @@ namespace GallaTix.GarsaTo.Gameplay
                     {
                         RememberRectTransform(transform, restores);
                         transform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal,
-                            transform.rect.width + originalRootWidth);
+                            transform.rect.width + rootWidthIncrease);
                     }
                 }
             }
@@ -374,7 +374,7 @@ namespace GallaTix.GarsaTo.Gameplay
                 if (item != null && item.transform is RectTransform rect)
                 {
                     RememberRectTransform(rect, restores);
-                    rect.anchoredPosition += new Vector2(originalRootWidth / 2f, 0f);
+                    rect.anchoredPosition += new Vector2(rootWidthIncrease / 2f, 0f);
                 }
             }
 
