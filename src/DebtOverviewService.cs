@@ -33,7 +33,7 @@ public sealed class DebtOverviewService
         _discoverProviders = true;
     }
 
-    /// <summary>Riceve debiti da OconomyService e dai managers specializzati.</summary>
+    /// <summary>Riceve debiti da ogni IDebtProvider: banche, usurai, investimenti e proprietà.</summary>
     public IReadOnlyList<DebtSnapshot> GetActiveDebts()
     {
         if (_discoverProviders)
