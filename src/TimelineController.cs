@@ -310,7 +310,7 @@ public class TimelineController : MonoBehaviour
 
         foreach (var output in director.playableAsset.outputs)
         {
-            var boundObject = director.GetGenericBinding(output.sourceObject) as UnityEngine.Object;
+            var boundObject = director.GetGenericBinding(output.sourceObject);
             var boundGameObject = ResolveGameObject(boundObject);
             if (boundGameObject == null || !IsCinemachineVirtualCamera(boundGameObject))
             {

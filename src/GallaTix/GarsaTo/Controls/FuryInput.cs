@@ -441,11 +441,11 @@ namespace GallaTix.GarsaTo.Controls
             // Alpha0 to Alpha9 map to Digit0 to Digit9; for example Alpha7 minus Alpha0 is 7,
             // giving Digit7.
             if (legacyKey >= KeyCode.Alpha0 && legacyKey <= KeyCode.Alpha9)
-                return Enum.TryParse("Digit" + (int)(legacyKey - KeyCode.Alpha0), out key);
+                return Enum.TryParse("Digit" + (legacyKey - KeyCode.Alpha0), out key);
 
             // Keypad0 to Keypad9 map the same way, so Keypad3 gives Numpad3.
             if (legacyKey >= KeyCode.Keypad0 && legacyKey <= KeyCode.Keypad9)
-                return Enum.TryParse("Numpad" + (int)(legacyKey - KeyCode.Keypad0), out key);
+                return Enum.TryParse("Numpad" + (legacyKey - KeyCode.Keypad0), out key);
 
             // Any other key code is matched by its enum name; codes with no Key of the same name
             // return false, and a match to Key.None is rejected.

@@ -121,7 +121,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
             RectTransform sectionRect = SpecialWeaponQuestVisuals.Rect(Content, "GuideSection_" + number, 0f, 0f, 650f, 1f);
             _sections.Add(sectionRect.gameObject);
             sectionRect.pivot = sectionRect.anchorMin = sectionRect.anchorMax = new Vector2(0.5f, 1f);
-            ((RectTransform)sectionRect).anchoredPosition = new Vector2(0f, -Height);
+            sectionRect.anchoredPosition = new Vector2(0f, -Height);
 
             TMP_Text heading = SpecialWeaponQuestVisuals.Text(sectionRect, "Heading", _style, title, 25f, 0f, 540f, 60f, 32f, TextAlignmentOptions.Left);
             // Measured with infinite height so long titles wrap at 540 and push the rest of the
@@ -169,7 +169,7 @@ namespace GallaTix.GarsaTo.Gameplay.SpecialWeaponQuests
 
             // Extra rows add 86 each by integer division: 1–3 cards add 0, 4–6 add 86, 7 add 172.
             float sectionHeight = titleHeight + describedHeight + 100f + (objectives != null ? Mathf.Max(0, objectives.Count - 1) / 3 * 86 : 0);
-            ((RectTransform)sectionRect).sizeDelta = new Vector2(650f, sectionHeight);
+            sectionRect.sizeDelta = new Vector2(650f, sectionHeight);
             foreach (RectTransform child in (Transform)sectionRect)
             {
                 // Re-anchors every child to the top centre after placement so offsets count from
