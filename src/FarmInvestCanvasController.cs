@@ -1132,7 +1132,7 @@ public class FarmInvestCanvasController : MonoBehaviour, MMEventListener<UIEvent
     }
 
     // ------------------------------------------------------------------ //
-    // IMMEventListener                                                     //
+    // MMEventListener                                                      //
     // ------------------------------------------------------------------ //
 
     protected virtual void OnEnable()
