@@ -736,6 +736,24 @@ public class QuestsTests : GameTest
         Assert.Equal(70, money.CoinsQuantity);
     }
 
+    [Fact]
+    public void J47_SpecialWeaponQuest_OverlayWhoseRootStartsInactiveShowsOnAcceptAndEscapeClosesIt()
+    {
+        var player = Player(new Vector3(0, 50, 0));
+        Bag("KoalaMainInventory", 4);
+        QuestUI();
+        var root = GameObject.Find(SpecialWeaponQuestUIController.ExpectedRootName);
+        root.SetActive(false);
+        var panel = MakeWith<NPCOfferDecisionPanel>("DecisionPanel-NPC");
+        AtTrigger<SpecialWeaponQuestNpcInteractable>(Vector3.zero, ("quest", HammerQuest(out _)));
+
+        Approach(player, Vector3.zero);
+        Call(panel, "HandleConfirm", (object)null);
+        Assert.True(root.activeSelf);
+        Tap(KeyCode.Escape);
+        Assert.False(SpecialWeaponQuestUIController.IsAnyOpen);
+    }
+
     // The Level 4 fire quest shipped in Resources/SpecialWeaponQuests, which the scene's NPC refers to.
     [Fact]
     public void J47_SpecialWeaponQuest_FireQuestInTheJournalShrinesAndMetalWatchedGiveTheFlamethrowerAndEndTheHeat()
@@ -863,6 +881,24 @@ public class QuestsTests : GameTest
         Assert.True(Level1State().mealRewardClaimed);
         Assert.Equal(105, money.CoinsQuantity);
         Assert.Equal(3, bag.GetQuantity("Cash_Bakery_LV1_CheeseBun"));
+    }
+
+    [Fact]
+    public void J45_Level1SideQuests_OmaMealOpensOnceTheHoeErrandSucceeded()
+    {
+        MakeWith<DialogueSystemController>("DialogueManager", ("initialDatabase", Asset<DialogueDatabase>()));
+        QuestLog.SetQuestState(Level1SideQuestService.MealPrerequisiteQuest, QuestState.Success);
+        var player = Player(new Vector3(0, 50, 0));
+        Wallet(5);
+        QuestUI();
+        Level1(Level1SideQuestRole.OmaBasket, Vector3.zero);
+        Frames();
+
+        Approach(player, Vector3.zero);
+        Frames();
+        Tap(KeyCode.X);
+        PressQuestButton("QuestAction");
+        Assert.True(Level1State().mealAccepted);
     }
 
     static void SaveLevel1(Level1SideQuestState state) => SideQuestStateStore.Save(new SideQuestsSaveData { level1 = state });

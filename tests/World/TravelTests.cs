@@ -115,6 +115,22 @@ public class TravelTests : GameTest
     }
 
     [Fact]
+    public void J70_FastTravel_DestinationMissingFromSceneGivesControlBack()
+    {
+        CombatTests.Player(out var player);
+        MakeWith<LevelManager>("LevelManager", ("SceneCharacters", new List<Character> { player }));
+        TeleportNameSO a = Point("Plaza"), b = Point("Mine");
+        var ui = Make<TeleporterUIController>();
+        MakeWith<TeleportManager>("TeleportManager", ("settings", Points((a, true), (b, true))));
+        Waypoint(a, Vector3.zero, new GameObject("TeleportPoints").transform);
+        Frames(2);
+        MMGameEvent.Trigger("TeleportEntered");
+        ui.ButtonPressed(b);
+        Frames(90);
+        Assert.Equal(CharacterStates.CharacterConditions.Normal, player.ConditionState.CurrentState);
+    }
+
+    [Fact]
     public void J70_FastTravel_LoadIgnoresUnknownSavedPoint()
     {
         TeleportNameSO a = Point("Plaza"), b = Point("Mine");
@@ -241,6 +257,26 @@ public class TravelTests : GameTest
         Assert.Equal(QuestState.Success, QuestLog.GetQuestState("TravelFireEmpire"));
         Assert.True(Until(() => arrived != null && arrived.transform.position == new Vector3(5f, 5f), 30));
         Assert.Equal(4, WorldTravelStateStore.Load().highestReachedGameplayLevel);
+    }
+
+    [Fact]
+    public void J72_DragonTravel_SceneHoldingASecondBridgeStillOpensPanelFromDialogue()
+    {
+        DragonTravelPanelController panel = null;
+        Make<DragonTravelDialogueBridge>();
+        SceneManager.RegisterSceneBuilder("GarsaTo_Dev_Level3", () =>
+        {
+            var root = new GameObject("DragonTravelPanel");
+            root.SetActive(false);
+            Button(Child(root.transform, "DestinationList").transform, "DestinationButton_FireEmpire");
+            Button(Child(root.transform, "DecisionConfirmation").transform, "Confirm_Button");
+            panel = root.AddComponent<DragonTravelPanelController>();
+            Make<DragonTravelDialogueBridge>();
+        });
+        SceneManager.LoadScene("GarsaTo_Dev_Level3");
+        Frames(2);
+        Lua.Run("ShowDragonTravelPanelFromDialogue()");
+        Assert.True(panel.gameObject.activeSelf);
     }
 
     [Fact]
