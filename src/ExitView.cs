@@ -39,12 +39,12 @@ public class ExitView : MonoBehaviour
 
     public void EditorExitAndSaveButtonPressed()
     {
-        // Listeners are notified first, and then the view switches to the saving message and hides
-        // the buttons.
-        OnExit?.Invoke();
-
+        // The view switches to the saving message and hides the buttons before notifying
+        // listeners, so a save that fails at once can still show the retry buttons.
         titleText.text = savingText;
         buttons.gameObject.SetActive(false);
+
+        OnExit?.Invoke();
     }
 
     public void EditorCancelButtonPressed()

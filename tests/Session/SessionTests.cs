@@ -807,6 +807,17 @@ public class SessionTests : GameTest
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Login"));
     }
 
+    [Fact]
+    public void J09_Quit_ExitWithNoBedToSaveKeepsTheRetryButtonsShown()
+    {
+        var view = ExitDialog();
+        GameObject.Find("Bed").SetActive(false);
+        view.EditorExitAndSaveButtonPressed();
+        Assert.StartsWith("No se pudo completar", Get<Text>(view, "titleText").text);
+        Assert.True(Get<Transform>(view, "buttons").gameObject.activeSelf);
+        Assert.Equal(CharacterStates.CharacterConditions.Normal, Condition);
+    }
+
     // ---- J10: play telemetry ----
 
     [Fact]
