@@ -320,7 +320,8 @@ internal sealed class FinancialAlertPrefabLayout
         var lineHeight = Mathf.Max(42f, page.common.fontSize * 1.5f);
         var requiredHeight = Mathf.Max(page.box.rect.rect.height,
             lineHeight * (twoLines ? 2f : 1f) + 20f);
-        // The box only ever grows; the half-height shift keeps its top edge fixed.
+        // The box only ever grows; the half-height shift keeps its bottom edge fixed, and the
+        // summary viewport above it shrinks to make room.
         var extra = requiredHeight - page.box.rect.rect.height;
         page.box.rect.sizeDelta += new Vector2(0f, extra);
         page.box.rect.anchoredPosition += new Vector2(0f, extra / 2f);
