@@ -522,4 +522,28 @@ public class TravelTests : GameTest
         Assert.Equal(30, money.CoinsQuantity);
         Assert.False(travel.CanTravel("fire_empire", out _, new List<WorldTravelRouteOverride> { new WorldTravelRouteOverride { destinationId = "water_empire" } }));
     }
+
+    // No job names the patrolling NPCs; a spawned prefab with no config of its own is given one, then walks.
+    [Fact]
+    public void GenericNpc_SpawnedPrefabTakesItsConfigAndFacesLeftWalkingLeft()
+    {
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        var villager = Child(prefabs.transform, "Villager");
+        var body = Child(villager.transform, "Body");
+        body.AddComponent<SpriteRenderer>();
+        body.AddComponent<Animator>();
+        villager.AddComponent<GenericNPCSetup>();
+        var patrol = villager.AddComponent<GenericNPCPatrol>();
+        Set(patrol, "patrolPoints", new[] { new Vector3(-3f, 0f, 0f), new Vector3(3f, 0f, 0f) });
+        Set(patrol, "randomStopChance", 0f);
+        var look = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+        var npc = Object.Instantiate(villager);
+        npc.GetComponent<GenericNPCSetup>().SetConfig(Asset<GenericNPCConfig>(("sprites", new[] { look })));
+        Frames(10);
+        var renderer = npc.GetComponentInChildren<SpriteRenderer>();
+        Assert.Same(look, renderer.sprite);
+        Assert.True(renderer.flipX);
+        Assert.Equal(-1f, npc.GetComponentInChildren<Animator>().GetFloat("DirectionX"), 3);
+    }
 }

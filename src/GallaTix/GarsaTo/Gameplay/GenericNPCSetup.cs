@@ -23,13 +23,6 @@ namespace GallaTix.GarsaTo.Gameplay
 
         private void Awake()
         {
-            // With no config assigned, references are not auto-found either, so later facing and
-            // animator calls silently do nothing.
-            if (config == null)
-            {
-                return;
-            }
-
             // Auto-find references if not assigned
             if (spriteRenderer == null)
             {
@@ -38,6 +31,13 @@ namespace GallaTix.GarsaTo.Gameplay
             if (animator == null)
             {
                 animator = GetComponentInChildren<Animator>();
+            }
+
+            // With no config assigned yet, the references are still found above, so facing and
+            // animator calls work and a later SetConfig can apply its config.
+            if (config == null)
+            {
+                return;
             }
 
             // References are resolved first because ApplyConfig needs the animator and sprite
