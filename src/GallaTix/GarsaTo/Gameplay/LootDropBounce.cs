@@ -249,9 +249,10 @@ namespace GallaTix.GarsaTo.Gameplay
         }
 
         /// <summary>
-        /// The object is moved temporarily because Overlap tests the collider where it currently
-        /// sits; the transform is always restored before returning. The probe reach uses the
-        /// inspector distances, not the per-call ones.
+        /// The object is moved temporarily, and each move is synced to the physics scene because
+        /// Overlap tests the collider where physics last placed it; the transform is always
+        /// restored before returning. The probe reach uses the inspector distances, not the
+        /// per-call ones.
         /// </summary>
         private Vector3 ResolveInitialOverlap(Vector3 startPosition, Vector2 preferredDirection)
         {
@@ -262,6 +263,7 @@ namespace GallaTix.GarsaTo.Gameplay
 
             Vector3 originalPosition = this.transform.position;
             this.transform.position = startPosition;
+            Physics2D.SyncTransforms();
             if (!this.HasBlockingOverlap())
             {
                 this.transform.position = originalPosition;
@@ -299,6 +301,7 @@ namespace GallaTix.GarsaTo.Gameplay
                     // even though it overlaps.
                     Vector3 candidate = startPosition + (Vector3)(direction * distance);
                     this.transform.position = candidate;
+                    Physics2D.SyncTransforms();
                     if (!this.HasBlockingOverlap())
                     {
                         this.transform.position = originalPosition;
@@ -327,8 +330,9 @@ namespace GallaTix.GarsaTo.Gameplay
 
             // The cast reaches one skin width beyond the target, so a surface just past it is
             // still found and the move stops short of it. It starts from the ground path, not the
-            // displayed bounce height.
+            // displayed bounce height, synced so the cast sees the collider there.
             this.transform.position = currentPosition;
+            Physics2D.SyncTransforms();
             int hitCount = this._movementCollider.Cast(
                 delta / distance,
                 this._collisionFilter,
