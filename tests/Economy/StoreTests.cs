@@ -3,6 +3,7 @@ using GallaTix.GarsaTo.Gameplay;
 using GallaTix.GarsaTo.Handlers;
 using GallaTix.GarsaTo.UI;
 using MoreMountains.InventoryEngine;
+using PixelCrushers.DialogueSystem;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -309,5 +310,22 @@ public partial class EconomyTests
         shown.GetComponent<Button>().onClick.Invoke();
         Assert.Equal(expected, Coins);
         Assert.Equal(0, Main.GetQuantity("Gema"));
+    }
+
+    [Fact]
+    public void J31_Store_LegacyExitClosesACanvasLoadedAfterStart()
+    {
+        Scene(0);
+        var input = Make<MoreMountains.TopDownEngine.InputManager>("InputManager");
+        MakeWith<StoreManager>("Legacy", ("storageSettings", Asset<StorageSettingsSO>(("items", new List<StoreItemData>()))));
+        Frames(1);
+        var canvas = Child("StoreCanvas", null);
+        var exit = Btn("Exit Button", Child("Store Choose Panel", canvas));
+        Btn("Exit Button", Child("Store Panel", canvas));
+        Lua.Run("ShowStore()");
+        Assert.False(input.InputDetectionActive);
+        exit.onClick.Invoke();
+        Assert.False(canvas.activeSelf);
+        Assert.True(input.InputDetectionActive);
     }
 }

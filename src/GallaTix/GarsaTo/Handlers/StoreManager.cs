@@ -107,6 +107,7 @@ namespace GallaTix.GarsaTo.Handlers
         private MoneyType _storeCurrency;
         private StoreType storeType;
         private int _currentDay;
+        private bool _started;
 
         private void Awake()
         {
@@ -167,6 +168,7 @@ namespace GallaTix.GarsaTo.Handlers
             }
             
             SetStorageData(storageSettings);
+            _started = true;
         }
         
         /// <summary>
@@ -693,8 +695,8 @@ namespace GallaTix.GarsaTo.Handlers
 
         /// <summary>
         /// The references are resolved again on every open, because the StoreCanvas may only be
-        /// loaded after Start has run. Player input is turned off while the store is open, and Hide
-        /// turns it back on.
+        /// loaded after Start has run; buttons first found then get their listeners as they are
+        /// found. Player input is turned off while the store is open, and Hide turns it back on.
         /// </summary>
         public void Show()
         {
@@ -846,13 +848,15 @@ namespace GallaTix.GarsaTo.Handlers
             Transform selectionRoot = selectionPanel != null ? selectionPanel.transform : storeRoot;
             Transform buyRoot = buyItemsPanel != null ? buyItemsPanel.transform : storeRoot;
 
-            openStore = openStore != null ? openStore : FindButton(storeRoot, "ButtonStore");
-            sellButton = sellButton != null ? sellButton : FindButton(selectionRoot, "Sell Button");
-            buyButton = buyButton != null ? buyButton : FindButton(selectionRoot, "Buy Button");
-            exitButton = exitButton != null ? exitButton : FindButton(selectionRoot, "Exit Button");
-            exitButton2 = exitButton2 != null ? exitButton2 : FindButton(buyRoot, "Exit Button");
-            buyButton2 = buyButton2 != null ? buyButton2 : FindButton(buyRoot, "Buy Button");
-            sellButton2 = sellButton2 != null ? sellButton2 : FindButton(buyRoot, "Sell Button");
+            // Start wires the buttons it can see. A button first found after Start is wired as it
+            // is found, and a field is only looked up while empty, so no button is wired twice.
+            openStore = openStore != null ? openStore : ListenIfStarted(FindButton(storeRoot, "ButtonStore"), Show);
+            sellButton = sellButton != null ? sellButton : ListenIfStarted(FindButton(selectionRoot, "Sell Button"), () => SetStoreMode(StoreType.Sell));
+            buyButton = buyButton != null ? buyButton : ListenIfStarted(FindButton(selectionRoot, "Buy Button"), () => SetStoreMode(StoreType.Buy));
+            exitButton = exitButton != null ? exitButton : ListenIfStarted(FindButton(selectionRoot, "Exit Button"), Hide);
+            exitButton2 = exitButton2 != null ? exitButton2 : ListenIfStarted(FindButton(buyRoot, "Exit Button"), Hide);
+            buyButton2 = buyButton2 != null ? buyButton2 : ListenIfStarted(FindButton(buyRoot, "Buy Button"), () => SetStoreMode(StoreType.Buy));
+            sellButton2 = sellButton2 != null ? sellButton2 : ListenIfStarted(FindButton(buyRoot, "Sell Button"), () => SetStoreMode(StoreType.Sell));
             forgeButton = forgeButton != null ? forgeButton : FindComponent<BaseElementInteractable>(storeRoot, "ForgeButton");
 
             itemPrototype = itemPrototype != null ? itemPrototype : FindComponent<StoreItemTemplate>(buyRoot, "Store Item Template");
@@ -889,6 +893,16 @@ namespace GallaTix.GarsaTo.Handlers
         private static Button FindButton(Transform root, string childName)
         {
             return FindComponent<Button>(root, childName);
+        }
+
+        private Button ListenIfStarted(Button button, UnityEngine.Events.UnityAction action)
+        {
+            if (button != null && _started)
+            {
+                button.onClick.AddListener(action);
+            }
+
+            return button;
         }
 
         private static T FindComponent<T>(Transform root, string childName) where T : Component
