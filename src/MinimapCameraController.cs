@@ -135,11 +135,11 @@ public class MinimapCameraController : MonoBehaviour
 
     private void ZoomIn()
     {
-        // Zooming in lowers the PPU, so the same value is subtracted here as is added when zooming
+        // Zooming in raises the PPU, so the same value is added here as is subtracted when zooming
         // out.
         if (FuryInput.WasPressed(FuryInputAction.MinimapZoomIn, _zoomIn))
         {
-            _zoom -= _cameraStepZoom;
+            _zoom += _cameraStepZoom;
             SetMinimapZoom();
         }
     }
@@ -148,7 +148,7 @@ public class MinimapCameraController : MonoBehaviour
     {
         if (FuryInput.WasPressed(FuryInputAction.MinimapZoomOut, _zoomOut))
         {
-            _zoom += _cameraStepZoom;
+            _zoom -= _cameraStepZoom;
             SetMinimapZoom();
         }
     }

@@ -141,8 +141,10 @@ public class UITests : GameTest
         Frames();
         Tap(KeyCode.Tab);
         Assert.Equal(new[] { "MinimapOpened" }, events.Names.ToArray());
-        Tap(KeyCode.Q);
+        Tap(KeyCode.E);
         Assert.Equal(12, ppu.assetsPPU);
+        Tap(KeyCode.Q);
+        Assert.Equal(8, ppu.assetsPPU);
         Assert.True(mapPanel.activeSelf);
         Assert.False(string.IsNullOrEmpty(kingdom.text));
         Tap(KeyCode.Tab);
