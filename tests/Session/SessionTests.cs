@@ -4,14 +4,18 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.Json.Nodes;
+using GallaTix.GarsaTo.Entities;
+using GallaTix.GarsaTo.Gameplay;
 using GallaTix.GarsaTo.Gameplay.LevelTransitions;
 using GallaTix.GarsaTo.Handlers;
+using GallaTix.GarsaTo.UI;
 using MoreMountains.InventoryEngine;
 using MoreMountains.Tools;
 using MoreMountains.TopDownEngine;
 using PixelCrushers.DialogueSystem;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -515,6 +519,50 @@ public class SessionTests : GameTest
         Assert.True(Until(() => done != null));
         Assert.True(done);
         Assert.Contains("GarsaTo_Dev_Level1-Gate", server.SaveOf(Email));
+    }
+
+    // The legacy LocalStorageHandler: a game saved with SaveAllGame comes back when the scene starts again.
+    [Fact]
+    public void J06_LegacySave_TheNextStartRestoresTheSavedGame()
+    {
+        MoneyHandler money = null; TimeOfDayHandler clock = null; Health health = null; CharacterBattle battle = null;
+        NPC oma = null; DialogueZone zone = null; LocalStorageHandler store = null;
+        void Build()
+        {
+            var koala = Player();
+            health = koala.gameObject.AddComponent<CharacterHealth>();
+            battle = koala.gameObject.AddComponent<CharacterBattle>();
+            var bag = MakeWith<InventoryExtended>("KoalaMainInventory", ("Content", new InventoryItem[8]));
+            MakeWith<WalletInventory>("KoalaMoneyInventory", ("Content", new InventoryItem[1]), ("Persistent", false));
+            Levels(koala);
+            money = MakeWith<MoneyHandler>("MoneyHandler", ("coinReference", Resources.Load<InventoryItem>("Items/Coin")));
+            clock = MakeWith<TimeOfDayHandler>("Clock", ("gameMinutesPerSecond", 0f));
+            var npcs = new GameObject("NPCs").transform;
+            zone = Make<DialogueZone>("Oma");
+            oma = MakeWith<NPC>("OmaNpc", ("dialogueZone", zone));
+            oma.transform.SetParent(npcs);
+            var data = new NPCData { id = "oma", npc = oma, mainDialogues = new List<string> { "Hola" }, permanentDialog = new List<string> { "¿Y el maíz?" },
+                endDialog = new List<string>(), givenItems = new List<InventoryItem>(), givenItemsAfterCompleteMission = new List<InventoryItem>(),
+                itemsToComplete = new List<ItemToComplete> { new ItemToComplete { item = Asset<InventoryItem>(("ItemID", "Corn")), quantity = 2 } },
+                objectsToEnable = new List<GameObject>(), objectsToDisable = new List<GameObject>(), idNextNPCs = new List<string>() };
+            var ui = MakeWith<UI_Quests>("UIQuests", ("questText", Make<Text>("QuestText")), ("questsPanel", Rect("QuestPanel")));
+            var missions = MakeWith<MissionsManager>("Missions", ("mainMissions", new List<Mission> { new Mission { missionId = "m1", npcs = new List<NPCData> { data }, onMissionCompleted = new UnityEvent() } }),
+                ("quests", MakeWith<QuestsManager>("Quests", ("quests", new List<QuestData>()), ("uiQuests", ui))), ("itemPicker", Make<ItemPicker>("Picker")), ("gameInventory", bag),
+                ("missionLog", MakeWith<MissionLog>("Log", ("missionsLog", Make<TextMeshProUGUI>("LogText")))), ("controlStatusMission", Make<Image>("Bar")));
+            store = MakeWith<LocalStorageHandler>("LocalStorage", ("availableItems", new List<InventoryItem>()), ("timeOfDayHandler", clock), ("moneyHandler", money),
+                ("missionsManager", missions), ("inventory", (Inventory)bag), ("uiQuests", ui), ("chestsParent", new GameObject("Chests").transform),
+                ("npcsParent", npcs), ("pickableItemsParent", new GameObject("Pickables").transform));
+        }
+        Level("GarsaTo_Dev_Level1", Build);
+        Frames(2);
+        for (int i = 0; i < 2; i++) zone.TriggerButtonAction();
+        Assert.Equal(NPCState.WaitingForItemsToComplete, (NPCState)oma.GetNPCState().status);
+        store.SaveAllGame();
+
+        Level("GarsaTo_Dev_Level1", Build);
+        Frames(2);
+        Assert.Equal(NPCState.WaitingForItemsToComplete, (NPCState)oma.GetNPCState().status);
+        Assert.Equal("¿Y el maíz?", zone.Dialogue.Single().DialogueLine);
     }
 
     // ---- J7: scene object state ----

@@ -76,11 +76,12 @@ namespace GallaTix.GarsaTo.Handlers
             // Delay respawn until after LevelManager has spawned the player.
             yield return new WaitForEndOfFrame();
 
-            // The load steps after this one do not depend on the player, so chests and
-            // collectables still load when this returns early.
+            // The load steps after this one do not depend on the player, so chests,
+            // collectables and missions still load when this returns early.
             LoadPlayerFeatures();
             LoadChests();
             LoadCollectables();
+            if (missionsManager != null) missionsManager.LoadMission(gameData.missionsData, npcsParent);
         }
 
         #endregion
