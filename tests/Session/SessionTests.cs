@@ -555,12 +555,21 @@ public class SessionTests : GameTest
         }
         Level("GarsaTo_Dev_Level1", Build);
         Frames(2);
+        money.AddCommonMoney(120);
+        clock.AdvanceGameMinutes(150);
+        health.SetHealth(6f);
+        battle.ChangeDamageDoneByWeapon(7f);
+        float savedTime = clock.ElapsedTime;
         for (int i = 0; i < 2; i++) zone.TriggerButtonAction();
         Assert.Equal(NPCState.WaitingForItemsToComplete, (NPCState)oma.GetNPCState().status);
         store.SaveAllGame();
 
         Level("GarsaTo_Dev_Level1", Build);
         Frames(2);
+        Assert.Equal(120, money.CoinsQuantity);
+        Assert.Equal(savedTime, clock.ElapsedTime);
+        Assert.Equal(6f, health.CurrentHealth);
+        Assert.Equal(7f, battle.DamageLevel);
         Assert.Equal(NPCState.WaitingForItemsToComplete, (NPCState)oma.GetNPCState().status);
         Assert.Equal("¿Y el maíz?", zone.Dialogue.Single().DialogueLine);
     }

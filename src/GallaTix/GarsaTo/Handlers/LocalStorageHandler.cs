@@ -108,6 +108,10 @@ namespace GallaTix.GarsaTo.Handlers
 
             playerHealth = inventoryOwner.GetComponent<Health>();
             characterBattle = inventoryOwner.GetComponent<CharacterBattle>();
+            moneyHandler.SetMoney(gameData.money);
+            timeOfDayHandler.SetTime(gameData.timeElapsed);
+            if (playerHealth != null) playerHealth.SetHealth(gameData.health);
+            if (characterBattle != null) characterBattle.ChangeDamageDoneByWeapon(gameData.attackLevel);
             foreach (var item in gameData.obtainedItems)
             {
                 // Saved items whose ID no longer appears in availableItems are silently dropped.

@@ -98,10 +98,11 @@ namespace GallaTix.GarsaTo.Handlers
 
         public void SetMoney(int money, ItemSourceType source = ItemSourceType.Item)
         {
-            _coinsQuantity = money;
-            // Only the cached field is set and the wallet is looked up; no inventory event is
-            // raised, so the stored coin count stays the same.
             GetMoneyInventory();
+            int delta = money - CoinsQuantity;
+            if (delta > 0) AddCommonMoney(delta, source);
+            else LessMoney(-delta, source);
+            _coinsQuantity = money;
         }
 
         public void SetOrcMoney(int orcMoney, ItemSourceType source = ItemSourceType.Item)
