@@ -542,7 +542,8 @@ NormalizeLegacyActionRequestForBackend(requestData);
             RequestData head = _queue[0]; 
 
             RequestAttemptResult attemptResult = RequestAttemptResult.Retryable(0L, null, "Request did not complete."); 
-            yield return SendOnceWithOptionalRefresh(head, r => attemptResult = r); 
+            bool completed = false;
+            yield return SendOnceWithOptionalRefresh(head, r => { attemptResult = r; completed = true; }); 
             if (generation != _queueGeneration)
                 yield break;
 
@@ -572,7 +573,8 @@ NormalizeLegacyActionRequestForBackend(requestData);
                 continue; 
             }
 
-            head.RetryCount++;
+            if (!completed || attemptResult.ResponseCode != 0)
+                head.RetryCount++;
             bool reachedRetryLimit = head.RetryCount >= GetMaxRetryAttemptsPerItem();
             if (attemptResult.Outcome == RequestAttemptOutcome.PermanentFailure || reachedRetryLimit)
             {
@@ -587,7 +589,8 @@ NormalizeLegacyActionRequestForBackend(requestData);
             }
 
             // Retryable failures stay at the head to preserve request order. The per-item limit prevents
-            // a poison request from blocking telemetry/sync indefinitely.
+            // a poison request from blocking telemetry/sync indefinitely; a request sent without getting any
+            // response (offline) is not counted against it, so it waits for the connection instead.
             PersistQueue();
             Debug.LogWarning($"API telemetry request will retry endpoint={head.Endpoint} method={head.Method} " +
                 $"attempt={head.RetryCount}/{GetMaxRetryAttemptsPerItem()} responseCode={attemptResult.ResponseCode} " +

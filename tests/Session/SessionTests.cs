@@ -947,20 +947,28 @@ public class SessionTests : GameTest
         Assert.Equal(new[] { 50, 46 }, server.Posts("banks").Select(b => (int)JsonNode.Parse(b)["balance"]));
     }
 
-    [Theory]
-    [InlineData(false, "permanent-http-failure", 1)]
-    [InlineData(true, "retry-limit-exhausted", 8)]
-    public void J10_Telemetry_FailedRequestsEndAsDeadLettersWithoutBlockingTheQueue(bool serverDown, string reason, int attempts)
+    [Fact]
+    public void J10_Telemetry_FailedRequestsEndAsDeadLettersWithoutBlockingTheQueue()
     {
         var api = SignedInApi(("initialBackoffSeconds", 0.01f), ("maxBackoffSeconds", 0.02f));
-        if (serverDown) server.Stop();
-        api.PostRequest(serverDown ? "time" : "unknown", "{\"type\":\"Quest\"}", null);
+        api.PostRequest("unknown", "{\"type\":\"Quest\"}", null);
         Assert.True(Until(() => api.PendingRequestCount == 0, 3000));
         string dead = PlayerPrefs.GetString("RequestQueueDeadLetter_ana_at_test_dot_io");
-        Assert.Contains(reason, dead);
-        Assert.Contains("\"RetryCount\":" + attempts, dead);
-        if (serverDown) server.Start();
+        Assert.Contains("permanent-http-failure", dead);
+        Assert.Contains("\"RetryCount\":1", dead);
         api.PostRequest("time", "{\"type\":\"Breaks\"}", null);
         Assert.True(Until(() => server.Posts("time").Count == 1));
+    }
+
+    [Fact]
+    public void J10_Telemetry_ARequestMadeOfflineIsSentOnceTheServerIsBackInsteadOfDeadLettered()
+    {
+        var api = SignedInApi(("initialBackoffSeconds", 0.01f), ("maxBackoffSeconds", 0.02f));
+        server.Stop();
+        api.PostRequest("time", "{\"type\":\"Breaks\"}", null);
+        Frames(300);
+        server.Start();
+        Assert.True(Until(() => server.Posts("time").Count == 1 && api.PendingRequestCount == 0));
+        Assert.False(PlayerPrefs.HasKey("RequestQueueDeadLetter_ana_at_test_dot_io"));
     }
 }
