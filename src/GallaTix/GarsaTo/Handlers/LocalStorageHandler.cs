@@ -76,11 +76,12 @@ namespace GallaTix.GarsaTo.Handlers
             // Delay respawn until after LevelManager has spawned the player.
             yield return new WaitForEndOfFrame();
 
-            // The load steps after this one do not depend on the player, so chests and
-            // collectables still load when this returns early.
+            // The load steps after this one do not depend on the player, so chests,
+            // collectables and missions still load when this returns early.
             LoadPlayerFeatures();
             LoadChests();
             LoadCollectables();
+            if (missionsManager != null) missionsManager.LoadMission(gameData.missionsData, npcsParent);
         }
 
         #endregion
@@ -107,6 +108,10 @@ namespace GallaTix.GarsaTo.Handlers
 
             playerHealth = inventoryOwner.GetComponent<Health>();
             characterBattle = inventoryOwner.GetComponent<CharacterBattle>();
+            moneyHandler.SetMoney(gameData.money);
+            timeOfDayHandler.SetTime(gameData.timeElapsed);
+            if (playerHealth != null) playerHealth.SetHealth(gameData.health);
+            if (characterBattle != null) characterBattle.ChangeDamageDoneByWeapon(gameData.attackLevel);
             foreach (var item in gameData.obtainedItems)
             {
                 // Saved items whose ID no longer appears in availableItems are silently dropped.
